@@ -1,0 +1,41 @@
+using System;
+using System.IO;
+using System.Diagnostics;
+using System.Reflection;
+
+namespace linux
+{
+    public class LinuxCmdHelper
+    {
+        /// <summary>
+        /// Runs the command without a shell and waits for it to exit; returns the exit code, or 1
+        /// when starting it threw. Reading stdout only after WaitForExit can stall if the output
+        /// fills the pipe buffer.
+        /// </summary>
+        public static int StartCommand(string cmd, string arguments, ref string output)
+        {
+            try
+            {
+                string curDir = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
+                ProcessStartInfo info = new ProcessStartInfo(cmd);
+                info.RedirectStandardOutput = true;
+                info.Arguments = arguments;
+                info.WorkingDirectory = curDir;
+                info.WindowStyle = ProcessWindowStyle.Hidden;
+                info.UseShellExecute = false;
+                Process p = Process.Start(info);
+                
+                StreamReader OutputFile1 = p.StandardOutput;
+                p.WaitForExit();
+
+                output = OutputFile1.ReadToEnd();
+                return p.ExitCode;
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine(string.Format("Error :{0}", ex.Message));
+            }
+            return 1;
+        }
+    }
+}

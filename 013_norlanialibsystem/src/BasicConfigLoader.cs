@@ -1,0 +1,9 @@
+namespace norlania.lib.system
+{
+    /// <summary>
+    /// Generic Config loader
+    /// </summary>
+    public class BasicConfigLoader
+    {
+    }
+}

@@ -1,0 +1,53 @@
+using System;
+
+namespace norlania.lib.system
+{
+    public class DmesgParser
+    {
+        /// <summary>
+        /// Runs dmesg with the given arguments and returns its output, or an empty string if it
+        /// cannot start.
+        /// </summary>
+        private static string Query(string q)
+        {
+            string o = string.Empty;
+            RunApplication.StartCommand("dmesg", q, ref o);
+            return o;
+        }
+
+        /// <summary>
+        /// Joins every whole line, including its newline, that contains what. Searching resumes
+        /// after each line so a line is never counted twice.
+        /// </summary>
+        private static string Parse(string q, string what)
+        {
+            string res = "";
+            int pos = 0;
+            while (true)
+            {
+                int off = q.IndexOf(what, pos);
+                if (off < 0) break;
+                int start = q.LastIndexOf("\n", off);
+                if (start < 0) start = 0;
+                else start++;
+                int end = q.IndexOf("\n", off);
+                if (end < 0) end = q.Length;
+                else end++;
+
+                string oneLine = q.Substring(start, end - start);
+                res += oneLine;
+                pos = end;
+            }
+            Console.WriteLine(res);
+            return res;
+        }
+
+        public static string SDInfo()
+        {
+            string o = Query("-c");
+            // The "-c" switch makes dmesg clear the buffer after reading it, so each message is
+            // reported only once.
+            return Parse(o, "mmc1:") + Parse(o, "error -110 whilst initialising SD card");
+        }
+    }
+}
