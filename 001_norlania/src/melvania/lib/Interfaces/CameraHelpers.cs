@@ -72,10 +72,10 @@ namespace melvania.lib.Interfaces
     /// Flags enum, so Auto and Manual can be combined.
     /// </summary>
     [Flags()]
-    public enum CameraMode { None = 0, Auto = 0x01, Manual = 0x02 }
+    public enum CameraMode { None = 0, Auto = 0x01, Manual = 0x02, FixedExposure = 0x04 }
 
     public enum CameraSetPorts { Camera0Port = 0, Camera1Port = 1 }
-    public enum CameraStatus { NOCAMERA, CAMERAOFF, OLYMPUS, MVISION, DMM1313Camera }
+    public enum CameraStatus { NOCAMERA, CAMERAOFF, OLYMPUS, MVISION, DMM1313Camera, Unavailable, NoModule, CommError, ModuleError, Switched, Absent }
 
     /// <summary>
     /// Pan axis with dual encoders: the input side measured against the motor and the output side

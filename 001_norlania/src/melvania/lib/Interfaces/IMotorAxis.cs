@@ -14,7 +14,13 @@ namespace melvania.lib.Interfaces
       Run,
       Acc,
       Dec,
-      Error
+      Error,
+      Running,
+      Accelerating,
+      Decelerating,
+      Failed,
+      NotInitialized,
+      DoneIdle
     }
 
     public interface IMotorAxis

@@ -17,7 +17,10 @@ namespace melvania.lib.Interfaces
         /// <summary>
         /// FalseMirror sits outside PanMask, so it can be set together with any pan option.
         /// </summary>
-        FalseMirror = 0x4
+        FalseMirror = 0x4,
+        None = 0,
+        Absolute = 0x8,
+        noAt0Max = 0x10
     };
 
     public interface ISphericalInfoProvider

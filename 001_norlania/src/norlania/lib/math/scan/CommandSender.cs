@@ -28,7 +28,19 @@ namespace norlania.lib.math.scan
         PAN_RETURN2ORIG = 8,
         CREATE_2D_IMAGE = 16,
         RESET_PAN_TOZERO = 32,
-        ForceRTImage = 64
+        ForceRTImage = 64,
+        none = NONE,
+        PANORAMIC = PAN_RETURN2ORIG,
+        SOFT = 128,
+        RAYS = 256,
+        PIXELS = 512,
+        COREGISTRATE = 1024,
+        PREVIEW = 2048,
+        CALIBPIX = 4096,
+        SCAN_FILE_SAVE = 8192,
+        offset = 16384,
+        Back = 32768,
+        opticalSet = 65536
     }
 
 }

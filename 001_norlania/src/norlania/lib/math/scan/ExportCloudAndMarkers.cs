@@ -98,6 +98,8 @@ namespace norlania.lib.math.scan
             {
                 if (String.IsNullOrEmpty(arg) || arg[0] != '-')
                     return false;
+                if (arg == "-wait") { WaitFlag = true; return true; }
+                if (arg == "-deletetempfiles") { DeleteTempFiles = true; return true; }
                 int pos = arg.IndexOf(':');
                 if (pos < 0)
                     return false;

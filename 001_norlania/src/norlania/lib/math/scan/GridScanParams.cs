@@ -19,7 +19,10 @@ namespace norlania.lib.math.scan
         /// LASERSHUTTER uses bit 8, which ScanCalibrationOptions assigns to PAN_RETURN2ORIG, so
         /// values do not map one to one between the two enums.
         /// </summary>
-        LASERSHUTTER = 8
+        LASERSHUTTER = 8,
+        SOFT = 32,
+        RAYS = 64,
+        PIXELS = 128
     }
 
     [Flags]

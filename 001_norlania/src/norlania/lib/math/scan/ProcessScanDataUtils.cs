@@ -298,7 +298,7 @@ namespace norlania.lib.math.scan
             string res = Path.GetFullPath(FileName);
             string sbits = "";
             if (EqRes || OnGrid) sbits = ":" + (EqRes ? "E" : "") + (OnGrid ? "G" : "");
-            return res + "::" + Format + ":" + Units + ":" + InvDouble.toString(Percent, "F4") + ":" + InvDouble.toString(MaxNPoints, "G6") + sbits;
+            return res + "::" + Format + ":" + Units + ":" + InvDouble.toString(Percent, "F4") + (MaxNPoints > 1 ? ":" + InvDouble.toString(MaxNPoints, "G6") : "") + sbits;
         }
 
         /// <summary>

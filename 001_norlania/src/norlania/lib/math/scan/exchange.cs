@@ -321,6 +321,8 @@ namespace norlania.lib.math.scan
                 if (arg[0] == '-') arg = arg.Substring(1);
                 if (arg == "filters")
                     return Filters.FillFromString(new string[] { });
+                if (arg == "wait") { WaitFlag = true; return true; }
+                if (arg == "deletetempfiles") { DeleteTempFiles = true; return true; }
                 int rv = arg.IndexOf(':');
                 if (rv < 0) return false;
                 String strcmd = arg.Substring(0, rv);

@@ -1,0 +1,9 @@
+using System;
+
+namespace JetBrains.Annotations
+{
+    [AttributeUsage(AttributeTargets.All)]
+    public sealed class UsedImplicitlyAttribute : Attribute
+    {
+    }
+}
