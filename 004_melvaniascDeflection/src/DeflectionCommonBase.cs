@@ -106,7 +106,7 @@ namespace melvania.sc.Deflection
 		}
 	}
 
-	public abstract class DeflectionModuleBuilder : ModuleBuilder
+	public abstract class DeflectionModuleBuilder : melvania.sc.InitModules.ModuleBuilder
 	{
 		protected ModuleFunctionalBlock fb;
 		protected abstract string ParametersPath{get;}

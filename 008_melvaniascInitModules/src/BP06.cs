@@ -261,9 +261,8 @@ namespace melvania.sc.InitModules
 						case BAVersion.BA87D:
 						case BAVersion.BA87E:
 						case BAVersion.BA87F:
-							// The C7 branch does not assign _interfaceModule. The main generator
-							// and manager.Add below use whatever value the field already holds.
 							lvdsmodule = new BA87_C7_Module(mbsp, ver);
+							this._interfaceModule = lvdsmodule;
 							break;
 						default:
 							throw new Exception(string.Format("Not supported BA C7 version: {0}", ver));

@@ -29,6 +29,8 @@ namespace melvania.sc.InitModules
     protected ModuleBase baseModule;
     protected ModuleManager manager;
     protected CBUSMapper Mapping;
+    protected ModuleBase _interfaceModule, module;
+    protected string Name => ModuleDescription?.Name;
 
     public abstract void InitModule();
 

@@ -1,0 +1,26 @@
+namespace melvania.sc.HWCore
+{
+    /// <summary>
+    /// A hardware module (a board) that functional blocks live on.
+    /// </summary>
+    public partial class ModuleBase
+    {
+        public string Name;
+        public int MaintCode;
+
+        public ModuleBase(string name)
+        {
+            Name = name;
+        }
+
+        public ModuleBase(string name, int maintCode) : this(name)
+        {
+            MaintCode = maintCode;
+        }
+
+        public virtual bool InitializeHardware()
+        {
+            return true;
+        }
+    }
+}
