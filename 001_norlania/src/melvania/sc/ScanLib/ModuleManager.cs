@@ -76,10 +76,7 @@ namespace melvania.sc.ScanLib
                 try
                 {
                     if (fb.CheckHardwarePresence())
-                    {
                         fb.InitializeHardware();
-                        fb.FBlockSInitialized = true;
-                    }
                     else
                         HWEnv.WriteLine("{0}: hardware not present", fb.name());
                 }
