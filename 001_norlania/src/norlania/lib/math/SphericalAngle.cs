@@ -22,7 +22,7 @@ namespace norlania.lib.math
 
         public double Deg
         {
-            get { return Units * 360 / UnitsPerTurn; }
+            get { return Units * 360.0 / UnitsPerTurn; }
         }
 
         public static double DegToRadians(double deg)
