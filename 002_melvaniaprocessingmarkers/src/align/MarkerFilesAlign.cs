@@ -72,8 +72,6 @@ namespace melvania.processing.markers.align {
                 }
             }
             if (bstl != null) {
-                // This value is never used.
-                string ext = Path.GetExtension(bstl).Substring(1);
                 FileInfo frm = new FileInfo(bstl, m_units, m_mode, m_bcs);
                 m_mbase = frm.Markers;
                 FileInfo.SetCBase(m_mbase);
