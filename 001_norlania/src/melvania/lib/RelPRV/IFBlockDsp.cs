@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace melvania.lib.RelPRV
+{
+    public interface IFBlockDsp : IFBlock
+    {
+        Dictionary<string, object> GlobalSetup { get; }
+    }
+}

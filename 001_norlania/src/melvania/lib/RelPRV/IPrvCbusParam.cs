@@ -1,0 +1,6 @@
+namespace melvania.lib.RelPRV
+{
+    public interface IPrvCbusParam
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace melvania.sc.ScanLib
+{
+    public interface ICBUSModuleDescription : IModuleDescription
+    {
+        IProcessorDescr ProcessorDescr { get; }
+    }
+}

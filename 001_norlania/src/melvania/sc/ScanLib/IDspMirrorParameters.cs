@@ -1,0 +1,7 @@
+namespace melvania.sc.ScanLib
+{
+    public interface IDspMirrorParameters : IDspParameters
+    {
+        bool bMirrorDown { get; }
+    }
+}

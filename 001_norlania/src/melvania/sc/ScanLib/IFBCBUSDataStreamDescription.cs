@@ -1,0 +1,8 @@
+namespace melvania.sc.ScanLib
+{
+    public interface IFBCBUSDataStreamDescription
+    {
+        string PacketId { get; }
+        bool Enabled { get; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace melvania.sc.ScanLib
+{
+    public interface IFSynthStationDescription
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace melvania.sc.ScanLib
+{
+    public interface IFSynthStationDescriptionEx : IFSynthStationDescription
+    {
+        object GetOscillators();
+    }
+}

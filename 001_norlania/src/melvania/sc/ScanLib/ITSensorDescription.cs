@@ -1,0 +1,7 @@
+namespace melvania.sc.ScanLib
+{
+    public interface ITSensorDescription : IFBDescription
+    {
+        string Role { get; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace melvania.sc.ScanLib
+{
+    public interface ITmlMirrorParameters : ITmlParameters
+    {
+        bool bMirrorDown { get; }
+    }
+}
