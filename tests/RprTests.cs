@@ -28,7 +28,7 @@ public class RprTests
         Assert.Equal(400, c.GetConfiguration(c.Config).GetCbusValue(0, "HVOLTAGE"));
         Assert.Throws<System.Collections.Generic.KeyNotFoundException>(() => c.GetConfiguration(c.Config).GetCbusValue(0, "Q_L"));
         Assert.Equal(1, c.GetConfigParams(c.ConfigurationNames()[0]).NPass);
-        Assert.Equal("Module_BY73C", c.BuilderDescriptions()[0].Builder);
+        Assert.Equal("Module_BY73C", c.ModuleBuilders()[0].Key);
         var pan = (IDspPanParameters)c.DeflectionModuleDescriptions()["Pan"];
         Assert.Equal(2368000, ((IEncoderParameters)pan).EncoderCount);
         Assert.True(pan.ParkingPositionSpecified);
@@ -52,7 +52,7 @@ public class RprTests
         RelPrvContent c = RelPrvContent.Parse(Encoding.UTF8.GetBytes(t));
         Assert.Equal(-1, c.ScannerID());
         Assert.Null(c.ScannerIdentification());
-        var setup = ((IFBlockDsp)c.BuilderDescriptions()[0]).GlobalSetup;
+        var setup = ((IFBlockDsp)c.ModuleBuilders()[0].Value).GlobalSetup;
         Assert.Equal(16, setup["PHASE4"]);
         Assert.Equal(1.5, setup["KVEL"]);
     }

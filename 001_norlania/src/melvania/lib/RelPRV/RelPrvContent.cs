@@ -86,11 +86,13 @@ namespace melvania.lib.RelPRV
         }
 
         /// <summary>
-        /// Module and functional block descriptions, in the order their builders run.
+        /// Builder type name and description of each Module and FB element, in the order the
+        /// builders run.
         /// </summary>
-        public List<PrvDescription> BuilderDescriptions()
+        public List<KeyValuePair<string, object>> ModuleBuilders()
         {
-            return m_root.Element.Elements().Where(e => e.Name == "Module" || e.Name == "FB").Select(e => new PrvDescription(e)).ToList();
+            return m_root.Element.Elements().Where(e => e.Name == "Module" || e.Name == "FB").Select(e => new PrvDescription(e))
+                .Select(d => new KeyValuePair<string, object>(d.Builder, d)).ToList();
         }
 
         /// <summary>
