@@ -58,7 +58,7 @@ namespace melvania.sc.video {
         // _IOWR('V', 58, struct v4l2_cropcap)
         public const uint VIDIOC_S_CROP = (IOW | IOV | (0x14 << 16) | 60);           
         // _IOW('V', 60, struct v4l2_crop);
-        public const uint VIDIOC_S_FMT = ( IOR | IOW | IOV | (204 << 16) | 5);    
+        public const uint VIDIOC_S_FMT = ( IOR | IOW | IOV | (208 << 16) | 5);    
         // _IOWR('V', 5, struct v4l2_format)
         public const uint VIDIOC_ENUM_FMT = (IOR | IOW | IOV | (64 << 16) | 2);   
         // _IOWR('V', 2, struct v4l2_fmtdesc)

@@ -67,6 +67,7 @@ namespace melvania.sc.video
 	public struct v4l2_format
 	{
 		public int type;
+		private int align;
 		public v4l2_pix_format pix;
 		/// <summary>
 		/// 168 bytes follow the pixel format part; changing the size alters the struct size passed

@@ -304,12 +304,12 @@ namespace melvania.sc.video {
 			CameraControlFlags flags;
 			videoDevice.GetCameraPropertyRange(CameraControlProperty.Exposure, out _min, out _max, out def, out step, out flags);
 			videoDevice.GetCameraProperty (CameraControlProperty.Exposure, out _val, out flags);
-			return flags;
+			return (CameraMode)flags;
 		}
 
 		public bool SetExposure (int _val, CameraMode _manual)
 		{
-			CameraControlFlags flags = _manual;
+			CameraControlFlags flags = (CameraControlFlags)_manual;
 			bool success = videoDevice.SetCameraProperty(CameraControlProperty.Exposure, _val, flags);
 			return success;
 		}

@@ -1,0 +1,8 @@
+namespace melvania.lib.Interfaces
+{
+    public interface ISafeVideoDeviceHandle
+    {
+        bool CloseHandle();
+        int AsInt();
+    }
+}
