@@ -1,0 +1,77 @@
+using System;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using melvania.sc.video;
+using Xunit;
+
+public class VideoTests
+{
+    // One camera in a private /sys: video0 under a USB port, with its input id (product, vendor).
+    const string CameraTree = "mount --make-rprivate / && mount -t tmpfs none /sys && d=/sys/devices/usb1/1-1/1-1:1.0/video4linux/video0"
+        + " && mkdir -p $d/device/input/input0/id /sys/class/video4linux && echo 1313 > $d/device/input/input0/id/product"
+        + " && echo 1bcf > $d/device/input/input0/id/vendor && ln -s ../../devices/usb1/1-1/1-1:1.0/video4linux/video0 /sys/class/video4linux && ";
+
+    // The job runs in a process of its own under Mono's csharp shell, since the code reads its entry assembly, in a
+    // private mount namespace (needs root, as CI has).
+    static string Run(bool camera, params string[] code)
+    {
+        var psi = new ProcessStartInfo("unshare", "-m sh -c \"" + (camera ? CameraTree : "") + "exec csharp -r:SurphSLAMService.dll -r:System.Drawing\"")
+        {
+            WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
+            UseShellExecute = false,
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true
+        };
+        using (var p = Process.Start(psi))
+        {
+            p.StandardInput.WriteLine("using melvania.sc.video;\n" + string.Join("\n", code));
+            p.StandardInput.Close();
+            string o = p.StandardOutput.ReadToEnd();
+            Assert.True(p.WaitForExit(120000));
+            return o;
+        }
+    }
+
+    [Fact]
+    public void YuvToRgbTakesPlanesAtBytesPerLine()
+    {
+        // 4x2 pixels, 6 bytes a line: Y plane, then U and V lines of 3 bytes; left block red, right block gray.
+        byte[] d = { 81, 81, 126, 126, 0, 0, 81, 81, 126, 126, 0, 0, 90, 128, 0, 240, 128, 0 };
+        Bitmap bmp = YuvImage.ToRgbBitmap(d, 4, 2, 6);
+        Assert.Equal(Color.FromArgb(255, 0, 0).ToArgb(), bmp.GetPixel(1, 1).ToArgb());
+        Assert.Equal(Color.FromArgb(128, 128, 128).ToArgb(), bmp.GetPixel(2, 0).ToArgb());
+    }
+
+    [Fact]
+    public void WithoutCameraListIsEmptyAndOpenFails()
+    {
+        string o = Run(false, "Console.WriteLine(UsbCamera.Monikers(\"\").Count + \" \" + new LinuxVideoDevice().Initialize(\"usb1/1-1/1-1:1.0/video4linux\", 0));");
+        Assert.Contains("0 False", o);
+    }
+
+    [Fact]
+    public void CameraShotSavesStandInFrame()
+    {
+        string file = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".jpg");
+        string o = Run(true, "UsbCamera.InitSwitch();",
+            "Console.WriteLine(string.Join(\",\", UsbCamera.Monikers(\"\")));",
+            "var cam = (LinuxVideoDevice)UsbCamera.GetUnfilteredCameras(\"\")[0];",
+            "Console.WriteLine(cam.PID + \" \" + cam.MakeShot(\"" + file + "\", System.Drawing.Imaging.ImageFormat.Jpeg, DateTime.Now.AddMinutes(1)));");
+        Assert.Contains("usb1/1-1/1-1:1.0/video4linux\n1313 True", o);
+        using (var bmp = new Bitmap(file))
+        {
+            Assert.Equal(new Size(2592, 1944), bmp.Size);
+            AssertNear(Color.Red, bmp.GetPixel(600, 500));
+            AssertNear(Color.Lime, bmp.GetPixel(2000, 500));
+            AssertNear(Color.Blue, bmp.GetPixel(600, 1500));
+            AssertNear(Color.White, bmp.GetPixel(2000, 1500));
+        }
+        File.Delete(file);
+    }
+
+    static void AssertNear(Color want, Color got)
+    {
+        Assert.True(Math.Abs(want.R - got.R) + Math.Abs(want.G - got.G) + Math.Abs(want.B - got.B) < 24, got.ToString());
+    }
+}
