@@ -200,11 +200,10 @@ namespace melvania.sc.video {
         }
 
         /// <summary>
-        /// The handle is closed explicitly and then disposed; the disposing flag is not used.
+        /// Disposing the handle closes the descriptor once; the disposing flag is not used.
         /// </summary>
         protected void DisposeHanlde(bool disposing) {
             if(handle != null && !handle.IsInvalid) {
-                handle.CloseHandle();
                 handle.Dispose();
             }
         }
