@@ -67,7 +67,7 @@ namespace melvania.sc.video
 	public struct v4l2_format
 	{
 		public int type;
-		private int align;
+		private int align; // the format union is 8-byte aligned in a 64-bit process
 		public v4l2_pix_format pix;
 		/// <summary>
 		/// 168 bytes follow the pixel format part; changing the size alters the struct size passed
