@@ -1,0 +1,8 @@
+using System;
+
+namespace BsEvScanApi
+{
+    public class EVHWInitArgs : EventArgs
+    {
+    }
+}

@@ -1,0 +1,9 @@
+using melvania.lib.Interfaces;
+
+namespace IBsScanApi
+{
+    public interface ISmartBattery
+    {
+        BatteryInfo FillBatteryInfo();
+    }
+}

@@ -1,0 +1,7 @@
+namespace norlania.surphpc.ispc
+{
+    public interface ISurphaserVersionReporter
+    {
+        int InterfaceVersion();
+    }
+}

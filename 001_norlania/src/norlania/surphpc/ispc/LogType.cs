@@ -1,0 +1,9 @@
+namespace norlania.surphpc.ispc
+{
+    public enum LogType
+    {
+        EventLog,
+        DataLog,
+        Error
+    }
+}
