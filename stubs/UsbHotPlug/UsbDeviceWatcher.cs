@@ -1,0 +1,22 @@
+// Stand-in for the USB hot-plug watcher of the scanner device (device arrival/removal notifications): no USB bus here, so it never reports a device.
+namespace UsbHotPlug
+{
+    public delegate void DeviceChangedHandler(object sender, bool deviceOn);
+
+    public class UsbDeviceWatcher
+    {
+        public event DeviceChangedHandler OnDeviceChanged;
+
+        public bool Running { get; private set; }
+
+        public void Start()
+        {
+            Running = true;
+        }
+
+        public void Stop()
+        {
+            Running = false;
+        }
+    }
+}
