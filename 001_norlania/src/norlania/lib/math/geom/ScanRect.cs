@@ -5,8 +5,7 @@ namespace norlania.lib.math.geom
 {
     /// <summary>
     /// Conversion between pixels of a spherical image (ScanRectData) and angles, in units of 2^28
-    /// per turn or in degrees. In degrees the back half has its elevation negated, as scan regions
-    /// give it.
+    /// per turn or in degrees. The back half has its elevation negated, as scan regions give it.
     /// </summary>
     public class ScanRect
     {
@@ -40,17 +39,19 @@ namespace norlania.lib.math.geom
             _d.NKX = _nkx; _d.NKY = _nky; _d.x0 = _x0; _d.xq0 = _xq0; _d.y0 = _y0; _d.sign = _sign;
         }
 
-        private static bool IsBack(ScanRectData _d, double _x)
-        {
-            return _x >= _d.NKXA;
-        }
-
         private static void ToUnits(ScanRectData _d, double _x, double _y, out double _u, out double _v)
         {
-            bool back = IsBack(_d, _x);
+            bool back = _x >= _d.NKXA;
             double cx = back ? _x - _d.NKXC : _x;
             _u = (back ? _d.xq0 : _d.x0) + _d.sign * cx * Turn / _d.NKX;
             _v = _d.y0 + _y * Turn / _d.NKY;
+            if (back)
+                _v = -_v;
+        }
+
+        private static double Wrap(double _a)
+        {
+            return _a - Math.Floor(_a / Turn) * Turn;
         }
 
         /// <summary>
@@ -58,27 +59,16 @@ namespace norlania.lib.math.geom
         /// </summary>
         private static bool ToPixel(ScanRectData _d, double _u, double _v, bool _back, out double _x, out double _y)
         {
-            double du = _u - (_back ? _d.xq0 : _d.x0);
-            du -= Math.Floor(du / Turn + 0.5) * Turn;
-            double cx = _d.sign * du * _d.NKX / Turn;
-            _y = (_v - _d.y0) * _d.NKY / Turn;
+            double cx = Wrap(_d.sign * (_u - (_back ? _d.xq0 : _d.x0))) * _d.NKX / Turn;
+            _y = Wrap((_back ? -_v : _v) - _d.y0) * _d.NKY / Turn;
             _x = _back ? _d.NKXC + cx : cx;
-            bool insideY = _y >= 0 && _y < _d.NKYQ;
-            return insideY && cx >= 0 && cx < (_back ? _d.NKXB : _d.NKXA);
-        }
-
-        public static void GetUVUnit(ScanRectData _d, double _x, double _y, out int _u, out int _v)
-        {
-            double u, v;
-            ToUnits(_d, _x, _y, out u, out v);
-            _u = (int)Math.Round(u);
-            _v = (int)Math.Round(v);
+            return _y < _d.NKYQ && cx < (_back ? _d.NKXB : _d.NKXA);
         }
 
         /// <summary>
         /// Pixel for angles in units, front half first; false when outside both halves.
         /// </summary>
-        public static bool GetXYFUnit(ScanRectData _d, int _u, int _v, out double _x, out double _y)
+        private static bool ToPixel(ScanRectData _d, double _u, double _v, out double _x, out double _y)
         {
             if (ToPixel(_d, _u, _v, false, out _x, out _y))
                 return true;
@@ -90,22 +80,31 @@ namespace norlania.lib.math.geom
             return true;
         }
 
+        public static void GetUVUnit(ScanRectData _d, double _x, double _y, out int _u, out int _v)
+        {
+            double u, v;
+            ToUnits(_d, _x, _y, out u, out v);
+            _u = (int)Math.Round(u);
+            _v = (int)Math.Round(v);
+        }
+
+        public static bool GetXYFUnit(ScanRectData _d, int _u, int _v, out double _x, out double _y)
+        {
+            return ToPixel(_d, _u, _v, out _x, out _y);
+        }
+
         public static void GetUVDeg(ScanRectData _d, int _x, int _y, ref double _u, ref double _v)
         {
             double u, v;
             ToUnits(_d, _x, _y, out u, out v);
             _u = u * 360 / Turn;
-            _v = (IsBack(_d, _x) ? -v : v) * 360 / Turn;
+            _v = v * 360 / Turn;
         }
 
-        /// <summary>
-        /// Pixel for angles in degrees (negative elevation: back half); false when outside.
-        /// </summary>
         public static bool GetXYDeg(ScanRectData _d, double _u, double _v, ref int _x, ref int _y)
         {
-            bool back = _v < 0;
             double x, y;
-            bool inside = ToPixel(_d, _u * Turn / 360, Math.Abs(_v) * Turn / 360, back, out x, out y);
+            bool inside = ToPixel(_d, _u * Turn / 360, _v * Turn / 360, out x, out y);
             _x = (int)Math.Round(x);
             _y = (int)Math.Round(y);
             return inside;
