@@ -1,6 +1,7 @@
 using System.IO;
 using System.Runtime.Serialization;
 using melvania.lib.Interfaces;
+using melvania.sc.SurphBridge;
 using norlania.lib.math.scan;
 
 namespace norlania.surphpc.ispc
@@ -60,6 +61,7 @@ namespace norlania.surphpc.ispc
                 },
                 ScanParams = new ScanModeParams
                 {
+                    ConfigurationName = ScannerEnv.DefaultConfigName,
                     ScanRegions = ZPolygon.FromFullVolume().ToArray(),
                     HDens = 30,
                     VDens = 30
