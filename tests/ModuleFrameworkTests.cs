@@ -5,6 +5,7 @@ using melvania.lib.HWEnv;
 using melvania.sc.ScanLib;
 using Xunit;
 
+[Collection("ModuleManager.Instance")]
 public class ModuleFrameworkTests
 {
     internal static List<string> Log = new List<string>();

@@ -180,7 +180,7 @@ namespace melvania.sc.InitModules
 
     protected virtual void VerifyCBUSID(CBUSStation st)
     {
-      CBUS_ID stID = st.CBUS_ID;
+      CBUS_ID stID = (CBUS_ID)st.CBUS_ID;
       // A mismatch is only reported; the station, its functional block and its channels are still
       // created with the observed ID.
       if (stID != CBUS_ID.CBUSDID_BX61)
@@ -219,7 +219,7 @@ namespace melvania.sc.InitModules
     }
     protected override void VerifyCBUSID(CBUSStation st)
     {
-      CBUS_ID stID = st.CBUS_ID;
+      CBUS_ID stID = (CBUS_ID)st.CBUS_ID;
       // Unlike the BX61 check, a mismatch here is only written as a line on the general output and
       // is not reported as an error; the station is still built.
       if (stID != CBUS_ID.CBUSDID_CROSS_REM_LOAD_BX61 && stID != CBUS_ID.CBUSDID_CROSS_REM_LOAD_PICO)
@@ -251,7 +251,7 @@ namespace melvania.sc.InitModules
 
     protected override void VerifyCBUSID(CBUSStation st)
     {
-      CBUS_ID stID = st.CBUS_ID;
+      CBUS_ID stID = (CBUS_ID)st.CBUS_ID;
       // Four IDs are accepted, but the message names only the first two, so a mismatch report does
       // not list the full set of allowed IDs.
       if ((int)stID != (int) CBUS_ID.CBUSDID_CROSS_REM_LOAD_BV70 
