@@ -8,7 +8,6 @@ using norlania.surphpc.ispc;
 namespace norlania.suprhpc.modelSLAM
 {
     using norlania.server.commands;
-    using Bs_LogWriter = melvania.lib.HWEnv.Bs_LogWriter;
     using System.IO;
 
     public class SessionWithClient
@@ -149,7 +148,7 @@ namespace norlania.suprhpc.modelSLAM
                     case CommandID.Get: ProcessGetCommand(cmdIns); return true;
                     case CommandID.GetState: ProcessGetStatusCommand(); return true;
                     case CommandID.InterfaceVersion: ProcessInterfaceVersion(); return true;
-                    case CommandID.SetRPR: ProcessSetRprCommand(cmdIns); return true;
+                    case CommandID.SetRpr: ProcessSetRprCommand(cmdIns); return true;
                     default:
                         this.ReturnFailed();
                         m_Model.logInf.WriteLine("Command not supported {0}", cmdIns.description.Name);
@@ -163,26 +162,26 @@ namespace norlania.suprhpc.modelSLAM
             bool setSucceed = true;
             switch(_cmdIns.Parameter.ParameterDescr.id)
             {
-                case CommandParams.MobileMirrorSpeed:
+                case CommandParams.MirrorSpeed:
                     m_Model.Model.MobileMirrorSpeed = (uint)_cmdIns.Parameter.ArgValue;
                     break;
-                case CommandParams.MobileAzimuthSpeed:
+                case CommandParams.AzimuthSpeed:
                     m_Model.Model.MobileAzimuthSpeed = (double)_cmdIns.Parameter.ArgValue;
                     break;
                 case CommandParams.MinIntensity:
                     m_Model.Model.MinIntensity = (double)_cmdIns.Parameter.ArgValue;
                     break;
-                case CommandParams.Cfg:
+                case CommandParams.configuration:
                     m_Model.Model.SetConfiguration((string)_cmdIns.Parameter.ArgValue);
                     break;
-                case CommandParams.DecimationFactor:
+                case CommandParams.Decimation:
                     m_Model.Model.DecimationFactor = (uint)_cmdIns.Parameter.ArgValue;
                     break;
-                case CommandParams.InScanDir:
+                case CommandParams.ScanFolder:
                     string ScanDir = ((string)(_cmdIns.Parameter.ArgValue));
                     m_Model.Model.SetScanDirectory(ScanDir);
                     break;
-                case CommandParams.OutScanName:
+                case CommandParams.ScanName:
                     string outScanName = ((string)(_cmdIns.Parameter.ArgValue));
                     m_Model.Model.SetScanFileName(outScanName);
                     break;
@@ -195,7 +194,7 @@ namespace norlania.suprhpc.modelSLAM
                 case CommandParams.HDens:
                     m_Model.Model.HDens = (double)_cmdIns.Parameter.ArgValue;
                     break;
-                case CommandParams.RPR:
+                case CommandParams.RprPath:
                     string rpr_file = ((string)(_cmdIns.Parameter.ArgValue));
                     setSucceed = m_Model.TryToLoadRprX(rpr_file);
                     break;
@@ -228,11 +227,11 @@ namespace norlania.suprhpc.modelSLAM
             LogX.WriteLine("ProcessGetCommand: {0}", _cmdIns.Parameter.ParameterDescr.ParameterName);
             switch(_cmdIns.Parameter.ParameterDescr.id)
             {
-                case CommandParams.MobileMirrorSpeed:
+                case CommandParams.MirrorSpeed:
                     this.ReturnOK();
                     m_CommandSenderTCP.Write(m_Model.Model.MobileMirrorSpeed);
                     return;
-                case CommandParams.MobileAzimuthSpeed:
+                case CommandParams.AzimuthSpeed:
                     this.ReturnOK();
                     m_CommandSenderTCP.Write(m_Model.Model.MobileAzimuthSpeed);
                     return;
@@ -240,7 +239,7 @@ namespace norlania.suprhpc.modelSLAM
                     this.ReturnOK();
                     m_CommandSenderTCP.Write(m_Model.Model.MinIntensity);
                     return;
-                case CommandParams.Cfg:
+                case CommandParams.configuration:
                     string cfg = m_Model.Model.GetConfiguration();
                     if(cfg != String.Empty)
                     {
@@ -254,11 +253,11 @@ namespace norlania.suprhpc.modelSLAM
                         this.ReturnFailed();
                     }
                     return;
-                case CommandParams.ScannerID:
+                case CommandParams.ScannerId:
                     this.ReturnOK();
                     m_CommandSenderTCP.Write(m_Model.Model.Scanner.ScannerID());
                     return;
-                case CommandParams.InScanDir:
+                case CommandParams.ScanFolder:
                     this.ReturnOK();
                     m_CommandSenderTCP.Write(m_Model.Model.GetC3DFolder());
                     return;
@@ -266,17 +265,17 @@ namespace norlania.suprhpc.modelSLAM
                     this.ReturnOK();
                     m_CommandSenderTCP.Write(m_Model.Model.GetWorkFolder());
                     return;
-                case CommandParams.RPR:
+                case CommandParams.RprPath:
                     this.ReturnOK();
                     string rprStr;
                     m_Model.Model.rprProvider.GetRPR(m_Model.Model.Scanner.ScannerID().ToString(), out rprStr);
                     m_CommandSenderTCP.Write(rprStr);
                     return;
-                case CommandParams.EmulationMode:
+                case CommandParams.Emulation:
                     this.ReturnOK();
                     m_CommandSenderTCP.Write(melvania.lib.HWEnv.HWDebugging.EmulationMode);
                     return;
-                case CommandParams.DecimationFactor:
+                case CommandParams.Decimation:
                     this.ReturnOK();
                     System.Console.WriteLine("0");
                     m_CommandSenderTCP.Write(m_Model.Model.DecimationFactor);
