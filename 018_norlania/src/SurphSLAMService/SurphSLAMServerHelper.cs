@@ -91,7 +91,7 @@ namespace SurphSLAMService
       _logInfo.ForwardStream = _logX;
       logInf = TextWriter.Synchronized(new PrefixedWriter(new StreamWriter(_logInfo)));
 
-      AssemblyName assemblyName = Assembly.GetEntryAssembly().GetName();
+      AssemblyName assemblyName = (Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).GetName();
       string ver = assemblyName.Name + ", " + assemblyName.Version;
       logInf.WriteLine(ver);
       logX.WriteLine(ver);
