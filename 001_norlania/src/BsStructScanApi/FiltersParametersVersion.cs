@@ -1,0 +1,7 @@
+namespace BsStructScanApi
+{
+    public class FiltersParametersVersion
+    {
+        public int Major, Minor;
+    }
+}

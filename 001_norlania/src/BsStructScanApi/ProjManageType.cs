@@ -1,0 +1,7 @@
+namespace BsStructScanApi
+{
+    public class ProjManageType
+    {
+        public bool SaveResolvedPoints;
+    }
+}

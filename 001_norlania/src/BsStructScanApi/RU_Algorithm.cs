@@ -1,0 +1,8 @@
+namespace BsStructScanApi
+{
+    public enum RU_Algorithm
+    {
+        Direct,
+        Heuristic1D
+    }
+}

@@ -1,0 +1,7 @@
+namespace melvania.processing.mflib.common
+{
+    public interface IResultContainer
+    {
+        void EndProcess(object result);
+    }
+}

@@ -1,0 +1,9 @@
+using BsStructScanApi;
+
+namespace melvania.processing.mflib.common
+{
+    public class MFFiltersExt
+    {
+        public ProjectFiltersParameters Filters = new ProjectFiltersParameters();
+    }
+}

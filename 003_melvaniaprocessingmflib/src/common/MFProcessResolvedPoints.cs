@@ -1,0 +1,7 @@
+namespace melvania.processing.mflib.common
+{
+    public abstract class MFProcessResolvedPoints : MFProcess
+    {
+        public abstract void Process(MFResolvedPtsLine pts);
+    }
+}
