@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using melvania.processing.mflib.resolve;
 using norlania.lib.math;
 
 namespace melvania.processing.mflib.common
@@ -17,6 +18,18 @@ namespace melvania.processing.mflib.common
         public MFScan(RayInfoEx conf)
         {
             Conf = conf;
+        }
+
+        internal MFResolve Chain;
+
+        public void ClearChain()
+        {
+            Chain = null;
+        }
+
+        public MFScene MakeScene(MFFiltersExt parm, SphericalArea[] areas)
+        {
+            return new MFScene(this, parm, areas);
         }
     }
 }

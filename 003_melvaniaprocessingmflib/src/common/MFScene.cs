@@ -47,7 +47,7 @@ namespace melvania.processing.mflib.common
             {
                 m_parts[area] = new MFFiltering();
                 m_parts[area].SetAngles(Angles[area]);
-                ((MFResolve)Scan.Chain).AddProcessor(m_parts[area]);
+                Scan.Chain.AddProcessor(m_parts[area]);
             }
             m_parts[area].AddProcessor(proc);
         }

@@ -315,6 +315,7 @@ namespace melvania.processing.mflib.resolve
                 MFResolvedPoint[] mrpts = m_line.Points;
                 for (int i = 0; i < npts; i++)
                 {
+                    mrpts[i].Clear();
                     if ((pts_data[i * cmp] & 2) != 0)
                     {
                         mrpts[i].Flag |= pts_data[i * cmp];
@@ -505,6 +506,8 @@ namespace melvania.processing.mflib.resolve
                     }
                 }
             }
+            if (nw > 0)
+                ImproveLine(npts - 1, nw);
         }
         private bool TClose(double a, double b)
         {
