@@ -10,6 +10,7 @@ namespace melvania.processing.mflib.work
     /// Fills beds A (amplitude) and D (distance) of a pad whose grid is in radians, x pan, y mirror.
     /// Row 1 takes the front face (mirror below 180 degrees), row 2 the back face, placed where the
     /// front face sees the same direction (pan + 180, 360 - mirror); qhor moves pan by 180 degrees.
+    /// With fill, empty cells next to filled ones take their mean, since the grid is finer than the scan.
     /// </summary>
     public class MFCatchSphPic : MFProcessResolvedPoints
     {
@@ -20,8 +21,9 @@ namespace melvania.processing.mflib.work
         SphericalRayDeflector m_defl;
         MemS m_A;
         MemI m_D;
+        bool m_fill;
 
-        public MFCatchSphPic(RSPadM pad, int row, bool qhor, SphericalRayDeflector defl, object ext, bool saveDist)
+        public MFCatchSphPic(RSPadM pad, int row, bool qhor, SphericalRayDeflector defl, object ext, bool fill)
         {
             m_pad = pad;
             m_row = row;
@@ -29,6 +31,7 @@ namespace melvania.processing.mflib.work
             m_defl = defl;
             m_A = pad.AddBedS("A");
             m_D = pad.AddBedI("D");
+            m_fill = fill;
         }
 
         public override void Process(MFResolvedPtsLine pts)
@@ -68,6 +71,34 @@ namespace melvania.processing.mflib.work
 
         public override void DoClose()
         {
+            if (!m_fill)
+                return;
+            int nx = m_A.NX, ny = m_A.NY;
+            MemS a0 = new MemS(nx, ny);
+            for (int x = 0; x < nx; x++)
+                for (int y = 0; y < ny; y++)
+                    a0[x, y] = m_A[x, y];
+            for (int x = 0; x < nx; x++)
+                for (int y = 0; y < ny; y++)
+                {
+                    if (a0[x, y] != 0)
+                        continue;
+                    long sa = 0, sd = 0;
+                    int n = 0;
+                    for (int i = Math.Max(0, x - 1); i <= Math.Min(nx - 1, x + 1); i++)
+                        for (int j = Math.Max(0, y - 1); j <= Math.Min(ny - 1, y + 1); j++)
+                            if (a0[i, j] != 0)
+                            {
+                                sa += a0[i, j];
+                                sd += m_D[i, j];
+                                n++;
+                            }
+                    if (n > 0)
+                    {
+                        m_A[x, y] = (short)(sa / n);
+                        m_D[x, y] = (int)(sd / n);
+                    }
+                }
         }
     }
 }
