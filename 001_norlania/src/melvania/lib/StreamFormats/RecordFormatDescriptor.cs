@@ -1,0 +1,7 @@
+namespace melvania.lib.StreamFormats
+{
+    public class RecordFormatDescriptor
+    {
+        public int RecordType { get; set; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace melvania.lib.StreamFormats
+{
+    public class StreamFormatDescriptor
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace melvania.lib.Streaming
+{
+    public interface IUpdater
+    {
+        void SetProgressHandler(IProgressUpdateFilter filter);
+    }
+}

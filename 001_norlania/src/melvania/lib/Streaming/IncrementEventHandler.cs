@@ -1,0 +1,4 @@
+namespace melvania.lib.Streaming
+{
+    public delegate void IncrementEventHandler(int percent);
+}

@@ -1,0 +1,7 @@
+namespace melvania.sc.ScanStreaming
+{
+    public interface IC7Proc
+    {
+        void SetSaveCoilCallback(SaveCoilHandler save);
+    }
+}

@@ -1,0 +1,6 @@
+namespace melvania.sc.ScanStreaming
+{
+    public interface IRecorder
+    {
+    }
+}
