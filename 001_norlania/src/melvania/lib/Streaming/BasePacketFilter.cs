@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 
 namespace melvania.lib.Streaming
@@ -168,6 +169,8 @@ namespace melvania.lib.Streaming
         public virtual void Stop()
         {
             m_stopped = true;
+            foreach (var p in m_inPins.Values.OfType<PacketInputPin>())
+                p.Close();
             foreach (var t in m_threads)
                 if (t != Thread.CurrentThread)
                     t.Join(1000);

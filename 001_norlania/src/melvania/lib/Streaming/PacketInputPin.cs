@@ -33,15 +33,17 @@ namespace melvania.lib.Streaming
         /// </summary>
         public void Receive(PacketSample sample)
         {
-            while (!m_queue.TryAdd(sample, 100))
+            try
             {
-                if (Owner.Stopped)
-                {
-                    if (sample != null)
-                        sample.Release();
-                    return;
-                }
+                while (!Owner.Stopped)
+                    if (m_queue.TryAdd(sample, 100))
+                        return;
             }
+            catch (InvalidOperationException)
+            {
+            }
+            if (sample != null)
+                sample.Release();
         }
 
         public void ReceiveEndOfStream()
@@ -52,6 +54,11 @@ namespace melvania.lib.Streaming
         internal bool TryTake(out PacketSample sample, int timeoutMs)
         {
             return m_queue.TryTake(out sample, timeoutMs);
+        }
+
+        internal void Close()
+        {
+            m_queue.CompleteAdding();
         }
 
         internal void Flush()
