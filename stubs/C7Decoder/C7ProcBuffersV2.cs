@@ -30,6 +30,11 @@ namespace melvania.sc.ScanStreaming
         public double MinIntensity { get; set; }
 
         /// <summary>
+        /// Gets the points kept from each raw record.
+        /// </summary>
+        public Action<int[], int> PointsDecoded { get; set; }
+
+        /// <summary>
         /// Points with a mirror angle (degrees) outside [MinMirrorAngle, 360 - MinMirrorAngle] are dropped.
         /// </summary>
         public double MinMirrorAngle { get; set; }
@@ -114,6 +119,8 @@ namespace melvania.sc.ScanStreaming
             }
             if (np == 0)
                 return;
+            if (PointsDecoded != null)
+                PointsDecoded(pts, np);
             long tstart = (long)((t0 - s_timeZero) / Clock);
             if (m_tag / 100 == (int)hwParamGroup.CALIBRATIONS || m_tag % 10 != 4)
             {
