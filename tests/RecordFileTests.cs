@@ -1,0 +1,110 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.InteropServices;
+using System.Text;
+using melvania.lib.Streaming;
+using melvania.sc.ScanStreaming;
+using melvania.sc.SurphBridge;
+using Xunit;
+
+public class RecordFileTests
+{
+    static readonly int[] Section = { 500, 16, 204, 2000, 1000, 392 };
+
+    static void AddRaw(IRecFile rf, int[] words)
+    {
+        var h = GCHandle.Alloc(words, GCHandleType.Pinned);
+        try { rf.AddRaw(h.AddrOfPinnedObject(), words.Length * 4); }
+        finally { h.Free(); }
+    }
+
+    [Fact]
+    public void DiskC3DFileReadsBackHeaderCommentsThenRecords()
+    {
+        var path = Path.GetTempFileName();
+        var w = new ScanWriterN(ScanWriterN.OpenDiskC3DFile(path)) { Params = new ScanHeaderInfo("1.0", 10, 12.5, 0, 185) };
+        w.SaveParameters();
+        w.AddParam("ZeroPanIndex", "0.000");
+        w.NoteThermo("T_BEFORE", new[] { 25.0, 26.04 });
+        AddRaw(w.recfile, Section);
+        w.Close();
+        w.Close();
+
+        var got = new List<string>();
+        int type;
+        byte[] payload;
+        using (var rd = new C3DRecordReader(path))
+        {
+            while (rd.Next(out type, out payload))
+                got.Add(type == 0 ? Encoding.ASCII.GetString(payload) : type + ":" + string.Join(",", Enumerable.Range(0, payload.Length / 4).Select(i => BitConverter.ToInt32(payload, 4 * i))));
+        }
+        File.Delete(path);
+        Assert.Equal(new[] { "AppVersion=1.0", "HDens=10.00", "LeftAngle=0.000", "RightAngle=185.000", "VDens=12.50",
+            "ZeroPanIndex=0.000", "T_BEFORE=25.0,26.0", "500:204,2000,1000,392" }, got);
+    }
+
+    [Fact]
+    public void TcpRecordFileFramesCommentsRecordsAndEndMarker()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        using (var client = new TcpClient())
+        {
+            client.Connect(IPAddress.Loopback, ((IPEndPoint)l.LocalEndpoint).Port);
+            var server = l.AcceptTcpClient();
+            var ns = server.GetStream();
+            var rf = new RecFileTCP(ns);
+            rf.AddComment("A=1");
+            AddRaw(rf, Section);
+            rf.Close();
+            l.Stop();
+
+            var rd = new BinaryReader(client.GetStream());
+            Func<int[]> frame = () => { var b = rd.ReadBytes(rd.ReadInt32()); return Enumerable.Range(0, b.Length / 4).Select(i => BitConverter.ToInt32(b, 4 * i)).ToArray(); };
+            var c = frame();
+            Assert.Equal(new[] { 0, 0, 0, 3 }, c.Take(4));
+            Assert.Equal(new[] { 1, 0 }.Concat(Section), frame());
+            Assert.Equal(new[] { 2, -1 }, frame());
+
+            var dead = new RecFileTCP(ns);
+            ns.Dispose();
+            dead.Close(); // a gone peer is logged, not thrown
+        }
+    }
+
+    [Fact]
+    public void DecoderTurnsRawTurnIntoCoilRecordAndCountsBadRecords()
+    {
+        var dec = (C7ProcBuffersV2)new ProcessOnTheFlyStripes("cfg", 100, 50).GetProc();
+        var status = new ScanStatusData();
+        int[] rec = null;
+        dec.SetSave((p, n) => { rec = new int[n / 4]; Marshal.Copy(p, rec, 0, rec.Length); });
+        dec.SetScanStatistics(status);
+        dec.SetAngleInfo(0, 0, 0, new[] { new[] { -10.0, 10.0, -180, -45 } }, null, 0);
+        dec.SetTag(204, true);
+        C7ProcBuffersV2.initialTimeAlign = false;
+        int deg = 0x10000000 / 360;
+        var raw = new[] { 250, 0, 500, deg,
+            deg, 300 * deg, 400, 5000,   // kept: mirror 300 = -60 degrees
+            deg, 300 * deg, 50, 5000,    // intensity below 100
+            deg, 100 * deg, 400, 5000,   // outside the area's mirror band
+            20 * deg, 301 * deg, 400, 5000 }; // outside the area's pan
+        var h = GCHandle.Alloc(raw, GCHandleType.Pinned);
+        dec.ProcBuffer(0, h.AddrOfPinnedObject(), raw.Length * 4);
+        dec.ProcBuffer(0, h.AddrOfPinnedObject(), 20);
+        h.Free();
+
+        Assert.Equal(new[] { 204, 64, 0x50525553, 0x4D454F48, 0, 0, 0, 0, 300 * deg, 300 * deg, deg, 2000000, 0, 1,
+            deg, 300 * deg, 400, 5000 }, rec);
+        Assert.Equal(20 * deg, dec.GetCurPan());
+        bool err;
+        int nerr;
+        status.PrintStatistics(TextWriter.Null, id => id.ToString(), out err, out nerr);
+        Assert.True(err);
+        Assert.Equal(1, nerr);
+    }
+}
