@@ -18,7 +18,7 @@ namespace melvania.sc.ScanStreaming
         public double VRes;
         public double HRes;
         public double prStart;
-        public double prEnd = 100;
+        public double prEnd;
         public double PanStart;
         public double PanEnd;
         public PanCheckOptions CheckPanOptions;
