@@ -117,6 +117,13 @@ public class PointCloudTests
         Assert.Null(pack.Result);
         Assert.False(File.Exists(pack.Name));
         Assert.Throws<FileNotFoundException>(() => C3DScanReader.Read(fn + ".none"));
+        // the scan-layout picture maps its pixels back to points and points to pixels
+        var sc = new melvania.processing.mflib.LScene(Subscene(fn).ComputeAmpPicture(2, 1000000, true, false), new SphericalRayDeflector());
+        VD3 q = (sc.GetPoint(4, 2) + sc.GetPoint(5, 3)) * 0.5;
+        double x, y;
+        Assert.True(sc.FindPoint(ref q, out x, out y));
+        Assert.Equal(new[] { 4.0, 2.0 }, new[] { x, y });
+        Assert.InRange(q.X, 5e6 - 100, 5e6 + 100);
     }
 
     [Fact]
