@@ -1,0 +1,9 @@
+namespace melvania.sc.HWCore
+{
+    public enum AccessMode
+    {
+        RW,
+        RO,
+        WO
+    }
+}

@@ -1,0 +1,10 @@
+namespace melvania.sc.HWCore
+{
+    public class BA87_C5_Module : BA_BBUS_Module
+    {
+        public BA87_C5_Module(IMCBspModule mbsp, BAVersion ver)
+            : base(mbsp, ver)
+        {
+        }
+    }
+}

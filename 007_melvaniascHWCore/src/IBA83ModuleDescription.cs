@@ -1,0 +1,9 @@
+namespace melvania.sc.HWCore
+{
+    public interface IBA83ModuleDescription
+    {
+        string BoardVer { get; }
+        CONVMODE ConvMode { get; }
+        double Fcrystal { get; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace melvania.sc.HWCore
+{
+    public interface ICommunicationModule
+    {
+        IEMB Emb { get; }
+    }
+}

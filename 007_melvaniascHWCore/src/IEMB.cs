@@ -1,0 +1,7 @@
+namespace melvania.sc.HWCore
+{
+    public interface IEMB
+    {
+        uint this[EMB n] { get; set; }
+    }
+}

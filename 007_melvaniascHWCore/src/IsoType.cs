@@ -1,0 +1,8 @@
+namespace melvania.sc.HWCore
+{
+    public enum IsoType
+    {
+        Normal,
+        SequentialTest
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace melvania.sc.HWCore
+{
+    public class McBspException : Exception
+    {
+        public McBspException(string message) : base(message)
+        {
+        }
+    }
+}
