@@ -94,6 +94,7 @@ namespace melvania.sc.ScanLib
             Fblocks.Clear();
             m_Modules.Clear();
             m_CBUSParameters.Clear();
+            Cygnal.Clear();
             if (Instance == this)
                 Instance = null;
         }

@@ -1,0 +1,9 @@
+namespace melvania.sc.ScanLib
+{
+    public class FBBatteryCBUS : CBUSFunctionalBlock
+    {
+        public FBBatteryCBUS(CBUSStation st) : base(st)
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace melvania.sc.ScanLib
+{
+    public class FBPowerEx : FBPower
+    {
+        public FBPowerEx(CBUSStation st) : base(st)
+        {
+        }
+    }
+}

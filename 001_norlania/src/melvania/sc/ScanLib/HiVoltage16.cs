@@ -1,0 +1,9 @@
+namespace melvania.sc.ScanLib
+{
+    public class HiVoltage16 : CBUSFunctionalBlock
+    {
+        public HiVoltage16(CBUSStation st) : base(st)
+        {
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace melvania.sc.ScanLib
+{
+    public interface IFan
+    {
+        bool State { get; set; }
+    }
+}

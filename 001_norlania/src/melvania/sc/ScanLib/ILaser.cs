@@ -1,0 +1,8 @@
+namespace melvania.sc.ScanLib
+{
+    public interface ILaser
+    {
+        void On();
+        void Off();
+    }
+}

@@ -1,0 +1,9 @@
+namespace melvania.sc.ScanLib
+{
+    public interface IShutter
+    {
+        void CloseNoCheck();
+        void Open();
+        void OpenWait();
+    }
+}
