@@ -6,7 +6,6 @@ using melvania.lib.HWEnv;
 using melvania.lib.Gen;
 using melvania.lib.Interfaces;
 using JetBrains.Annotations;
-using Log = melvania.lib.Gen.LogWin.Default;
 
 using melvania.sc.ScanLib;
 
@@ -16,6 +15,8 @@ namespace melvania.sc.HWCameras
 {
     public class FBCameraHelper : FunctionalBlock, ICameraHelper
     {
+        private static LogWin Log { get { return LogWin.Default; } }
+
         #region Constants (2)
 
         public const int ACT_STARTED = 0;

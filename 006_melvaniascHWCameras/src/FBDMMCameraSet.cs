@@ -11,7 +11,6 @@ using melvania.lib.HWEnv;
 using melvania.lib.Interfaces;
 using melvania.sc.ScanLib;
 using JetBrains.Annotations;
-using Log = melvania.lib.Gen.LogWin.Default;
 
 using melvania.sc.video;
 
@@ -21,6 +20,8 @@ namespace melvania.sc.HWCameras
 {
     public class FBDMMCameraSet : FBCameraBase, ICameraSet
     {
+        private static LogWin Log { get { return LogWin.Default; } }
+
         #region Constants (3)
 
         /// <summary>
@@ -260,7 +261,7 @@ namespace melvania.sc.HWCameras
                     cams = UsbCamera.GetUnfilteredCameras(DmmVid_Pid);
                 else
                 {
-                    UsbCamera.DmmCamerasMonikers(DmmVid_Pid, ref m_Name0, ref m_Name1);
+                    UsbCamera.DmmCamerasMonikers(DmmVid_Pid, out m_Name0, out m_Name1);
                     cams = UsbCamera.FillList(m_Name0, m_Name1);
                 }
                 if (cams != null)
