@@ -8,7 +8,7 @@ using Xunit;
 public class VideoTests
 {
     // One camera in a private /sys: video0 under a USB port, with its input id (product, vendor).
-    const string CameraTree = "mount --make-rprivate / && mount -t tmpfs none /sys && d=/sys/devices/usb1/1-1/1-1:1.0/video4linux/video0"
+    internal const string CameraTree = "mount --make-rprivate / && mount -t tmpfs none /sys && d=/sys/devices/usb1/1-1/1-1:1.0/video4linux/video0"
         + " && mkdir -p $d/device/input/input0/id /sys/class/video4linux && echo 1313 > $d/device/input/input0/id/product"
         + " && echo 1bcf > $d/device/input/input0/id/vendor && ln -s ../../devices/usb1/1-1/1-1:1.0/video4linux/video0 /sys/class/video4linux && ";
 
