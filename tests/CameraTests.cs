@@ -3,6 +3,8 @@ using System.Diagnostics;
 using System.Reflection;
 using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
+using System.Xml.Linq;
+using melvania.lib.RelPRV;
 using melvania.lib.Interfaces;
 using melvania.sc.HWCameras;
 using Xunit;
@@ -32,7 +34,8 @@ public class CameraTests
     [Fact]
     public void WithoutCamerasSetInitsInEmulationAndReportsSwitched()
     {
-        var set = new FBDMMCameraSet(new[] { new USBCameraData { Type = "DMM 133", HAngle = 60 }, new USBCameraData { Type = "DMM 133", HAngle = 40 } });
+        var d = new PrvDescription(XElement.Parse("<FB><Camera Type='DMM 133' HAngle='60.0'/><Camera Type='DMM 133' HAngle='40.0'/></FB>"));
+        var set = new FBDMMCameraSet(d.Cameras);
         var helper = new FBCameraHelper(set, PanSim.Create());
         Assert.True(helper.CheckHardwarePresence());
         helper.InitializeHardware();
