@@ -1,0 +1,71 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using melvania.lib.RelPRV;
+using melvania.sc.HWCore;
+using melvania.sc.ScanLib;
+using melvania.sc.SurphBridge;
+using Xunit;
+
+[Collection("ModuleManager.Instance")]
+public class BusBlocksTests
+{
+    // The DSP and deflection builders of part 004 (H5) are not in the build yet.
+    static readonly string[] Part004 = { "FBDspController_Builder", "DspMotorMirror", "DspMotorAzimuth", "FBSphericalDeflection_Builder" };
+
+    static ModuleManager Build(string rpr)
+    {
+        Assert.True(ScannerEnv.SetPrvContent(Encoding.UTF8.GetBytes(rpr)));
+        var mb = new ModuleManagerBuilder();
+        return mb.InstantiateModules(new CBUSMapper(mb.Manager), ScannerEnv.PrvContent.ModuleBuilders().Where(d => !Part004.Contains(d.Key)));
+    }
+
+    static string EmulationRpr()
+    {
+        var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+        while (!File.Exists(Path.Combine(dir.FullName, "018_norlania/src/SurphSLAMService/emulation.rpr")))
+            dir = dir.Parent;
+        return File.ReadAllText(Path.Combine(dir.FullName, "018_norlania/src/SurphSLAMService/emulation.rpr"));
+    }
+
+    [Fact]
+    public void EmulationModulesBuildAndLaserReachesItsStation()
+    {
+        ModuleManager mm = Build(EmulationRpr());
+        Assert.NotNull(mm.GetCommunicationModule());
+        Assert.True(((FBPower)mm.Fblocks[FBRole.Power]).IsDspSupported());
+        Assert.IsType<FBLaser_2G>(mm.Fblocks[FBRole.FBLaser]);
+        Assert.IsType<HiVoltage16>(mm.GetHiVoltage());
+        Assert.Equal(6 + 4 + 1, Cygnal.U.Count);
+        Assert.True(mm.InitializeHardware());
+
+        var hv = (CBUSHParameter)mm.GetCBUSParameters()[CBUSParams.HVOLTAGE];
+        hv.SoftSet(ScannerEnv.PrvContent.GetConfiguration(ScannerEnv.Config).GetCbusValue(0, "HVOLTAGE"));
+        Assert.Equal(400, ((CBUSFunctionalBlock)mm.GetHiVoltage()).Station.RPRM(1));
+
+        var laser = (FBLaser)mm.Fblocks[FBRole.FBLaser];
+        var shutter = (FB_LaserShutter)mm.Fblocks[FBRole.FBLaserShutter];
+        ILaserAggregate la = new FBLaserAggregate(laser, shutter, mm.Fblocks[FBRole.Shutter] as IShutter,
+            (FBLaserSafetyNoDeflection)mm.Fblocks[FBRole.LSFTYBuilder]);
+        Assert.True(la.LaserScan());
+        Assert.Equal(1, laser.Station.RPRM(FBLaser.PRM_LASER_ENABLE));
+        Assert.Equal(1, shutter.Station.RPRM(FB_LaserShutter.PRM_SHUTTER));
+        Assert.True(la.LaserIdle());
+        Assert.Equal(0, laser.Station.RPRM(FBLaser.PRM_LASER_ENABLE));
+        Assert.Equal(0, shutter.Station.RPRM(FB_LaserShutter.PRM_SHUTTER));
+
+        mm.Destroy();
+        Assert.Empty(Cygnal.U);
+    }
+
+    [Fact]
+    public void ReceiverOfUnknownBoardStopsTheBuild()
+    {
+        string rpr = "<Rpr Checksum=\"\"><Module Builder=\"Receiver_1B\" Id=\"R\" Name=\"R\"><Station Name=\"S3DE\" ID=\"50\" ADDR=\"5\"/></Module></Rpr>";
+        rpr = rpr.Replace("Checksum=\"\"", "Checksum=\"" + RelPrvContent.Checksum(rpr) + "\"");
+        var e = Assert.Throws<ApplicationException>(() => Build(rpr));
+        Assert.Contains("Unsupported Photoreceiver Module 50", e.Message);
+        ModuleManager.Instance.Destroy();
+    }
+}
