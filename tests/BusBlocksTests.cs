@@ -59,11 +59,25 @@ public class BusBlocksTests
         Assert.Empty(Cygnal.U);
     }
 
+    static string Signed(string rpr)
+    {
+        return rpr.Replace("Checksum=\"\"", "Checksum=\"" + RelPrvContent.Checksum(rpr) + "\"");
+    }
+
+    [Fact]
+    public void FanNamedByItsStationIsSwitchedThere()
+    {
+        ModuleManager mm = Build(Signed("<Rpr Checksum=\"\"><Module Builder=\"BW58\" Id=\"P\" Name=\"P\"><Station Name=\"PWR\" ID=\"7\" ADDR=\"6\"><FB Name=\"MotorFan\"/></Station></Module></Rpr>"));
+        Assert.Null(mm.GetOpticalFan());
+        mm.GetMotorFan().State = true;
+        Assert.Equal(1, ((FBFan)mm.GetMotorFan()).Station.RPRM(FBFan.PRM_FAN));
+        mm.Destroy();
+    }
+
     [Fact]
     public void ReceiverOfUnknownBoardStopsTheBuild()
     {
-        string rpr = "<Rpr Checksum=\"\"><Module Builder=\"Receiver_1B\" Id=\"R\" Name=\"R\"><Station Name=\"S3DE\" ID=\"50\" ADDR=\"5\"/></Module></Rpr>";
-        rpr = rpr.Replace("Checksum=\"\"", "Checksum=\"" + RelPrvContent.Checksum(rpr) + "\"");
+        string rpr = Signed("<Rpr Checksum=\"\"><Module Builder=\"Receiver_1B\" Id=\"R\" Name=\"R\"><Station Name=\"S3DE\" ID=\"50\" ADDR=\"5\"/></Module></Rpr>");
         var e = Assert.Throws<ApplicationException>(() => Build(rpr));
         Assert.Contains("Unsupported Photoreceiver Module 50", e.Message);
         ModuleManager.Instance.Destroy();
