@@ -227,7 +227,7 @@ namespace melvania.sc.Deflection
                 ok = true;
             }
 
-            if (!ok && !melvania.sc.HWCore.FBDspMotor.IgnoreInitError)
+            if (!ok && !FBDspMotor.IgnoreInitError)
             {
                 throw new System.ApplicationException("Motor initalization failed for " + Name);
             }

@@ -1,6 +1,5 @@
 namespace melvania.sc.Deflection
 {
-    using HWMotors = melvania.sc.HWCore.FBDspMotor;
 
     using melvania.lib.Interfaces;
     using melvania.sc.HWCore;

@@ -109,6 +109,16 @@ namespace melvania.sc.Deflection
         {
         }
 
+        public virtual void StopMotorsWait()
+        {
+            if (m_Mirror != null)
+                m_Mirror.StopWait();
+        }
+
+        public virtual void AzimuthSpeedUp(ISphericalInfoProvider scaninfo)
+        {
+        }
+
         public virtual void PowerDown()
         {
             if (m_Mirror != null)

@@ -324,6 +324,7 @@ namespace melvania.sc.DspInfo
     public enum RG
     {
         CMD = 0,
+        G_CMD = 0,
         //
         STATUS = 1,
         OVC = 2,
