@@ -1,0 +1,97 @@
+using System;
+using System.IO;
+using System.Threading;
+using melvania.lib.HWEnv;
+using melvania.sc.Deflection;
+using melvania.sc.DspInfo;
+using melvania.sc.ScanLib;
+using melvania.sc.SurphBridge;
+using Xunit;
+
+[Collection("ModuleManager.Instance")]
+public class MotorTests : IDisposable
+{
+    readonly ModuleManager mm;
+
+    public MotorTests()
+    {
+        HWDebugging.EmulationMode = true;
+        var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+        while (!File.Exists(Path.Combine(dir.FullName, "018_norlania/src/SurphSLAMService/emulation.rpr")))
+            dir = dir.Parent;
+        Assert.True(ScannerEnv.SetPrvContent(File.ReadAllBytes(Path.Combine(dir.FullName, "018_norlania/src/SurphSLAMService/emulation.rpr"))));
+        var mb = new DeflectionModuleManagerBuilder();
+        mm = mb.InstantiateModules(new CBUSMapper(mb.Manager));
+        Assert.True(mm.InitializeHardware());
+    }
+
+    public void Dispose()
+    {
+        HWDebugging.EmulationMode = false;
+    }
+
+    static bool WaitStill(melvania.lib.Interfaces.IMotorAxis a)
+    {
+        for (int i = 0; i < 40 && a.IsRotating(); i++) Thread.Sleep(100);
+        return !a.IsRotating();
+    }
+
+    [Fact]
+    public void MirrorSpeedsUpAndStops()
+    {
+        var m = mm.GetMirrorAxis();
+        Assert.True(m.SpeedUp(1.0));
+        Assert.InRange(m.GetActualSpeedRps(), 0.9, 1.1);
+        m.Stop();
+        Assert.True(WaitStill(m));
+    }
+
+    [Fact]
+    public void PanFindsIndexAndMovesRelative()
+    {
+        var p = mm.GetPanAxis();
+        Assert.True(p.FindAxisIndex(true));
+        Assert.True(p.GetZeroPanIndexFound());
+        double p0 = p.GetPosition();
+        p.MoveRelative(90, 2, 10);
+        Assert.InRange(MotorCalc.ShortAnglePath(p.GetPosition(), p0 + 90), -0.1, 0.1);
+    }
+
+    [Fact]
+    public void SphericalDeflectionRunsAndStops()
+    {
+        var d = (FBSphericalDeflection)mm.DeflectionSystem();
+        d.MirrorSpeedUp(1.0);
+        d.AzimuthSpeedUp(0.5);
+        Assert.InRange(d.PanAxis.GetActualSpeedRps(), 0.49, 0.51);
+        d.StopScan();
+        Assert.True(WaitStill(d.PanAxis) && WaitStill(d.MirrorAxis));
+    }
+
+    [Fact]
+    public void AxisRegistersReadBackThroughSimulator()
+    {
+        var a = ((FBDspMotor)mm.GetPanAxis()).mot;
+        a.SetSpeed(-1.25);
+        a.SetTimeout(12.5);
+        Assert.Equal(-1.25, a.GetSpeed(), 6);
+        Assert.Equal(12.5, a.Rrc(RM.TIMEOUT), 3);
+        Assert.Equal("M1_TIMEOUT", DspDesc.RegName(a.RegNum(RM.TIMEOUT)));
+    }
+
+    [Fact]
+    public void RunOnAxisNotReadyFails()
+    {
+        var m = (FBDspMirrorBase)mm.GetMirrorAxis();
+        m.Start(50);
+        var e = Assert.Throws<ApplicationException>(() => m.Start(50));
+        Assert.Contains("not ready", e.Message);
+    }
+
+    [Fact]
+    public void UnknownRegisterNameIsRefused()
+    {
+        Assert.Throws<ArgumentException>(() => new SendMask("M0_VEL NOPE"));
+        Assert.Equal(new[] { 93 }, new SendMask("M0_VEL").RegsArray());
+    }
+}
