@@ -769,6 +769,8 @@ namespace melvania.sc.ScanDeflection
                 {
                     OnEndScan();
                 }
+                else
+                    RaiseEventScanSectionCompleted( new ScanPhaseEventArgs( ScanPhaseEvent.ScanInterrupted, "Scan Stopped", m_scanData.ScanFileName ) );
 
                 this.m_tread = null;
 
