@@ -116,17 +116,16 @@ namespace melvania.sc.ScanLib
         }
 
         /// <summary>
-        /// Writes the CBUS values of a configuration to the parameters that the modules registered.
+        /// Writes the CBUS values of a configuration to the parameters that the modules registered;
+        /// false when there is no such configuration or no modules.
         /// </summary>
-        public void SetCBUSConfiguration(string name)
+        public bool SetCBUSConfiguration(string name)
         {
             var prv = ScannerEnv.PrvContent;
             var mm = Modules;
-            if (prv == null || mm == null)
-                return;
-            var conf = prv.GetConfiguration(name);
+            var conf = prv != null && mm != null ? prv.GetConfiguration(name) : null;
             if (conf == null)
-                return;
+                return false;
             foreach (CBUSHParameter p in mm.GetCBUSParameters().Values)
             {
                 try
@@ -139,6 +138,7 @@ namespace melvania.sc.ScanLib
                     Env.WriteLine("CbusValue Error" + ex.Message);
                 }
             }
+            return true;
         }
 
         public void SetPassIdx(int idx)
