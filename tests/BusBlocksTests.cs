@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using melvania.lib.RelPRV;
+using melvania.sc.Deflection;
 using melvania.sc.HWCore;
 using melvania.sc.ScanLib;
 using melvania.sc.SurphBridge;
@@ -11,14 +12,12 @@ using Xunit;
 [Collection("ModuleManager.Instance")]
 public class BusBlocksTests
 {
-    // The DSP and deflection builders of part 004 (H5) are not in the build yet.
-    static readonly string[] Part004 = { "FBDspController_Builder", "DspMotorMirror", "DspMotorAzimuth", "FBSphericalDeflection_Builder" };
-
     static ModuleManager Build(string rpr)
     {
         Assert.True(ScannerEnv.SetPrvContent(Encoding.UTF8.GetBytes(rpr)));
-        var mb = new ModuleManagerBuilder();
-        return mb.InstantiateModules(new CBUSMapper(mb.Manager), ScannerEnv.PrvContent.ModuleBuilders().Where(d => !Part004.Contains(d.Key)));
+        Cygnal.Clear();
+        var mb = new DeflectionModuleManagerBuilder();
+        return mb.InstantiateModules(new CBUSMapper(mb.Manager));
     }
 
     static string EmulationRpr()

@@ -9,13 +9,12 @@ using melvania.sc.SurphBridge;
 using Xunit;
 
 [Collection("ModuleManager.Instance")]
-public class MotorTests : IDisposable
+public class MotorTests
 {
     readonly ModuleManager mm;
 
     public MotorTests()
     {
-        HWDebugging.EmulationMode = true;
         var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
         while (!File.Exists(Path.Combine(dir.FullName, "018_norlania/src/SurphSLAMService/emulation.rpr")))
             dir = dir.Parent;
@@ -23,11 +22,6 @@ public class MotorTests : IDisposable
         var mb = new DeflectionModuleManagerBuilder();
         mm = mb.InstantiateModules(new CBUSMapper(mb.Manager));
         Assert.True(mm.InitializeHardware());
-    }
-
-    public void Dispose()
-    {
-        HWDebugging.EmulationMode = false;
     }
 
     static bool WaitStill(melvania.lib.Interfaces.IMotorAxis a)
