@@ -54,7 +54,7 @@ public class CameraTests
         string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetRandomFileName());
         System.IO.Directory.CreateDirectory(dir);
         var psi = new ProcessStartInfo("unshare", "-m sh -c \"" + VideoTests.CameraTree
-            + "exec csharp -r:SurphSLAMService.dll -r:SurphSLAMService.Tests.dll -r:System.Drawing\"")
+            + "exec csharp -r:SurphSLAMService.exe -r:SurphSLAMService.Tests.dll -r:System.Drawing\"")
         {
             WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
             UseShellExecute = false,

@@ -16,7 +16,7 @@ public class VideoTests
     // private mount namespace (needs root, as CI has).
     static string Run(bool camera, params string[] code)
     {
-        var psi = new ProcessStartInfo("unshare", "-m sh -c \"" + (camera ? CameraTree : "") + "exec csharp -r:SurphSLAMService.dll -r:System.Drawing\"")
+        var psi = new ProcessStartInfo("unshare", "-m sh -c \"" + (camera ? CameraTree : "") + "exec csharp -r:SurphSLAMService.exe -r:System.Drawing\"")
         {
             WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
             UseShellExecute = false,
