@@ -4,6 +4,8 @@ using System.IO;
 using System.Runtime.InteropServices;
 using melvania.lib.Streaming;
 using melvania.sc.HWCore;
+using melvania.sc.ScanLib;
+using melvania.sc.SurphBridge;
 using melvania.sc.ScanStreaming;
 using Xunit;
 
@@ -74,5 +76,23 @@ public class ScanTests
         Assert.All(rf.Records, r => Assert.Equal((int)RecType.T_C5Section, r[0]));
         // the replay continues the azimuth when it starts the file again
         Assert.True(rf.Records[41][20] > rf.Records[39][20]);
+    }
+
+    [Fact]
+    public void ConfigurationsComeFromTheRprAndUnknownNamesGiveDefaults()
+    {
+        var rpr = Path.Combine(Path.GetDirectoryName(ReplayFile()), "emulation.rpr");
+        Assert.True(ScannerEnv.SetPrvContent(File.ReadAllBytes(rpr)));
+        var om = new OperationModeManager();
+        om.Initialize();
+        Assert.Same(om, OperationModeManager.Instance);
+        Assert.Equal(new[] { "StandardConfig_1pass_HQ" }, om.GetAllConfigurationNames());
+        Assert.False(om.SetConfigurationX("NoSuchConfig"));
+        Assert.True(om.SetConfigurationX(null));
+        Assert.Equal("StandardConfig_1pass_HQ", om.GetCurrentCfgName());
+        var d = om.GetConfigParams("NoSuchConfig");
+        Assert.Equal(0.208, d.PointsRate);
+        Assert.Equal(1, d.NPass);
+        Assert.NotNull(om.GetEncoderData());
     }
 }
