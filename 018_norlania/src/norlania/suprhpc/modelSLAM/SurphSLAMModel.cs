@@ -454,10 +454,11 @@ namespace norlania.suprhpc.modelSLAM
                 SLAMState &= ~SurphSLAMState.SLAM_SERVER_NOT_CONNECTED;
                 SLAMState |= SurphSLAMState.SLAM_SERVER_MANAGER_OPENED;
 
+                SLAMState |= SurphSLAMState.SLAM_SERVER_RPR_RECEIVED;
                 bool loaded = false;
                 try
                 {
-                    loaded = TryToLoadRpr(id);
+                    loaded = m_bxml != null ? TryToLoadRprX(id, m_bxml) : TryToLoadRpr(id);
                 }
                 catch (Exception _ex)
                 {
@@ -482,8 +483,9 @@ namespace norlania.suprhpc.modelSLAM
         }
 
         /// <summary>
-        /// Stores the calibration blob and, when no init is in flight, starts a hardware init;
-        /// returns false when the manager is not open.
+        /// Stores the calibration blob and, when no init is in flight, clears the calibration flags
+        /// so that the watch loop initialises the hardware with it; returns false when the manager
+        /// is not open.
         /// </summary>
         public override bool SetRpr(byte[] _bxml)
         {
@@ -500,17 +502,6 @@ namespace norlania.suprhpc.modelSLAM
                         {
                             SLAMState &= ~SurphSLAMState.SLAM_SERVER_NO_VALID_RPR;
                             SLAMState &= ~SurphSLAMState.SLAM_SERVER_RPR_VALID;
-                            // Set before InitHardware, whose first check returns false when
-                            // RPR_RECEIVED is present, so the init below ends early and the flag
-                            // is cleared again.
-                            SLAMState |= SurphSLAMState.SLAM_SERVER_RPR_RECEIVED;
-
-                            bool result = InitHardware();
-                            if (result == false)
-                            {
-                                SLAMState &= ~SurphSLAMState.SLAM_SERVER_RPR_RECEIVED;
-                                return false;
-                            }
                         }
                     }
                     return true;
@@ -712,15 +703,7 @@ namespace norlania.suprhpc.modelSLAM
         /// </summary>
         public override string GetWorkFolder()
         {
-            // Return AppPath
-            if (m_workFolder == null)
-            {
-                // Cached after first use; later changes to the application directory are not
-                // picked up.
-                m_workFolder = (ParamsHelper.SEnvironment).ApplicationDirectory;
-                return m_workFolder;
-            }
-            return m_workFolder;
+            return base.GetWorkFolder();
         }
 
         #region SurphPLS model overwritten methods
