@@ -1,10 +1,13 @@
 using System;
+using System.Globalization;
+using System.Threading;
 using System.IO;
 using System.Net.Sockets;
 using System.Text;
 using SurphSLAMService;
 using Xunit;
 
+[Collection("ModuleManager.Instance")]
 public class ServerTests
 {
     static readonly object Started = StartServer();
@@ -27,6 +30,34 @@ public class ServerTests
         return new BinaryReader(s);
     }
 
+    static object Get(TcpClient c, string word, Func<BinaryReader, object> read)
+    {
+        var r = Ask(c, "g get " + word);
+        Assert.Equal(0u, r.ReadUInt32());
+        return read(r);
+    }
+
+    static uint WaitState(TcpClient c, uint flag)
+    {
+        for (int i = 0; i < 150; i++, Thread.Sleep(100))
+        {
+            var r = Ask(c, "w getstate");
+            r.ReadUInt32();
+            uint s = r.ReadUInt32();
+            if ((s & flag) != 0)
+                return s;
+        }
+        return 0;
+    }
+
+    static void SetRpr(TcpClient c, byte[] rpr)
+    {
+        var r = Ask(c, "r setrpr " + rpr.Length);
+        c.GetStream().Write(rpr, 0, rpr.Length);
+        Assert.Equal(0u, r.ReadUInt32());
+        Assert.Equal(0u, r.ReadUInt32());
+    }
+
     [Fact]
     public void ServerAnswersVersionAndState()
     {
@@ -36,26 +67,70 @@ public class ServerTests
             var r = Ask(c, "1 interfaceversion");
             Assert.Equal(0u, r.ReadUInt32());
             Assert.Equal(1u, r.ReadUInt32());
-            r = Ask(c, "2 getstate");
-            Assert.Equal(0u, r.ReadUInt32());
-            Assert.Equal(2u, r.ReadUInt32() & 2u);
+            Assert.Equal(0xAu, WaitState(c, 8));
         }
     }
 
     [Fact]
-    public void SetThenGetUsesTheParserNames()
+    public void SetValuesReadBackForEveryParameter()
+    {
+        Assert.NotNull(Started);
+        string dir = Path.Combine(SurphSLAMServerHelper.WorkFolder, "m3");
+        Func<BinaryReader, object> u = r => r.ReadUInt32(), d = r => r.ReadDouble(), t = r => r.ReadString();
+        var rows = new[] { ("mirrorspeed", "40", u), ("decimation", "3", u), ("azimuthspeed", "0.25", d), ("minintensity", "12.5", d),
+            ("vdens", "20", d), ("hdens", "15", d), ("scanfolder", dir, t), ("workfolder", dir, t), ("configuration", "StandardConfig_1pass_HQ", t) };
+        using (var c = new TcpClient("127.0.0.1", 4321))
+        {
+            foreach (var (word, value, read) in rows)
+            {
+                string old = Convert.ToString(Get(c, word, read), CultureInfo.InvariantCulture);
+                Assert.Equal(0u, Ask(c, "1 set " + word + " " + value).ReadUInt32());
+                Assert.Equal(value, Convert.ToString(Get(c, word, read), CultureInfo.InvariantCulture));
+                Assert.Equal(0u, Ask(c, "2 set " + word + " " + old).ReadUInt32());
+            }
+            Assert.Equal(0u, Ask(c, "3 set scanname Room").ReadUInt32());
+            Assert.Equal(1, Get(c, "scannerid", r => r.ReadInt32()));
+            Assert.Equal(true, Get(c, "emulation", r => r.ReadBoolean()));
+            Assert.Equal(0.0, Get(c, "parkingposition", d));
+        }
+    }
+
+    [Fact]
+    public void BadValuesUnknownWordsAndUnhandledCommandsFail()
+    {
+        Assert.NotNull(Started);
+        using (var c = new TcpClient("127.0.0.1", 4321))
+            foreach (var line in new[] { "set decimation abc", "set vdens x", "get nosuchword", "set nosuchword 1", "frobnicate",
+                "set scannerid 5", "set emulation false", "get scanname", "get scanareas", "help", "waitall 1", "waitany 1" })
+                Assert.Equal(1u, Ask(c, "1 " + line).ReadUInt32());
+    }
+
+    [Fact]
+    public void SetRprLoadsTheCalibrationAndFlagsACorruptOne()
+    {
+        Assert.NotNull(Started);
+        byte[] rpr = File.ReadAllBytes(SurphSLAMServerHelper.RPRPath);
+        using (var c = new TcpClient("127.0.0.1", 4321))
+        {
+            WaitState(c, 8);
+            SetRpr(c, Encoding.ASCII.GetBytes(Encoding.ASCII.GetString(rpr).Replace("Laser", "Lazer")));
+            Assert.Equal(0x12u, WaitState(c, 0x10));
+            SetRpr(c, rpr);
+            Assert.Equal(0xAu, WaitState(c, 8));
+        }
+    }
+
+    [Fact]
+    public void SetRprPathLoadsAFileAndRefusesAMissingOne()
     {
         Assert.NotNull(Started);
         using (var c = new TcpClient("127.0.0.1", 4321))
         {
-            Assert.Equal(0u, Ask(c, "1 set decimation 4").ReadUInt32());
-            var r = Ask(c, "2 get decimation");
-            Assert.Equal(0u, r.ReadUInt32());
-            Assert.Equal(4u, r.ReadUInt32());
-            r = Ask(c, "3 get emulation");
-            Assert.Equal(0u, r.ReadUInt32());
-            Assert.True(r.ReadBoolean());
-            Assert.Equal(1u, Ask(c, "4 get scanareas").ReadUInt32());
+            WaitState(c, 8);
+            Assert.Equal(1u, Ask(c, "1 set rprpath /nonexistent/none.rpr").ReadUInt32());
+            Assert.Equal(0u, Ask(c, "2 set rprpath " + SurphSLAMServerHelper.RPRPath).ReadUInt32());
+            Assert.Equal(0xAu, WaitState(c, 8));
+            Assert.Equal("", Get(c, "rprpath", t => t.ReadString()));
         }
     }
 }
