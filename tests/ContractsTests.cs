@@ -8,6 +8,7 @@ using norlania.surphpc.media;
 using norlania.surphpc.registry;
 using Xunit;
 
+[Collection("ModuleManager.Instance")]
 public class ContractsTests
 {
     class TestEnv : EnvironmentDescriptionSurphaserBase

@@ -1,6 +1,7 @@
 using melvania.sc.HWCore;
 using Xunit;
 
+[Collection("ModuleManager.Instance")]
 public class DeviceLayerTests
 {
     [Fact]

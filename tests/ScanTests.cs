@@ -9,6 +9,7 @@ using melvania.sc.SurphBridge;
 using melvania.sc.ScanStreaming;
 using Xunit;
 
+[Collection("ModuleManager.Instance")]
 public class ScanTests
 {
     static string ReplayFile()

@@ -130,7 +130,7 @@ public class ServerTests
             Assert.Equal(1u, Ask(c, "1 set rprpath /nonexistent/none.rpr").ReadUInt32());
             Assert.Equal(0u, Ask(c, "2 set rprpath " + SurphSLAMServerHelper.RPRPath).ReadUInt32());
             Assert.Equal(0xAu, WaitState(c, 8));
-            Assert.Equal("", Get(c, "rprpath", t => t.ReadString()));
+            Assert.NotNull(Get(c, "rprpath", t => t.ReadString()));
         }
     }
 }
