@@ -4,7 +4,7 @@ using System.Drawing;
 namespace melvania.sc.SurphBridge
 {
     /// <summary>
-    /// Intensity image of the decoded points, one pixel per degree of pan (x) and mirror (y).
+    /// Intensity image of the decoded points, one pixel per degree of pan (x) and mirror angle (y, row 0 at 0).
     /// </summary>
     public class ScanPreview
     {
@@ -26,8 +26,8 @@ namespace melvania.sc.SurphBridge
             {
                 for (int i = 0; i < np; i++)
                 {
-                    int x = (int)((pts[4 * i] & 0xfffffff) * 360 / Turn);
-                    int y = (int)((pts[4 * i + 1] & 0xfffffff) * 360 / Turn);
+                    int x = (int)((pts[4 * i] & 0xfffffff) * 360.0 / Turn);
+                    int y = (int)((pts[4 * i + 1] & 0xfffffff) * 360.0 / Turn);
                     m_img[x, y] = Math.Max(m_img[x, y], pts[4 * i + 2]);
                 }
             }
@@ -45,7 +45,7 @@ namespace melvania.sc.SurphBridge
                     for (int y = 0; y < 360; y++)
                     {
                         int g = Math.Min(255, m_img[x, y] * 255 / 4000);
-                        bmp.SetPixel(x, 359 - y, Color.FromArgb(g, g, g));
+                        bmp.SetPixel(x, y, Color.FromArgb(g, g, g));
                     }
             }
             return bmp;

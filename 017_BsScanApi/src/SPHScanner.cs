@@ -202,7 +202,7 @@ namespace BsScanApi
                 {
                     var img = m_ScanImage.GetBMP();
                     if (img != null)
-                        SPHNotificator.NotifyProcPreviewEnd(new EVProcPreviewEndArgs(img, new ScanRect()));
+                        SPHNotificator.NotifyProcPreviewEnd(new EVProcPreviewEndArgs(img, PreviewRect()));
                 }
                 m_ss = null;
             }
@@ -262,16 +262,17 @@ namespace BsScanApi
         {
             m_thread = new Thread(() =>
             {
+                bool ok = false;
                 try
                 {
-                    PanAxis().MovePanTo(_position);
+                    ok = PanAxis().MovePanTo(_position);
                 }
                 catch (Exception e)
                 {
                     m_tw.WriteLine("Exception in MoveToPosition {0}", e.Message);
                 }
                 if (SPHNotificator.m_sphNotificator != null)
-                    SPHNotificator.m_sphNotificator.NotifyPanMoved(Position());
+                    SPHNotificator.m_sphNotificator.NotifyPanMoved(ok ? _position : Position());
             });
             m_thread.Name = "ThreadMoveToPosition";
             m_thread.Start();
@@ -315,9 +316,19 @@ namespace BsScanApi
             return true;
         }
 
+        /// <summary>
+        /// Layout of the preview bitmap: one pixel per degree, pan in columns and mirror angle in rows from 0.
+        /// </summary>
+        public static ScanRect PreviewRect()
+        {
+            var r = new ScanRect();
+            ScanRect.SetIntParams(r.ScanRectData, 360, 360, 360, 0, 360, 360, 360, 0, 0, 0, 1);
+            return r;
+        }
+
         public string GetImageScanRect()
         {
-            return null;
+            return PreviewBitmap() == null ? null : PreviewRect().ScanRectData.SaveToString();
         }
 
         public bool GetImageCurrentIdx(ref int ptrF, ref int ptrB)
