@@ -129,7 +129,7 @@ public class ModelHostTests
             byte[][] lines;
             h.GetNCompressedRawScanLines(0, 12, out xpix, out lines);
             Assert.Equal(12, lines.Length);
-            Assert.Contains(Enumerable.Range(0, 12), x => h.GetScanLine(x).Any(v => v > 0));
+            Assert.Contains(Enumerable.Range(0, 12), x => h.GetScanLine(x).Skip(90).Any(v => v > 0));
         });
     }
 
