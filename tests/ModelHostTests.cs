@@ -110,9 +110,14 @@ public class ModelHostTests
             p.ScanParams.ScanRegions = new double[] { 0, 10, 30, 150 };
             long ts;
             h.SetParams(p, "test", out ts);
+            h.SetTiltMode(1);
             Assert.True(h.ScanFromPreset());
             Assert.False(h.ScanFromPreset());
             Assert.True(Idle());
+            Assert.Equal(0, h.GetTiltMode());
+            Assert.True(h.GetTiltValue() >= 0);
+            h.EraseTiltData();
+            Assert.Equal(-1, h.GetTiltValue());
             Assert.True(h.GetState().HasFlag(SPCState.ScanComplete));
             Assert.True(new FileInfo(Path.Combine(h.GetScanDirectory(), h.GetParams().ScanFileName)).Length > 1000);
 

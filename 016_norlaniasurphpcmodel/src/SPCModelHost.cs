@@ -762,7 +762,7 @@ namespace norlania.surphpc.model
                 return false;
             }
             LogInfo(_scanPars.IsPreview ? "Preview Scan " : "Scan");
-            m_Calc.SetConfiguration(_scanPars, _scanPars.ConfigurationName);
+            GetCalculator().SetConfiguration(_scanPars, _scanPars.ConfigurationName);
             scanFillOptions();
             scanOptions = scanOptions | ScanCalibrationOptions.COREGISTRATE;
             if (_scanPars.IsPreview)
