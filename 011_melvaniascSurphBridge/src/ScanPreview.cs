@@ -26,8 +26,8 @@ namespace melvania.sc.SurphBridge
             {
                 for (int i = 0; i < np; i++)
                 {
-                    int x = (int)((pts[4 * i] & 0xfffffff) * 360 / Turn);
-                    int y = (int)((pts[4 * i + 1] & 0xfffffff) * 360 / Turn);
+                    int x = (int)((pts[4 * i] & 0xfffffff) * 360.0 / Turn);
+                    int y = (int)((pts[4 * i + 1] & 0xfffffff) * 360.0 / Turn);
                     m_img[x, y] = Math.Max(m_img[x, y], pts[4 * i + 2]);
                 }
             }

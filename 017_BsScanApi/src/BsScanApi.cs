@@ -265,6 +265,7 @@ namespace BsScanApi
 
                 try
                 {
+                    ScannerLibBase.ScannerOff();
                     ScannerLibBase _scannerLib;
                     _scannerLib = new ScannerLibBase();
                     if (SPHNotificator.m_sphNotificator != null)

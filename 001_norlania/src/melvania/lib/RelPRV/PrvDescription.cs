@@ -92,7 +92,7 @@ namespace melvania.lib.RelPRV
         public double HAngle => Dbl();
 
         public double AX => Dbl();
-        public int[] MarkerAngles => Str().Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(ParseInt).ToArray();
+        public int[] MarkerAngles => Str() == "" ? null : Str().Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(ParseInt).ToArray();
         public bool EncHaveSupport => Bool();
         public int SupportStart => Int();
         public int SupportEnd => Int();

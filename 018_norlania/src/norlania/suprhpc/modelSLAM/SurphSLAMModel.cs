@@ -750,7 +750,7 @@ namespace norlania.suprhpc.modelSLAM
                 this.LogInfo("Mobile Scan Started");
                 this.LogInfo(string.Format("Configuration {0:F0} [{1}] ", Scanner.MirrorSpeed, ScannerEnv.Config));
 
-                Scanner.LaunchMobileScan();
+                if (!Scanner.LaunchMobileScan()) throw new InvalidOperationException("Launch Mobile Scan failed");
             }
             catch (Exception _ex)
             {
