@@ -2,13 +2,20 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Threading;
+using melvania.lib.HWEnv;
 using melvania.lib.Streaming;
+using melvania.processing.mflib.readc3d;
+using melvania.sc.Deflection;
+using melvania.sc.ScanDeflection;
 using melvania.sc.HWCore;
 using melvania.sc.ScanLib;
 using melvania.sc.SurphBridge;
 using melvania.sc.ScanStreaming;
+using norlania.lib.math.scan;
 using Xunit;
 
+[Collection("ModuleManager.Instance")]
 public class ScanTests
 {
     static string ReplayFile()
@@ -94,5 +101,53 @@ public class ScanTests
         Assert.Equal(0.208, d.PointsRate);
         Assert.Equal(1, d.NPass);
         Assert.NotNull(om.GetEncoderData());
+    }
+
+    // A static scan of pan 0..panEnd through the emulated modules, written to a .c3d file.
+    static ScanSphericalStarter StaticStarter(string fn, double panEnd, List<ScanPhaseEvent> events)
+    {
+        Assert.True(ScannerEnv.SetPrvContent(File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(ReplayFile()), "emulation.rpr"))));
+        var mb = new DeflectionModuleManagerBuilder();
+        Assert.True(mb.InstantiateModules(new CBUSMapper(mb.Manager)).InitializeHardware());
+        ScannerEnv.OpModes = new OperationModeManager(ModuleManager.Instance);
+        ScannerEnv.OpModes.Initialize();
+        var spd = new SphericalScanData { HDens = 1, VDens = 30, ScanFileName = fn };
+        spd.Areas.Init(new[] { new double[] { 0, panEnd, 45, 180 } });
+        var ss = ScanSphericalStarter.GetScanStarter(spd, ScanWriterN.OpenDiskC3DFile(fn), null);
+        ss.ScanSectionCompleted += e => events.Add(e.phaseEvt);
+        return ss;
+    }
+
+    [Fact]
+    public void StaticScanWritesC3DFileThatReadsBack()
+    {
+        Assert.True(HWDebugging.UseFileForStreaming());
+        string fn = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".c3d");
+        var events = new List<ScanPhaseEvent>();
+        var ss = StaticStarter(fn, 10, events);
+        Assert.True(ss.Run(null));
+        ss.ScanWriter.Close();
+        Assert.Equal(ScanPhaseEvent.EndScan, events[events.Count - 1]);
+        var scan = C3DScanReader.Read(fn);
+        Assert.NotEmpty(scan.Lines);
+        Assert.Contains(scan.Lines, l => l.NPts > 0);
+    }
+
+    [Fact]
+    public void StopEndsStaticScanWithScanInterrupted()
+    {
+        string fn = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".c3d");
+        var events = new List<ScanPhaseEvent>();
+        var ss = StaticStarter(fn, 185, events);
+        bool done = true;
+        var t = new Thread(() => done = ss.Run(null));
+        t.Start();
+        Thread.Sleep(3000);
+        ss.StopScan();
+        Assert.True(t.Join(10000));
+        ss.ScanWriter.Close();
+        Assert.False(done);
+        Assert.Contains(ScanPhaseEvent.ScanInterrupted, events);
+        Assert.DoesNotContain(ScanPhaseEvent.EndScan, events);
     }
 }
