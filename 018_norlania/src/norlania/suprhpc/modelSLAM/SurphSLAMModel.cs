@@ -1030,7 +1030,6 @@ namespace norlania.suprhpc.modelSLAM
             {
                 SLAMState &= ~SurphSLAMState.SLAM_SERVER_STATIC_SCAN_RUNNING;
                 SLAMState &= ~SurphSLAMState.SLAM_SERVER_MOBILE_SCAN_RUNNING;
-                SLAMState &= ~SurphSLAMState.SLAM_SERVER_STOP_SCAN_RUNNING;
             }
         }
 
@@ -1062,6 +1061,10 @@ namespace norlania.suprhpc.modelSLAM
         void __stop(object _obj)
         {
             scanner.StopCurrentScan();
+            lock (StateLock)
+            {
+                SLAMState &= ~SurphSLAMState.SLAM_SERVER_STOP_SCAN_RUNNING;
+            }
         }
 
         #endregion
