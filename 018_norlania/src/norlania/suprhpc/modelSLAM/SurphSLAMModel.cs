@@ -733,7 +733,7 @@ namespace norlania.suprhpc.modelSLAM
                 this.LogInfo("Mobile Scan Started");
                 this.LogInfo(string.Format("Configuration {0:F0} [{1}] ", Scanner.MirrorSpeed, ScannerEnv.Config));
 
-                Scanner.LaunchMobileScan();
+                if (!Scanner.LaunchMobileScan()) throw new InvalidOperationException("Launch Mobile Scan failed");
             }
             catch (Exception _ex)
             {
@@ -1013,7 +1013,6 @@ namespace norlania.suprhpc.modelSLAM
             {
                 SLAMState &= ~SurphSLAMState.SLAM_SERVER_STATIC_SCAN_RUNNING;
                 SLAMState &= ~SurphSLAMState.SLAM_SERVER_MOBILE_SCAN_RUNNING;
-                SLAMState &= ~SurphSLAMState.SLAM_SERVER_STOP_SCAN_RUNNING;
             }
         }
 
@@ -1045,6 +1044,10 @@ namespace norlania.suprhpc.modelSLAM
         void __stop(object _obj)
         {
             scanner.StopCurrentScan();
+            lock (StateLock)
+            {
+                SLAMState &= ~SurphSLAMState.SLAM_SERVER_STOP_SCAN_RUNNING;
+            }
         }
 
         #endregion
