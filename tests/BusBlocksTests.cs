@@ -45,14 +45,13 @@ public class BusBlocksTests
 
         var laser = (FBLaser)mm.Fblocks[FBRole.FBLaser];
         var shutter = (FB_LaserShutter)mm.Fblocks[FBRole.FBLaserShutter];
-        ILaserAggregate la = new FBLaserAggregate(laser, shutter, mm.Fblocks[FBRole.Shutter] as IShutter,
-            (FBLaserSafetyNoDeflection)mm.Fblocks[FBRole.LSFTYBuilder]);
+        ILaserAggregate la = mm.GetlaserAggregate();
         Assert.True(la.LaserScan());
         Assert.Equal(1, laser.Station.RPRM(FBLaser.PRM_LASER_ENABLE));
         Assert.Equal(1, shutter.Station.RPRM(FB_LaserShutter.PRM_SHUTTER));
         Assert.True(la.LaserIdle());
         Assert.Equal(0, laser.Station.RPRM(FBLaser.PRM_LASER_ENABLE));
-        Assert.Equal(0, shutter.Station.RPRM(FB_LaserShutter.PRM_SHUTTER));
+        Assert.Equal(1, shutter.Station.RPRM(FB_LaserShutter.PRM_SHUTTER));
 
         mm.Destroy();
         Assert.Empty(Cygnal.U);

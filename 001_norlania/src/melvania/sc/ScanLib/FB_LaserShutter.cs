@@ -16,12 +16,9 @@ namespace melvania.sc.ScanLib
         {
         }
 
-        public bool IsOpen { get; private set; }
-
         public void Open()
         {
             Station.WPRM(PRM_SHUTTER, 1);
-            IsOpen = true;
         }
 
         public void OpenWait()
@@ -39,7 +36,6 @@ namespace melvania.sc.ScanLib
         public void CloseNoCheck()
         {
             Station.WPRM(PRM_SHUTTER, 0);
-            IsOpen = false;
         }
     }
 }
