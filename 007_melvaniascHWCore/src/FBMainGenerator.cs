@@ -7,15 +7,8 @@ namespace melvania.sc.HWCore
     /// </summary>
     public class FBMainGenerator : FunctionalBlock
     {
-        public readonly IMCBspModule Digital;
-        public readonly double Fcrystal;
-        public readonly string ModuleName;
-
         public FBMainGenerator(IMCBspModule digital, double fcrystal, string moduleName)
         {
-            Digital = digital;
-            Fcrystal = fcrystal;
-            ModuleName = moduleName;
         }
 
         public FBMainGenerator(IMCBspModule digital, double fcrystal, ModuleBase module)

@@ -3,13 +3,10 @@ namespace melvania.sc.Deflection
 {
     public class DspProtocol
     {
-        private readonly DspTransport m_Tr;
         private readonly int[] m_Regs = new int[256];
-        public string Firmware;
 
         public DspProtocol(DspTransport tr)
         {
-            m_Tr = tr;
         }
 
         public void AutoBaud()
@@ -18,7 +15,6 @@ namespace melvania.sc.Deflection
 
         public void LoadFromResource(string name)
         {
-            Firmware = name;
         }
 
         public void WriteRegister(int addr, int val)

@@ -5,23 +5,16 @@ namespace melvania.sc.Deflection
 {
     public class DspTransport
     {
-        public readonly IMCBspModule Module;
-        public int Divider;
-        public bool NineBitMode;
-
         public DspTransport(IMCBspModule module)
         {
-            Module = module;
         }
 
         public void SetDivider(int divider)
         {
-            Divider = divider;
         }
 
         public void Set9BitMode(bool on)
         {
-            NineBitMode = on;
         }
     }
 }

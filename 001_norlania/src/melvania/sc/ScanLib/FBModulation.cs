@@ -7,11 +7,8 @@ namespace melvania.sc.ScanLib
 
     public class FBModulation : CBUSFunctionalBlock
     {
-        public readonly ModulationFilterMode FilterMode;
-
         public FBModulation(CBUSStation st, ModulationFilterMode mode) : base(st)
         {
-            FilterMode = mode;
         }
     }
 }
