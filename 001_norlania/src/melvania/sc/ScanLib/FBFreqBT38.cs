@@ -1,20 +1,9 @@
 namespace melvania.sc.ScanLib
 {
     /// <summary>
-    /// The frequency divider of the BT38 test board, clocked by the Silicon Labs synthesizer;
-    /// Init registers it as the Freq block.
+    /// The frequency divider of the BT38 test board, clocked by the Silicon Labs synthesizer.
     /// </summary>
-    public class FBFreqBT38 : AggregateFunctionalBlock, IFSynth
+    public class FBFreqBT38 : FBFreqBASiLabs
     {
-        public override void Init()
-        {
-            manager.Fblocks.AddFunctionalBlock(FBRole.Freq, this);
-            FBlockSInitialized = true;
-        }
-
-        public FSynthType GetFSynthType()
-        {
-            return FSynthType.BASiLab;
-        }
     }
 }
