@@ -12,7 +12,7 @@ using Xunit;
 [Collection("ModuleManager.Instance")]
 public class BusBlocksTests
 {
-    static ModuleManager Build(string rpr)
+    internal static ModuleManager Build(string rpr)
     {
         Assert.True(ScannerEnv.SetPrvContent(Encoding.UTF8.GetBytes(rpr)));
         Cygnal.Clear();
@@ -20,7 +20,7 @@ public class BusBlocksTests
         return mb.InstantiateModules(new CBUSMapper(mb.Manager));
     }
 
-    static string EmulationRpr()
+    internal static string EmulationRpr()
     {
         var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
         while (!File.Exists(Path.Combine(dir.FullName, "018_norlania/src/SurphSLAMService/emulation.rpr")))

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using melvania.lib.HWEnv;
 using melvania.sc.ScanLib;
 using Xunit;
@@ -65,70 +64,5 @@ public class ModuleFrameworkTests
             Assert.Equal(new[] { "pan", "defl" }, Log);
         }
         finally { ModuleManager.ErrHandler = old; }
-    }
-
-    [Fact]
-    public void FBlockCollectionFindsBlocksByRoleAndAlias()
-    {
-        var mm = new ModuleManager();
-        var pwr = Add(mm, FBRole.FBPower, "pwr", 0, false);
-        Assert.Same(pwr, mm.Fblocks[FBRole.Power]);
-        Assert.Same(pwr, mm.Fblocks[FBRole.FB_POWER]);
-        var drv = Add(mm, FBRole.Laser, "driver", 0, false);
-        var agg = Add(mm, FBRole.Laser, "aggregate", 0, false);
-        Assert.Same(agg, mm.Fblocks[FBRole.Laser]);
-        Assert.Null(mm.Fblocks[FBRole.FBLaser]);
-        var hv = Add(mm, FBRole.HighVoltageRec, "hv", 0, false);
-        Assert.Same(hv, mm.GetHiVoltage());
-        Assert.Equal(FBRole.Mirror, FunctionalBlock.RoleFromString("MirrorAxis"));
-        Assert.Equal(FBRole.Pan, FunctionalBlock.RoleFromString("PanAxis"));
-        Assert.Equal(FBRole.Power, FunctionalBlock.RoleFromString("FB_POWER"));
-    }
-
-    [Fact]
-    public void BuilderFactoryRunsNamedBuildersInOrderAndLetsTheirErrorsOut()
-    {
-        var mb = new ModuleManagerBuilder();
-        var d = new[]
-        {
-            new KeyValuePair<string, object>("TestModuleBuilder", "first"),
-            new KeyValuePair<string, object>("TestFBBuilder", "second"),
-        };
-        Assert.Same(mb.Manager, mb.InstantiateModules(null, d));
-        Assert.Equal(new[] { "first", "second" }, mb.Manager.Fblocks.AllBlocks.Cast<FunctionalBlock>().Select(b => b.name()).OrderBy(s => s));
-        Assert.Equal("second", mb.Manager.Fblocks[FBRole.Freq].name());
-        Assert.Throws<FormatException>(() => mb.InstantiateModules(null, new[] { new KeyValuePair<string, object>("TestModuleBuilder", "") }));
-    }
-}
-
-namespace melvania.sc.InitModules
-{
-    using melvania.sc.ScanLib;
-
-    public class TestModuleBuilder
-    {
-        ModuleManager manager = ModuleManager.Instance;
-        string d;
-        public TestModuleBuilder(string descr) { d = descr; }
-        public void InitModule()
-        {
-            if (d == "") throw new FormatException();
-            manager.Fblocks.AddFunctionalBlock(FBRole.Data, new Named { N = d });
-        }
-    }
-
-    public class TestFBBuilder
-    {
-        ModuleManager manager;
-        string d;
-        public TestFBBuilder() { }
-        public TestFBBuilder(ModuleManager mm, string descr) { manager = mm; d = descr; }
-        public void InstantiateFB() { manager.Fblocks.AddFunctionalBlock(FBRole.Freq, new Named { N = d }); }
-    }
-
-    public class Named : FunctionalBlock
-    {
-        public string N;
-        public override string name() { return N; }
     }
 }

@@ -1,11 +1,9 @@
 using System;
-using System.IO;
 using System.Threading;
 using melvania.lib.HWEnv;
 using melvania.sc.Deflection;
 using melvania.sc.DspInfo;
 using melvania.sc.ScanLib;
-using melvania.sc.SurphBridge;
 using Xunit;
 
 [Collection("ModuleManager.Instance")]
@@ -15,12 +13,7 @@ public class MotorTests
 
     public MotorTests()
     {
-        var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir.FullName, "018_norlania/src/SurphSLAMService/emulation.rpr")))
-            dir = dir.Parent;
-        Assert.True(ScannerEnv.SetPrvContent(File.ReadAllBytes(Path.Combine(dir.FullName, "018_norlania/src/SurphSLAMService/emulation.rpr"))));
-        var mb = new DeflectionModuleManagerBuilder();
-        mm = mb.InstantiateModules(new CBUSMapper(mb.Manager));
+        mm = BusBlocksTests.Build(BusBlocksTests.EmulationRpr());
         Assert.True(mm.InitializeHardware());
     }
 
@@ -28,16 +21,6 @@ public class MotorTests
     {
         for (int i = 0; i < 40 && a.IsRotating(); i++) Thread.Sleep(100);
         return !a.IsRotating();
-    }
-
-    [Fact]
-    public void MirrorSpeedsUpAndStops()
-    {
-        var m = mm.GetMirrorAxis();
-        Assert.True(m.SpeedUp(1.0));
-        Assert.InRange(m.GetActualSpeedRps(), 0.9, 1.1);
-        m.Stop();
-        Assert.True(WaitStill(m));
     }
 
     [Fact]
@@ -57,6 +40,7 @@ public class MotorTests
         var d = (FBSphericalDeflection)mm.DeflectionSystem();
         d.MirrorSpeedUp(1.0);
         d.AzimuthSpeedUp(0.5);
+        Assert.InRange(d.MirrorAxis.GetActualSpeedRps(), 0.9, 1.1);
         Assert.InRange(d.PanAxis.GetActualSpeedRps(), 0.49, 0.51);
         d.StopScan();
         Assert.True(WaitStill(d.PanAxis) && WaitStill(d.MirrorAxis));
