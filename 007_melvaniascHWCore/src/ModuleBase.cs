@@ -3,7 +3,7 @@ namespace melvania.sc.HWCore
     /// <summary>
     /// A hardware module (a board) that functional blocks live on.
     /// </summary>
-    public partial class ModuleBase
+    public class ModuleBase
     {
         public string Name;
         public int MaintCode;
@@ -21,6 +21,11 @@ namespace melvania.sc.HWCore
         public virtual bool InitializeHardware()
         {
             return true;
+        }
+
+        public virtual TimeStamp PrepareForScan()
+        {
+            return TimeStamp.Zero;
         }
     }
 }

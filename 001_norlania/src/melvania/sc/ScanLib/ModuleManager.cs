@@ -6,13 +6,15 @@ using System.Linq;
 using melvania.lib.HWEnv;
 using melvania.lib.Interfaces;
 using melvania.sc.HWCore;
+using melvania.lib.RelPRV;
+using norlania.lib.math.scan;
 
 namespace melvania.sc.ScanLib
 {
     /// <summary>
     /// Holds the modules and functional blocks the builders create, and initialises the blocks.
     /// </summary>
-    public partial class ModuleManager
+    public class ModuleManager
     {
         public static ModuleManager Instance { get; set; }
         public static ErrorHandler ErrHandler = new ErrorHandler();
@@ -97,6 +99,40 @@ namespace melvania.sc.ScanLib
             Cygnal.Clear();
             if (Instance == this)
                 Instance = null;
+        }
+
+        public TSManager m_TSManager = new TSManager();
+
+        public FBCommunicationModule GetCommunicationModule()
+        {
+            return Fblocks[FBRole.CommunicationModule] as FBCommunicationModule;
+        }
+
+        public virtual ILaserAggregate GetlaserAggregate()
+        {
+            return Fblocks[FBRole.Laser] as ILaserAggregate;
+        }
+
+        public virtual FunctionalBlock CreateFBLaserSafety(CBUSStation qs)
+        {
+            return new FBLaserSafetyNoDeflection(qs);
+        }
+
+        public virtual GlobalScannerData SetScannerParams(RelPrvContent _prv)
+        {
+            var rv = new GlobalScannerData();
+            rv.ScannerId = _prv.ScannerID().ToString();
+            return rv;
+        }
+
+        public IFan GetMotorFan()
+        {
+            return Fblocks[FBRole.MotorFan] as IFan;
+        }
+
+        public IFan GetOpticalFan()
+        {
+            return Fblocks[FBRole.OpticalFan] as IFan;
         }
     }
 }

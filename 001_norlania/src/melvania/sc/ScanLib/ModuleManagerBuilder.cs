@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Runtime.ExceptionServices;
 
 using melvania.lib.HWEnv;
+using melvania.sc.SurphBridge;
 
 namespace melvania.sc.ScanLib
 {
@@ -12,7 +13,7 @@ namespace melvania.sc.ScanLib
     /// Builds the module set of the calibration file: for each module and block description, in
     /// the file's order, the builder class it names is created and run before the next is created.
     /// </summary>
-    public partial class ModuleManagerBuilder
+    public class ModuleManagerBuilder
     {
         private static readonly string[] BuilderNamespaces = { "melvania.sc.InitModules", "melvania.sc.Deflection" };
 
@@ -88,6 +89,20 @@ namespace melvania.sc.ScanLib
                 ExceptionDispatchInfo.Capture(e.InnerException).Throw();
                 throw;
             }
+        }
+
+        /// <summary>
+        /// ScannerEnv.Modules is the manager under construction while the builders run, as they
+        /// read it.
+        /// </summary>
+        public ModuleManager InstantiateModules(CBUSMapper map)
+        {
+            ScannerEnv.Modules = Manager;
+            ModuleManager mm = InstantiateModules(map, ScannerEnv.PrvContent.ModuleBuilders());
+            FBlockCollection fb = mm.Fblocks;
+            fb.AddFunctionalBlock(FBRole.Laser, new FBLaserAggregateNoShutter(fb[FBRole.FBLaser] as ILaser, fb[FBRole.FBLaserShutter] as IShutter,
+                (fb[FBRole.FBAPD_Shutter] ?? fb[FBRole.Shutter]) as IShutter, fb[FBRole.LSFTYBuilder] as FBLaserSafetyNoDeflection));
+            return mm;
         }
     }
 }

@@ -6,6 +6,7 @@ using melvania.lib.Interfaces;
 using melvania.sc.ScanStreaming;
 using melvania.sc.SurphBridge;
 using norlania.lib.math.scan;
+using melvania.sc.HWCore;
 
 namespace melvania.sc.ScanLib
 {
@@ -13,7 +14,7 @@ namespace melvania.sc.ScanLib
     /// The scan configurations of the loaded RPR and the scanner commands that prepare a scan.
     /// In emulation the device commands only log.
     /// </summary>
-    public partial class OperationModeManager
+    public class OperationModeManager
     {
         readonly ModuleManager m_mm;
         readonly Hashtable m_configs = new Hashtable();
@@ -174,6 +175,39 @@ namespace melvania.sc.ScanLib
             var mm = Modules;
             var ds = mm != null ? mm.DeflectionSystem() : null;
             return (ds != null ? ds.MEncoderData : null) ?? new EncoderData();
+        }
+
+        StreamScanHelper m_helper;
+
+        /// <summary>
+        /// The device stream of the communication module.
+        /// </summary>
+        public StreamScanHelper Helper
+        {
+            get { return m_helper ?? (m_helper = new UsbIsoStreamHelper()); }
+        }
+
+        public TimeStamp PrepareForScan()
+        {
+            if (HWDebugging.EmulationMode)
+            {
+                HWEnv.WriteLine("PrepareForScan");
+                return TimeStamp.Zero;
+            }
+            var cm = Modules.GetCommunicationModule();
+            return ((cm.m_digital as ModuleBase) ?? cm.parent).PrepareForScan();
+        }
+
+        /// <summary>
+        /// Resets the converter before the pass set by SetPassIdx streams.
+        /// </summary>
+        public TimeStamp PrepareForScanStart()
+        {
+            HWEnv.WriteLine("PrepareForScanStart pass {0}", m_passIdx);
+            if (HWDebugging.EmulationMode)
+                return TimeStamp.Zero;
+            var lvds = Modules.GetCommunicationModule().m_digital.LVDS;
+            return lvds != null ? lvds.PrepareForScan() : TimeStamp.Zero;
         }
     }
 }
