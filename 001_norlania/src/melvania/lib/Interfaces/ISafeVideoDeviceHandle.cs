@@ -2,7 +2,5 @@ namespace melvania.lib.Interfaces
 {
     public interface ISafeVideoDeviceHandle
     {
-        bool CloseHandle();
-        int AsInt();
     }
 }
