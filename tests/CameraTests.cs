@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Reflection;
 using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
@@ -47,34 +46,19 @@ public class CameraTests
     }
 
     // The series runs in a process of its own (the camera list needs the entry assembly) with the stand-in camera in a
-    // private /sys, as in VideoTests; a second series into a missing folder fails at its first shot.
+    // private /sys (VideoTests.Run); a second series into a missing folder fails at its first shot.
     [Fact]
     public void PhotoSeriesSavesShotsAndFailedShotEndsSeries()
     {
         string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetRandomFileName());
         System.IO.Directory.CreateDirectory(dir);
-        var psi = new ProcessStartInfo("unshare", "-m sh -c \"" + VideoTests.CameraTree
-            + "exec csharp -r:SurphSLAMService.exe -r:SurphSLAMService.Tests.dll -r:System.Drawing\"")
-        {
-            WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
-            UseShellExecute = false,
-            RedirectStandardInput = true,
-            RedirectStandardOutput = true
-        };
-        string o;
-        using (var p = Process.Start(psi))
-        {
-            p.StandardInput.WriteLine(string.Join("\n",
-                "using melvania.sc.HWCameras; using melvania.lib.Interfaces; using System.Collections.Generic;",
-                "var set = new FBDMMCameraSet(new[] { new USBCameraData { Type = \"DMM 133\", HAngle = 50 } }); set.InitHw(false);",
-                "var h = new FBCameraHelper(set, PanSim.Create()); h.SetCameraScanParams(new CameraParams());",
-                "h.SetCallBack(a => Console.Write(a)); List<string> files; var areas = new[] { new double[] { 10, 110, 10, 110 } };",
-                "h.NewScan(\"" + dir + "\"); Console.WriteLine(\"|\" + string.Join(\"|\", h.MakeSeries(0, 0, areas, out files)));",
-                "h.NewScan(\"" + dir + "/none\"); Console.WriteLine(\"|\" + (h.MakeSeries(0, 0, areas, out files) == null) + files.Count);"));
-            p.StandardInput.Close();
-            o = p.StandardOutput.ReadToEnd();
-            Assert.True(p.WaitForExit(120000));
-        }
+        string o = VideoTests.Run(true,
+            "using melvania.sc.HWCameras; using melvania.lib.Interfaces; using System.Collections.Generic;",
+            "var set = new FBDMMCameraSet(new[] { new USBCameraData { Type = \"DMM 133\", HAngle = 50 } }); set.InitHw(false);",
+            "var h = new FBCameraHelper(set, PanSim.Create()); h.SetCameraScanParams(new CameraParams());",
+            "h.SetCallBack(a => Console.Write(a)); List<string> files; var areas = new[] { new double[] { 10, 110, 10, 110 } };",
+            "h.NewScan(\"" + dir + "\"); Console.WriteLine(\"|\" + string.Join(\"|\", h.MakeSeries(0, 0, areas, out files)));",
+            "h.NewScan(\"" + dir + "/none\"); Console.WriteLine(\"|\" + (h.MakeSeries(0, 0, areas, out files) == null) + files.Count);");
         Assert.Matches(@"0232331\|\d+:35\.000:imgCamDMM-1313\{0\}_001\.jpg:DMM-1313\{0\}:\|\d+:85\.000:imgCamDMM-1313\{0\}_002\.jpg:DMM-1313\{0\}:\n", o);
         Assert.Matches(@"(?s)\n02.*41\|True0", o);
         Assert.Equal(2, System.IO.Directory.GetFiles(dir, "*.jpg").Length);

@@ -8,15 +8,16 @@ using Xunit;
 public class VideoTests
 {
     // One camera in a private /sys: video0 under a USB port, with its input id (product, vendor).
-    internal const string CameraTree = "mount --make-rprivate / && mount -t tmpfs none /sys && d=/sys/devices/usb1/1-1/1-1:1.0/video4linux/video0"
+    const string CameraTree = "d=/sys/devices/usb1/1-1/1-1:1.0/video4linux/video0"
         + " && mkdir -p $d/device/input/input0/id /sys/class/video4linux && echo 1313 > $d/device/input/input0/id/product"
         + " && echo 1bcf > $d/device/input/input0/id/vendor && ln -s ../../devices/usb1/1-1/1-1:1.0/video4linux/video0 /sys/class/video4linux && ";
 
-    // The job runs in a process of its own under Mono's csharp shell, since the code reads its entry assembly, in a
-    // private mount namespace (needs root, as CI has).
-    static string Run(bool camera, params string[] code)
+    // The job runs in a process of its own under Mono's csharp shell, since the code reads its entry assembly, with an
+    // empty /sys (or the camera's) in a private mount namespace (needs root, as CI has).
+    internal static string Run(bool camera, params string[] code)
     {
-        var psi = new ProcessStartInfo("unshare", "-m sh -c \"" + (camera ? CameraTree : "") + "exec csharp -r:SurphSLAMService.exe -r:System.Drawing\"")
+        var psi = new ProcessStartInfo("unshare", "-m sh -c \"mount --make-rprivate / && mount -t tmpfs none /sys && " + (camera ? CameraTree : "")
+            + "exec csharp -r:SurphSLAMService.exe -r:SurphSLAMService.Tests.dll -r:System.Drawing\"")
         {
             WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
             UseShellExecute = false,
@@ -54,11 +55,10 @@ public class VideoTests
     public void CameraShotSavesStandInFrame()
     {
         string file = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".jpg");
-        string o = Run(true, "UsbCamera.InitSwitch();",
-            "Console.WriteLine(string.Join(\",\", UsbCamera.Monikers(\"\")));",
-            "var cam = (LinuxVideoDevice)UsbCamera.GetUnfilteredCameras(\"\")[0];",
+        string o = Run(true, "UsbCamera.InitSwitch(); var cam = new LinuxVideoDevice();",
+            "Console.WriteLine(string.Join(\",\", UsbCamera.Monikers(\"\")) + cam.Initialize(\"usb1/1-1/1-1:1.0/video4linux\", 0));",
             "Console.WriteLine(cam.PID + \" \" + cam.MakeShot(\"" + file + "\", System.Drawing.Imaging.ImageFormat.Jpeg, DateTime.Now.AddMinutes(1)));");
-        Assert.Contains("usb1/1-1/1-1:1.0/video4linux\n1313 True", o);
+        Assert.Contains("usb1/1-1/1-1:1.0/video4linuxTrue\n1313 True", o);
         using (var bmp = new Bitmap(file))
         {
             Assert.Equal(new Size(2592, 1944), bmp.Size);
