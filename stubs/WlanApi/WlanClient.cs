@@ -48,20 +48,14 @@ namespace norlania.lib.wifi
         public class WlanInterface
         {
             private readonly string m_name;
-            private string[] m_visible = new string[0];
+            private readonly string[] m_visible;
             private readonly Dictionary<string, string> m_profiles = new Dictionary<string, string>();
             internal string m_connected;
-
-            /// <summary>
-            /// Networks in range; a scan makes them visible.
-            /// </summary>
-            public readonly List<string> InRange;
 
             public WlanInterface(string name, params string[] inRange)
             {
                 m_name = name;
-                InRange = new List<string>(inRange);
-                ScanSynchronously(0);
+                m_visible = inRange;
             }
 
             public string InterfaceName
@@ -89,23 +83,23 @@ namespace norlania.lib.wifi
                 }
             }
 
+            /// <summary>
+            /// The networks in range are always visible.
+            /// </summary>
             public bool ScanSynchronously(int timeout)
             {
-                lock (this)
-                    m_visible = InRange.ToArray();
                 return true;
             }
 
             public Wlan.WlanAvailableNetwork[] GetAvailableNetworkList(Wlan.WlanGetAvailableNetworkFlags flags)
             {
-                lock (this)
-                    return m_visible.Select(s =>
-                    {
-                        byte[] b = Encoding.UTF8.GetBytes(s);
-                        byte[] buf = new byte[32];
-                        Array.Copy(b, buf, b.Length);
-                        return new Wlan.WlanAvailableNetwork { dot11Ssid = new Wlan.Dot11Ssid { SSIDLength = (uint)b.Length, SSID = buf } };
-                    }).ToArray();
+                return m_visible.Select(s =>
+                {
+                    byte[] b = Encoding.UTF8.GetBytes(s);
+                    byte[] buf = new byte[32];
+                    Array.Copy(b, buf, b.Length);
+                    return new Wlan.WlanAvailableNetwork { dot11Ssid = new Wlan.Dot11Ssid { SSIDLength = (uint)b.Length, SSID = buf } };
+                }).ToArray();
             }
 
             public Wlan.WlanProfileInfo[] GetProfiles()
