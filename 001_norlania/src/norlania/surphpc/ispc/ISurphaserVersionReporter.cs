@@ -2,6 +2,5 @@ namespace norlania.surphpc.ispc
 {
     public interface ISurphaserVersionReporter
     {
-        int InterfaceVersion();
     }
 }
