@@ -125,7 +125,7 @@ public class StreamingTests
         head.Send(Raw(1));
         head.OutputPin.DeliverEndOfStream();
         Assert.True(seg.WaitForEndOfStream(5000));
-        Assert.True(seg.Filters[1].StopEvent.IsSet);
+        Assert.True(seg.StopRequested);
         seg.Stop();
     }
 
@@ -140,7 +140,6 @@ public class StreamingTests
                 Assert.NotEqual((int)hwParamGroup.CALIBRATIONS, (int)work / 100);
                 Assert.Equal(p, (int)work % 100 / 10);
             }
-            Assert.Equal(2, (int)RecTypes.RawDump(p) % 10);
             foreach (var start in new[] { true, false })
                 foreach (var c in new[] { RecTypes.CalibTypeMFC(p, start), RecTypes.CalibTypePrecomputed(p, start) })
                     for (int i = -1; i <= 0; i++)
@@ -148,7 +147,6 @@ public class StreamingTests
                         int tag = (int)(c + i);
                         Assert.Equal((int)hwParamGroup.CALIBRATIONS, tag / 100);
                         Assert.NotEqual(4, tag % 10);
-                        Assert.NotEqual(2, tag % 10);
                     }
         }
     }

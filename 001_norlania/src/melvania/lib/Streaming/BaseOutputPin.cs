@@ -18,11 +18,6 @@ namespace melvania.lib.Streaming
         public StreamFormatDescriptor Format { get; set; }
         public int PacketSize { get; set; }
 
-        public PacketInputPin Peer
-        {
-            get { return m_peer; }
-        }
-
         /// <summary>
         /// Hands Format and PacketSize on to the input pin and lets its filter react to them.
         /// </summary>

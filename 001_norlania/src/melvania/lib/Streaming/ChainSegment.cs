@@ -18,16 +18,6 @@ namespace melvania.lib.Streaming
             m_head = head;
         }
 
-        public IFilterChain Head
-        {
-            get { return m_head; }
-        }
-
-        public IList<BasePacketFilter> Filters
-        {
-            get { return m_filters; }
-        }
-
         public BaseOutputPin OutputPin
         {
             get
@@ -68,11 +58,6 @@ namespace melvania.lib.Streaming
         public bool StopRequested
         {
             get { return m_filters.Any(f => f.StopEvent.IsSet); }
-        }
-
-        public bool EndOfStream
-        {
-            get { return m_filters.Count > 0 && m_filters[m_filters.Count - 1].EndOfStreamEvent.IsSet; }
         }
 
         public bool WaitForEndOfStream(int timeoutMs)

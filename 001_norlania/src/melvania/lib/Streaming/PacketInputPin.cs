@@ -23,11 +23,6 @@ namespace melvania.lib.Streaming
         public StreamFormatDescriptor Format { get; internal set; }
         public int PacketSize { get; internal set; }
 
-        public int Queued
-        {
-            get { return m_queue.Count; }
-        }
-
         /// <summary>
         /// Blocks while the queue is full; drops the sample once the owner has stopped.
         /// </summary>

@@ -2,7 +2,7 @@ namespace melvania.lib.Streaming
 {
     /// <summary>
     /// Scan tags: hundreds digit 1 = calibration, tens digit = pass, units digit 4 = work data,
-    /// 2 = raw dump, any other = calibration. A calibration tag minus 1 stays a calibration tag.
+    /// any other = calibration. A calibration tag minus 1 stays a calibration tag.
     /// </summary>
     public static class RecTypes
     {
@@ -24,11 +24,6 @@ namespace melvania.lib.Streaming
         public static RecType CalibTypePrecomputed(int pass, bool start)
         {
             return (RecType)(100 + 10 * pass + (start ? 6 : 9));
-        }
-
-        public static RecType RawDump(int pass)
-        {
-            return (RecType)(10 * pass + 2);
         }
     }
 }
