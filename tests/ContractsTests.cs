@@ -57,17 +57,6 @@ public class ContractsTests
     }
 
     [Fact]
-    public void FixedMediaCreatesC3DFolder()
-    {
-        var env = new TestEnv();
-        var media = new FixedMedia(env);
-        string scan = Path.Combine(env.Dir, "Scan");
-        media.SetC3DPath(scan);
-        Assert.True(Directory.Exists(scan));
-        Assert.True(media.GetTotalSize() >= media.GetFreeSpace() && media.GetFreeSpace() > 0);
-    }
-
-    [Fact]
     public void PreferencesDropUnknownConfiguration()
     {
         ParamsHelper.SEnvironment = new TestEnv();

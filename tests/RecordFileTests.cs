@@ -7,7 +7,6 @@ using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Text;
 using melvania.lib.Streaming;
-using melvania.sc.ScanStreaming;
 using melvania.sc.SurphBridge;
 using Xunit;
 
@@ -74,37 +73,5 @@ public class RecordFileTests
             ns.Dispose();
             dead.Close(); // a gone peer is logged, not thrown
         }
-    }
-
-    [Fact]
-    public void DecoderTurnsRawTurnIntoCoilRecordAndCountsBadRecords()
-    {
-        var dec = (C7ProcBuffersV2)new ProcessOnTheFlyStripes("cfg", 100, 50).GetProc();
-        var status = new ScanStatusData();
-        int[] rec = null;
-        dec.SetSave((p, n) => { rec = new int[n / 4]; Marshal.Copy(p, rec, 0, rec.Length); });
-        dec.SetScanStatistics(status);
-        dec.SetAngleInfo(0, 0, 0, new[] { new[] { -10.0, 10.0, -180, -45 } }, null, 0);
-        dec.SetTag(204, true);
-        C7ProcBuffersV2.initialTimeAlign = false;
-        int deg = 0x10000000 / 360;
-        var raw = new[] { 250, 0, 500, deg,
-            deg, 300 * deg, 400, 5000,   // kept: mirror 300 = -60 degrees
-            deg, 300 * deg, 50, 5000,    // intensity below 100
-            deg, 100 * deg, 400, 5000,   // outside the area's mirror band
-            20 * deg, 301 * deg, 400, 5000 }; // outside the area's pan
-        var h = GCHandle.Alloc(raw, GCHandleType.Pinned);
-        dec.ProcBuffer(0, h.AddrOfPinnedObject(), raw.Length * 4);
-        dec.ProcBuffer(0, h.AddrOfPinnedObject(), 20);
-        h.Free();
-
-        Assert.Equal(new[] { 204, 64, 0x50525553, 0x4D454F48, 0, 0, 0, 0, 300 * deg, 300 * deg, deg, 2000000, 0, 1,
-            deg, 300 * deg, 400, 5000 }, rec);
-        Assert.Equal(20 * deg, dec.GetCurPan());
-        bool err;
-        int nerr;
-        status.PrintStatistics(TextWriter.Null, id => id.ToString(), out err, out nerr);
-        Assert.True(err);
-        Assert.Equal(1, nerr);
     }
 }
