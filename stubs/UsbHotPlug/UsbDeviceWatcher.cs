@@ -7,16 +7,12 @@ namespace UsbHotPlug
     {
         public event DeviceChangedHandler OnDeviceChanged;
 
-        public bool Running { get; private set; }
-
         public void Start()
         {
-            Running = true;
         }
 
         public void Stop()
         {
-            Running = false;
         }
     }
 }

@@ -5,10 +5,5 @@ namespace BsEvScanApi
     public class EVProcProgressArgs : EventArgs
     {
         public int Done;
-
-        public EVProcProgressArgs(int _done)
-        {
-            Done = _done;
-        }
     }
 }
