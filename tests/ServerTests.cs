@@ -20,7 +20,7 @@ public class ServerTests
         while (!File.Exists(Path.Combine(dir.FullName, "018_norlania/src/SurphSLAMService/emulation.rpr")))
             dir = dir.Parent;
         SurphSLAMServerHelper.RPRPath = Path.Combine(dir.FullName, "018_norlania/src/SurphSLAMService/emulation.rpr");
-        SurphSLAMServerHelper.WorkFolder = Path.Combine(Path.GetTempPath(), "m2-server-test");
+        SurphSLAMServerHelper.WorkFolder = Path.Combine(Path.GetTempPath(), "m2-server-" + Guid.NewGuid().ToString("N"));
         return SurphSLAMServerHelper.RunMain(null);
     }
 
