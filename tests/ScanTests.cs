@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Threading;
 using melvania.lib.HWEnv;
 using melvania.lib.Streaming;
@@ -26,46 +25,12 @@ public class ScanTests
         return Path.Combine(dir.FullName, "018_norlania/src/SurphSLAMService/emulation.c3d");
     }
 
-    class Updater : IUpdater
-    {
-        public void SetProgressHandler(IProgressUpdateFilter f) { }
-    }
-
-    class ListRecFile : IRecFile
-    {
-        public readonly List<int[]> Records = new List<int[]>();
-        public string FileName => null;
-        public void AddComment(string c) { }
-        public void AddComment(string n, byte[] c) { }
-        public void Close() { }
-
-        public void AddRaw(IntPtr data, int bytes)
-        {
-            var w = new int[bytes / 4];
-            Marshal.Copy(data, w, 0, w.Length);
-            lock (Records)
-                Records.Add(w);
-        }
-    }
-
     [Fact]
     public void ReplaySourceDeliversFileRecordsIntoChainUntilStop()
     {
         var src = new FileReplayStreamHelper(ReplayFile());
-        var rf = new ListRecFile();
-        var pars = new ScanRecordParams
-        {
-            rFile = rf,
-            rType = RecTypes.WorkPrecomputed(0),
-            SlowProcess = new C7ProcBuffersV2(1),
-            areas = new[] { new double[] { -2520, 2520, 45, 315 } },
-            ScanTermination = ScanTerminationOptions.HitCount,
-            _encData = new EncoderData { EncPan = 1000, EncMirror = 2000 }
-        };
-        var seg = new FastScanChainSegment(src, pars, new Updater());
-        seg.BuildChainComponents();
-        seg.Connect();
-        seg.Start();
+        var rf = new StreamingTests.ListRecFile();
+        var seg = StreamingTests.Chain(src, rf, new[] { new double[] { -2520, 2520, 45, 315 } });
         int starts = 0, stops = 0;
         CommunicationModuleHelper.OnIsoStartCall = () => starts++;
         CommunicationModuleHelper.OnIsoStopCall = () => stops++;

@@ -24,12 +24,12 @@ public class StreamingTests
         }
     }
 
-    class Updater : IUpdater
+    internal class Updater : IUpdater
     {
         public void SetProgressHandler(IProgressUpdateFilter f) { }
     }
 
-    class ListRecFile : IRecFile
+    internal class ListRecFile : IRecFile
     {
         public readonly List<int[]> Records = new List<int[]>();
         public bool Fail;
@@ -58,7 +58,7 @@ public class StreamingTests
         return w.ToArray();
     }
 
-    static FastScanChainSegment Chain(Head head, ListRecFile rf)
+    internal static FastScanChainSegment Chain(IFilterChain head, ListRecFile rf, double[][] areas = null)
     {
         head.OutputPin.Format = new RecordStreamDescriptorV2();
         ((RecordStreamDescriptorV2)head.OutputPin.Format).Records["C5"] =
@@ -68,6 +68,7 @@ public class StreamingTests
             rFile = rf,
             rType = RecTypes.WorkPrecomputed(0),
             SlowProcess = new C7ProcBuffersV2(1),
+            areas = areas,
             ScanTermination = ScanTerminationOptions.HitCount,
             _encData = new EncoderData { EncPan = 1000, EncMirror = 2000 }
         };

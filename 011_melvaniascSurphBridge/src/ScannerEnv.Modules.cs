@@ -2,7 +2,7 @@ using melvania.sc.ScanLib;
 
 namespace melvania.sc.SurphBridge
 {
-    // The scanner's modules and operation modes,.
+    // The scanner's modules and operation modes.
     public static partial class ScannerEnv
     {
         public static ModuleManager Modules { get; set; }
