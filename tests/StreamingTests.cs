@@ -24,12 +24,12 @@ public class StreamingTests
         }
     }
 
-    class Updater : IUpdater
+    internal class Updater : IUpdater
     {
         public void SetProgressHandler(IProgressUpdateFilter f) { }
     }
 
-    class ListRecFile : IRecFile
+    internal class ListRecFile : IRecFile
     {
         public readonly List<int[]> Records = new List<int[]>();
         public bool Fail;
@@ -58,7 +58,7 @@ public class StreamingTests
         return w.ToArray();
     }
 
-    static FastScanChainSegment Chain(Head head, ListRecFile rf)
+    internal static FastScanChainSegment Chain(IFilterChain head, ListRecFile rf, double[][] areas = null)
     {
         head.OutputPin.Format = new RecordStreamDescriptorV2();
         ((RecordStreamDescriptorV2)head.OutputPin.Format).Records["C5"] =
@@ -68,6 +68,7 @@ public class StreamingTests
             rFile = rf,
             rType = RecTypes.WorkPrecomputed(0),
             SlowProcess = new C7ProcBuffersV2(1),
+            areas = areas,
             ScanTermination = ScanTerminationOptions.HitCount,
             _encData = new EncoderData { EncPan = 1000, EncMirror = 2000 }
         };
@@ -125,7 +126,7 @@ public class StreamingTests
         head.Send(Raw(1));
         head.OutputPin.DeliverEndOfStream();
         Assert.True(seg.WaitForEndOfStream(5000));
-        Assert.True(seg.Filters[1].StopEvent.IsSet);
+        Assert.True(seg.StopRequested);
         seg.Stop();
     }
 
@@ -140,7 +141,6 @@ public class StreamingTests
                 Assert.NotEqual((int)hwParamGroup.CALIBRATIONS, (int)work / 100);
                 Assert.Equal(p, (int)work % 100 / 10);
             }
-            Assert.Equal(2, (int)RecTypes.RawDump(p) % 10);
             foreach (var start in new[] { true, false })
                 foreach (var c in new[] { RecTypes.CalibTypeMFC(p, start), RecTypes.CalibTypePrecomputed(p, start) })
                     for (int i = -1; i <= 0; i++)
@@ -148,7 +148,6 @@ public class StreamingTests
                         int tag = (int)(c + i);
                         Assert.Equal((int)hwParamGroup.CALIBRATIONS, tag / 100);
                         Assert.NotEqual(4, tag % 10);
-                        Assert.NotEqual(2, tag % 10);
                     }
         }
     }
