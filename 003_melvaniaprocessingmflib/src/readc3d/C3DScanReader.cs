@@ -1,66 +1,56 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Text;
 using bs.CorrLib;
+using melvania.lib.Streaming;
 using norlania.lib.math;
 using melvania.processing.mflib.common;
 
 namespace melvania.processing.mflib.readc3d
 {
     /// <summary>
-    /// Reads a .c3d file: records {int type, int len, payload} padded to 4 bytes. Comments (type 0)
-    /// hold "Key=Value" header entries; a section (type 500) holds {tag, encMirr, encPan, wlen}
-    /// then coil records {tag, len, 12-word header, n x (azimuth, mirror, intensity, distance)}.
-    /// Each coil of a work section (tag units digit 4) becomes one line [flag, AX = mirror,
-    /// AY = azimuth, amp = intensity << 16, dist um], flag 2 when there is an echo.
+    /// Reads the records of a .c3d file. Comments (type 0) hold "Key=Value" header entries; a
+    /// section (type 500) holds {tag, encMirr, encPan, wlen} then coil records {tag, len,
+    /// 12-word header, n x (azimuth, mirror, intensity, distance)}. Each coil of a work section
+    /// (tag units digit 4) becomes one line [flag, AX = mirror, AY = azimuth, amp = intensity << 16,
+    /// dist um], flag 2 when there is an echo.
     /// </summary>
     public static class C3DScanReader
     {
-        public const int T_Comment = 0;
-        public const int T_C5Section = 500;
         const int COIL_HEAD = 12;
 
         public static MFScan Read(string fn)
         {
-            return Read(fn, new RayInfoEx(new SphericalRayDeflector(), null));
-        }
-
-        public static MFScan Read(string fn, RayInfoEx conf)
-        {
-            MFScan scan = new MFScan(conf);
-            int pmin = int.MaxValue, pmax = int.MinValue;
-            byte[] data = File.ReadAllBytes(fn);
-            int pos = 0;
-            while (pos + 8 <= data.Length)
-            {
-                int type = BitConverter.ToInt32(data, pos), len = BitConverter.ToInt32(data, pos + 4);
-                if (len < 0 || pos + 8 + len > data.Length) break;
-                if (type == T_Comment)
+            MFScan scan = new MFScan(new RayInfoEx(new SphericalRayDeflector(), null));
+            int pmin = int.MaxValue, pmax = int.MinValue, type;
+            byte[] data;
+            using (C3DRecordReader rd = new C3DRecordReader(fn))
+                while (rd.Next(out type, out data))
                 {
-                    string s = Encoding.ASCII.GetString(data, pos + 8, len);
-                    int eq = s.IndexOf('=');
-                    if (eq > 0) scan.Header[s.Substring(0, eq)] = s.Substring(eq + 1);
-                }
-                else if (type == T_C5Section && len >= 16 && BitConverter.ToInt32(data, pos + 8) % 10 == 4)
-                {
-                    int p = pos + 8 + 16, end = pos + 8 + len;
-                    while (p + 8 + 4 * COIL_HEAD <= end)
+                    if (type == (int)RecType.T_Comment)
                     {
-                        int clen = BitConverter.ToInt32(data, p + 4);
-                        MFPtsLine line = ReadCoil(data, p + 8, (clen - 4 * COIL_HEAD) / 16);
-                        for (int i = 0; i < line.NPts; i++)
+                        string s = Encoding.ASCII.GetString(data);
+                        int eq = s.IndexOf('=');
+                        if (eq > 0) scan.Header[s.Substring(0, eq)] = s.Substring(eq + 1);
+                    }
+                    else if (type == (int)RecType.T_C5Section && data.Length >= 16 && BitConverter.ToInt32(data, 0) % 10 == 4)
+                    {
+                        int p = 16;
+                        while (p + 8 + 4 * COIL_HEAD <= data.Length)
                         {
-                            pmin = Math.Min(pmin, line.Points[5 * i + 2]);
-                            pmax = Math.Max(pmax, line.Points[5 * i + 2]);
+                            int clen = BitConverter.ToInt32(data, p + 4);
+                            MFPtsLine line = ReadCoil(data, p + 8, (clen - 4 * COIL_HEAD) / 16);
+                            for (int i = 0; i < line.NPts; i++)
+                            {
+                                pmin = Math.Min(pmin, line.Points[5 * i + 2]);
+                                pmax = Math.Max(pmax, line.Points[5 * i + 2]);
+                            }
+                            scan.Lines.Add(line);
+                            p += 8 + ((clen + 3) & ~3);
                         }
-                        scan.Lines.Add(line);
-                        p += 8 + ((clen + 3) & ~3);
                     }
                 }
-                pos += (len + 8 + 3) & ~3;
-            }
             SphericalArea[] areas = null;
             string sa;
             if (scan.Header.TryGetValue("ScanAreas", out sa))
