@@ -5,7 +5,7 @@ namespace melvania.processing.mflib.common
 {
     /// <summary>
     /// What the processing needs to know of the instrument: the deflector, the measuring channels,
-    /// the unwrapping of their phases and the noise table.
+    /// the unwrapping of their phases and the range limit; there is no noise table.
     /// </summary>
     public class RayInfoEx
     {
@@ -13,7 +13,6 @@ namespace melvania.processing.mflib.common
         IRayCorrData[] m_channels;
         MFResolver m_resolver;
         public double MaxResolveDist = 2e9;
-        public double[] NoiseTable;
 
         public RayInfoEx(IRayDeflector deflector, IRayCorrData[] channels)
         {
@@ -45,7 +44,6 @@ namespace melvania.processing.mflib.common
         public void GetNoiseCorrecction(ref double maxDist, ref double[] table)
         {
             maxDist = MaxResolveDist;
-            table = NoiseTable;
         }
     }
 }

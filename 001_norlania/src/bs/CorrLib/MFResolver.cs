@@ -59,8 +59,7 @@ namespace bs.CorrLib
 
         /// <summary>
         /// The distance, as a fraction of LAmb within [c - 0.5, c + 0.5), whose phases fit best;
-        /// candidates are the whole turns of the shortest wavelength. amp is the noise level
-        /// (amplitude / 655360); a zero level leaves the fit unweighted.
+        /// candidates are the whole turns of the shortest wavelength; amp does not weight the fit.
         /// </summary>
         public double GetSyntPhase(int[] ph, double c, int amp)
         {
