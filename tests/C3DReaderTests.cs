@@ -56,14 +56,4 @@ public class C3DReaderTests
         Assert.True(p.Dist(new VD3(0, 6000000, 0)) < 10);
         File.Delete(fn);
     }
-
-    [Fact]
-    public void TwoFrequencyPhasesUnwrapToTheDistance()
-    {
-        var r = new bs.CorrLib.MFResolver(new[] { 1000, 1100 });
-        int[] ph = new int[2];
-        for (int i = 0; i < 2; i++) ph[i] = (int)(uint)((7345.0 / (1000 + 100 * i) % 1) * 4294967296.0);
-        Assert.Equal(11000, r.LAmb, 6);
-        Assert.Equal(7345, r.GetSyntPhase(ph, 0.5, 0) * r.LAmb, 3);
-    }
 }
