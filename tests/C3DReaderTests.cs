@@ -11,7 +11,7 @@ public class C3DReaderTests
 {
     const int Deg = 745654;
 
-    static void Rec(BinaryWriter w, int type, byte[] payload)
+    internal static void Rec(BinaryWriter w, int type, byte[] payload)
     {
         w.Write(type); w.Write(payload.Length); w.Write(payload);
         for (int i = payload.Length; (i & 3) != 0; i++) w.Write((byte)0);

@@ -43,8 +43,8 @@ public class PointCloudTests
         {
             foreach (string c in new[] { "HDens=" + 1 / step, "VDens=" + 1 / step, "LeftAngle=" + pans[0], "RightAngle=" + pans[pans.Length - 1],
                 "ScanAreas=" + pans[0] + "," + pans[pans.Length - 1] + "," + m0 + "," + m1 })
-                Rec(w, 0, Encoding.ASCII.GetBytes(c));
-            Rec(w, 500, ms.ToArray());
+                C3DReaderTests.Rec(w, 0, Encoding.ASCII.GetBytes(c));
+            C3DReaderTests.Rec(w, 500, ms.ToArray());
         }
         return fn;
     }
@@ -66,12 +66,6 @@ public class PointCloudTests
             VD3 q = u * (5e6 / u.X);
             return new[] { q.Y * q.Y + q.Z * q.Z < 50000.0 * 50000.0 ? 9000 : 1000, (int)Math.Round(5e6 / u.X) };
         });
-    }
-
-    static void Rec(BinaryWriter w, int type, byte[] payload)
-    {
-        w.Write(type); w.Write(payload.Length); w.Write(payload);
-        for (int i = payload.Length; (i & 3) != 0; i++) w.Write((byte)0);
     }
 
     static MFSubscene Subscene(string fn, params double[] lrbt)
