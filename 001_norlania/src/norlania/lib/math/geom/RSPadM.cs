@@ -31,40 +31,38 @@ namespace norlania.lib.math.geom
 
         public void AddBedA(string name, MemBase bed)
         {
-            m_beds[name] = bed;
+            AddBed(name, bed);
         }
 
         public void AddBedB(string name, BitMask bed)
         {
-            m_beds[name] = bed;
+            AddBed(name, bed);
         }
 
         public BitMask AddBedB(string name)
         {
-            BitMask b = new BitMask(NX, NY);
-            m_beds[name] = b;
-            return b;
+            return AddBed(name, new BitMask(NX, NY));
         }
 
         public MemS AddBedS(string name)
         {
-            MemS b = new MemS(NX, NY);
-            m_beds[name] = b;
-            return b;
+            return AddBed(name, new MemS(NX, NY));
         }
 
         public MemI AddBedI(string name)
         {
-            MemI b = new MemI(NX, NY);
-            m_beds[name] = b;
-            return b;
+            return AddBed(name, new MemI(NX, NY));
         }
 
         public MemF AddBedF(string name)
         {
-            MemF b = new MemF(NX, NY);
-            m_beds[name] = b;
-            return b;
+            return AddBed(name, new MemF(NX, NY));
+        }
+
+        T AddBed<T>(string name, T bed) where T : MemBase
+        {
+            m_beds[name] = bed;
+            return bed;
         }
 
         /// <summary>
