@@ -4,16 +4,6 @@ using norlania.lib.system;
 
 namespace melvania.lib.HWEnv
 {
-    public struct TraceFlags
-    {
-        public bool trace;
-        public bool VerifyRegisters;
-        public bool DumpSPIRegisters;
-        public bool SPItrace;
-        public bool EMBtrace;
-        public bool CBUSTrace;
-    }
-
     /// <summary>
     /// Emulation settings, read once from the exe's config, and the hardware trace flags.
     /// </summary>
