@@ -11,7 +11,7 @@ public class C3DReaderTests
 {
     const int Deg = 745654;
 
-    static void Rec(BinaryWriter w, int type, byte[] payload)
+    internal static void Rec(BinaryWriter w, int type, byte[] payload)
     {
         w.Write(type); w.Write(payload.Length); w.Write(payload);
         for (int i = payload.Length; (i & 3) != 0; i++) w.Write((byte)0);
@@ -55,15 +55,5 @@ public class C3DReaderTests
         VD3 p = scan.Conf.Deflector.GetPointByFS(scan.Lines[1].Points[1], scan.Lines[1].Points[2], 6000000);
         Assert.True(p.Dist(new VD3(0, 6000000, 0)) < 10);
         File.Delete(fn);
-    }
-
-    [Fact]
-    public void TwoFrequencyPhasesUnwrapToTheDistance()
-    {
-        var r = new bs.CorrLib.MFResolver(new[] { 1000, 1100 });
-        int[] ph = new int[2];
-        for (int i = 0; i < 2; i++) ph[i] = (int)(uint)((7345.0 / (1000 + 100 * i) % 1) * 4294967296.0);
-        Assert.Equal(11000, r.LAmb, 6);
-        Assert.Equal(7345, r.GetSyntPhase(ph, 0.5, 0) * r.LAmb, 3);
     }
 }
