@@ -39,8 +39,7 @@ public class BusBlocksTests
         Assert.Equal(6 + 4 + 1, Cygnal.U.Count);
         Assert.True(mm.InitializeHardware());
 
-        var hv = (CBUSHParameter)mm.GetCBUSParameters()[CBUSParams.HVOLTAGE];
-        hv.SoftSet(ScannerEnv.PrvContent.GetConfiguration(ScannerEnv.Config).GetCbusValue(0, "HVOLTAGE"));
+        ScannerLibBase.RestoreHWSettings();
         Assert.Equal(400, ((CBUSFunctionalBlock)mm.GetHiVoltage()).Station.RPRM(1));
 
         var laser = (FBLaser)mm.Fblocks[FBRole.FBLaser];
