@@ -13,6 +13,7 @@ using Xunit;
 public class ServerTests
 {
     static readonly object Started = StartServer();
+    static uint FirstState;
 
     static object StartServer()
     {
@@ -21,7 +22,12 @@ public class ServerTests
             dir = dir.Parent;
         SurphSLAMServerHelper.RPRPath = Path.Combine(dir.FullName, "018_norlania/src/SurphSLAMService/emulation.rpr");
         SurphSLAMServerHelper.WorkFolder = Path.Combine(Path.GetTempPath(), "m2-server-" + Guid.NewGuid().ToString("N"));
-        return SurphSLAMServerHelper.RunMain(null);
+        // A first start with the registry on: the new work folder has no registered calibration yet.
+        SurphSLAMServerHelper.UseRegistry = true;
+        var main = SurphSLAMServerHelper.RunMain(null);
+        using (var c = new TcpClient("127.0.0.1", 4321))
+            FirstState = WaitState(c, 0x18);
+        return main;
     }
 
     static BinaryReader Ask(TcpClient c, string line)
@@ -69,7 +75,8 @@ public class ServerTests
             var r = Ask(c, "1 interfaceversion");
             Assert.Equal(0u, r.ReadUInt32());
             Assert.Equal(1u, r.ReadUInt32());
-            Assert.Equal(0xAu, WaitState(c, 8));
+            Assert.Equal(0xAu, FirstState);
+            Assert.Equal("emulation.rpr", Get(c, "rprpath", t => t.ReadString()));
         }
     }
 

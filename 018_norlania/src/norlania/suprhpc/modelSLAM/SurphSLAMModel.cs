@@ -182,8 +182,8 @@ namespace norlania.suprhpc.modelSLAM
                         {
                             if (BsScanApi.ScannerBase.LoadRprFromByteArray(m_bxml, BsScanApi.ScannerBase.LogWriter, this.m_strRpr))
                             {
-                                // When RPR_RECEIVED is set a hardware init is already in flight,
-                                // so no second init is started and bRet stays false.
+                                // When RPR_RECEIVED is set a hardware init is already in flight
+                                // and goes on with this calibration, so no second init is started.
                                 if ((SLAMState & SurphSLAMState.SLAM_SERVER_RPR_RECEIVED) != SurphSLAMState.SLAM_SERVER_RPR_RECEIVED)
                                 {
                                     SLAMState &= ~SurphSLAMState.SLAM_SERVER_NO_VALID_RPR;
@@ -200,6 +200,8 @@ namespace norlania.suprhpc.modelSLAM
                                         bRet = false;
                                     }
                                 }
+                                else
+                                    bRet = true;
                             }
                             else
                             {
@@ -466,13 +468,13 @@ namespace norlania.suprhpc.modelSLAM
                 }
                 if (!loaded)
                 {
-                    // When config xml could not be loaded, SetRpr will initialize Hardware
+                    // When config xml could not be loaded, a new one from SetRpr lets the watch loop initialize Hardware
                     SLAMState |= SurphSLAMState.SLAM_SERVER_NO_VALID_RPR;
                     SLAMState &= ~SurphSLAMState.SLAM_SERVER_RPR_RECEIVED;
                     return false;
                 }
             }
-            // Set outside StateLock; the flag marks the hardware init started below as in flight
+            // Set before loading already; the flag marks the hardware init started below as in flight
             // until m_scan_OnHWInited clears it.
             SLAMState |= SurphSLAMState.SLAM_SERVER_RPR_RECEIVED;
             // Reset so InitHardwareX runs a full initialisation even if one was done before.
