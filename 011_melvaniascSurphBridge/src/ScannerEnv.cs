@@ -1,14 +1,22 @@
 using System.IO;
 
+using melvania.lib.Gen;
 using melvania.lib.RelPRV;
+using melvania.sc.ScanLib;
 
 namespace melvania.sc.SurphBridge
 {
     /// <summary>
-    /// Scanner-wide state: the loaded calibration (RPR) content and the log writer.
+    /// Scanner-wide state: the loaded calibration (RPR) content, the log writer, the modules and operation modes.
     /// </summary>
-    public static partial class ScannerEnv
+    public static class ScannerEnv
     {
+        public static ModuleManager Modules { get; set; }
+
+        public static CBUSMapper CBUSMap { get; set; }
+
+        public static OperationModeManager OpModes { get; set; }
+
         public static RelPrvContent PrvContent { get; private set; }
 
         public static TextWriter Log { get; set; }
@@ -46,6 +54,23 @@ namespace melvania.sc.SurphBridge
         public static bool VerifyRprSequence()
         {
             return PrvContent != null && PrvContent.Sequence() >= 0;
+        }
+
+        public static string GetVersion()
+        {
+            return typeof(ScannerEnv).Assembly.GetName().Version.ToString();
+        }
+
+        /// <summary>
+        /// The scanner device came on or went off: off makes the next Init wake the modules again.
+        /// </summary>
+        public static void OnDev(object sender, bool on)
+        {
+            Env.WriteLine("Scanner device {0}", on ? "on" : "off");
+            if (!on)
+                ScannerLibBase.ScannerOff();
+            else if (Modules != null)
+                ScannerLibBase.Init();
         }
     }
 }

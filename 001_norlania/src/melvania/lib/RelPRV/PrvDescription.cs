@@ -6,6 +6,8 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Xml.Linq;
 
+using melvania.sc.HWCameras;
+using melvania.sc.HWCore;
 using melvania.sc.ScanLib;
 
 namespace melvania.lib.RelPRV
@@ -15,9 +17,10 @@ namespace melvania.lib.RelPRV
     /// deflection info). Each interface member is the element's attribute of the same name; tables
     /// (setups, ADC parameters) are child elements with Name and Value attributes.
     /// </summary>
-    public partial class PrvDescription : IModuleDescription, IFBlockDsp, IHVData, IDeflectionModuleDescription,
+    public class PrvDescription : IModuleDescription, IFBlockDsp, IHVData, IDeflectionModuleDescription,
         IEncoderParameters, IDspMirrorParameters, IDspPanParameters, ITmlMirrorParameters, ITmlPanParameters, ITSensorDescription,
-        IFBCBUSDataStreamDescription, IFSynthStationDescriptionEx, IFBCameraData, IDeflectionInfo, IPrvConfiguration, IPrvCbusParam
+        IFBCBUSDataStreamDescription, IFSynthStationDescriptionEx, IFBCameraData, IDeflectionInfo, IPrvConfiguration, IPrvCbusParam,
+        IBY73ModuleDescription, IBA83ModuleDescription, ICBUSModuleDescription, IProcessorDescr, IStationDescription, IFBCameraSetData
     {
         public readonly XElement Element;
 
@@ -117,6 +120,54 @@ namespace melvania.lib.RelPRV
 
         public int Index => Int();
         public int Value => Int();
+
+        public CONVMODE ConvMode => (CONVMODE)Enum.Parse(typeof(CONVMODE), Str());
+
+        public IProcessorDescr ProcessorDescr => this;
+
+        /// <summary>
+        /// A CBUS_ID member name, or a raw station id number.
+        /// </summary>
+        public CBUS_ID ID
+        {
+            get
+            {
+                string v = Str();
+                int n;
+                return int.TryParse(v, out n) ? (CBUS_ID)n : (CBUS_ID)Enum.Parse(typeof(CBUS_ID), v);
+            }
+        }
+
+        public int ADDR => Int();
+        public int Version => Int();
+        public int FIRMWARE_CSM => Int();
+        public int Diag => Int();
+
+        public IStationDescription GetStation(string name)
+        {
+            return Child("Station", name);
+        }
+
+        public IFBDescription GetFBDescription(string name)
+        {
+            return Child("FB", name);
+        }
+
+        public Hashtable ADC10Parameters()
+        {
+            return Table("Adc10");
+        }
+
+        public object OptionalParameters()
+        {
+            return Table("Optional");
+        }
+
+        /// <summary>
+        /// The Camera child elements of a camera-set block, with their Type, HAngle and DirAngle attributes.
+        /// </summary>
+        public USBCameraData[] Cameras => Children("Camera")
+            .Select(c => new USBCameraData { Type = c.Str("Type"), HAngle = c.Dbl("HAngle"), DirAngle = c.Dbl("DirAngle") }).ToArray();
 
         public IEnumerable<PrvDescription> Children(string tag)
         {

@@ -16,7 +16,7 @@ namespace melvania.sc.ScanLib
     /// Common part of the scan starters: events, stop handling and the streaming of one scan
     /// section from its source through the FastScan chain into the scan writer.
     /// </summary>
-    public abstract partial class ScanStarterBase : ISphericalScannerRun, IUpdater
+    public abstract class ScanStarterBase : ISphericalScannerRun, IUpdater
     {
         const int DrainTimeout = 3000;
 
@@ -174,6 +174,13 @@ namespace melvania.sc.ScanLib
                 return;
             LogWin.Default.Log.WriteLine("Configuration {0}, HDens {1:F2}, VDens {2:F2}, passes {3}",
                 m_scanData.Configuration, m_scanData.HDens, m_scanData.VDens, m_scanData.NPass);
+        }
+
+        protected void PrintLVDS(IMCBspModule mod)
+        {
+            if (mod == null || mod.LVDS == null)
+                return;
+            HWEnv.Log.WriteLine("LVDS {0}: {1}", mod.LVDS.Name, mod.LVDS.Version);
         }
 
         protected void LogPostScanData(DateTime start, DateTime prepare, DateTime stop)
