@@ -22,10 +22,7 @@ public class BusBlocksTests
 
     internal static string EmulationRpr()
     {
-        var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir.FullName, "018_norlania/src/SurphSLAMService/emulation.rpr")))
-            dir = dir.Parent;
-        return File.ReadAllText(Path.Combine(dir.FullName, "018_norlania/src/SurphSLAMService/emulation.rpr"));
+        return File.ReadAllText(RprTests.Repo("018_norlania/src/SurphSLAMService/emulation.rpr"));
     }
 
     [Fact]

@@ -11,9 +11,9 @@ using Xunit;
 [Collection("ModuleManager.Instance")]
 public class ContractsTests
 {
-    class TestEnv : EnvironmentDescriptionSurphaserBase
+    internal class TestEnv : EnvironmentDescriptionSurphaserBase
     {
-        public readonly string Dir = Path.Combine(Path.GetTempPath(), "m1_" + Guid.NewGuid().ToString("N"));
+        public string Dir = Path.Combine(Path.GetTempPath(), "contracts-" + Guid.NewGuid().ToString("N"));
         public override string AppName => "Test";
         public override string CompanyDirectory => Dir;
     }

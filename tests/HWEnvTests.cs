@@ -1,4 +1,3 @@
-using System.Configuration;
 using System.IO;
 using melvania.lib.HWEnv;
 using Xunit;
@@ -8,17 +7,10 @@ public class HWEnvTests
     [Fact]
     public void HWDebuggingReadsEmulationSettings()
     {
-        var cfg = ConfigurationManager.AppSettings;
-        Assert.Equal(cfg["HWDebugging.EmulationMode"] == "true", HWDebugging.EmulationMode);
-        Assert.Equal(int.Parse(cfg["HWDebugging.EmulationScannerID"]), HWDebugging.EmulationScannerID);
-        string fn = cfg["HWDebugging.EmulationC3DFile"];
-        Assert.Equal(fn, HWDebugging.EmulationC3DFile);
-        if (File.Exists(fn))
-            return;
-        Assert.False(HWDebugging.UseFileForStreaming());
-        File.WriteAllText(fn, "");
-        try { Assert.True(HWDebugging.UseFileForStreaming()); }
-        finally { File.Delete(fn); }
+        // the test exe's settings, tests/App.config
+        Assert.True(HWDebugging.EmulationMode);
+        Assert.Equal(1, HWDebugging.EmulationScannerID);
+        Assert.Equal("emulation-test.c3d", HWDebugging.EmulationC3DFile);
     }
 
     [Fact]

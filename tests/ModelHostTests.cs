@@ -14,13 +14,7 @@ using Xunit;
 // lives in an AppDomain of its own, with a config naming the emulated scanner and the replay file; each test runs there.
 public class ModelHostTests
 {
-    class Env : EnvironmentDescriptionSurphaserBase
-    {
-        public override string AppName { get { return "ModelHostTests"; } }
-        public override string CompanyDirectory { get { return Work; } }
-    }
-
-    static readonly string Work = (string)AppDomain.CurrentDomain.GetData("work") ?? Path.Combine(Path.GetTempPath(), "m4-host-" + Guid.NewGuid().ToString("N"));
+    static readonly string Work = (string)AppDomain.CurrentDomain.GetData("work") ?? Path.Combine(Path.GetTempPath(), "host-" + Guid.NewGuid().ToString("N"));
     static AppDomain domain;
     static SPCModelHost host;
 
@@ -31,21 +25,13 @@ public class ModelHostTests
         domain.DoCallBack(_test);
     }
 
-    static string Repo(string rel)
-    {
-        var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir.FullName, rel)))
-            dir = dir.Parent;
-        return Path.Combine(dir.FullName, rel);
-    }
-
     static AppDomain CreateDomain()
     {
         Directory.CreateDirectory(Work);
         string cfg = Path.Combine(Work, "host.config");
         File.WriteAllText(cfg, "<configuration><appSettings><add key='HWDebugging.EmulationMode' value='true'/>"
             + "<add key='HWDebugging.EmulationScannerID' value='1'/><add key='HWDebugging.EmulationC3DFile' value='"
-            + Repo("018_norlania/src/SurphSLAMService/emulation.c3d") + "'/></appSettings></configuration>");
+            + RprTests.Repo("018_norlania/src/SurphSLAMService/emulation.c3d") + "'/></appSettings></configuration>");
         var setup = new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = cfg };
         var d = AppDomain.CreateDomain("ModelHost", null, setup);
         d.SetData("work", Work);
@@ -58,7 +44,7 @@ public class ModelHostTests
         {
             if (host != null)
                 return host;
-            var env = new Env();
+            var env = new ContractsTests.TestEnv { Dir = Work };
             ParamsHelper.SEnvironment = env;
             var media = new FixedMedia(env);
             media.SetApplicationFolder(Work);
@@ -67,7 +53,7 @@ public class ModelHostTests
             var logX = TextWriter.Synchronized(new PrefixedWriter(new StreamWriter(lx)));
             var logInf = TextWriter.Synchronized(new PrefixedWriter(new StreamWriter(li)));
             var rpr = new SPCRprProviderRegistry { logX = logX };
-            rpr.SetRPR("1", Repo("018_norlania/src/SurphSLAMService/emulation.rpr"));
+            rpr.SetRPR("1", RprTests.Repo("018_norlania/src/SurphSLAMService/emulation.rpr"));
             var h = new SPCModelHost { logX = logX, logInf = logInf, logInfWrapper = li, logXWrapper = lx, media = media, rprProvider = rpr };
             media.SetC3DPath(Path.Combine(Work, "Scan"));
             h.InitializeModel(logX, logInf, true);

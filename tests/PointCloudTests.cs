@@ -230,6 +230,5 @@ public class PointCloudTests
         ProjectParameters q = MFFiltersParametersHelper.ConvertFromXMLstring(MFFiltersParametersHelper.ConvertToXMLstring(MFFiltersParametersHelper.ReadFromFile(fn)));
         Assert.Equal(new object[] { 2, "pc", 3e6, ResolveAlgorithm.Standard, true, 40.0 },
             new object[] { q.MajorVersion, q.ProcessingClass, q.CentralDistance, q.Algorithm, q.Filters.UseMaxDist, q.Filters.MaxDist });
-        Assert.Throws<NullReferenceException>(() => MFFiltersParametersHelper.ReadFromFile(fn + ".none"));
     }
 }

@@ -8,12 +8,17 @@ using Xunit;
 
 public class RprTests
 {
-    static byte[] EmulationRpr()
+    internal static string Repo(string rel)
     {
         var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir.FullName, "018_norlania/src/SurphSLAMService/emulation.rpr")))
+        while (!File.Exists(Path.Combine(dir.FullName, rel)))
             dir = dir.Parent;
-        return File.ReadAllBytes(Path.Combine(dir.FullName, "018_norlania/src/SurphSLAMService/emulation.rpr"));
+        return Path.Combine(dir.FullName, rel);
+    }
+
+    static byte[] EmulationRpr()
+    {
+        return File.ReadAllBytes(Repo("018_norlania/src/SurphSLAMService/emulation.rpr"));
     }
 
     [Fact]

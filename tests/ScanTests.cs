@@ -19,10 +19,7 @@ public class ScanTests
 {
     static string ReplayFile()
     {
-        var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir.FullName, "018_norlania/src/SurphSLAMService/emulation.c3d")))
-            dir = dir.Parent;
-        return Path.Combine(dir.FullName, "018_norlania/src/SurphSLAMService/emulation.c3d");
+        return RprTests.Repo("018_norlania/src/SurphSLAMService/emulation.c3d");
     }
 
     [Fact]

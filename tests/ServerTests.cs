@@ -16,11 +16,8 @@ public class ServerTests
 
     static object StartServer()
     {
-        var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir.FullName, "018_norlania/src/SurphSLAMService/emulation.rpr")))
-            dir = dir.Parent;
-        SurphSLAMServerHelper.RPRPath = Path.Combine(dir.FullName, "018_norlania/src/SurphSLAMService/emulation.rpr");
-        SurphSLAMServerHelper.WorkFolder = Path.Combine(Path.GetTempPath(), "m2-server-" + Guid.NewGuid().ToString("N"));
+        SurphSLAMServerHelper.RPRPath = RprTests.Repo("018_norlania/src/SurphSLAMService/emulation.rpr");
+        SurphSLAMServerHelper.WorkFolder = Path.Combine(Path.GetTempPath(), "server-" + Guid.NewGuid().ToString("N"));
         return SurphSLAMServerHelper.RunMain(null);
     }
 
