@@ -2,8 +2,6 @@ using System;
 using System.Reflection;
 using System.Runtime.Remoting.Messaging;
 using System.Runtime.Remoting.Proxies;
-using System.Xml.Linq;
-using melvania.lib.RelPRV;
 using melvania.lib.Interfaces;
 using melvania.sc.HWCameras;
 using Xunit;
@@ -30,19 +28,15 @@ public class PanSim : RealProxy
 
 public class CameraTests
 {
+    // With no camera in /sys (VideoTests.Run) both cameras are absent and the set falls back to its emulation mode.
     [Fact]
     public void WithoutCamerasSetInitsInEmulationAndReportsSwitched()
     {
-        var d = new PrvDescription(XElement.Parse("<FB><Camera Type='DMM 133' HAngle='60.0'/><Camera Type='DMM 133' HAngle='40.0'/></FB>"));
-        var set = new FBDMMCameraSet(d.Cameras);
-        var helper = new FBCameraHelper(set, PanSim.Create());
-        Assert.True(helper.CheckHardwarePresence());
-        helper.InitializeHardware();
-        Assert.True(set.InitInEmulationMode);
-        Assert.Equal(0, set.NumCameras);
-        Assert.Equal(40, helper.DefaultHAngle);
-        Assert.Equal(CameraStatus.Switched, helper.CameraStatus);
-        Assert.True(set.CameraAvailable);
+        string o = VideoTests.Run(false, "using melvania.sc.HWCameras; using melvania.lib.Interfaces;",
+            "var set = new FBDMMCameraSet(new melvania.lib.RelPRV.PrvDescription(System.Xml.Linq.XElement.Parse(\"<FB><Camera Type='DMM 133' HAngle='60.0'/><Camera Type='DMM 133' HAngle='40.0'/></FB>\")).Cameras);",
+            "var h = new FBCameraHelper(set, PanSim.Create()); bool c = h.CheckHardwarePresence(); h.InitializeHardware();",
+            "Console.WriteLine(c + \" \" + set.InitInEmulationMode + set.NumCameras + h.DefaultHAngle + h.CameraStatus + set.CameraAvailable);");
+        Assert.Contains("Found 0 cameras\nTrue True040SwitchedTrue", o);
     }
 
     // The series runs in a process of its own (the camera list needs the entry assembly) with the stand-in camera in a
@@ -54,12 +48,12 @@ public class CameraTests
         System.IO.Directory.CreateDirectory(dir);
         string o = VideoTests.Run(true,
             "using melvania.sc.HWCameras; using melvania.lib.Interfaces; using System.Collections.Generic;",
-            "var set = new FBDMMCameraSet(new[] { new USBCameraData { Type = \"DMM 133\", HAngle = 50 } }); set.InitHw(false);",
-            "var h = new FBCameraHelper(set, PanSim.Create()); h.SetCameraScanParams(new CameraParams());",
-            "h.SetCallBack(a => Console.Write(a)); List<string> files; var areas = new[] { new double[] { 10, 110, 10, 110 } };",
+            "var set = new FBDMMCameraSet(new[] { new USBCameraData { Type = \"DMM 133\", HAngle = 50 } });",
+            "var h = new FBCameraHelper(set, PanSim.Create()); Console.WriteLine(h.CheckHardwarePresence()); h.InitializeHardware(); h.SetCameraScanParams(new CameraParams());",
+            "h.SetCallBack(a => Console.Write(a)); List<string> files; var areas = new[] { new double[] { 10, 60, 10, 110 }, new double[] { 200, 250, 10, 110 } };",
             "h.NewScan(\"" + dir + "\"); Console.WriteLine(\"|\" + string.Join(\"|\", h.MakeSeries(0, 0, areas, out files)));",
             "h.NewScan(\"" + dir + "/none\"); Console.WriteLine(\"|\" + (h.MakeSeries(0, 0, areas, out files) == null) + files.Count);");
-        Assert.Matches(@"0232331\|\d+:35\.000:imgCamDMM-1313\{0\}_001\.jpg:DMM-1313\{0\}:\|\d+:85\.000:imgCamDMM-1313\{0\}_002\.jpg:DMM-1313\{0\}:\n", o);
+        Assert.Matches(@"Found 1 cameras\nTrue\n0232331\|\d+:-135\.000:imgCamDMM-1313\{0\}_001\.jpg:DMM-1313\{0\}:\|\d+:35\.000:imgCamDMM-1313\{0\}_002\.jpg:DMM-1313\{0\}:\n", o);
         Assert.Matches(@"(?s)\n02.*41\|True0", o);
         Assert.Equal(2, System.IO.Directory.GetFiles(dir, "*.jpg").Length);
         System.IO.Directory.Delete(dir, true);

@@ -2,28 +2,31 @@ using System;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.Runtime.CompilerServices;
 using melvania.sc.video;
 using Xunit;
 
 public class VideoTests
 {
-    // One camera in a private /sys: video0 under a USB port, with its input id (product, vendor).
+    // One camera in a private /sys: video0 under a USB port, with its input id (product, vendor); its class entry comes
+    // with the power of BG10 port 40.
     const string CameraTree = "d=/sys/devices/usb1/1-1/1-1:1.0/video4linux/video0"
         + " && mkdir -p $d/device/input/input0/id /sys/class/video4linux && echo 1313 > $d/device/input/input0/id/product"
-        + " && echo 1bcf > $d/device/input/input0/id/vendor && ln -s ../../devices/usb1/1-1/1-1:1.0/video4linux/video0 /sys/class/video4linux && ";
+        + " && echo 1bcf > $d/device/input/input0/id/vendor && ";
 
     // The job runs in a process of its own under Mono's csharp shell, since the code reads its entry assembly, with an
-    // empty /sys (or the camera's) in a private mount namespace (needs root, as CI has).
+    // empty /sys (or the camera's) in a private mount namespace (needs root, as CI has), and stubs/v4l2-ctl on PATH.
     internal static string Run(bool camera, params string[] code)
     {
         var psi = new ProcessStartInfo("unshare", "-m sh -c \"mount --make-rprivate / && mount -t tmpfs none /sys && " + (camera ? CameraTree : "")
-            + "exec csharp -r:SurphSLAMService.exe -r:SurphSLAMService.Tests.dll -r:System.Drawing\"")
+            + "exec csharp -r:SurphSLAMService.exe -r:SurphSLAMService.Tests.dll -r:System.Drawing -r:System.Xml.Linq\"")
         {
             WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
             UseShellExecute = false,
             RedirectStandardInput = true,
             RedirectStandardOutput = true
         };
+        psi.EnvironmentVariables["PATH"] = StubDir() + ":" + psi.EnvironmentVariables["PATH"];
         using (var p = Process.Start(psi))
         {
             p.StandardInput.WriteLine("using melvania.sc.video;\n" + string.Join("\n", code));
@@ -47,18 +50,22 @@ public class VideoTests
     [Fact]
     public void WithoutCameraListIsEmptyAndOpenFails()
     {
-        string o = Run(false, "Console.WriteLine(UsbCamera.Monikers(\"\").Count + \" \" + new LinuxVideoDevice().Initialize(\"usb1/1-1/1-1:1.0/video4linux\", 0));");
-        Assert.Contains("0 False", o);
+        string o = Run(false, "var d = new LinuxVideoDevice(); int a, b, v;",
+            "Console.WriteLine(UsbCamera.Monikers(\"\").Count + \" \" + d.Initialize(\"usb1/1-1/1-1:1.0/video4linux\", 0) + \" \" + d.GetExposure(out a, out b, out v) + v);");
+        Assert.Contains("0 False FixedExposure512", o);
     }
 
     [Fact]
-    public void CameraShotSavesStandInFrame()
+    public void CameraShotSavesStandInFrameAndExposureIsSet()
     {
         string file = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".jpg");
-        string o = Run(true, "UsbCamera.InitSwitch(); var cam = new LinuxVideoDevice();",
+        string o = Run(true, "UsbCamera.InitSwitch(); UsbCamera.CameraOn(0); var cam = new LinuxVideoDevice(); int a, b, v;",
             "Console.WriteLine(string.Join(\",\", UsbCamera.Monikers(\"\")) + cam.Initialize(\"usb1/1-1/1-1:1.0/video4linux\", 0));",
-            "Console.WriteLine(cam.PID + \" \" + cam.MakeShot(\"" + file + "\", System.Drawing.Imaging.ImageFormat.Jpeg, DateTime.Now.AddMinutes(1)));");
+            "Console.WriteLine(cam.PID + \" \" + cam.MakeShot(\"" + file + "\", System.Drawing.Imaging.ImageFormat.Jpeg, DateTime.Now.AddMinutes(1)));",
+            "cam.SetExposure(300, melvania.lib.Interfaces.CameraMode.Manual); Console.WriteLine(cam.GetExposure(out a, out b, out v) + \" \" + v);",
+            "cam.SetExposure(300, melvania.lib.Interfaces.CameraMode.Auto); Console.WriteLine(cam.GetExposure(out a, out b, out v));");
         Assert.Contains("usb1/1-1/1-1:1.0/video4linuxTrue\n1313 True", o);
+        Assert.Matches(@"\nManual 300\n(?s).*\nAuto\n", o);
         using (var bmp = new Bitmap(file))
         {
             Assert.Equal(new Size(2592, 1944), bmp.Size);
@@ -68,6 +75,11 @@ public class VideoTests
             AssertNear(Color.White, bmp.GetPixel(2000, 1500));
         }
         File.Delete(file);
+    }
+
+    static string StubDir([CallerFilePath] string src = "")
+    {
+        return Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(src)), "stubs", "v4l2-ctl");
     }
 
     static void AssertNear(Color want, Color got)
