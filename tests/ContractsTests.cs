@@ -107,5 +107,6 @@ public class ContractsTests
         }
         int gx = 0, gy = 0;
         Assert.False(ScanRect.GetXYDeg(r.ScanRectData, 90, 10, ref gx, ref gy));
+        Assert.False(ScanRect.GetXYDeg(r.ScanRectData, 310.125, 10, ref gx, ref gy));
     }
 }

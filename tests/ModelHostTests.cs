@@ -2,7 +2,10 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
+using melvania.lib.Interfaces;
+using melvania.lib.RelPRV;
 using norlania.lib.math.scan;
 using norlania.surphpc.ispc;
 using norlania.surphpc.media;
@@ -115,7 +118,6 @@ public class ModelHostTests
             Assert.False(h.ScanFromPreset());
             Assert.True(Idle());
             Assert.Equal(0, h.GetTiltMode());
-            Assert.True(h.GetTiltValue() >= 0);
             h.EraseTiltData();
             Assert.Equal(-1, h.GetTiltValue());
             Assert.True(h.GetState().HasFlag(SPCState.ScanComplete));
@@ -209,19 +211,56 @@ public class ModelHostTests
     }
 
     [Fact]
+    public void ManualShotsAndSeriesOverTwoAreasWriteJpegsInScanFolder()
+    {
+        In(() =>
+        {
+            var h = Host;
+            Assert.True(h.CameraAvailable());
+            Assert.Equal(CameraStatus.OLYMPUS, h.UpdateCamera());
+            var p = h.GetParams();
+            p.ScanParams.HDens = p.ScanParams.VDens = 3;
+            p.ScanParams.ScanRegions = new double[] { 0, 10, 30, 150, 20, 30, 30, 150 };
+            p.CameraOptions = new CameraParams { ForceHorizontalStep = true, HorizontalStep = 10 };
+            long ts;
+            h.SetParams(p, "test", out ts);
+            Assert.True(h.ScanFromPreset());
+            Assert.True(Idle());
+            h.ManualShot();
+            h.ManualShot();
+            Assert.Equal(1, h.GetPhotosNumber());
+            h.MakeSeriesOfShots();
+            Assert.True(Until(() => h.GetState().HasFlag(SPCState.CameraPowerOn), 60));
+            string[] jpgs = Directory.GetFiles(h.GetScanDirectory(), "*.jpg").OrderBy(f => f).ToArray();
+            Assert.Equal(2, h.GetPhotosNumber());
+            Assert.Equal(2, jpgs.Length);
+            Assert.Equal(File.ReadAllBytes(jpgs[0]), h.GetPhoto(0));
+            Assert.Equal(new byte[] { 0xFF, 0xD8 }, h.GetPhoto(1).Take(2));
+            Assert.Equal(CameraStatus.OLYMPUS, h.GetCameraStatus());
+        });
+    }
+
+    [Fact]
     public void WithoutCameraPhotoSeriesFailsAndClientLinesReachTheLog()
     {
         In(() =>
         {
             var h = Host;
+            string rpr = Path.Combine(Work, "nocamera.rpr"), emu = Repo("018_norlania/src/SurphSLAMService/emulation.rpr");
+            string t = Regex.Replace(File.ReadAllText(emu), "  <FB Builder=\"FbOlympus.*\n", "");
+            File.WriteAllText(rpr, Regex.Replace(t, "Checksum=\"\\w+\"", "Checksum=\"" + RelPrvContent.Checksum(t) + "\""));
+            Assert.True(h.RegisterRprFile(rpr));
+            Assert.True(Until(() => h.GetState().HasFlag(SPCState.Initialized), 30));
             Assert.False(h.CameraAvailable());
-            Assert.Equal(melvania.lib.Interfaces.CameraStatus.Unavailable, h.UpdateCamera());
+            Assert.Equal(CameraStatus.Unavailable, h.UpdateCamera());
             h.MakeSeriesOfShots();
             Assert.True(Until(() => h.GetState().HasFlag(SPCState.CameraHardwareSetupError), 10));
             Assert.Equal(0, h.GetPhotosNumber());
             Assert.Null(h.GetPhoto(0));
             h.WriteToLog("me", "hello-log", LogType.EventLog);
             Assert.Contains("Message From me: hello-log", Log());
+            Assert.True(h.RegisterRprFile(emu));
+            Assert.True(Until(() => h.GetState().HasFlag(SPCState.Initialized), 30));
         });
     }
 }

@@ -1846,7 +1846,7 @@ namespace norlania.surphpc.model
             SPHScanner scn = scanner as SPHScanner;
             if (scn == null)
                 return;
-            scn.ManualShot();
+            scn.ManualShot(GetScanDirectory(), MSurphaserParams.CameraOptions);
         }
 
         public void MakeSeriesOfShots()
@@ -1854,7 +1854,7 @@ namespace norlania.surphpc.model
             SPHScanner scn = scanner as SPHScanner;
             if (scn == null)
                 return;
-            scn.MakeSeriesOfShots();
+            scn.MakeSeriesOfShots(GetScanDirectory(), MSurphaserParams.CameraOptions);
         }
 
         public int GetPhotosNumber()

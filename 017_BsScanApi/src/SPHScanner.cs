@@ -365,9 +365,20 @@ namespace BsScanApi
 
         #region Camera
 
-        public void ManualShot()
+        private static FBCameraHelper PrepareCamera(string _folder, CameraParams _params)
         {
             var cam = Camera();
+            if (cam != null)
+            {
+                cam.SetCameraScanParams(_params ?? new CameraParams());
+                cam.NewScan(_folder);
+            }
+            return cam;
+        }
+
+        public void ManualShot(string _folder, CameraParams _params)
+        {
+            var cam = PrepareCamera(_folder, _params);
             if (cam == null)
                 return;
             List<string> files;
@@ -375,14 +386,14 @@ namespace BsScanApi
             m_Photos = files ?? new List<string>();
         }
 
-        public void MakeSeriesOfShots()
+        public void MakeSeriesOfShots(string _folder, CameraParams _params)
         {
             m_thread = new Thread(() =>
             {
                 List<string> files = null;
-                var cam = Camera();
                 try
                 {
+                    var cam = PrepareCamera(_folder, _params);
                     if (cam != null)
                     {
                         double[][] areas = m_LastScan != null ? m_LastScan.Areas.GetRectangles() : new double[0][];

@@ -57,10 +57,15 @@ namespace norlania.lib.math.geom
         /// <summary>
         /// Pixel of the given half for the angles in units; false when it lies outside that half.
         /// </summary>
-        private static bool ToPixel(ScanRectData _d, double _u, double _v, bool _back, out double _x, out double _y)
+        private static bool ToPixel(ScanRectData _d, double _u, double _v, bool _back, out double _x, out double _y, bool _round = false)
         {
             double cx = Wrap(_d.sign * (_u - (_back ? _d.xq0 : _d.x0))) * _d.NKX / Turn;
             _y = Wrap((_back ? -_v : _v) - _d.y0) * _d.NKY / Turn;
+            if (_round)
+            {
+                cx = Math.Round(cx);
+                _y = Math.Round(_y);
+            }
             _x = _back ? _d.NKXC + cx : cx;
             return _y < _d.NKYQ && cx < (_back ? _d.NKXB : _d.NKXA);
         }
@@ -68,12 +73,12 @@ namespace norlania.lib.math.geom
         /// <summary>
         /// Pixel for angles in units, front half first; false when outside both halves.
         /// </summary>
-        private static bool ToPixel(ScanRectData _d, double _u, double _v, out double _x, out double _y)
+        private static bool ToPixel(ScanRectData _d, double _u, double _v, out double _x, out double _y, bool _round = false)
         {
-            if (ToPixel(_d, _u, _v, false, out _x, out _y))
+            if (ToPixel(_d, _u, _v, false, out _x, out _y, _round))
                 return true;
             double bx, by;
-            if (!ToPixel(_d, _u, _v, true, out bx, out by))
+            if (!ToPixel(_d, _u, _v, true, out bx, out by, _round))
                 return false;
             _x = bx;
             _y = by;
@@ -104,7 +109,7 @@ namespace norlania.lib.math.geom
         public static bool GetXYDeg(ScanRectData _d, double _u, double _v, ref int _x, ref int _y)
         {
             double x, y;
-            bool inside = ToPixel(_d, _u * Turn / 360, _v * Turn / 360, out x, out y);
+            bool inside = ToPixel(_d, _u * Turn / 360, _v * Turn / 360, out x, out y, true);
             _x = (int)Math.Round(x);
             _y = (int)Math.Round(y);
             return inside;
