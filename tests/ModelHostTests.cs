@@ -232,7 +232,7 @@ public class ModelHostTests
         In(() =>
         {
             var h = Host;
-            string rpr = Path.Combine(Work, "nocamera.rpr"), emu = Repo("018_norlania/src/SurphSLAMService/emulation.rpr");
+            string rpr = Path.Combine(Work, "nocamera.rpr"), emu = RprTests.Repo("018_norlania/src/SurphSLAMService/emulation.rpr");
             string t = Regex.Replace(File.ReadAllText(emu), "  <FB Builder=\"FbOlympus.*\n", "");
             File.WriteAllText(rpr, Regex.Replace(t, "Checksum=\"\\w+\"", "Checksum=\"" + RelPrvContent.Checksum(t) + "\""));
             Assert.True(h.RegisterRprFile(rpr));
