@@ -62,15 +62,54 @@ namespace SurphSLAMService.Tests
             {
                 m.Stop();
             }
-            Environment.SetEnvironmentVariable("PATH", NetshDir() + ":" + Environment.GetEnvironmentVariable("PATH"));
+            OnPath("netsh");
             Assert.True(m.Disconnect());
             Assert.Equal(WIFI_STATE.UNDEFINED, WiFiManager.State);
             Assert.Equal("wlan0: Status= Disconnected", m.ConnectionInfo());
         }
 
-        private static string NetshDir([CallerFilePath] string src = "")
+        [Fact]
+        public void GatewayCheckGivesConnectedOnlyWhenGatewayAnswers()
         {
-            return Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(src)), "stubs", "netsh");
+            OnPath("ping");
+            GatewayCheck();
+            Assert.Equal(WIFI_STATE.CONNECTED, WiFiManager.State);
+            AppDomainSetup setup = AppDomain.CurrentDomain.SetupInformation;
+            string cfg = setup.ConfigurationFile;
+            setup.ConfigurationFile = Path.GetTempFileName();
+            AppDomain d = null;
+            try
+            {
+                // Limited broadcast: ping refuses it at once and sends nothing.
+                File.WriteAllText(setup.ConfigurationFile, File.ReadAllText(cfg).Replace("\"127.0.0.1\"", "\"255.255.255.255\""));
+                d = AppDomain.CreateDomain("gateway", null, setup);
+                d.DoCallBack(GatewayCheck);
+                Assert.Equal(WIFI_STATE.VISIBLE, d.GetData("state"));
+            }
+            finally
+            {
+                File.Delete(setup.ConfigurationFile);
+                if (d != null)
+                    AppDomain.Unload(d);
+            }
+        }
+
+        private static void GatewayCheck()
+        {
+            WiFiManager m = Manager();
+            m.Writer = s => { };
+            m.GetPass = s => "pass";
+            m.Init(Masks("Scan-", false), true, false);
+            for (int i = 0; i < 50 && WiFiManager.State == WIFI_STATE.UNDEFINED; i++)
+                Thread.Sleep(200);
+            m.Stop();
+            AppDomain.CurrentDomain.SetData("state", WiFiManager.State);
+        }
+
+        private static void OnPath(string stub, [CallerFilePath] string src = "")
+        {
+            string dir = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(src)), "stubs", stub);
+            Environment.SetEnvironmentVariable("PATH", dir + ":" + Environment.GetEnvironmentVariable("PATH"));
         }
     }
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
+using norlania.lib.system;
 
 namespace norlania.lib.wifi
 {
@@ -797,14 +798,14 @@ namespace norlania.lib.wifi
         }
 
         /// <summary>
-        /// Sends one ping to a fixed gateway address; "= 0 (" matches the "Lost = 0 (0% loss)"
-        /// summary. The output is logged only when the result changes.
+        /// Sends one ping to the gateway address of setting WiFiManager.Gateway; "= 0 (" matches the
+        /// "Lost = 0 (0% loss)" summary. The output is logged only when the result changes.
         /// </summary>
         private bool DhcpReady()
         {
             Process p = new Process();
             p.StartInfo.FileName = "ping.exe";
-            p.StartInfo.Arguments = "192.168.123.1 -n 1";
+            p.StartInfo.Arguments = AppConfig.GetString("WiFiManager.Gateway", "192.168.123.1") + " -n 1";
             p.StartInfo.UseShellExecute = false;
             p.StartInfo.RedirectStandardOutput = true;
             p.StartInfo.CreateNoWindow = true;
