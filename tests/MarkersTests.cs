@@ -75,6 +75,10 @@ public class MarkersTests
         new MarkerFilesAlign(new List<string> { a, c }, new List<string> { "-base", "-outcsv:" + csv }).Process(out err);
         Assert.Equal("c\t0\t-1", File.ReadAllLines(Path.ChangeExtension(csv, "txt"))[0]);
         Assert.Equal(50000, err[3], 3);
+
+        // a run without -base after those with it keeps its first file in place
+        new MarkerFilesAlign(new List<string> { b, a }, new List<string> { "-outtrans" }).Process(out err);
+        Assert.True(Matr.LoadMatr(Path.ChangeExtension(b, "tra")).Apply(new VD3(1, 2, 3)).Dist(new VD3(1, 2, 3)) < 1e-6);
         Directory.Delete(dir, true);
     }
 }

@@ -135,6 +135,43 @@ public class PointCloudTests
     }
 
     [Fact]
+    public void TwoMeshesInARowOnOneScene()
+    {
+        string fn = WallScan(-2, 2, 88, 92, 0.5);
+        MFSubscene sub = Subscene(fn);
+        sub.CreateMesh(fn + "1.obj", Deg, 1000000);
+        sub.CreateMesh(fn + "2.obj", Deg, 1000000);
+        Assert.Contains(File.ReadAllLines(fn + "1.obj"), l => l.StartsWith("f "));
+        Assert.Equal(File.ReadAllLines(fn + "1.obj"), File.ReadAllLines(fn + "2.obj"));
+    }
+
+    static int SavedPoints(MFSubscene sub)
+    {
+        var pack = new MFSavePointCloudPack { Name = Path.GetTempFileName(), PTBRes = 10 };
+        BuildPack(sub, pack);
+        using (var r = new BinaryReader(File.OpenRead(pack.Name)))
+            return BitConverter.ToInt32(r.ReadBytes(16), 12);
+    }
+
+    [Fact]
+    public void FiltersDropGrazingPointsAndSmallPatches()
+    {
+        // a wall at 5 m meets the beam at less than 30.25 degrees beyond 59.75 degrees of elevation:
+        // of mirror 20..160 only 30.5..149.5 stay
+        MFSubscene sub = Subscene(WallScan(-2, 2, 20, 160, 0.5));
+        sub.Parm.Filters.UseIncAngle = true;
+        sub.Parm.Filters.IncidenceAngle = 30.25;
+        Assert.Equal(9 * 239, SavedPoints(sub));
+        // 5 m all round on mirror 90..100 and a patch of 3 x 3 points on mirror 80..81
+        sub = Subscene(ScanFile(Steps(0, 4, 0.5), 80, 100, 0.5, (p, m) => new[] { 1000, m >= 90 || (m <= 81 && p <= 1) ? 5000000 : 0 }));
+        sub.Parm.Filters.UseMinAreaSize = true;
+        sub.Parm.Filters.MinAreaSize = 10;
+        Assert.Equal(9 * 21, SavedPoints(sub));
+        sub.Parm.Filters.MinAreaSize = 9;
+        Assert.Equal(9 * 21 + 9, SavedPoints(sub));
+    }
+
+    [Fact]
     public void NormalsOfTheWallGiveItsPlane()
     {
         string fn = WallScan(-10, 10, 80, 100, 0.1);

@@ -16,7 +16,6 @@ namespace melvania.processing.markers.align
     internal class FileInfo
     {
         const double HALFTURN = 134217728.0;
-        static List<MarkerAA> s_cbase;
         public string Name;
         public List<MarkerAA> Markers = new List<MarkerAA>();
         public Dictionary<string, string> CorrNames = new Dictionary<string, string>();
@@ -49,11 +48,11 @@ namespace melvania.processing.markers.align
         }
 
         /// <summary>
-        /// The reference markers of the run (the base file), if any.
+        /// The reference markers of the run (the base file). AlignToBase takes them as its
+        /// argument, so nothing is kept for a later run.
         /// </summary>
         public static void SetCBase(List<MarkerAA> cbase)
         {
-            s_cbase = cbase;
         }
 
         /// <summary>
@@ -80,7 +79,6 @@ namespace melvania.processing.markers.align
         public double AlignToBase(List<MarkerInfo> bs, List<MarkerAA> refm, bool first)
         {
             List<VD3> dst = new List<VD3>(), src = new List<VD3>();
-            if (refm == null) refm = s_cbase;
             for (int i = 0; i < Markers.Count; i++)
             {
                 string nm = Markers[i].Name;

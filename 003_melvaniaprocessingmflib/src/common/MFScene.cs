@@ -7,7 +7,7 @@ namespace melvania.processing.mflib.common
 {
     /// <summary>
     /// A scan cut into areas. Each area gets one MFFiltering on the scan's resolver chain, which
-    /// hands on the points of that area only.
+    /// hands on the points of that area only; a new chain (after MFScan.ClearChain) gets new ones.
     /// </summary>
     public class MFScene
     {
@@ -15,6 +15,7 @@ namespace melvania.processing.mflib.common
         public MFFiltersExt Parm;
         public SphericalArea[] Angles;
         MFFiltering[] m_parts;
+        MFResolve m_chain;
 
         public MFScene(MFScan scan, MFFiltersExt parm, SphericalArea[] areas)
         {
@@ -41,8 +42,11 @@ namespace melvania.processing.mflib.common
                 Scan.Chain = new MFResolve(Scan.Conf);
             if (!heads.Contains(Scan))
                 heads.Add(Scan);
-            if (m_parts == null)
+            if (m_parts == null || m_chain != Scan.Chain)
+            {
                 m_parts = new MFFiltering[Angles.Length];
+                m_chain = Scan.Chain;
+            }
             if (m_parts[area] == null)
             {
                 m_parts[area] = new MFFiltering();

@@ -248,6 +248,8 @@ namespace melvania.processing.mflib.project
         /// </summary>
         public void AddChain(int npart, MFProcessResolvedPoints proc, ArrayList heads)
         {
+            if (Scan.Chain == null)
+                ClearChain();
             if (m_Chains == null)
             {
                 m_Chains = new MFFiltering[NAreas];
