@@ -96,7 +96,7 @@ public class ContractsTests
         {
             int u, v;
             double x, y;
-            ScanRect.GetUVUnit(r.ScanRectData, px, 20, out u, out v);
+            ScanRect.GetUVUnit(r.ScanRectData, px, 20, out v, out u);
             Assert.True(ScanRect.GetXYFUnit(r.ScanRectData, u, v, out x, out y));
             Assert.Equal(px, x, 3);
             double du = 0, dv = 0;

@@ -13,11 +13,14 @@ using melvania.processing.mflib.project;
 using melvania.processing.mflib.readc3d;
 using melvania.processing.mflib.resolve;
 using melvania.processing.mflib.work;
+using melvania.sc.SurphBridge;
 using norlania.lib.math;
 using norlania.lib.math.geom;
 using norlania.lib.math.io;
+using norlania.lib.math.scan;
 using Xunit;
 
+[Collection("ModuleManager.Instance")]
 public class PointCloudTests
 {
     const double Deg = 268435456.0 / 360;
@@ -56,7 +59,7 @@ public class PointCloudTests
         return l.ToArray();
     }
 
-    // A wall at x = 5 m with a bright disc of 50 mm radius around (5 m, 0, 0).
+    // A wall at x = 5 m with a bright disc of 50 mm radius around (5 m, -87.3 mm, 0), at pan 1 degree.
     static string WallScan(double p0, double p1, double m0, double m1, double step)
     {
         var d = new SphericalRayDeflector();
@@ -64,7 +67,7 @@ public class PointCloudTests
         {
             VD3 u = d.GetPointByFS((int)Math.Round(m * Deg), (int)Math.Round(p * Deg), 1);
             VD3 q = u * (5e6 / u.X);
-            return new[] { q.Y * q.Y + q.Z * q.Z < 50000.0 * 50000.0 ? 9000 : 1000, (int)Math.Round(5e6 / u.X) };
+            return new[] { (q.Y + 87275) * (q.Y + 87275) + q.Z * q.Z < 50000.0 * 50000.0 ? 9000 : 1000, (int)Math.Round(5e6 / u.X) };
         });
     }
 
@@ -128,22 +131,72 @@ public class PointCloudTests
         Hashtable ht;
         sub.FindMarkersVV(mrk, true, out ht, new MFMarkersOptions(), false);
         Assert.Equal(MarkerType.Circular, mrk[0].Type);
-        Assert.True(mrk[0].Point3D.Dist(new VD3(5e6, 0, 0)) < 5000, mrk[0].Point3D.ToString());
+        Assert.True(mrk[0].Point3D.Dist(new VD3(5e6, -87275, 0)) < 5000, mrk[0].Point3D.ToString());
+        Assert.Equal(1, mrk[0].PointSph.X / Deg, 1);
         Assert.InRange(mrk[0].p1, 45000, 55000);
         Assert.Equal(MarkerType.Empty, mrk[1].Type);
         Assert.True(ht.ContainsKey("M1"));
     }
 
     [Fact]
-    public void NormalsOfTheWallGiveItsPlane()
+    public void NormalsGiveOnePlanePerWallOfARoom()
     {
-        string fn = WallScan(-10, 10, 80, 100, 0.1);
-        RSPadM rsp = Subscene(fn).GetSphericalImage(0.1 * Math.PI / 180);
-        MFNormalCloud.MakeCloud(rsp, new SphericalRayDeflector(), fn + "n");
-        string[] pl = File.ReadAllLines(fn + "n_pln.txt")[0].Split(' ');
-        Assert.Equal(1, Math.Abs(double.Parse(pl[1], System.Globalization.CultureInfo.InvariantCulture)), 2);
-        Assert.InRange(double.Parse(pl[4]), 4.99e6, 5.01e6);
-        Assert.True(File.Exists(fn + "n.ptb") || File.Exists(fn + "n"));
+        // the replay's room: walls at x = 3 and -5 m and y = +-3 m, floor and ceiling 1.5 m below and above
+        var d = new SphericalRayDeflector();
+        string fn = ScanFile(Steps(0, 185, 0.5), 45, 315, 0.5, (p, m) =>
+        {
+            VD3 u = d.GetPointByFS((int)Math.Round(m * Deg), (int)Math.Round(p * Deg), 1);
+            double r = Math.Min(Math.Min(u.X > 0 ? 3 / u.X : 9, u.X < 0 ? -5 / u.X : 9), Math.Min(3 / Math.Abs(u.Y), 1.5 / Math.Abs(u.Z)));
+            return new[] { 1000, (int)Math.Round(r * 1e6) };
+        });
+        MFNormalCloud.MakeCloud(Subscene(fn).GetSphericalImage(0.5 * Math.PI / 180), d, fn + "n");
+        // a plane line: index, normal (from the scanner towards the face), distance (um), points
+        var faces = new[] { new VD3(1, 0, 0), new VD3(-1, 0, 0), new VD3(0, 1, 0), new VD3(0, -1, 0), new VD3(0, 0, -1), new VD3(0, 0, 1) };
+        double[] dist = { 3e6, 5e6, 3e6, 3e6, 1.5e6, 1.5e6 };
+        var count = new int[6];
+        foreach (string s in File.ReadAllLines(fn + "n_pln.txt"))
+        {
+            double[] v = Array.ConvertAll(s.Split(' '), x => double.Parse(x, System.Globalization.CultureInfo.InvariantCulture));
+            int f = Array.FindIndex(faces, n => n.Dist(new VD3(v[1], v[2], v[3])) < 0.02);
+            Assert.True(f >= 0 && Math.Abs(v[4] - dist[f]) < 2000, s);
+            count[f]++;
+        }
+        // the normals of floor and ceiling have no azimuth, so their points fall into many runs
+        Assert.Equal(new[] { 1, 1, 1, 1 }, new[] { count[0], count[1], count[2], count[3] });
+        Assert.True(count[4] > 0 && count[5] > 0);
+    }
+
+    [Fact]
+    public void StaticScanHoldsTheRoomOnceAndItsPictureEveryPoint()
+    {
+        string fn = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".c3d");
+        var events = new List<ScanPhaseEvent>();
+        var ss = ScanTests.StaticStarter(fn, events, ZPolygon.FromFullVolume().ToDoubleArray());
+        Assert.True(ss.Run(null));
+        ss.ScanWriter.Close();
+        Assert.Equal(ScanPhaseEvent.EndScan, events[events.Count - 1]);
+        MFScan scan = C3DScanReader.Read(fn);
+        // every point lies on a face of the replay's room (x = 3 or -5 m, |y| = 3 m, |z| = 1.5 m), pan 0..185
+        int n = 0, p0 = int.MaxValue, p1 = int.MinValue;
+        foreach (MFPtsLine l in scan.Lines)
+            for (int k = 0; k < 5 * l.NPts; k += 5, n++)
+            {
+                VD3 p = scan.Conf.Deflector.GetPointByFS(l.Points[k + 1], l.Points[k + 2], l.Points[k + 4]) * 1e-6;
+                Assert.InRange(Math.Min(Math.Min(Math.Abs(p.X - 3), Math.Abs(p.X + 5)), Math.Min(Math.Abs(Math.Abs(p.Y) - 3), Math.Abs(Math.Abs(p.Z) - 1.5))), 0, 0.001);
+                p0 = Math.Min(p0, l.Points[k + 2]);
+                p1 = Math.Max(p1, l.Points[k + 2]);
+            }
+        Assert.InRange(p0 / Deg, 0, 0.5);
+        Assert.InRange(p1 / Deg, 184, 185);
+        // the scan-layout picture at 0.1 degree: two halves of 185 / 0.1 columns, every point in a pixel of its own
+        RSPadCS pic = Subscene(fn).ComputeAmpPicture(10, int.MaxValue, true, false);
+        MemS a = (MemS)pic.RSP.GetBedArray("A");
+        Assert.InRange(a.NX, 2 * 1840 + 16, 2 * 1852 + 16);
+        int m = 0;
+        for (int x = 0; x < a.NX; x++)
+            for (int y = 0; y < a.NY; y++)
+                m += a[x, y] != 0 ? 1 : 0;
+        Assert.Equal(n, m);
     }
 
     class Keep : MFProcessResolvedPoints

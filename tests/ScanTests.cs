@@ -28,14 +28,22 @@ public class ScanTests
     [Fact]
     public void ReplaySourceDeliversFileRecordsIntoChainUntilStop()
     {
-        var src = new FileReplayStreamHelper(ReplayFile());
+        // the first 2 s (40 turns) of the replay file, which the replay then starts again
+        string fn = Path.GetTempFileName();
+        int type;
+        byte[] payload;
+        using (var rd = new C3DRecordReader(ReplayFile()))
+        using (var w = new BinaryWriter(File.Create(fn)))
+            for (int i = 0; i < 41 && rd.Next(out type, out payload); i++)
+                C3DReaderTests.Rec(w, type, payload);
+        var src = new FileReplayStreamHelper(fn);
         var rf = new StreamingTests.ListRecFile();
         var seg = StreamingTests.Chain(src, rf, new[] { new double[] { -2520, 2520, 45, 315 } });
         int starts = 0, stops = 0;
         CommunicationModuleHelper.OnIsoStartCall = () => starts++;
         CommunicationModuleHelper.OnIsoStopCall = () => stops++;
         src.Start();
-        // 2.2 s: the 2 s file (40 turns) is replayed once and then continues from its start.
+        // 2.2 s: the 2 s file is replayed once and then continues from its start.
         Assert.False(seg.WaitForEndOfStream(2200));
         src.Stop();
         Assert.True(seg.WaitForEndOfStream(3000));
@@ -68,8 +76,8 @@ public class ScanTests
         Assert.NotNull(om.GetEncoderData());
     }
 
-    // A static scan of pan 0..panEnd through the emulated modules, written to a .c3d file.
-    static ScanSphericalStarter StaticStarter(string fn, double panEnd, List<ScanPhaseEvent> events)
+    // A static scan of the areas (left, right, bottom, top) through the emulated modules, written to a .c3d file.
+    internal static ScanSphericalStarter StaticStarter(string fn, List<ScanPhaseEvent> events, params double[][] areas)
     {
         Assert.True(ScannerEnv.SetPrvContent(File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(ReplayFile()), "emulation.rpr"))));
         var mb = new DeflectionModuleManagerBuilder();
@@ -77,7 +85,7 @@ public class ScanTests
         ScannerEnv.OpModes = new OperationModeManager(ModuleManager.Instance);
         ScannerEnv.OpModes.Initialize();
         var spd = new SphericalScanData { HDens = 1, VDens = 30, ScanFileName = fn };
-        spd.Areas.Init(new[] { new double[] { 0, panEnd, 45, 180 } });
+        spd.Areas.Init(areas);
         var ss = ScanSphericalStarter.GetScanStarter(spd, ScanWriterN.OpenDiskC3DFile(fn), null);
         ss.ScanSectionCompleted += e => events.Add(e.phaseEvt);
         return ss;
@@ -89,7 +97,7 @@ public class ScanTests
         Assert.True(HWDebugging.UseFileForStreaming());
         string fn = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".c3d");
         var events = new List<ScanPhaseEvent>();
-        var ss = StaticStarter(fn, 10, events);
+        var ss = StaticStarter(fn, events, new double[] { 0, 10, 45, 180 });
         Assert.True(ss.Run(null));
         ss.ScanWriter.Close();
         Assert.Equal(ScanPhaseEvent.EndScan, events[events.Count - 1]);
@@ -103,7 +111,7 @@ public class ScanTests
     {
         string fn = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".c3d");
         var events = new List<ScanPhaseEvent>();
-        var ss = StaticStarter(fn, 185, events);
+        var ss = StaticStarter(fn, events, new double[] { 0, 185, 45, 180 });
         bool done = true;
         var t = new Thread(() => done = ss.Run(null));
         t.Start();

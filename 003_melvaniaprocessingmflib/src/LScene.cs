@@ -36,7 +36,7 @@ namespace melvania.processing.mflib
 			int fy;
 			ScanRect.GetUVUnit(this.m_cs.ScanRectData, (double)_x, (double)_y, out fx, out fy);
 			int dist = ((MemX<int>)this.m_rsp.RSP.GetBedArray("D"))[_x, _y];
-			return this.m_defl.GetPointByFS(fy, fx, (double)dist);
+			return this.m_defl.GetPointByFS(fx, fy, (double)dist);
 		}
 
 		public bool FindPoint(ref VD3 _pt, out double _x, out double _y)

@@ -74,10 +74,11 @@ namespace melvania.processing.mflib.work
             double x0 = 0, y0 = 0, x1 = 0, y1 = 0;
             if (n > 0)
             {
-                // Azimuths are taken around the first one, so an area across +-180 stays whole.
-                double per = m_pack.SphericalCS ? 2 * Math.PI : T;
-                for (int i = 0; i < n; i++)
-                    m_x[i] = MyMath.RFraction(m_x[i], m_x[0], per);
+                // Azimuths are taken around the first one, so an area across +-180 stays whole;
+                // the pans of the scan layout run on without a wrap.
+                if (m_pack.SphericalCS)
+                    for (int i = 0; i < n; i++)
+                        m_x[i] = MyMath.RFraction(m_x[i], m_x[0], 2 * Math.PI);
                 x0 = x1 = m_x[0];
                 y0 = y1 = m_y[0];
                 for (int i = 0; i < n; i++)
@@ -91,7 +92,7 @@ namespace melvania.processing.mflib.work
             double cells = halves * ((x1 - x0) / step + 1) * ((y1 - y0) / step + 1);
             if (cells > m_pack.MaxNPoints)
                 step *= Math.Sqrt(cells / m_pack.MaxNPoints);
-            int nx = (int)((x1 - x0) / step) + 1, ny = (int)((y1 - y0) / step) + 1;
+            int nx = MyMath.IRound((x1 - x0) / step) + 1, ny = MyMath.IRound((y1 - y0) / step) + 1;
             int nxi = m_pack.SphericalCS ? nx : 2 * nx + GAP;
             RSPadM rsp = new RSPadM(new GridRect(x0, step, nxi, y0, step, ny));
             MemS A = rsp.AddBedS("A");
@@ -99,8 +100,6 @@ namespace melvania.processing.mflib.work
             for (int i = 0; i < n; i++)
             {
                 int x = MyMath.IRound((m_x[i] - x0) / step), y = MyMath.IRound((m_y[i] - y0) / step);
-                if (x >= nx || y >= ny)
-                    continue;
                 if (!m_pack.SphericalCS && m_back[i])
                     x += nx + GAP;
                 A[x, y] = (short)m_a[i];

@@ -7,7 +7,8 @@ namespace bs.CorrLib
     /// <summary>
     /// Ideal spherical scanner: ax is the mirror angle (0 nadir, 180 zenith), ay the pan. The front
     /// face (mirror below 180 degrees) looks at azimuth pan, elevation mirror - 90; the back face at
-    /// azimuth pan + 180, elevation 270 - mirror. PanInverted negates the pan.
+    /// azimuth pan + 180, elevation 270 - mirror. PanInverted negates the pan. The azimuth turns from
+    /// x away from y, so (y, -x, 0) is the way of growing azimuth (MFNormalCloud's "left").
     /// </summary>
     public class SphericalRayDeflector : IRayDeflector
     {
@@ -52,13 +53,13 @@ namespace bs.CorrLib
         public void ToProj(ref VD3 p, ref VD3 uv)
         {
             double h = Math.Sqrt(p.X * p.X + p.Y * p.Y);
-            uv = new VD3(Math.Atan2(p.Y, p.X), Math.Atan2(p.Z, h), Math.Sqrt(h * h + p.Z * p.Z));
+            uv = new VD3(Math.Atan2(-p.Y, p.X), Math.Atan2(p.Z, h), Math.Sqrt(h * h + p.Z * p.Z));
         }
 
         public void FromProj(ref VD3 uv, ref VD3 p)
         {
             double c = Math.Cos(uv.Y) * uv.Z;
-            p = new VD3(c * Math.Cos(uv.X), c * Math.Sin(uv.X), uv.Z * Math.Sin(uv.Y));
+            p = new VD3(c * Math.Cos(uv.X), -c * Math.Sin(uv.X), uv.Z * Math.Sin(uv.Y));
         }
     }
 }

@@ -80,12 +80,15 @@ namespace norlania.lib.math.geom
             return true;
         }
 
-        public static void GetUVUnit(ScanRectData _d, double _x, double _y, out int _u, out int _v)
+        /// <summary>
+        /// Angles of a pixel in the order GetPointByFS takes them: mirror (ax), then pan (ay).
+        /// </summary>
+        public static void GetUVUnit(ScanRectData _d, double _x, double _y, out int _ax, out int _ay)
         {
             double u, v;
             ToUnits(_d, _x, _y, out u, out v);
-            _u = (int)Math.Round(u);
-            _v = (int)Math.Round(v);
+            _ax = (int)Math.Round(v);
+            _ay = (int)Math.Round(u);
         }
 
         public static bool GetXYFUnit(ScanRectData _d, int _u, int _v, out double _x, out double _y)
