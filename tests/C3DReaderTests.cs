@@ -51,9 +51,9 @@ public class C3DReaderTests
         Assert.Equal(20, scan.Head.GetVRes().PPD, 2);
         Assert.Equal(SphericalAngle.FromDeg(90).Units, scan.PEnd);
         Assert.Equal(180, scan.Head.Areas[0].Bottom.Deg, 3);
-        // mirror 90 degrees looks at the horizon, pan 90 degrees along +Y
+        // mirror 90 degrees looks at the horizon, pan 90 degrees along -Y (the azimuth turns from x away from y)
         VD3 p = scan.Conf.Deflector.GetPointByFS(scan.Lines[1].Points[1], scan.Lines[1].Points[2], 6000000);
-        Assert.True(p.Dist(new VD3(0, 6000000, 0)) < 10);
+        Assert.True(p.Dist(new VD3(0, -6000000, 0)) < 10);
         File.Delete(fn);
     }
 }

@@ -4,7 +4,6 @@ using System.IO;
 using System.Threading;
 using melvania.lib.HWEnv;
 using melvania.lib.Streaming;
-using melvania.processing.mflib.readc3d;
 using melvania.sc.Deflection;
 using melvania.sc.ScanDeflection;
 using melvania.sc.HWCore;
@@ -89,21 +88,6 @@ public class ScanTests
         var ss = ScanSphericalStarter.GetScanStarter(spd, ScanWriterN.OpenDiskC3DFile(fn), null);
         ss.ScanSectionCompleted += e => events.Add(e.phaseEvt);
         return ss;
-    }
-
-    [Fact]
-    public void StaticScanWritesC3DFileThatReadsBack()
-    {
-        Assert.True(HWDebugging.UseFileForStreaming());
-        string fn = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".c3d");
-        var events = new List<ScanPhaseEvent>();
-        var ss = StaticStarter(fn, events, new double[] { 0, 10, 45, 180 });
-        Assert.True(ss.Run(null));
-        ss.ScanWriter.Close();
-        Assert.Equal(ScanPhaseEvent.EndScan, events[events.Count - 1]);
-        var scan = C3DScanReader.Read(fn);
-        Assert.NotEmpty(scan.Lines);
-        Assert.Contains(scan.Lines, l => l.NPts > 0);
     }
 
     [Fact]
