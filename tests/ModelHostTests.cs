@@ -206,7 +206,7 @@ public class ModelHostTests
             Assert.Equal(CameraStatus.OLYMPUS, h.UpdateCamera());
             var p = h.GetParams();
             p.ScanParams.HDens = p.ScanParams.VDens = 3;
-            p.ScanParams.ScanRegions = new double[] { 0, 10, 30, 150, 20, 30, 30, 150 };
+            p.ScanParams.ScanRegions = new double[] { 40, 50, 30, 150, 60, 70, 30, 150 };
             p.CameraOptions = new CameraParams { ForceHorizontalStep = true, HorizontalStep = 10 };
             long ts;
             h.SetParams(p, "test", out ts);
@@ -219,8 +219,11 @@ public class ModelHostTests
             Assert.True(Until(() => h.GetState().HasFlag(SPCState.CameraPowerOn), 60));
             string[] jpgs = Directory.GetFiles(h.GetScanDirectory(), "*.jpg").OrderBy(f => f).ToArray();
             Assert.Equal(2, h.GetPhotosNumber());
-            Assert.Equal(2, jpgs.Length);
-            Assert.Equal(File.ReadAllBytes(jpgs[0]), h.GetPhoto(0));
+            Assert.Equal(4, jpgs.Length);
+            Assert.Equal(File.ReadAllBytes(jpgs[2]), h.GetPhoto(0));
+            // The planned shots sit in the middles of the two 10-degree areas.
+            var angles = Regex.Matches(Log(), @"Taking image \d of 2 at angle (\S+)").Cast<Match>().Select(m => m.Groups[1].Value);
+            Assert.Equal(new[] { "45.00", "65.00" }, angles.OrderBy(a => a));
             Assert.Equal(new byte[] { 0xFF, 0xD8 }, h.GetPhoto(1).Take(2));
             Assert.Equal(CameraStatus.OLYMPUS, h.GetCameraStatus());
         });

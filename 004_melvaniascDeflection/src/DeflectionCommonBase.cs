@@ -733,6 +733,10 @@ namespace melvania.sc.Deflection
 					Wr(1, DspInfo.RM.VEL, az.Vel * CvSpeed1);
 					rc = reg[addr];
 					break;
+				case 177 + 0:    // estimated time of the move set in the registers, in 1/500 s
+					Wr(1, DspInfo.RM.ESTTIME, 500 * MotorCalc.MovementTime(Rd(1, DspInfo.RM.TRAVL) / CvAngle1, RdPair(1, DspInfo.RM.TVELL) / CvSpeed1 / 4294967296.0, Rd(1, DspInfo.RM.ACC) / CvSpeed1));
+					rc = reg[addr];
+					break;
 
 			}
 

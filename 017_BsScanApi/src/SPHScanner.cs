@@ -31,6 +31,9 @@ namespace BsScanApi
         private IScannerCalculator m_Calc;
         private List<string> m_Photos = new List<string>();
         private SphericalScanData m_LastScan;
+        private FBCameraHelper m_Camera;
+        private string m_CameraFolder;
+        private int m_CameraFiles;
 
         public SPHScanner()
         {
@@ -47,6 +50,7 @@ namespace BsScanApi
             m_ScanImage = null;
             ImageHandler = null;
             m_Photos = new List<string>();
+            m_Camera = null;
         }
 
         private static IAzimuthAxis PanAxis()
@@ -365,15 +369,34 @@ namespace BsScanApi
 
         #region Camera
 
-        private static FBCameraHelper PrepareCamera(string _folder, CameraParams _params)
+        /// <summary>
+        /// The camera is prepared once a scan, or when the camera or the folder changes, so that later
+        /// shots of the scan go on with its file numbering.
+        /// </summary>
+        private FBCameraHelper PrepareCamera(string _folder, CameraParams _params)
         {
             var cam = Camera();
             if (cam != null)
             {
                 cam.SetCameraScanParams(_params ?? new CameraParams());
-                cam.NewScan(_folder);
+                if (cam != m_Camera || _folder != m_CameraFolder)
+                {
+                    cam.NewScan(_folder);
+                    m_Camera = cam;
+                    m_CameraFolder = _folder;
+                    m_CameraFiles = 0;
+                }
             }
             return cam;
+        }
+
+        /// <summary>
+        /// The camera hands back every file of the scan; the photos are those of the last shot or series.
+        /// </summary>
+        private void SetPhotos(List<string> _files)
+        {
+            m_Photos = _files == null || _files.Count < m_CameraFiles ? new List<string>() : _files.GetRange(m_CameraFiles, _files.Count - m_CameraFiles);
+            m_CameraFiles += m_Photos.Count;
         }
 
         public void ManualShot(string _folder, CameraParams _params)
@@ -383,7 +406,7 @@ namespace BsScanApi
                 return;
             List<string> files;
             cam.MakeSingleShot(out files);
-            m_Photos = files ?? new List<string>();
+            SetPhotos(files);
         }
 
         public void MakeSeriesOfShots(string _folder, CameraParams _params)
@@ -404,7 +427,7 @@ namespace BsScanApi
                 {
                     m_tw.WriteLine("Exception in MakeSeriesOfShots {0}", e.Message);
                 }
-                m_Photos = files ?? new List<string>();
+                SetPhotos(files);
                 if (SPHNotificator.m_sphNotificator != null)
                     SPHNotificator.m_sphNotificator.NotifyPhotoSeriesDone(files != null ? EVCameraStatusArgs.statusType.OK : EVCameraStatusArgs.statusType.HW_ERROR);
             });
