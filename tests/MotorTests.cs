@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Threading;
 using melvania.lib.HWEnv;
 using melvania.sc.Deflection;
@@ -55,6 +56,13 @@ public class MotorTests
         Assert.Equal(-1.25, a.GetSpeed(), 6);
         Assert.Equal(12.5, a.Rrc(RM.TIMEOUT), 3);
         Assert.Equal("M1_TIMEOUT", DspDesc.RegName(a.RegNum(RM.TIMEOUT)));
+    }
+
+    [Fact]
+    public void FailedPanInitFailsTheHardwareInit()
+    {
+        ((FBDspMotor)mm.GetPanAxis()).MotorSetup = new Dictionary<string, object> { { "NOPE", 1 } };
+        Assert.False(mm.InitializeHardware());
     }
 
     [Fact]

@@ -609,9 +609,8 @@ namespace melvania.sc.Deflection
 
         public int M0(DspInfo.RM r)
         {
-            // M0 accepts 0 to 78 and M1 accepts 0 to 79, mapping to registers 20 to 98 and 100 to
-            // 179.
-            if ((int)r < 0 || (int)r >= 79)
+            // M0 and M1 accept 0 to 79, mapping to registers 20 to 99 and 100 to 179.
+            if ((int)r < 0 || (int)r > 79)
                 throw new ArgumentOutOfRangeException("r", "M0 register number out of range");
             return 20 + (int)r;
         }
@@ -756,7 +755,7 @@ namespace melvania.sc.Deflection
 
         public void SetConversion()
         {
-            // Example: EncM 32768 gives a mirror speed factor of 655.36 counts per unit, and
+            // Example: EncM 32768 gives a mirror speed factor of 6.5536 counts per unit, and
             // 32768/360 gives about 91.02 counts per degree.
             CvSpeed0 = (double)EncM * (20.0 / 100000);
             CvSpeed1 = (double)EncR * (4.0 / 1000);
@@ -797,10 +796,9 @@ namespace melvania.sc.Deflection
 
         public void DumpAllRegs()
         {
-            // The loop stops before 255, so register 255 is not dumped unless it is the high half
-            // of a pair starting at 254; after a pair, r is advanced an extra step to skip the
+            // The loop runs to register 255; after a pair, r is advanced an extra step to skip the
             // high register.
-            for (var r = 0; r < 255; r++)
+            for (var r = 0; r < 256; r++)
             {
                 if (DspDesc.IsPair(r))
                 {

@@ -206,6 +206,7 @@ namespace melvania.sc.Deflection
             {
                 melvania.lib.HWEnv.HWEnv.WriteLine("Exception in InitHardware {0} ", ex.Message);
                 melvania.lib.HWEnv.HWEnv.WriteErrorLine(ex.StackTrace);
+                throw;
             }
         }
 
@@ -470,7 +471,7 @@ namespace melvania.sc.Deflection
                         );
                     }
                     // A cancelled search leaves the axis where it stopped instead of driving back.
-                    if (!_cancelled && this.ReturnAfterIndexSearch == false)
+                    if (!_cancelled && this.ReturnAfterIndexSearch)
                     {
                         this.mot.SetSpeed(this.ReturnSpeed * MaxSpeed);
                         this.MovePanTo(pos);
@@ -719,9 +720,7 @@ namespace melvania.sc.Deflection
             // parkpos in range -180..180
             parkpos -= (System.Math.Round(parkpos / 360) * 360);
 
-            DoMovePanTo(parkpos);
-            // Returns true even when DoMovePanTo misses the accuracy.
-            return true;
+            return DoMovePanTo(parkpos);
         }
 
         /// <summary>

@@ -221,14 +221,17 @@ public abstract class FBDspMotor : FBMotorAxis
             RunCommand(DspInfo.CMD.ROTIND1);
             HWEnv.WriteLine("DSP {1} CFORCE: {0}", mot.Rreg(DspInfo.RM.CFORCE), Name);
             // WaitFor throws through FatalError if neither READY nor FAIL appears within 120 s.
-            WaitFor(() =>
-                    {
-                        bool ok = StatusReadyOrFail();
-                        HWEnv.WriteLine("DSP {2} position: {0:F3}, status: {1}", EmbPos(), StatusString(LastStatus), Name);
-                        return ok;
-                    }
-                    , 2 * 60);
-            mot.Wreg(DspInfo.RM.TIMEOUT, prevTo);
+            try
+            {
+                WaitFor(() =>
+                        {
+                            bool ok = StatusReadyOrFail();
+                            HWEnv.WriteLine("DSP {2} position: {0:F3}, status: {1}", EmbPos(), StatusString(LastStatus), Name);
+                            return ok;
+                        }
+                        , 2 * 60);
+            }
+            finally { mot.Wreg(DspInfo.RM.TIMEOUT, prevTo); }
 
             int NRev = Encoder.NRevol();
             bool fSt = (LastStatus & cmask) != 0;
@@ -1209,7 +1212,7 @@ public abstract class FBDspMotor : FBMotorAxis
             for (int i = 0; i < 50; i++)
             {
                 aspeed   = mot.GetActualSpeed();
-                if (Math.Abs(aspeed-speed) < 0.1*speed) break;
+                if (Math.Abs(aspeed-speed) <= 0.1*Math.Abs(speed)) break;
                 Thread.Sleep(100);
             }
         }
@@ -1281,8 +1284,8 @@ public abstract class FBDspMotor : FBMotorAxis
             return false;
         }
 
-        double est = ChangeSpeedTime(csp, rps, AccelerationRps);
-        ChangeSpeedRps(rps, AccelerationRps);
+        double est = ChangeSpeedTime(csp, rps, acc);
+        ChangeSpeedRps(rps, acc);
         if (!TryWaitFor(StatusReadyOrFail, est, LastStatusInfo)) return false;
         return !ProcessError(LastStatus, "changing speed");
     }

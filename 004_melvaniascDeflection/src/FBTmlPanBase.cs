@@ -82,8 +82,7 @@ namespace melvania.sc.Deflection
         {
             if (!GetZeroPanIndexFound() && LocateZeroMarkFun(false) <= -500) return false;
             if (Rotating()) StopWait();
-            MovePanTo(m_ZeroPanIndex + ParkingPosition);
-            return true;
+            return MovePanTo(m_ZeroPanIndex + ParkingPosition);
         }
 
         public string AbsPositionString =>
