@@ -459,8 +459,11 @@ namespace melvania.sc.HWCameras
                         // follows because it sits in finally.
                         CallBack(ACT_ENDSHOT); // end series
                     }
-                    catch
+                    catch (Exception e)
                     {
+                        Log.LogEx.WriteLine("***Camera: finishing the series failed: {0}", e.Message);
+                        files = null;
+                        CallBack(ACT_FAILURE); // failure
                     }
                 }
                 m_PhotoSeriesRunning = false; // end series

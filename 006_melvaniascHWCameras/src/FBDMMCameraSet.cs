@@ -137,11 +137,11 @@ namespace melvania.sc.HWCameras
         }
 
         /// <summary>
-        /// True only when a camera list exists, even if it is empty.
+        /// True only when the camera list holds a camera.
         /// </summary>
         public override bool CheckCameraOn()
         {
-            return m_cams != null;
+            return m_cams != null && m_cams.Count > 0;
         }
 
         /// <summary>
@@ -212,9 +212,8 @@ namespace melvania.sc.HWCameras
                 m_shots.Add(res);
                 m_files.Add(fn);
             }
-            // Returns true if any shot has been recorded so far, not just this one, and m_shots
-            // must exist from PrepareCameraForScan.
-            if (m_shots == null || m_shots.Count == 0) return false;
+            // Returns false when this shot failed; m_shots must exist from PrepareCameraForScan.
+            if (!c || m_shots == null || m_shots.Count == 0) return false;
             return true;
         }
 
@@ -238,7 +237,7 @@ namespace melvania.sc.HWCameras
         public override bool CheckHardwarePresence()
         {
             InitializeHardware();
-            return m_cams != null;
+            return m_cams != null && m_cams.Count > 0;
         }
 
         public override void InitializeHardware()
@@ -307,9 +306,8 @@ namespace melvania.sc.HWCameras
 
         public override double DirAngle
         {
-            // Requires the camera data from the public constructor; an instance from
-            // CreateAndCheck has none, so reading this throws.
-            get { return m_camsData[0].DirAngle; }
+            // Without camera data (an instance from CreateAndCheck) the direction is 0.
+            get { return m_camsData == null ? 0 : m_camsData[0].DirAngle; }
             set 
             { 
             }

@@ -482,11 +482,11 @@ namespace melvania.sc.HWCore
         }
         private bool DownloadADCMicrocode1(byte[] XilCode, LVDSModule ba83)
         {
+            var restoreSPI = false;
             try
             {
                 bool ok = true;
                 IMCBSPHelper aADCMcbspHost = MCBsp;
-                var restoreSPI = false;
                 // A null image fails at once without touching the board. The two trailing SPI
                 // reads still run.
                 if (XilCode != null)
@@ -580,6 +580,8 @@ namespace melvania.sc.HWCore
             }
             catch (Exception e)
             {
+                if (restoreSPI)
+                    HWDebugging.PopTrace();
                 HWEnv.TraceError(e);
                 return false;
             }
@@ -866,8 +868,8 @@ namespace melvania.sc.HWCore
             int i;
             for (i = 0; i < len; i++)
                 buff[i + 4] = source[offset + i];
-            if (i == len - 1 && len < length)
-                buff[length - 1] = 0;
+            if (i == len && len < length)
+                buff[length + 3] = 0;
             // Only the payload is swapped. The header words stay in their original order.
             Swap2Byte(buff, 4, length + 4);
             ushort sum = 0;

@@ -528,9 +528,10 @@ namespace melvania.sc.ScanDeflection
                         new ScanPhaseEventArgs( ScanPhaseEvent.CalibrationEnd, 
                         "Calibration section completed: " + idx, m_scanData.ScanFileName) );
                 }
-                catch
+                catch( System.Exception ex)
                 {
-                    log.WriteLine("Calibration Section Exception pass {0}.", idx);
+                    log.WriteLine("Calibration Section Exception pass {0}: {1}", idx, ex.Message);
+                    throw;
                 }
                 finally
                 {
