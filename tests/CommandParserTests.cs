@@ -35,5 +35,13 @@ namespace SurphSLAMService.Tests
             Assert.False(p.ParseCommand("", out cmd, out msg));
             Assert.False(p.ParseCommand("set decimation 5.000", out cmd, out msg));
         }
+
+        [Fact]
+        public void ParkIsAKnownCommand()
+        {
+            CommandInstance cmd;
+            string msg;
+            Assert.True(ServerParser().ParseCommand("park", out cmd, out msg), msg);
+        }
     }
 }

@@ -47,6 +47,23 @@ public class RecordFileTests
     }
 
     [Fact]
+    public void MobileScanHeaderCarriesItsScanAreas()
+    {
+        var path = Path.GetTempFileName();
+        var w = new ScanWriterN(ScanWriterN.OpenDiskC3DFile(path)) { Params = new SLAMScanHeaderInfo("1.0", 10, 12.5, -2520, 2520) };
+        w.SaveParameters();
+        w.Close();
+        var got = new List<string>();
+        int type;
+        byte[] payload;
+        using (var rd = new C3DRecordReader(path))
+            while (rd.Next(out type, out payload))
+                got.Add(Encoding.ASCII.GetString(payload));
+        File.Delete(path);
+        Assert.Contains("ScanAreas=-2520,2520,45,315", got);
+    }
+
+    [Fact]
     public void TcpRecordFileFramesCommentsRecordsAndEndMarker()
     {
         var l = new TcpListener(IPAddress.Loopback, 0);

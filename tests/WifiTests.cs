@@ -69,6 +69,26 @@ namespace SurphSLAMService.Tests
         }
 
         [Fact]
+        public void AutoConnectTriesAgainAfterAnEmptyPassphrase()
+        {
+            WiFiManager m = Manager();
+            m.Writer = s => { };
+            int asked = 0;
+            m.GetPass = s => asked++ == 0 ? "" : "pass";
+            try
+            {
+                m.Init(Masks("Scan-", false), false, false);
+                for (int i = 0; i < 50 && WiFiManager.State != WIFI_STATE.CONNECTED; i++)
+                    Thread.Sleep(200);
+                Assert.Equal(WIFI_STATE.CONNECTED, WiFiManager.State);
+            }
+            finally
+            {
+                m.Stop();
+            }
+        }
+
+        [Fact]
         public void GatewayCheckGivesConnectedOnlyWhenGatewayAnswers()
         {
             OnPath("ping");

@@ -68,7 +68,7 @@ namespace melvania.sc.SurphBridge
 
     /// <summary>
     /// The safety check must pass before the laser goes on; a failed check is logged and the
-    /// sequence continues.
+    /// laser stays off.
     /// </summary>
     public override bool LaserScan()
     {
@@ -76,7 +76,10 @@ namespace melvania.sc.SurphBridge
 
       // open laser
       if (!m_LaserSafety.OnBeforeLaserVisible()) 
+      {
         Env.WriteLine("BX62 Mismatch, exit application");
+        return false;
+      }
 
       // Safety state is cleared before the laser is switched on, so the checks that follow see
       // only this scan.

@@ -139,12 +139,15 @@ namespace melvania.sc.SurphBridge
     /// </summary>
     public override void AddComment(string name, byte[] comment)
     {
-      // convert ascii string to packet comment
-      int length=name.Length+comment.Length;
-      m_DataIn+= length;
+      lock (m_lock)
+      {
+        // convert ascii string to packet comment
+        int length=name.Length+comment.Length;
+        m_DataIn+= length;
 
-      byte[] ret=CopyCommentPrefix(name, length, comment);
-      SendBytes(ret);
+        byte[] ret=CopyCommentPrefix(name, length, comment);
+        SendBytes(ret);
+      }
     }
 
 
@@ -213,10 +216,9 @@ namespace melvania.sc.SurphBridge
     /// </summary>
     public override unsafe void AddRaw(IntPtr _src, int _CountBytes)
     {
-      m_DataIn+=_CountBytes;
-
       lock (m_lock)
       {
+        m_DataIn+=_CountBytes;
         RecType ty=(RecType)(*(int*)_src);
         int packetlen=*(((int*)_src)+1); // payload len
         int lenok=(packetlen+8+3) & (~3);

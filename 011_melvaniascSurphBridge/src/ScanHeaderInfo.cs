@@ -29,7 +29,7 @@ namespace melvania.sc.SurphBridge
     }
 
 
-    public System.Collections.Hashtable Info
+    public virtual System.Collections.Hashtable Info
     {
       get{return m_ht;}
     }
@@ -43,8 +43,8 @@ namespace melvania.sc.SurphBridge
   }
 
   /// <summary>
-  /// This class fills its own table, which hides the base table; Info still returns the base table,
-  /// without ScanAreas.
+  /// This class fills its own table, which hides the base table; Info returns this table, with
+  /// ScanAreas.
   /// </summary>
   public class SLAMScanHeaderInfo : ScanHeaderInfo
   {
@@ -60,6 +60,11 @@ namespace melvania.sc.SurphBridge
       m_ht.Add("LeftAngle", InvDouble.toString(LeftAngle, "F3"));
       m_ht.Add("RightAngle", InvDouble.toString(RightAngle, "F3"));
       m_ht.Add("ScanAreas", GetAreasString());
+    }
+
+    public override System.Collections.Hashtable Info
+    {
+      get{return m_ht;}
     }
 
     private string GetAreasString()

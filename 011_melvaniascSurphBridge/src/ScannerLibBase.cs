@@ -217,16 +217,20 @@ namespace melvania.sc.SurphBridge
             ScannerEnv.CBUSMap=new CBUSMapper(mb.Manager);
 
             // Modules must be built in real mode, so emulation is switched off just for this call.
-            // If the call throws, the flag stays false.
             if (USBDevice.EmulationMode)
             {
               // set mode to real for Framework
               USBDevice.EmulationMode=false;
 
-              ScannerEnv.Modules=mb.InstantiateModules(ScannerEnv.CBUSMap);
-
-              // restore emulation mode
-              USBDevice.EmulationMode=true;
+              try
+              {
+                ScannerEnv.Modules=mb.InstantiateModules(ScannerEnv.CBUSMap);
+              }
+              finally
+              {
+                // restore emulation mode
+                USBDevice.EmulationMode=true;
+              }
             }
             else
               ScannerEnv.Modules=mb.InstantiateModules(ScannerEnv.CBUSMap);

@@ -57,9 +57,8 @@ namespace norlania.lib.system
                 XmlSerializer ser = new XmlSerializer(type);
                 // Create overwrites an existing file. Any failure makes Save return false instead
                 // of throwing.
-                System.IO.FileStream stream = new FileStream(fileName, System.IO.FileMode.Create);
-                ser.Serialize(stream, this); //XmlSerializer wants an object to serialize
-                stream.Close();
+                using (System.IO.FileStream stream = new FileStream(fileName, System.IO.FileMode.Create))
+                    ser.Serialize(stream, this); //XmlSerializer wants an object to serialize
             }
             catch (Exception)
             {

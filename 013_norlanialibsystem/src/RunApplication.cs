@@ -76,6 +76,7 @@ namespace norlania.lib.system
             if (outstream != null)
                 outstream.WriteLine(p.StandardOutput.ReadToEnd());
             p.WaitForExit();
+            p.Dispose();
             return true;
         }
         #endregion
@@ -125,11 +126,13 @@ namespace norlania.lib.system
                 startInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 startInfo.UseShellExecute = false;
 
-                Process pp = Process.Start(startInfo);
-                if (output != null)
-                    output = pp.StandardOutput.ReadToEnd();
-                pp.WaitForExit();
-                return pp.ExitCode;
+                using (Process pp = Process.Start(startInfo))
+                {
+                    if (output != null)
+                        output = pp.StandardOutput.ReadToEnd();
+                    pp.WaitForExit();
+                    return pp.ExitCode;
+                }
             }
             catch (Exception) { }
             return 1;

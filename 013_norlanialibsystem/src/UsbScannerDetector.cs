@@ -39,9 +39,9 @@ namespace norlania.lib.system
                     ManagementScope ms = new ManagementScope(@"\root\cimv2");
                     // Matches by device caption, so any USB device with this caption counts.
                     ObjectQuery oq = new ObjectQuery("select * from Win32_PnpEntity where deviceid like \"%USB%\" and caption like \"%Surphaser%\"");
-                    ManagementObjectSearcher s = new ManagementObjectSearcher(ms, oq);
-                    var res = s.Get();
-                    return res.Count > 0;
+                    using (ManagementObjectSearcher s = new ManagementObjectSearcher(ms, oq))
+                    using (var res = s.Get())
+                        return res.Count > 0;
                 }
                 catch (Exception e)
                 {
@@ -161,9 +161,13 @@ namespace norlania.lib.system
         /// </summary>
         void USBAdded(object sender, EventArgs e)
         {
-            if (m_connected) return;
-            m_connected = Connected;
-            if (m_connected && routineConnect != null) routineConnect();
+            lock (this)
+            {
+                if (m_connected) return;
+                m_connected = Connected;
+                Connect r = routineConnect;
+                if (m_connected && r != null) r();
+            }
         }
 
         /// <summary>
@@ -171,9 +175,13 @@ namespace norlania.lib.system
         /// </summary>
         void USBRemoved(object sender, EventArgs e)
         {
-            if (!m_connected) return;
-            m_connected = Connected;
-            if (!m_connected && routineDisconnect != null) routineDisconnect();
+            lock (this)
+            {
+                if (!m_connected) return;
+                m_connected = Connected;
+                Connect r = routineDisconnect;
+                if (!m_connected && r != null) r();
+            }
         }
 
         void Stop()

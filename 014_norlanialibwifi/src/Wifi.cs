@@ -180,6 +180,9 @@ namespace norlania.lib.wifi
                     else 
                     {
                         Log.WriteLine("autoConnect failed");
+                        // With no SSID chosen, the next poll searches all adapters again.
+                        if (ssid == null)
+                            m_Interface = null;
                     }
                     // Assigned even on failure; ssid is then null and the setter turns it into "".
                     ConnectedSSID = ssid;
@@ -793,6 +796,7 @@ namespace norlania.lib.wifi
             p.Start();
             p.WaitForExit();
             string output = p.StandardOutput.ReadToEnd();
+            p.Dispose();
             // Success is judged by the word "success" appearing in the netsh output.
             return output.IndexOf("success") >= 0;
         }
@@ -812,6 +816,7 @@ namespace norlania.lib.wifi
             p.Start();
             p.WaitForExit();
             string output = p.StandardOutput.ReadToEnd();
+            p.Dispose();
             bool ret = output.IndexOf("= 0 (") >= 0;
             if (m_prev_sta != ret)
             {

@@ -25,6 +25,7 @@ namespace norlania.server.commands
         WaitAny,
         SetRpr,
         InterfaceVersion,
+        Park,
     };
 
 }

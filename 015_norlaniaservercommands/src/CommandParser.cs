@@ -151,8 +151,7 @@ namespace norlania.server.commands
             if(myCommandDescription.CommandID == CommandID.Get || myCommandDescription.CommandID == CommandID.Set)
             {
                 CommandParameterInstance instance = null;
-                // For get and set, words[1] is the parameter name; an unknown name leaves _msg
-                // empty.
+                // For get and set, words[1] is the parameter name.
                 var okPar = GetParameter(ref _msg, words, out instance);
                 _cmd.Parameter = instance;
                 if (myCommandDescription.CommandID == CommandID.Get)
@@ -169,6 +168,8 @@ namespace norlania.server.commands
                     }
                     return true;
                 }
+                if (!okPar)
+                    return false;
             }
             else
             {
@@ -186,8 +187,7 @@ namespace norlania.server.commands
                 // Four or more words for set fall through and fail with an empty _msg.
                 if(words.Length == 3  && myCommandDescription.CommandID == CommandID.Set)
                 {
-                    // Parameter is non-null here, but ParameterDescr is null when GetParameter
-                    // failed on an internal lookup.
+                    // Parameter and its description are set here; a failed lookup returned above.
                     _cmd.Parameter.ArgString = words[2];
                     if (_cmd.Parameter.ParameterDescr.ArgType != null)
                     {
@@ -250,6 +250,7 @@ namespace norlania.server.commands
                 myParameterDescription = new CommandParameterDescription() { id = CommandParams.Unknown };
                 myParameterDescription.ParameterName = words[1];
                 _param.ParameterDescr = myParameterDescription;
+                _msg = String.Format("Unknown parameter {0}", words[1]);
                 return false;
             }
             if (!m_Parameters.TryGetValue(theParameter, out myParameterDescription))

@@ -312,7 +312,7 @@ namespace norlania.surphpc.model
 
             if (oldSessionID != null && !oldSessionID.Equals(sessionID))
             {
-                newPos = 0;
+                pos = 0;
             }
 
             if (logInfWrapper != null)
