@@ -77,6 +77,40 @@ public class VideoTests
         File.Delete(file);
     }
 
+    [Fact]
+    public void CommandOutputLongerThanPipeIsRead()
+    {
+        string o = Run(false, "var t = System.Threading.Tasks.Task.Run(() => { string s = \"\"; int r = linux.LinuxCmdHelper.StartCommand(\"seq\", \"30000\", ref s); return r + \" \" + s.Length; });",
+            "Console.WriteLine(t.Wait(20000) ? t.Result : \"hung\");");
+        Assert.Contains("0 168894", o);
+    }
+
+    [Fact]
+    public void FailedShotClosesDevice()
+    {
+        string o = Run(true, "UsbCamera.InitSwitch(); UsbCamera.CameraOn(0); var cam = new LinuxVideoDevice(); cam.Initialize(\"usb1/1-1/1-1:1.0/video4linux\", 0); cam.NFrame = 0;",
+            "cam.MakeShot(\"/tmp/none.jpg\", System.Drawing.Imaging.ImageFormat.Jpeg, DateTime.Now); int n = System.IO.Directory.GetFiles(\"/proc/self/fd\").Length;",
+            "Console.WriteLine(cam.MakeShot(\"/tmp/none.jpg\", System.Drawing.Imaging.ImageFormat.Jpeg, DateTime.Now) + \" fds \" + (System.IO.Directory.GetFiles(\"/proc/self/fd\").Length - n));");
+        Assert.Contains("False fds 0", o);
+    }
+
+    [Fact]
+    public void ClosedHandleIsNotClosedAgainOnDispose()
+    {
+        string o = Run(false, "var h1 = LinuxVideoDevice.v4l2_open(\"/dev/video0\", 2, 0); h1.CloseHandle(); var h2 = LinuxVideoDevice.v4l2_open(\"/dev/video0\", 2, 0); h1.Dispose();",
+            "Console.WriteLine(\"cap \" + LinuxVideoDevice.v4l2_ioctl(h2, LinuxVideoDevice.VIDIOC_QUERYCAP, System.Runtime.InteropServices.Marshal.AllocHGlobal(104)));");
+        Assert.Contains("cap 0", o);
+    }
+
+    [Fact]
+    public void CameraListSkipsVideoEntryOutsideUsb()
+    {
+        string o = Run(true, "UsbCamera.InitSwitch(); UsbCamera.CameraOn(0);",
+            "System.Diagnostics.Process.Start(\"sh\", \"-c 'mkdir -p /sys/devices/platform/vivid.0/video4linux/video1 && ln -s ../../devices/platform/vivid.0/video4linux/video1 /sys/class/video4linux'\").WaitForExit();",
+            "Console.WriteLine(\"[\" + string.Join(\",\", UsbCamera.Monikers(\"\")) + \"]\");");
+        Assert.Contains("[usb1/1-1/1-1:1.0/video4linux]", o);
+    }
+
     static string StubDir([CallerFilePath] string src = "")
     {
         return Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(src)), "stubs", "v4l2-ctl");

@@ -159,7 +159,7 @@ namespace melvania.sc.video {
 
         /// <summary>
         /// Powers the port switch if needed, opens the device and applies the fixed resolution; a
-        /// resolution failure is logged but leaves the device open.
+        /// resolution failure is logged and thrown.
         /// </summary>
         public void Init() {
             if(!UsbCamera.m_FBSwitch.Ready) {
@@ -172,6 +172,7 @@ namespace melvania.sc.video {
             SetResolution(m_resKey);
             } catch (Exception ex) {
                 HWEnv.WriteLine("Exception in Init {0}", ex);
+                throw;
             }
         }
 
@@ -679,11 +680,14 @@ namespace melvania.sc.video {
         /// Opens, captures and closes on every call, so the resolution is set again for each shot.
         /// </summary>
         public Bitmap GetStillImage(int n, DateTime _timeoutTime) {
+            try {
             Init();
             byte[] yuv = _GetStillImage(n);
             Bitmap bm = YuvImage.ToRgbBitmap(yuv, Width, Height, BytesPerLine);
-            Close();
             return bm;
+            } finally {
+            Close();
+            }
         }
 
         /// <summary>
@@ -700,6 +704,7 @@ namespace melvania.sc.video {
                 bm.RotateFlip(m_params.RotateFlip);
                 HWEnv.Log.WriteLine("Saving Image to {0}", _fname);
                 bm.Save(_fname, _fmt);
+                bm.Dispose();
                 return true;
             }
             catch (Exception ex) {

@@ -7,15 +7,17 @@ namespace melvania.sc.video {
 		}
 		
 		protected override bool ReleaseHandle() {
-			// Counts success only when v4l2_close returns a value above 0.
-			return LinuxVideoDevice.v4l2_close(handle) > 0;
+			// v4l2_close returns 0 on success.
+			return LinuxVideoDevice.v4l2_close(handle) == 0;
 		}
 
 		/// <summary>
-		/// Lets the owner close the descriptor ahead of Dispose.
+		/// Lets the owner close the descriptor ahead of Dispose, which then does not close it again.
 		/// </summary>
 		public bool CloseHandle() {
-			return ReleaseHandle();
+			bool r = ReleaseHandle();
+			SetHandleAsInvalid();
+			return r;
 		}
 
 		public int AsInt() {

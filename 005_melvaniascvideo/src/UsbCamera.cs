@@ -53,7 +53,7 @@ namespace melvania.sc.video {
  }
 
         /// <summary>
-        /// For each video4linux entry, returns the symlink text from "usb" up to just before
+        /// For each video4linux entry on USB, returns the symlink text from "usb" up to just before
         /// "/video..." as its moniker. The prefix argument is not used here.
         /// </summary>
         public static List<string> LinuxPathes(string _prefix) 
@@ -67,12 +67,14 @@ namespace melvania.sc.video {
             for (int i = 1; i < strArray2.Length; i++) 
             {
                 var si = strArray2[i];
+                var usbInd = si.IndexOf("usb");
+                if (usbInd < 0)
+                    continue;
                 var ind = si.LastIndexOf("video");
                 var videoPath = si.Substring(ind);
                 // pid and vid are read but do not affect the result.
                 var pid = LinuxVideoDevice.getPID(videoPath);
                 var vid = LinuxVideoDevice.getVID(videoPath);
-                var usbInd = si.IndexOf("usb");
                 si = si.Substring(usbInd, ind - usbInd - 1);
                 pathes.Add(si);
             }

@@ -290,6 +290,7 @@ namespace melvania.sc.video {
 					img.RotateFlip (m_params.RotateFlip);
 					HWEnv.Log.WriteLine("Saving Image to {0}", _fname);
 					img.Save(_fname, _fmt);			
+					img.Dispose();
 					return true;
 				}
 			} catch (Exception ex) {

@@ -18,11 +18,13 @@ namespace melvania.sc.video {
                 }
             }
             bmp.Save(fn, ImageFormat.Jpeg);
+            bmp.Dispose();
         }
         
         public static void SaveAsJpeg(string fn, byte[] data, int width, int height, int bpl) {
             Bitmap bmp = YuvImage.ToRgbBitmap(data, width, height, bpl);
             bmp.Save(fn, ImageFormat.Jpeg);
+            bmp.Dispose();
         }
         
         /// <summary>

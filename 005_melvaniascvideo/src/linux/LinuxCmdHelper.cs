@@ -9,8 +9,8 @@ namespace linux
     {
         /// <summary>
         /// Runs the command without a shell and waits for it to exit; returns the exit code, or 1
-        /// when starting it threw. Reading stdout only after WaitForExit can stall if the output
-        /// fills the pipe buffer.
+        /// when starting it threw. Stdout is read before waiting, so output longer than the pipe
+        /// buffer cannot stall the command.
         /// </summary>
         public static int StartCommand(string cmd, string arguments, ref string output)
         {
@@ -26,10 +26,11 @@ namespace linux
                 Process p = Process.Start(info);
                 
                 StreamReader OutputFile1 = p.StandardOutput;
-                p.WaitForExit();
-
                 output = OutputFile1.ReadToEnd();
-                return p.ExitCode;
+                p.WaitForExit();
+                int code = p.ExitCode;
+                p.Dispose();
+                return code;
             }
             catch (Exception ex)
             {
