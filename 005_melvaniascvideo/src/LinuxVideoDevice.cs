@@ -681,12 +681,12 @@ namespace melvania.sc.video {
         /// </summary>
         public Bitmap GetStillImage(int n, DateTime _timeoutTime) {
             try {
-            Init();
-            byte[] yuv = _GetStillImage(n);
-            Bitmap bm = YuvImage.ToRgbBitmap(yuv, Width, Height, BytesPerLine);
-            return bm;
+                Init();
+                byte[] yuv = _GetStillImage(n);
+                Bitmap bm = YuvImage.ToRgbBitmap(yuv, Width, Height, BytesPerLine);
+                return bm;
             } finally {
-            Close();
+                Close();
             }
         }
 
