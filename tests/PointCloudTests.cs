@@ -106,6 +106,8 @@ public class PointCloudTests
         BuildPack(sub, btx);
         Assert.Equal(btx.Name, btx.Result);
         Assert.Equal(32 + 16 + 8 * 8 * 16, new FileInfo(btx.Name).Length);
+        // PStart: the middle of pan -2..2
+        Assert.Equal(0, BitConverter.ToInt32(File.ReadAllBytes(btx.Name), 24));
         // filters: nothing lies beyond 6 m
         sub.Parm.Filters.UseMinDist = true;
         sub.Parm.Filters.MinDist = 6;

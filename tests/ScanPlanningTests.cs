@@ -36,5 +36,15 @@ namespace SurphSLAMService.Tests
             Assert.Equal(z.ToString(), ZPolygon.Parse(z.ToString().Replace(';', ':')).ToString());
             Assert.Equal(2, SphericalAreas.Parse("0,185,45,180,0,185,-180,-45").Length);
         }
+
+        [Fact]
+        public void DensityCorrectionKeepsHorizontalWithinLimitsOfClampedVertical()
+        {
+            // 200 lies above the vertical limit; 0.15 fits the horizontal limits of 200 only
+            var m = new ScanModeParams { HDens = 0.15, VDens = 200, ConfigData = new ConfigModeParams { PointsRate = 0.208 } };
+            Assert.True(SphericalScanData.CorrectDensityStatic(ref m));
+            CheckDensityError err;
+            Assert.True(SphericalScanData.CheckDensityLimitsStatic(m, out err), err.ToString());
+        }
     }
 }

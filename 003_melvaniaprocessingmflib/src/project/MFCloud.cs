@@ -88,7 +88,7 @@ namespace melvania.processing.mflib.project
       uint PE = (uint)Scan.PEnd;
       // Unsigned arithmetic gives the midpoint of PStart and PEnd and stays correct when the range
       // wraps past the unsigned limit.
-      fbtx.PStart = (int)(PE + (PS - PE) / 2);
+      fbtx.PStart = (int)(PS + (PE - PS) / 2);
 
 
       fbtx.SetProc(_res);

@@ -340,13 +340,13 @@ namespace melvania.processing.mflib.resolve
         /// <summary>
         /// Returns 0 for distances beyond the resolve limit. Otherwise it adds pseudo-random noise
         /// whose variance grows as amplitude falls; it is skipped when there is no table, when the
-        /// amplitude is zero, or when the distance is at or past m_NoiseCorrection[2].
+        /// amplitude is zero, or when the distance is at or past m_NoiseCorrection[4].
         /// </summary>
         double CorrectNoise(double dist, int amp)
         {
             if (dist > m_MaxResolveDist)
                 return 0;
-            if (m_NoiseCorrection == null || amp == 0 || dist >= m_NoiseCorrection[2])
+            if (m_NoiseCorrection == null || amp == 0 || dist >= m_NoiseCorrection[4])
                 return dist;
             double r = 65536.0 / amp;
             double sig2 = m_NoiseCorrection[1] + (m_NoiseCorrection[2] + m_NoiseCorrection[3] * r) * r;

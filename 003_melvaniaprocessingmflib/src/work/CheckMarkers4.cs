@@ -188,8 +188,7 @@ namespace melvania.processing.mflib.work
       // Only the lowest 1/256 of the points is searched for the starting peak.
       while (nx0 < (nk >> 8))
       {
-        // With hmax starting at zero this comparison can only hold for negative counts.
-        if (hist[nk0] < hmax)
+        if (hist[nk0] > hmax)
         {
           hmax = hist[nk0];
           imax = nk0;

@@ -34,9 +34,9 @@ namespace melvania.processing.mflib.work
 
             corr = _corr;
             double target = _info.R;
-            // The target radius is used only when it is nonzero and exact, so the 0.7 to 1.5
-            // widening branch is never reached.
-            if (target == 0 || !_info.ExactRad)
+            // A nonzero target radius is used as it is when exact, else widened to 0.7 to 1.5
+            // times.
+            if (target == 0)
             {
                 RMin = _info.Opt.RMin;
                 RMax = _info.Opt.RMax;

@@ -430,8 +430,8 @@ namespace melvania.processing.mflib.work
             _defl.FromProj(ref p, ref ans);
 
 
-            double lx = (Z1 - Z3) / dlmul;
-            double ly = (Z2 - Z4) / dtmul;
+            double lx = (double)(Z1 - Z3) / dlmul;
+            double ly = (double)(Z2 - Z4) / dtmul;
             // Range differences are divided by the pixel's metric size to give slopes; the
             // horizontal size shrinks with cos of the vertical angle.
             double pixly = Z0 * Math.Cos(cy) * gr.DX;

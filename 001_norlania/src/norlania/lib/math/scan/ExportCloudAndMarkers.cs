@@ -88,9 +88,8 @@ namespace norlania.lib.math.scan
         }
 
         /// <summary>
-        /// Returns false for anything not shaped as "-name:value", for a sub-parser that refuses
-        /// its arguments, or for any exception; unknown names with a colon return true and are
-        /// ignored.
+        /// Returns false for anything not shaped as "-name:value", for an unknown name, for a
+        /// sub-parser that refuses its arguments, or for any exception.
         /// </summary>
         public bool ApplyString(string arg)
         {
@@ -142,6 +141,7 @@ namespace norlania.lib.math.scan
                         {
                             return CloudParams.FillFromString(fn, args);
                         }
+                    default: return false;
                 }
             }
             catch { return false; }

@@ -213,10 +213,9 @@ namespace norlania.lib.math.scan
             bool br = FindRect || _frect || !melvania;
             string res = MaxNMarkers.ToString() + ":";
             if (br) res += "R";
-            if (melvania) res += "S:" + InvDouble.toString(RMin, "F3") + ":" + InvDouble.toString(RMax, "F3");
-            // The quality values use default ToString, not InvDouble, so their decimal separator
-            // follows the current culture.
-            res += ":" + RectangularQual + ":" + SphericalQual;
+            if (melvania) res += "S";
+            res += ":" + InvDouble.toString(RMin, "F3") + ":" + InvDouble.toString(RMax, "F3");
+            res += ":" + InvDouble.toString(RectangularQual, "G") + ":" + InvDouble.toString(SphericalQual, "G");
             return res;
         }
 

@@ -344,12 +344,12 @@ namespace norlania.lib.math.scan
             double pmin, pmax;
             GetVDensLimitsStatic(_ssd.ConfigData.PointsRate, out pmin, out pmax);
             qcorrec = UpdateDensToLimitStatic(pmin, pmax, ref newvres);
-            // The horizontal limits are taken from _ssd.VDens as it was before this call, not from
-            // the clamped newvres.
+            // The horizontal limits are taken from the clamped vertical density.
+            _ssd.VDens = newvres;
             GetHDensLimitsStatic(_ssd, out pmin, out pmax);
             if (UpdateDensToLimitStatic(pmin, pmax, ref newhres))
                 qcorrec = true;
-            // _ssd is written only when something was clamped.
+            // _ssd changes only when something was clamped.
             if (qcorrec)
             {
                 _ssd.HDens = newhres;

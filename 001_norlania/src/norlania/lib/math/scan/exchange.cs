@@ -360,9 +360,7 @@ namespace norlania.lib.math.scan
                     case "markers": return MrkExportParams.FillFromString(sFileName, prms);
                     case "image": return PicParams.FillFromString(sFileName, prms);
                     case "cloud": return CloudParams.FillFromString(sFileName, prms);
-                    // Commands with a colon that are not recognised still return true and are not
-                    // placed in extra.
-                    default: break;
+                    default: return false;
                 }
             }
             catch
