@@ -9,7 +9,7 @@ public class HWEnvTests
     {
         // the test exe's settings, tests/App.config
         Assert.True(HWDebugging.EmulationMode);
-        Assert.Equal(1, HWDebugging.EmulationScannerID);
+        Assert.Equal(11, HWDebugging.EmulationScannerID);
         Assert.Equal("emulation-test.c3d", HWDebugging.EmulationC3DFile);
     }
 

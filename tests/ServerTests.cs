@@ -4,8 +4,12 @@ using System.IO;
 using System.Net.Sockets;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
+using melvania.lib.RelPRV;
 using melvania.processing.mflib.readc3d;
+using melvania.sc.SurphBridge;
+using norlania.suprhpc.modelSLAM;
 using SurphSLAMService;
 using Xunit;
 
@@ -95,7 +99,7 @@ public class ServerTests
                 Assert.Equal(0u, Ask(c, "2 set " + word + " " + old).ReadUInt32());
             }
             Assert.Equal(0u, Ask(c, "3 set scanname Room").ReadUInt32());
-            Assert.Equal(1, Get(c, "scannerid", r => r.ReadInt32()));
+            Assert.Equal(11, Get(c, "scannerid", r => r.ReadInt32()));
             Assert.Equal(true, Get(c, "emulation", r => r.ReadBoolean()));
             Assert.Equal(0.0, Get(c, "parkingposition", d));
         }
@@ -124,6 +128,94 @@ public class ServerTests
             SetRpr(c, rpr);
             Assert.Equal(0xAu, WaitState(c, 8));
         }
+    }
+
+    // The emulation RPR with its text changed and its checksum made to match.
+    static byte[] EmulationRpr(string from, string to)
+    {
+        string t = File.ReadAllText(SurphSLAMServerHelper.RPRPath).Replace(from, to);
+        return Encoding.UTF8.GetBytes(Regex.Replace(t, "Checksum=\"\\w*\"", "Checksum=\"" + RelPrvContent.Checksum(t) + "\""));
+    }
+
+    [Fact]
+    public void SetRprKeepsNonAsciiText()
+    {
+        Assert.NotNull(Started);
+        using (var c = new TcpClient("127.0.0.1", 4321))
+        {
+            c.ReceiveTimeout = 10000;
+            WaitState(c, 8);
+            SetRpr(c, EmulationRpr("Calibration (RPR)", "Kalibrierung (RPR, 25 °C)"));
+            Assert.Equal(0xAu, WaitState(c, 8));
+        }
+    }
+
+    [Fact]
+    public void SetRprCutShortFailsOnceAndKeepsTheCalibration()
+    {
+        Assert.NotNull(Started);
+        byte[] rpr = File.ReadAllBytes(SurphSLAMServerHelper.RPRPath);
+        using (var c = new TcpClient("127.0.0.1", 4321))
+        {
+            WaitState(c, 8);
+            var r = Ask(c, "r setrpr " + rpr.Length);
+            c.GetStream().Write(rpr, 0, rpr.Length / 2);
+            c.Client.Shutdown(SocketShutdown.Send);
+            Assert.Equal(0u, r.ReadUInt32());
+            Assert.Equal(1u, r.ReadUInt32());
+            Assert.Equal(-1, r.BaseStream.ReadByte());
+        }
+        using (var c = new TcpClient("127.0.0.1", 4321))
+            Assert.Equal(0xAu, WaitState(c, 8));
+    }
+
+    [Fact]
+    public void CalibrationOfAnotherScannerIsRefused()
+    {
+        Assert.NotNull(Started);
+        byte[] other = EmulationRpr("ScannerID=\"11\"", "ScannerID=\"12\"");
+        string fn = Path.Combine(SurphSLAMServerHelper.WorkFolder, "other.rpr");
+        File.WriteAllBytes(fn, other);
+        using (var c = new TcpClient("127.0.0.1", 4321))
+        {
+            WaitState(c, 8);
+            Assert.Equal(1u, Ask(c, "1 set rprpath " + fn).ReadUInt32());
+            SetRpr(c, other);
+            Assert.Equal(0x12u, WaitState(c, 0x10));
+            SetRpr(c, File.ReadAllBytes(SurphSLAMServerHelper.RPRPath));
+            Assert.Equal(0xAu, WaitState(c, 8));
+        }
+    }
+
+    [Fact]
+    public void CommandPortAcceptsAgainAfterAFailedAccept()
+    {
+        Assert.NotNull(Started);
+        // Closing the listener under the waiting accept makes that accept fail.
+        SurphSLAMServerHelper.m_cmdListener.Stop();
+        for (int i = 0; ; i++, Thread.Sleep(100))
+        {
+            try
+            {
+                using (var c = new TcpClient("127.0.0.1", 4321))
+                    Assert.Equal(0u, Ask(c, "1 interfaceversion").ReadUInt32());
+                return;
+            }
+            catch (SocketException) when (i < 30)
+            {
+            }
+        }
+    }
+
+    [Fact]
+    public void ConfiguredCommandPortLeavesTheDataPortApart()
+    {
+        string cfg = Path.Combine(Path.GetTempPath(), "ports-" + Guid.NewGuid().ToString("N") + ".config");
+        File.WriteAllText(cfg, "<configuration><appSettings><add key='TCPServer.Port' value='4331'/></appSettings></configuration>");
+        var d = AppDomain.CreateDomain("Ports", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = cfg });
+        d.DoCallBack(() => AppDomain.CurrentDomain.SetData("ports", new[] { SurphSLAMModel.TCPServerCmdPort, SurphSLAMModel.TCPServerDataPort }));
+        Assert.Equal(new[] { 4331, 4322 }, (int[])d.GetData("ports"));
+        AppDomain.Unload(d);
     }
 
     [Fact]
@@ -193,6 +285,40 @@ public class ServerTests
             Assert.Equal(0u, WaitIdle(c) & 0x1C0u);
             Assert.Equal(0u, Ask(c, "4 exit").ReadUInt32());
         }
+    }
+
+    [Fact]
+    public void MobileScanEndedByItsDataClientIsReportedFinished()
+    {
+        Assert.NotNull(Started);
+        int finished = 0, interrupted = 0;
+        EventHandler f = (o, e) => Interlocked.Increment(ref finished), i = (o, e) => Interlocked.Increment(ref interrupted);
+        var n = SPHNotificator.m_sphNotificator;
+        n.OnScanFinished += f;
+        n.OnScanInterrupted += i;
+        try
+        {
+            using (var c = new TcpClient("127.0.0.1", 4321))
+            {
+                WaitIdle(c);
+                var r = Ask(c, "1 start");
+                using (var dc = new TcpClient("127.0.0.1", 4322))
+                {
+                    dc.ReceiveTimeout = 20000;
+                    Assert.Equal(0u, r.ReadUInt32());
+                    Assert.True(NextData(new BinaryReader(dc.GetStream()), false));
+                }
+                for (int k = 0; k < 100 && finished + interrupted < 2; k++)
+                    Thread.Sleep(100);
+                Assert.Equal(0u, WaitIdle(c) & 0x1C0u);
+            }
+        }
+        finally
+        {
+            n.OnScanFinished -= f;
+            n.OnScanInterrupted -= i;
+        }
+        Assert.Equal(0, interrupted);
     }
 
     [Fact]

@@ -204,9 +204,15 @@ namespace BsScanApi
             // Never assigned here, so the motor stop in the finally block is skipped.
             melvania.sc.Deflection.IDeflectionSpherical dsys = null;
             m_inter = false;
+            m_Cancel = false;
             try
             {
-                InitAzimuthPosition();
+                // A true return means initialization failed or was cancelled, so the scan is not run.
+                if (InitAzimuthPosition())
+                {
+                    ss_ScanSectionCompleted(new melvania.sc.SurphBridge.ScanPhaseEventArgs(melvania.sc.SurphBridge.ScanPhaseEvent.ScanInterrupted, "Scan Stopped", "unknown"));
+                    return;
+                }
                 m_ss.ScanInfo.MirrorSpeed = MobileMirrorSpeed;
                 m_ss.ScanInfo.PanSpeed = MobileAzimuthSpeed;
                 m_ss.Run(null);
@@ -225,9 +231,6 @@ namespace BsScanApi
                     if (sw != null)
                         sw.Close();
                 }
-                // Cleared before the notification check, so the branch below always reports the
-                // scan as interrupted.
-                m_ss = null;
                 try
                 {
                     if (dsys != null)
@@ -240,11 +243,12 @@ namespace BsScanApi
                 }
                 if (SPHNotificator.m_sphNotificator != null)
                 {
-                    m_inter = false;
-                    if (m_ss == null)
+                    if (m_inter || m_ss == null)
                         SPHNotificator.m_sphNotificator.NotifyScanInterrupted();
                     else SPHNotificator.m_sphNotificator.NotifyScanFinished();
+                    m_inter = false;
                 }
+                m_ss = null;
             }
         }
 
@@ -354,7 +358,7 @@ namespace BsScanApi
                 return;
             bool cancel = false;
             melvania.lib.Interfaces.IAzimuthAxis pan = null;
-            // -500 marks the result as not found; this method never sets another value.
+            // -500 marks the result as not found until the found index replaces it.
             double res = -500;
             try
             {
@@ -376,6 +380,7 @@ namespace BsScanApi
                 {
                     d.UpdatePanZeroIndex();
                 }
+                res = pan.GetZeroPanIndex();
             }
             catch (Exception e)
             {

@@ -83,7 +83,7 @@ namespace SurphSLAMService
 
       m_Log _logInfo = new m_Log();
       _logInfo.LogName = ".log";
-      _logInfo.DateTemplate = "yy_MM_dd_hh_mm";
+      _logInfo.DateTemplate = "yy_MM_dd_HH_mm";
       _logInfo.media = m_Media;
       _logInfo.Encrypted = false;
       _logInfo.CopyIntoConsole = true;

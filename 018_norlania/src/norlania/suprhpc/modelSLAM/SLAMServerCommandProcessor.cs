@@ -33,11 +33,13 @@ namespace norlania.suprhpc.modelSLAM
             Console.WriteLine("Hit Ctrl-C to exit");
             
             // The outer loop never ends: when accepting fails, the exception message is printed
-            // and the listener stopped, then accepting starts again.
+            // and the listener stopped, then it is started again and accepting goes on.
             while ((true))       //Loop to reconnect.
             {
                 try
                 {
+                    // Does nothing while the listener is still started.
+                    SurphSLAMService.SurphSLAMServerHelper.m_cmdListener.Start();
                     while (true)    //Wait for as many clients as requested.
                     {
                         // Blocks until a client connects; this listener is shared through the
@@ -58,8 +60,7 @@ namespace norlania.suprhpc.modelSLAM
                 }
                 finally
                 {
-                    // Stop runs on every failure, so the next AcceptTcpClient relies on Stop
-                    // having left the listener able to accept again.
+                    // Stop runs on every failure; the Start above opens the listener again.
                     if (SurphSLAMService.SurphSLAMServerHelper.m_cmdListener != null)
                         SurphSLAMService.SurphSLAMServerHelper.m_cmdListener.Stop();
                 }

@@ -58,7 +58,8 @@ namespace norlania.suprhpc.modelSLAM
             {
                 networkStream = client.GetStream();
                 m_CommandSenderTCP = new BinaryWriter(networkStream);
-                m_CommandReceiverTCP = new StreamReader(networkStream);
+                // One char per byte, so an RPR upload is read back byte for byte; command lines are UTF-8.
+                m_CommandReceiverTCP = new StreamReader(networkStream, System.Text.Encoding.GetEncoding(28591));
                 while(client.Connected)
                 {
                     string command;
@@ -69,6 +70,7 @@ namespace norlania.suprhpc.modelSLAM
 
                     if(command == null)
                         break;
+                    command = System.Text.Encoding.UTF8.GetString(m_CommandReceiverTCP.CurrentEncoding.GetBytes(command));
 
                     if(String.IsNullOrEmpty(command))
                         continue;
@@ -365,6 +367,7 @@ namespace norlania.suprhpc.modelSLAM
                     if(readBytes != rprLength)
                     {
                         this.ReturnFailed();
+                        return;
                     }
                     rprSer = rprReceived.ToArray();
                 }

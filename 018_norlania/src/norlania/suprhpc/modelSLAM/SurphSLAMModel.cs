@@ -43,11 +43,11 @@ namespace norlania.suprhpc.modelSLAM
         public object StateLock = new object();
 
         /// <summary>
-        /// The command and data ports both read the "TCPServer.Port" key, so when that key is set
-        /// both ports take the same value; 4321 and 4322 apply only when it is absent.
+        /// The command port reads the "TCPServer.Port" key and the data port the "TCPServer.DataPort"
+        /// key; 4321 and 4322 apply when they are absent.
         /// </summary>
         public static int TCPServerCmdPort = AppConfig.GetInt("TCPServer.Port", 4321);
-        public static int TCPServerDataPort = AppConfig.GetInt("TCPServer.Port", 4322);
+        public static int TCPServerDataPort = AppConfig.GetInt("TCPServer.DataPort", 4322);
         public static IPAddress TCPServerIP = AppConfig.GetIP("TCPServer.IP", new IPAddress(new byte[] { 127, 0, 0, 1 }));
         /// <summary>
         /// Taken through Math.Abs in CreateScanner, so a negative configured speed is used as its
@@ -176,7 +176,8 @@ namespace norlania.suprhpc.modelSLAM
 
                 if ((SLAMState & SurphSLAMState.SLAM_SERVER_MANAGER_OPENED) == SurphSLAMState.SLAM_SERVER_MANAGER_OPENED)
                 {
-                    lock (this)
+                    // StateLock, as the watch loop takes it before this in InitHardware.
+                    lock (StateLock)
                     {
                         if (GetRprFromRegistry(id, out m_bxml))
                         {
@@ -593,7 +594,7 @@ namespace norlania.suprhpc.modelSLAM
             // If this initialization was opened by Scanner Manager, its id is set to zero, so
             // we will go for the ID in rpr, but still check that Scanner Manager left
             // another ID as +1
-            if (scannerId != id && scannerId == -1)
+            if (scannerId != id && id > 0)
             {
                 this.LogInfo("ScannerID in rpr does not match with connected Scanner ID - can not initialize");
                 return false;
@@ -677,7 +678,7 @@ namespace norlania.suprhpc.modelSLAM
             // If this initialization was opened by Scanner Manager, its id is set to zero, so
             // we will go for the ID in rpr, but still check that Scanner Manager left
             // another ID as +1
-            if (scannerId != id && scannerId == -1)
+            if (scannerId != id && id > 0)
             {
                 this.LogInfo("ScannerID in rpr does not match with connected Scanner ID - can not initialize");
                 return false;

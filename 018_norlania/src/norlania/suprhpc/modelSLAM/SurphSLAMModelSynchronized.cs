@@ -249,7 +249,7 @@ namespace norlania.suprhpc.modelSLAM
                 {
                     logTrace("TryToConnectScanner");
 
-                    return this.Model.TryToConnectScanner(0);
+                    return this.Model.TryToConnectScanner(scId);
                 }
                 catch (System.Exception ex)
                 {
