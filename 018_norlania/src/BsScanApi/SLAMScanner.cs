@@ -384,8 +384,9 @@ namespace BsScanApi
             }
             catch (Exception e)
             {
-                // If GetPanAxis itself threw, pan is still null here.
-                pan.Stop();
+                // If GetPanAxis itself threw, pan is still null here and there is nothing to stop.
+                if (pan != null)
+                    pan.Stop();
                 m_tw.WriteLine("Exception in _LocateZeroMark {0} Trace {1}", e.Message, e.StackTrace);
                 res = -500;
                 cancel = true;
