@@ -1383,11 +1383,11 @@ namespace norlania.surphpc.model
                 return;
             }
 
-            (scn as IScannerSpherical).ParkAzimuth();
             State |= SPCState.Parking;
             State &= ~SPCState.DriveError;
             State &= ~SPCState.DriveBusy;
             Progress = 0;
+            (scn as IScannerSpherical).ParkAzimuth();
         }
 
         public virtual void PowerDown()
