@@ -1400,8 +1400,8 @@ namespace norlania.surphpc.model
             IScanner scn = scanner as IScanner;
             if (scn == null)
                 return;
-            (scn as IScannerSpherical).MoveToPosition(ang);
             ThreadStarted();
+            (scn as IScannerSpherical).MoveToPosition(ang);
         }
 
         public void FindZero()
@@ -1409,8 +1409,8 @@ namespace norlania.surphpc.model
             IScanner scn = scanner as IScanner;
             if (scn == null)
                 return;
-            (scn as IScannerSpherical).LocateZeroMark(false);
             ThreadStarted();
+            (scn as IScannerSpherical).LocateZeroMark(false);
         }
 
         public void FindZeroSync()
