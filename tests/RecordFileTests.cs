@@ -33,6 +33,13 @@ public class RecordFileTests
         w.Close();
         w.Close();
 
+        Assert.Equal(new[] { "AppVersion=1.0", "HDens=10.00", "LeftAngle=0.000", "RightAngle=185.000", "VDens=12.50",
+            "ZeroPanIndex=0.000", "T_BEFORE=25.0,26.0", "500:204,2000,1000,392" }, Records(path));
+    }
+
+    // The records of a .c3d file, which is then deleted: comments as text, other records as type and int32 words.
+    static List<string> Records(string path)
+    {
         var got = new List<string>();
         int type;
         byte[] payload;
@@ -42,8 +49,7 @@ public class RecordFileTests
                 got.Add(type == 0 ? Encoding.ASCII.GetString(payload) : type + ":" + string.Join(",", Enumerable.Range(0, payload.Length / 4).Select(i => BitConverter.ToInt32(payload, 4 * i))));
         }
         File.Delete(path);
-        Assert.Equal(new[] { "AppVersion=1.0", "HDens=10.00", "LeftAngle=0.000", "RightAngle=185.000", "VDens=12.50",
-            "ZeroPanIndex=0.000", "T_BEFORE=25.0,26.0", "500:204,2000,1000,392" }, got);
+        return got;
     }
 
     [Fact]
@@ -53,14 +59,7 @@ public class RecordFileTests
         var w = new ScanWriterN(ScanWriterN.OpenDiskC3DFile(path)) { Params = new SLAMScanHeaderInfo("1.0", 10, 12.5, -2520, 2520) };
         w.SaveParameters();
         w.Close();
-        var got = new List<string>();
-        int type;
-        byte[] payload;
-        using (var rd = new C3DRecordReader(path))
-            while (rd.Next(out type, out payload))
-                got.Add(Encoding.ASCII.GetString(payload));
-        File.Delete(path);
-        Assert.Contains("ScanAreas=-2520,2520,45,315", got);
+        Assert.Contains("ScanAreas=-2520,2520,45,315", Records(path));
     }
 
     [Fact]

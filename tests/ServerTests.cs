@@ -216,6 +216,7 @@ public class ServerTests
         d.DoCallBack(() => AppDomain.CurrentDomain.SetData("ports", new[] { SurphSLAMModel.TCPServerCmdPort, SurphSLAMModel.TCPServerDataPort }));
         Assert.Equal(new[] { 4331, 4322 }, (int[])d.GetData("ports"));
         AppDomain.Unload(d);
+        File.Delete(cfg);
     }
 
     [Fact]
