@@ -701,10 +701,11 @@ namespace melvania.sc.video {
                     HWEnv.Log.WriteLine("***** Null image in MakeShot");
                     return false;
                 }
-                bm.RotateFlip(m_params.RotateFlip);
-                HWEnv.Log.WriteLine("Saving Image to {0}", _fname);
-                bm.Save(_fname, _fmt);
-                bm.Dispose();
+                using (bm) {
+                    bm.RotateFlip(m_params.RotateFlip);
+                    HWEnv.Log.WriteLine("Saving Image to {0}", _fname);
+                    bm.Save(_fname, _fmt);
+                }
                 return true;
             }
             catch (Exception ex) {

@@ -9,22 +9,21 @@ namespace melvania.sc.video {
         /// equals width, as a gray image.
         /// </summary>
         public static void SaveAsGrayJpeg(string fn, byte[] data, int width, int height, int bpl) {
-            var bmp = new Bitmap(width, height);
-            for (int y = 0; y < height; y++) {
-                for (int x = 0; x < width; x++) {
-                    byte c = data[y * width + x];
-                    var color = System.Drawing.Color.FromArgb(c, c, c);
-                    bmp.SetPixel(x, y, color);
+            using (var bmp = new Bitmap(width, height)) {
+                for (int y = 0; y < height; y++) {
+                    for (int x = 0; x < width; x++) {
+                        byte c = data[y * width + x];
+                        var color = System.Drawing.Color.FromArgb(c, c, c);
+                        bmp.SetPixel(x, y, color);
+                    }
                 }
+                bmp.Save(fn, ImageFormat.Jpeg);
             }
-            bmp.Save(fn, ImageFormat.Jpeg);
-            bmp.Dispose();
         }
         
         public static void SaveAsJpeg(string fn, byte[] data, int width, int height, int bpl) {
-            Bitmap bmp = YuvImage.ToRgbBitmap(data, width, height, bpl);
-            bmp.Save(fn, ImageFormat.Jpeg);
-            bmp.Dispose();
+            using (Bitmap bmp = YuvImage.ToRgbBitmap(data, width, height, bpl))
+                bmp.Save(fn, ImageFormat.Jpeg);
         }
         
         /// <summary>
