@@ -287,10 +287,11 @@ namespace melvania.sc.video {
 				} else {
 					// Rotation is applied only to the final image, not to saved intermediate
 					// frames.
-					img.RotateFlip (m_params.RotateFlip);
-					HWEnv.Log.WriteLine("Saving Image to {0}", _fname);
-					img.Save(_fname, _fmt);			
-					img.Dispose();
+					using (img) {
+						img.RotateFlip (m_params.RotateFlip);
+						HWEnv.Log.WriteLine("Saving Image to {0}", _fname);
+						img.Save(_fname, _fmt);			
+					}
 					return true;
 				}
 			} catch (Exception ex) {
