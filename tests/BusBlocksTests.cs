@@ -22,7 +22,7 @@ public class BusBlocksTests
 
     internal static string EmulationRpr()
     {
-        return File.ReadAllText(RprTests.Repo("018_norlania/src/SurphSLAMService/emulation.rpr"));
+        return File.ReadAllText(RprTests.Repo("src/SurphSLAMService/emulation.rpr"));
     }
 
     [Fact]

@@ -34,7 +34,7 @@ public class ModelHostTests
         string cfg = Path.Combine(Work, "host.config");
         File.WriteAllText(cfg, "<configuration><appSettings><add key='HWDebugging.EmulationMode' value='true'/>"
             + "<add key='HWDebugging.EmulationScannerID' value='1'/><add key='HWDebugging.EmulationC3DFile' value='"
-            + RprTests.Repo("018_norlania/src/SurphSLAMService/emulation.c3d") + "'/></appSettings></configuration>");
+            + RprTests.Repo("src/SurphSLAMService/emulation.c3d") + "'/></appSettings></configuration>");
         var setup = new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = cfg };
         var d = AppDomain.CreateDomain("ModelHost", null, setup);
         d.SetData("work", Work);
@@ -56,7 +56,7 @@ public class ModelHostTests
             var logX = TextWriter.Synchronized(new PrefixedWriter(new StreamWriter(lx)));
             var logInf = TextWriter.Synchronized(new PrefixedWriter(new StreamWriter(li)));
             var rpr = new SPCRprProviderRegistry { logX = logX };
-            rpr.SetRPR("1", RprTests.Repo("018_norlania/src/SurphSLAMService/emulation.rpr"));
+            rpr.SetRPR("1", RprTests.Repo("src/SurphSLAMService/emulation.rpr"));
             var h = new SPCModelHost { logX = logX, logInf = logInf, logInfWrapper = li, logXWrapper = lx, media = media, rprProvider = rpr };
             media.SetC3DPath(Path.Combine(Work, "Scan"));
             h.InitializeModel(logX, logInf, true);
@@ -235,7 +235,7 @@ public class ModelHostTests
         In(() =>
         {
             var h = Host;
-            string rpr = Path.Combine(Work, "nocamera.rpr"), emu = RprTests.Repo("018_norlania/src/SurphSLAMService/emulation.rpr");
+            string rpr = Path.Combine(Work, "nocamera.rpr"), emu = RprTests.Repo("src/SurphSLAMService/emulation.rpr");
             string t = Regex.Replace(File.ReadAllText(emu), "  <FB Builder=\"FbOlympus.*\n", "");
             File.WriteAllText(rpr, Regex.Replace(t, "Checksum=\"\\w+\"", "Checksum=\"" + RelPrvContent.Checksum(t) + "\""));
             Assert.True(h.RegisterRprFile(rpr));

@@ -18,7 +18,7 @@ public class RprTests
 
     static byte[] EmulationRpr()
     {
-        return File.ReadAllBytes(Repo("018_norlania/src/SurphSLAMService/emulation.rpr"));
+        return File.ReadAllBytes(Repo("src/SurphSLAMService/emulation.rpr"));
     }
 
     [Fact]

@@ -18,7 +18,7 @@ public class ScanTests
 {
     static string ReplayFile()
     {
-        return RprTests.Repo("018_norlania/src/SurphSLAMService/emulation.c3d");
+        return RprTests.Repo("src/SurphSLAMService/emulation.c3d");
     }
 
     [Fact]

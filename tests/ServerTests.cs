@@ -21,7 +21,7 @@ public class ServerTests
 
     static object StartServer()
     {
-        SurphSLAMServerHelper.RPRPath = RprTests.Repo("018_norlania/src/SurphSLAMService/emulation.rpr");
+        SurphSLAMServerHelper.RPRPath = RprTests.Repo("src/SurphSLAMService/emulation.rpr");
         SurphSLAMServerHelper.WorkFolder = Path.Combine(Path.GetTempPath(), "server-" + Guid.NewGuid().ToString("N"));
         // A first start with the registry on: the new work folder has no registered calibration yet.
         SurphSLAMServerHelper.UseRegistry = true;
