@@ -1,4 +1,4 @@
-// Stand-in for AForge.Video.DirectShow (Windows DirectShow device enumeration): not served by NuGet; only the members 005 calls.
+// Stand-in for AForge.Video.DirectShow (Windows DirectShow device enumeration): not served by NuGet; only the members melvania.sc.video calls.
 using System;
 
 namespace AForge.Video.DirectShow
