@@ -88,8 +88,7 @@ namespace melvania.sc.HWCore
         public override bool XilinxLoaded()
         {
             // Both test patterns must pass for the main FPGA to count as loaded.
-            bool b = Registers.XTEST.Test(post_injector.TEST_t.XTEST3and) && Registers.XTEST.Test(post_injector.TEST_t.XTEST2);
-            return b;
+            return Registers.XTEST.Test(post_injector.TEST_t.XTEST3and) && Registers.XTEST.Test(post_injector.TEST_t.XTEST2);
         }
 
         /// <summary>
@@ -202,9 +201,7 @@ namespace melvania.sc.HWCore
         /// <returns></returns>
         public override bool InitializeHardware()
         {
-            var ok = base.InitializeHardware();
-
-            return ok;
+            return base.InitializeHardware();
         }
         public override MCBspRegistersBase Registers
         {
