@@ -795,8 +795,7 @@ namespace melvania.sc.HWCore
                     }
                 }    
                 Registers.ADCCMD.LoadEnable.ForcedValue = 0;
-                BA_BBUS_Module rr = ba87Module;
-                uint verh = rr._RegistersCommon.VERnum.VERh.HValue, verl = rr._RegistersCommon.VERnum.VERl.HValue;
+                uint verh = ba87Module._RegistersCommon.VERnum.VERh.HValue, verl = ba87Module._RegistersCommon.VERnum.VERl.HValue;
                 // A high version byte of 0 or 0xFF means the converter is not answering with
                 // loaded code. The low byte is logged but not checked.
                 if (verh <= 0 || verh >= 0xff)
