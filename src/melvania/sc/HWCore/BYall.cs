@@ -326,7 +326,7 @@ namespace melvania.sc.HWCore
                 Registers.CBUSXDAT1.Reset();
                 Registers.CBUSXDAT2.Reset();
                 Registers.CBUSXDAT1.CBUS_ADR.SValue = (UInt32)adr;
-                Registers.CBUSXDAT1.CBUS_CMD.SValue = (UInt32)0xfe;
+                Registers.CBUSXDAT1.CBUS_CMD.SValue = 0xfe;
                 Registers.CBUSXDAT1.Sync();
                 Registers.CBUSXDAT2.CBUS_P0.SValue = 0;
                 Registers.CBUSXDAT2.CBUS_P1.SValue = 0;
