@@ -277,14 +277,14 @@ namespace melvania.sc.HWCore
 
         public void LOG_BY_COUNTERS()
         {
-            BY_COUNTERS x = GetCounters(); 
+            BY_COUNTERS counters = GetCounters(); 
             HWEnv.WriteLine("Before start stream: *** SET OF BY7X TIMING COUNTERS ***");
             // TIM48 and PPS_TIM are converted to seconds at 250,000,000 counts per second. For
             // example, 500,000,000 counts is 2.0 s. The offset is that time minus the whole PPS
             // pulse count.
-            HWEnv.WriteLine("Master clock counter TIM48={0}=0x{0:X}={1} sec", x.TIM48, x.TIM48/250000000.0);
-            HWEnv.WriteLine("PPS counter PPSCNT={0}; PPS_TIMESTAMP={1}={2} sec; PPS_OFFSET={3} sec", x.PPSCNT, x.PPS_TIM, x.PPS_TIM/250000000.0, x.PPS_TIM/250000000.0-x.PPSCNT);
-            HWEnv.WriteLine("ADC clock relative error ADCCORR-1={0}; T10MHZ={1}; TADC={2}", x.ADCcorr-1, x.T10MHZ, x.TADC); 
+            HWEnv.WriteLine("Master clock counter TIM48={0}=0x{0:X}={1} sec", counters.TIM48, counters.TIM48/250000000.0);
+            HWEnv.WriteLine("PPS counter PPSCNT={0}; PPS_TIMESTAMP={1}={2} sec; PPS_OFFSET={3} sec", counters.PPSCNT, counters.PPS_TIM, counters.PPS_TIM/250000000.0, counters.PPS_TIM/250000000.0-counters.PPSCNT);
+            HWEnv.WriteLine("ADC clock relative error ADCCORR-1={0}; T10MHZ={1}; TADC={2}", counters.ADCcorr-1, counters.T10MHZ, counters.TADC); 
             
         }
 
