@@ -56,8 +56,7 @@ namespace melvania.sc.InitModules
 
     protected virtual FBPower CreatePowerFB(CBUSStation st)
     {
-      FBPower retval = new FBPower(st);
-      return retval;
+      return new FBPower(st);
     }
 
     protected void CheckID(IStationDescription isd, CBUS_ID id)

@@ -39,8 +39,7 @@ namespace melvania.sc.InitModules
     /// </summary>
     protected override FBPower CreatePowerFB(CBUSStation st)
     {
-      FBPower fb = new FBPowerDsp(st);
-      return fb;
+      return new FBPowerDsp(st);
     }
 
 
@@ -356,8 +355,7 @@ namespace melvania.sc.InitModules
     /// </summary>
     protected override FBPower CreatePowerFB(CBUSStation st)
     {
-      FBPower fb = new FBPowerEx(st);
-      return fb;
+      return new FBPowerEx(st);
     }
 
     protected override void CreateAudioIndicator(IStationDescription isd, CBUSStation st)
@@ -402,8 +400,7 @@ namespace melvania.sc.InitModules
 
     protected override FBPower CreatePowerFB(CBUSStation st)
     {
-      FBPower fb = new FBPowerDsp(st);
-      return fb;
+      return new FBPowerDsp(st);
     }
   }
 
