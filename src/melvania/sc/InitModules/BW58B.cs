@@ -100,8 +100,8 @@ namespace melvania.sc.InitModules
       IFBDescription fb = isd.GetFBDescription("FBAudioIndicator");
       if (fb != null && fb.Enabled)
       {
-        FBAudioIndicator fb1 = new FBAudioIndicator(st);
-        manager.Fblocks.AddFunctionalBlock(FBRole.FBAudioIndicator, fb1);
+        FBAudioIndicator indicator = new FBAudioIndicator(st);
+        manager.Fblocks.AddFunctionalBlock(FBRole.FBAudioIndicator, indicator);
       }
     }
   }
