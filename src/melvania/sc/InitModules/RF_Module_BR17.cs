@@ -17,11 +17,11 @@ namespace melvania.sc.InitModules
 		protected override void CreateRFSignal_BR(IStationDescription prm)
 		{
 			CBUSStation st = this.AddCBUS_Station(prm);
-			// prm must implement IFSynthStationDescriptionEx, otherwise prm2 is null and
+			// prm must implement IFSynthStationDescriptionEx, otherwise prmEx is null and
 			// GetOscillators throws.
-			IFSynthStationDescriptionEx prm2 = prm as IFSynthStationDescriptionEx;
+			IFSynthStationDescriptionEx prmEx = prm as IFSynthStationDescriptionEx;
 
-			var fs = new FsSi4133(st, FSynthRole.FSynthSig, prm2.GetOscillators());
+			var fs = new FsSi4133(st, FSynthRole.FSynthSig, prmEx.GetOscillators());
 			this.InitFSynth(fs, prm as IFSynthStationDescription);
 
 			this.manager.Fblocks.AddFunctionalBlock(FBRole.FSynthRFGen, fs);
@@ -43,13 +43,13 @@ namespace melvania.sc.InitModules
 			CBUSStation st = this.AddCBUS_Station(prm);
 			// Same precondition as the signal synthesizer: prm must implement
 			// IFSynthStationDescriptionEx.
-			IFSynthStationDescriptionEx prm2 = prm as IFSynthStationDescriptionEx;
+			IFSynthStationDescriptionEx prmEx = prm as IFSynthStationDescriptionEx;
 
 			FBIFGain igain = new FBGain_6b(st);
 			this.AddCBUSHParameter(new FBIFGain.CbusPrmAMP(CBUSParams.cp_RF_gain, igain));
 			this.manager.Fblocks.AddFunctionalBlock(FBRole.IFGain, igain);
 
-			var fs = new FsSi4133(st, FSynthRole.FSynthHet2, prm2.GetOscillators());
+			var fs = new FsSi4133(st, FSynthRole.FSynthHet2, prmEx.GetOscillators());
 			this.manager.Fblocks.AddFunctionalBlock(FBRole.FSynthLocalOscA, fs);
 			this.InitFSynth(fs, prm as IFSynthStationDescription);
 
