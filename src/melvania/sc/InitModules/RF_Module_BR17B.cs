@@ -18,15 +18,15 @@ namespace melvania.sc.InitModules {
         /// </summary>
         protected override CBUSStation CreateRFMHz11(IStationDescription prm)
         {
-            CBUSStation station1 = AddCBUS_Station(prm);
-            CreateTSPtP(station1, prm, 0, 0);
+            CBUSStation station = AddCBUS_Station(prm);
+            CreateTSPtP(station, prm, 0, 0);
 
             Hashtable ht = prm.ADC10Parameters();
 
-            Cygnal.AddU(new CygnalADC10(station1, ht, 13));
-            Cygnal.AddI(new CygnalADC10(station1, ht, 14));
-            Cygnal.AddU(new CygnalADC10(station1, ht, 15));
-            return station1;
+            Cygnal.AddU(new CygnalADC10(station, ht, 13));
+            Cygnal.AddI(new CygnalADC10(station, ht, 14));
+            Cygnal.AddU(new CygnalADC10(station, ht, 15));
+            return station;
         }
     }
 

@@ -18,21 +18,21 @@ namespace melvania.sc.InitModules
         /// </summary>
         protected override void CreateRFHeterodyne_BR(IStationDescription prm)
         {
-            CBUSStation station2 = AddCBUS_Station(prm);
+            CBUSStation station = AddCBUS_Station(prm);
             IFSynthStationDescriptionEx prmex = prm as IFSynthStationDescriptionEx;
 
-            FBIFGain fb_heta_gain = new FBGain_7b(station2);
+            FBIFGain fb_heta_gain = new FBGain_7b(station);
             // This parameter uses the two-argument form, and the LF gain below passes an extra 0.
             AddCBUSHParameter(new FBIFGain.CbusPrmAMP(CBUSParams.IFGenGain, fb_heta_gain ));
             manager.Fblocks.AddFunctionalBlock(FBRole.RF_Level, fb_heta_gain);
 
             // prm is cast with "as", so a description that is not IFSynthStationDescriptionEx
             // gives null here at GetOscillators.
-            FBFSynth het1_fbsynt = new FsSi4133(station2, FSynthRole.Heterodyne, prmex.GetOscillators());
+            FBFSynth het1_fbsynt = new FsSi4133(station, FSynthRole.Heterodyne, prmex.GetOscillators());
             manager.Fblocks.AddFunctionalBlock(FBRole.RF_Synt, het1_fbsynt);
             InitFSynth(het1_fbsynt, prm as IFSynthStationDescription);
 
-            FBIFGain fb_heta_LFgain = new FBGain_7b(station2, "_LF");
+            FBIFGain fb_heta_LFgain = new FBGain_7b(station, "_LF");
             AddCBUSHParameter(new FBIFGain.CbusPrmAMP(CBUSParams.IFGenLFGain, fb_heta_LFgain, 0));
             manager.Fblocks.AddFunctionalBlock(FBRole.RF_LFGain, fb_heta_LFgain);
         }
