@@ -40,12 +40,12 @@ namespace melvania.sc.InitModules
             IStationDescription isd = ipd.GetStation("CPU1");
             if(isd != null){
                 CBUSStation station = AddCBUS_Station(isd);
-                IFBDescription fbr = isd.GetFBDescription("FBShutter");
-                if(fbr != null){
+                IFBDescription fbd = isd.GetFBDescription("FBShutter");
+                if(fbd != null){
                     FunctionalBlock fbSh = new FB_LaserShutter(station);
                     // The shutter is still registered when its description is disabled; only its
                     // enabled flag follows the configuration.
-                    fbSh.FBlockEnabled = fbr.Enabled;
+                    fbSh.FBlockEnabled = fbd.Enabled;
                     FBRole rSh = FBRole.FBLaserShutter;
                     manager.Fblocks.AddFunctionalBlock(rSh, fbSh);
                 }
