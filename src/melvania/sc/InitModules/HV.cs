@@ -75,7 +75,7 @@ namespace melvania.sc.InitModules
 			}
 
 			// If CBUS_ID( bp083 cbus id = 87) , Create TS_P_tP			
-			if (((CBUSStationBase)((CBUSFunctionalBlock)manager.GetHiVoltage()).Station).CBUS_ID == 87)
+			if (((CBUSFunctionalBlock)manager.GetHiVoltage()).Station.CBUS_ID == 87)
 			{
 				// The four-argument overload is chosen only for CBUS_ID 87; every other ID gets
 				// the three-argument form.

@@ -90,7 +90,7 @@ namespace melvania.sc.InitModules
          // Any failure here is reported as Fatal through the error handler instead of propagating,
          // so AddCBUS_Station still adds the half-filled station to the module.
          cb.CBUS_ID = (int)prm.ID;
-         cb.StationAddress = (int)prm.ADDR;
+         cb.StationAddress = prm.ADDR;
          cb.FIRMWARE_VER = prm.Version;
          cb.FIRMWARE_CSM = prm.FIRMWARE_CSM;
          cb.Diag = prm.Diag;  
