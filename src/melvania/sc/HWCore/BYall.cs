@@ -88,8 +88,7 @@ namespace melvania.sc.HWCore
         public override bool XilinxLoaded()
         {
             // Both test patterns must pass for the main FPGA to count as loaded.
-            bool b = Registers.XTEST.Test(post_injector.TEST_t.XTEST3and) && Registers.XTEST.Test(post_injector.TEST_t.XTEST2);
-            return b;
+            return Registers.XTEST.Test(post_injector.TEST_t.XTEST3and) && Registers.XTEST.Test(post_injector.TEST_t.XTEST2);
         }
 
         /// <summary>
@@ -202,9 +201,7 @@ namespace melvania.sc.HWCore
         /// <returns></returns>
         public override bool InitializeHardware()
         {
-            var ok = base.InitializeHardware();
-
-            return ok;
+            return base.InitializeHardware();
         }
         public override MCBspRegistersBase Registers
         {
@@ -280,14 +277,14 @@ namespace melvania.sc.HWCore
 
         public void LOG_BY_COUNTERS()
         {
-            BY_COUNTERS x = GetCounters(); 
+            BY_COUNTERS counters = GetCounters(); 
             HWEnv.WriteLine("Before start stream: *** SET OF BY7X TIMING COUNTERS ***");
             // TIM48 and PPS_TIM are converted to seconds at 250,000,000 counts per second. For
             // example, 500,000,000 counts is 2.0 s. The offset is that time minus the whole PPS
             // pulse count.
-            HWEnv.WriteLine("Master clock counter TIM48={0}=0x{0:X}={1} sec", x.TIM48, x.TIM48/250000000.0);
-            HWEnv.WriteLine("PPS counter PPSCNT={0}; PPS_TIMESTAMP={1}={2} sec; PPS_OFFSET={3} sec", x.PPSCNT, x.PPS_TIM, x.PPS_TIM/250000000.0, x.PPS_TIM/250000000.0-x.PPSCNT);
-            HWEnv.WriteLine("ADC clock relative error ADCCORR-1={0}; T10MHZ={1}; TADC={2}", x.ADCcorr-1, x.T10MHZ, x.TADC); 
+            HWEnv.WriteLine("Master clock counter TIM48={0}=0x{0:X}={1} sec", counters.TIM48, counters.TIM48/250000000.0);
+            HWEnv.WriteLine("PPS counter PPSCNT={0}; PPS_TIMESTAMP={1}={2} sec; PPS_OFFSET={3} sec", counters.PPSCNT, counters.PPS_TIM, counters.PPS_TIM/250000000.0, counters.PPS_TIM/250000000.0-counters.PPSCNT);
+            HWEnv.WriteLine("ADC clock relative error ADCCORR-1={0}; T10MHZ={1}; TADC={2}", counters.ADCcorr-1, counters.T10MHZ, counters.TADC); 
             
         }
 
@@ -329,7 +326,7 @@ namespace melvania.sc.HWCore
                 Registers.CBUSXDAT1.Reset();
                 Registers.CBUSXDAT2.Reset();
                 Registers.CBUSXDAT1.CBUS_ADR.SValue = (UInt32)adr;
-                Registers.CBUSXDAT1.CBUS_CMD.SValue = (UInt32)0xfe;
+                Registers.CBUSXDAT1.CBUS_CMD.SValue = 0xfe;
                 Registers.CBUSXDAT1.Sync();
                 Registers.CBUSXDAT2.CBUS_P0.SValue = 0;
                 Registers.CBUSXDAT2.CBUS_P1.SValue = 0;
@@ -798,8 +795,7 @@ namespace melvania.sc.HWCore
                     }
                 }    
                 Registers.ADCCMD.LoadEnable.ForcedValue = 0;
-                BA_BBUS_Module rr = ba87Module;
-                uint verh = rr._RegistersCommon.VERnum.VERh.HValue, verl = rr._RegistersCommon.VERnum.VERl.HValue;
+                uint verh = ba87Module._RegistersCommon.VERnum.VERh.HValue, verl = ba87Module._RegistersCommon.VERnum.VERl.HValue;
                 // A high version byte of 0 or 0xFF means the converter is not answering with
                 // loaded code. The low byte is logged but not checked.
                 if (verh <= 0 || verh >= 0xff)

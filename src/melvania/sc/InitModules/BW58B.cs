@@ -56,8 +56,7 @@ namespace melvania.sc.InitModules
 
     protected virtual FBPower CreatePowerFB(CBUSStation st)
     {
-      FBPower retval = new FBPower(st);
-      return retval;
+      return new FBPower(st);
     }
 
     protected void CheckID(IStationDescription isd, CBUS_ID id)
@@ -101,8 +100,8 @@ namespace melvania.sc.InitModules
       IFBDescription fb = isd.GetFBDescription("FBAudioIndicator");
       if (fb != null && fb.Enabled)
       {
-        FBAudioIndicator fb1 = new FBAudioIndicator(st);
-        manager.Fblocks.AddFunctionalBlock(FBRole.FBAudioIndicator, fb1);
+        FBAudioIndicator indicator = new FBAudioIndicator(st);
+        manager.Fblocks.AddFunctionalBlock(FBRole.FBAudioIndicator, indicator);
       }
     }
   }
