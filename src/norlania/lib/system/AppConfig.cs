@@ -116,7 +116,7 @@ namespace norlania.lib.system
         {
             Configuration cfg = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
             AppSettingsSection appsettings =
-                  cfg.AppSettings as AppSettingsSection;
+                  cfg.AppSettings;
             // Remove then Add replaces the value; Add on its own would append to an existing key's
             // value.
             appsettings.Settings.Remove(key);
