@@ -157,12 +157,12 @@ namespace norlania.lib.system
         /// </summary>
         public static string FindApplication(string fn)
         {
-            string fn1 = GetName(Environment.GetCommandLineArgs()[0], fn);
-            if (fn1 == null)
+            string fullName = GetName(Environment.GetCommandLineArgs()[0], fn);
+            if (fullName == null)
             {
-                fn1 = GetName(Assembly.GetExecutingAssembly().Location, fn);
+                fullName = GetName(Assembly.GetExecutingAssembly().Location, fn);
             }
-            return fn1;
+            return fullName;
         }
 
         private static string GetName(string path, string fname)
