@@ -9,8 +9,7 @@ namespace norlania.lib.system
         /// </summary>
         public static Icon ExtractSmallIconFromLibrary(string file)
         {
-            Icon small_icon = Icon.ExtractAssociatedIcon(file);
-            return small_icon;
+            return Icon.ExtractAssociatedIcon(file);
         }
     }
 }

@@ -44,8 +44,7 @@ namespace norlania.lib.system
               // new T().
               if (default(T) != null)
               {
-                  T t = default(T);
-                  tdc = t;
+                  tdc = default(T);
               }
               else
                   tdc = new T();
