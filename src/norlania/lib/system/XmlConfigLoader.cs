@@ -16,7 +16,7 @@ namespace norlania.lib.system
     /// </summary>
     public static T Load(string fileName, bool createNew)
     {
-      T tdc;
+      T config;
       try
       {
       
@@ -30,11 +30,11 @@ namespace norlania.lib.system
               settings.XmlResolver = null;
               using (XmlReader reader = XmlReader.Create(stream, settings))
               {
-                  tdc = (T)ser.Deserialize(reader);
+                  config = (T)ser.Deserialize(reader);
               }
           }
           // OnLoaded runs only after a successful read, never on a new default object.
-          tdc.OnLoaded();
+          config.OnLoaded();
       }
       catch (Exception)
       {
@@ -44,16 +44,16 @@ namespace norlania.lib.system
               // new T().
               if (default(T) != null)
               {
-                  tdc = default(T);
+                  config = default(T);
               }
               else
-                  tdc = new T();
+                  config = new T();
           }
           else
               return default(T);
       }
-      tdc.SetFileName(fileName);
-      return tdc;
+      config.SetFileName(fileName);
+      return config;
     }
     
   }
