@@ -17,8 +17,7 @@ namespace norlania.lib.system
         {
             ProcessStartInfo psi = BuildProcessStartInfo(fn, args, _log);
             if (psi == null) return null;
-            Process p = Process.Start(psi);
-            return p;
+            return Process.Start(psi);
         }
 
         /// <summary>
@@ -47,12 +46,11 @@ namespace norlania.lib.system
                 // Both folders are reported so the log shows every place that was searched.
                 throw new Exception(string.Format("Failed to get name loc1 {0} path1 {1} loc2: {2} path2 {3}fn {4}", l, s, Path.GetDirectoryName(l), Path.GetDirectoryName(s), fn));
             }
-            ProcessStartInfo psi = new ProcessStartInfo()
+            return new ProcessStartInfo()
             {
                 FileName = fn1,
                 Arguments = args
             };
-            return psi;
         }
 
         /// <summary>
