@@ -28,27 +28,27 @@ namespace norlania.lib.system
         BuildProcessStartInfo(string fn, string args, TextWriter _log = null)
         {
             // Validate the input request
-            string l = Environment.GetCommandLineArgs()[0];
-            string s = "";
+            string exePath = Environment.GetCommandLineArgs()[0];
+            string libraryPath = "";
             // The command line's first argument is tried first because the current directory can
             // differ from the exe folder, as under a service.
-            string fn1 = GetName(l, fn, _log);
-            if (fn1 == null)
+            string fullName = GetName(exePath, fn, _log);
+            if (fullName == null)
             {
                 // Second try: the folder holding this library, for when it sits apart from the
                 // launching executable.
-                s = Assembly.GetExecutingAssembly().Location;
-                fn1 = GetName(s, fn, _log);
+                libraryPath = Assembly.GetExecutingAssembly().Location;
+                fullName = GetName(libraryPath, fn, _log);
             }
 
-            if (fn1 == null)
+            if (fullName == null)
             {
                 // Both folders are reported so the log shows every place that was searched.
-                throw new Exception(string.Format("Failed to get name loc1 {0} path1 {1} loc2: {2} path2 {3}fn {4}", l, s, Path.GetDirectoryName(l), Path.GetDirectoryName(s), fn));
+                throw new Exception(string.Format("Failed to get name loc1 {0} path1 {1} loc2: {2} path2 {3}fn {4}", exePath, libraryPath, Path.GetDirectoryName(exePath), Path.GetDirectoryName(libraryPath), fn));
             }
             return new ProcessStartInfo()
             {
-                FileName = fn1,
+                FileName = fullName,
                 Arguments = args
             };
         }
@@ -124,12 +124,12 @@ namespace norlania.lib.system
                 startInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 startInfo.UseShellExecute = false;
 
-                using (Process pp = Process.Start(startInfo))
+                using (Process process = Process.Start(startInfo))
                 {
                     if (output != null)
-                        output = pp.StandardOutput.ReadToEnd();
-                    pp.WaitForExit();
-                    return pp.ExitCode;
+                        output = process.StandardOutput.ReadToEnd();
+                    process.WaitForExit();
+                    return process.ExitCode;
                 }
             }
             catch (Exception) { }
