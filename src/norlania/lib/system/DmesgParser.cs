@@ -8,33 +8,33 @@ namespace norlania.lib.system
         /// Runs dmesg with the given arguments and returns its output, or an empty string if it
         /// cannot start.
         /// </summary>
-        private static string Query(string q)
+        private static string Query(string arguments)
         {
-            string o = string.Empty;
-            RunApplication.StartCommand("dmesg", q, ref o);
-            return o;
+            string output = string.Empty;
+            RunApplication.StartCommand("dmesg", arguments, ref output);
+            return output;
         }
 
         /// <summary>
         /// Joins every whole line, including its newline, that contains what. Searching resumes
         /// after each line so a line is never counted twice.
         /// </summary>
-        private static string Parse(string q, string what)
+        private static string Parse(string output, string what)
         {
             string res = "";
             int pos = 0;
             while (true)
             {
-                int off = q.IndexOf(what, pos);
+                int off = output.IndexOf(what, pos);
                 if (off < 0) break;
-                int start = q.LastIndexOf("\n", off);
+                int start = output.LastIndexOf("\n", off);
                 if (start < 0) start = 0;
                 else start++;
-                int end = q.IndexOf("\n", off);
-                if (end < 0) end = q.Length;
+                int end = output.IndexOf("\n", off);
+                if (end < 0) end = output.Length;
                 else end++;
 
-                string oneLine = q.Substring(start, end - start);
+                string oneLine = output.Substring(start, end - start);
                 res += oneLine;
                 pos = end;
             }
@@ -44,10 +44,10 @@ namespace norlania.lib.system
 
         public static string SDInfo()
         {
-            string o = Query("-c");
+            string output = Query("-c");
             // The "-c" switch makes dmesg clear the buffer after reading it, so each message is
             // reported only once.
-            return Parse(o, "mmc1:") + Parse(o, "error -110 whilst initialising SD card");
+            return Parse(output, "mmc1:") + Parse(output, "error -110 whilst initialising SD card");
         }
     }
 }
