@@ -13,7 +13,7 @@ namespace norlania.server.commands
         public int tokensCount;
         public CommandParameterInstance Parameter;
         public Object argument;
-        public string inpuString;
+        public string inputString;
     }
     /// <summary>
     /// A parameter named in a get or set; ArgValue is filled only for set.

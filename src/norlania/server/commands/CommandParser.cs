@@ -119,7 +119,7 @@ namespace norlania.server.commands
             _cmd = new CommandInstance();
             _cmd.id = myCommandid;
             _cmd.description = myCommandDescription;
-            _cmd.inpuString = _input;
+            _cmd.inputString = _input;
             // handle commands without arguments
             if (myCommandDescription.TokensCount == 1)
             {
