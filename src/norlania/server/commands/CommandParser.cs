@@ -12,7 +12,7 @@ namespace norlania.server.commands
     {
         private Dictionary<CommandID, CommandDescription> m_Commands;
         private Dictionary<CommandParams, CommandParameterDescription> m_Parameters;
-        char[] charSeparators = new char[] { ' ' };
+        char[] wordSeparators = new char[] { ' ' };
         
         /// <summary>
         /// Only the base set is registered here; the Init methods add more and must each run at
@@ -103,7 +103,7 @@ namespace norlania.server.commands
             _cmd = null;
             _msg = "";
             // Repeated spaces are dropped, so "set  decimation 5" splits into three words.
-            string[] words = _input.Split(charSeparators,StringSplitOptions.RemoveEmptyEntries);
+            string[] words = _input.Split(wordSeparators,StringSplitOptions.RemoveEmptyEntries);
             bool ok = Enum.TryParse(words[0], true, out CommandID myCommandid);
             if (!ok)
             {
