@@ -211,9 +211,9 @@ namespace norlania.server.commands
         /// <summary>
         /// A name with no CommandParams member is silently not registered.
         /// </summary>
-        public void AddParameter(string _str,  Type _type = null)
+        public void AddParameter(string _name,  Type _type = null)
         {
-            bool ok = Enum.TryParse(_str, true, out CommandParams param);
+            bool ok = Enum.TryParse(_name, true, out CommandParams param);
             CommandParameterDescription descr = new CommandParameterDescription() {
                 id = param
             };
@@ -225,17 +225,17 @@ namespace norlania.server.commands
             {
                 m_Parameters.Add(param, descr);
             }
-            descr.ParameterName = _str;
+            descr.ParameterName = _name;
         }
         /// <summary>
-        /// Registers an Action command; _args is the total word count, so 2 means one argument.
+        /// Registers an Action command; _tokensCount is the total word count, so 2 means one argument.
         /// </summary>
-        void AddCommand(string _str, int _args = 1)
+        void AddCommand(string _name, int _tokensCount = 1)
         {
-            bool ok = Enum.TryParse(_str, true, out CommandID cmd);
+            bool ok = Enum.TryParse(_name, true, out CommandID cmd);
             if (ok)
             {                
-                m_Commands.Add(cmd, new CommandDescription(_str, CommandType.Action, false, true, _args));
+                m_Commands.Add(cmd, new CommandDescription(_name, CommandType.Action, false, true, _tokensCount));
             }
         }
         bool GetParameter(ref string _msg, string[] words, out CommandParameterInstance _param)
