@@ -194,13 +194,13 @@ namespace norlania.server.commands
                         var converter = System.ComponentModel.TypeDescriptor.GetConverter(_cmd.Parameter.ParameterDescr.ArgType);
                         // Invariant culture makes "5.000" read as five regardless of machine
                         // locale; bad text throws and is caught by ParseCommand.
-                        var n = converter.ConvertFromString(null, CultureInfo.InvariantCulture, words[2]);
+                        var value = converter.ConvertFromString(null, CultureInfo.InvariantCulture, words[2]);
                         if (_cmd.Parameter.ParameterDescr.ArgType.Equals (typeof (string))) {
                             // Quotes are stripped anywhere in the value, not just at the ends.
-                            n = ((string)n).Replace ("\"", "");
+                            value = ((string)value).Replace ("\"", "");
                         }
 
-                        _cmd.Parameter.ArgValue = n;
+                        _cmd.Parameter.ArgValue = value;
                         return true;
                     }
                     return false;
