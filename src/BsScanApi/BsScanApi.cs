@@ -274,12 +274,12 @@ namespace BsScanApi
                     }
                     // Parameters must be set on the library before ScannerLibBase.Init runs.
                     _scannerLib.InitParameters(new DeflectionModuleManagerBuilder());
-                    var _b = ScannerLibBase.Init();
+                    var _initOk = ScannerLibBase.Init();
 
                     // Runs even when Init returned false.
                     CreateCalculator();
 
-                    if (_b)
+                    if (_initOk)
                     {
                         Scan.OpModes.PrepareForScan();
 
