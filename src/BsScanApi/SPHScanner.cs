@@ -112,18 +112,18 @@ namespace BsScanApi
 
         protected virtual void ss_ScanSectionCompleted(ScanPhaseEventArgs e)
         {
-            var n = SPHNotificator.m_sphNotificator;
+            var notificator = SPHNotificator.m_sphNotificator;
             switch (e.phaseEvt)
             {
                 case ScanPhaseEvent.StartScan:
-                    if (n != null) n.NotifyScanStarted();
+                    if (notificator != null) notificator.NotifyScanStarted();
                     break;
                 case ScanPhaseEvent.EndScan:
-                    if (n != null) n.NotifyScanFinished();
+                    if (notificator != null) notificator.NotifyScanFinished();
                     break;
                 case ScanPhaseEvent.ScanInterrupted:
                     m_inter = true;
-                    if (n != null) n.NotifyScanInterrupted();
+                    if (notificator != null) notificator.NotifyScanInterrupted();
                     break;
             }
         }
