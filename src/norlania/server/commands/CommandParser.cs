@@ -12,7 +12,7 @@ namespace norlania.server.commands
     {
         private Dictionary<CommandID, CommandDescription> m_Commands;
         private Dictionary<CommandParams, CommandParameterDescription> m_Parameters;
-        char[] charSeparators = new char[] { ' ' };
+        char[] wordSeparators = new char[] { ' ' };
         
         /// <summary>
         /// Only the base set is registered here; the Init methods add more and must each run at
@@ -103,7 +103,7 @@ namespace norlania.server.commands
             _cmd = null;
             _msg = "";
             // Repeated spaces are dropped, so "set  decimation 5" splits into three words.
-            string[] words = _input.Split(charSeparators,StringSplitOptions.RemoveEmptyEntries);
+            string[] words = _input.Split(wordSeparators,StringSplitOptions.RemoveEmptyEntries);
             bool ok = Enum.TryParse(words[0], true, out CommandID myCommandid);
             if (!ok)
             {
@@ -119,7 +119,7 @@ namespace norlania.server.commands
             _cmd = new CommandInstance();
             _cmd.id = myCommandid;
             _cmd.description = myCommandDescription;
-            _cmd.inpuString = _input;
+            _cmd.inputString = _input;
             // handle commands without arguments
             if (myCommandDescription.TokensCount == 1)
             {
@@ -194,13 +194,13 @@ namespace norlania.server.commands
                         var converter = System.ComponentModel.TypeDescriptor.GetConverter(_cmd.Parameter.ParameterDescr.ArgType);
                         // Invariant culture makes "5.000" read as five regardless of machine
                         // locale; bad text throws and is caught by ParseCommand.
-                        var n = converter.ConvertFromString(null, CultureInfo.InvariantCulture, words[2]);
+                        var value = converter.ConvertFromString(null, CultureInfo.InvariantCulture, words[2]);
                         if (_cmd.Parameter.ParameterDescr.ArgType.Equals (typeof (string))) {
                             // Quotes are stripped anywhere in the value, not just at the ends.
-                            n = ((string)n).Replace ("\"", "");
+                            value = ((string)value).Replace ("\"", "");
                         }
 
-                        _cmd.Parameter.ArgValue = n;
+                        _cmd.Parameter.ArgValue = value;
                         return true;
                     }
                     return false;
@@ -211,9 +211,9 @@ namespace norlania.server.commands
         /// <summary>
         /// A name with no CommandParams member is silently not registered.
         /// </summary>
-        public void AddParameter(string _str,  Type _type = null)
+        public void AddParameter(string _name,  Type _type = null)
         {
-            bool ok = Enum.TryParse(_str, true, out CommandParams param);
+            bool ok = Enum.TryParse(_name, true, out CommandParams param);
             CommandParameterDescription descr = new CommandParameterDescription() {
                 id = param
             };
@@ -225,17 +225,17 @@ namespace norlania.server.commands
             {
                 m_Parameters.Add(param, descr);
             }
-            descr.ParameterName = _str;
+            descr.ParameterName = _name;
         }
         /// <summary>
-        /// Registers an Action command; _args is the total word count, so 2 means one argument.
+        /// Registers an Action command; _tokensCount is the total word count, so 2 means one argument.
         /// </summary>
-        void AddCommand(string _str, int _args = 1)
+        void AddCommand(string _name, int _tokensCount = 1)
         {
-            bool ok = Enum.TryParse(_str, true, out CommandID cmd);
+            bool ok = Enum.TryParse(_name, true, out CommandID cmd);
             if (ok)
             {                
-                m_Commands.Add(cmd, new CommandDescription(_str, CommandType.Action, false, true, _args));
+                m_Commands.Add(cmd, new CommandDescription(_name, CommandType.Action, false, true, _tokensCount));
             }
         }
         bool GetParameter(ref string _msg, string[] words, out CommandParameterInstance _param)
