@@ -162,9 +162,8 @@ namespace norlania.surphpc.model
                 return -1;
             }
 
-            // This tests the lowest flag bit of State directly. When it is clear, -1 is returned
-            // without touching the hardware.
-            if (((int)State & 1) == 0)
+            // When not connected, -1 is returned without touching the hardware.
+            if ((State & SPCState.Connected) == 0)
                 return -1;
             int sID = GetScannerID();
             if (sID == -1)
@@ -226,7 +225,7 @@ namespace norlania.surphpc.model
             // this does stop only the data acquisition phase
             // we do not want to stop the state if the hardware process is still running
             // we want 'scan_OnFinished' to inform us about the end
-            if (((int)State & 16) != 0)
+            if ((State & SPCState.Active) != 0)
             {
                 // The flag is set before the thread starts, so it is visible at once and stays set
                 // until _stop has finished StopCurrentScan.
