@@ -392,8 +392,7 @@ namespace norlania.surphpc.model
 
         protected void ThreadEnded()
         {
-            // unchecked keeps the complement of the enum value from failing a checked build.
-            State &= unchecked((SPCState)~SPCState.ScanThreadStarted);
+            State &= ~SPCState.ScanThreadStarted;
         }
 
         protected void m_scan_OnHWInit(object ob, EVHWInitArgs args)
@@ -437,7 +436,7 @@ namespace norlania.surphpc.model
             }
             else
             {
-                State &= unchecked((SPCState)~SPCState.Connected);
+                State &= ~SPCState.Connected;
                 LogInfo("Disconnect");
             }
         }
