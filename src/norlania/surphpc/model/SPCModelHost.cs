@@ -418,9 +418,9 @@ namespace norlania.surphpc.model
                 {
                     FileStream ostream = System.IO.File.Open(m_filename, System.IO.FileMode.Open);
 #pragma warning disable CA5350 // Do Not Use Weak Cryptographic Algorithms
-                    RIPEMD160 md5Hasher = System.Security.Cryptography.RIPEMD160.Create();
+                    RIPEMD160 hasher = System.Security.Cryptography.RIPEMD160.Create();
 #pragma warning restore CA5350 // Do Not Use Weak Cryptographic Algorithms
-                    byte[] crc = md5Hasher.ComputeHash(ostream);
+                    byte[] crc = hasher.ComputeHash(ostream);
                     ostream.Close();
                     string scrc = CRC32.ByteArray2String(crc);
                     System.Console.WriteLine("hash of {0}, {1}", m_filename, scrc);
