@@ -63,8 +63,7 @@ namespace SurphSLAMService
                 try
                 {
                     if (!Directory.Exists(path))
-                        if (!Directory.Exists(path))
-                            Directory.CreateDirectory(path);
+                        Directory.CreateDirectory(path);
                 }
                 catch (Exception _ex)
                 {
