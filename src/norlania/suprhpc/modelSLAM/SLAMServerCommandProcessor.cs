@@ -34,7 +34,7 @@ namespace norlania.suprhpc.modelSLAM
             
             // The outer loop never ends: when accepting fails, the exception message is printed
             // and the listener stopped, then it is started again and accepting goes on.
-            while ((true))       //Loop to reconnect.
+            while (true)       //Loop to reconnect.
             {
                 try
                 {
