@@ -294,11 +294,11 @@ namespace norlania.suprhpc.modelSLAM
                     return;
                 case CommandParams.VDens:
                     this.ReturnOK();
-                    m_CommandSenderTCP.Write((double)m_Model.Model.VDens);
+                    m_CommandSenderTCP.Write(m_Model.Model.VDens);
                     return;
                 case CommandParams.HDens:
                     this.ReturnOK();
-                    m_CommandSenderTCP.Write((double)m_Model.Model.HDens);
+                    m_CommandSenderTCP.Write(m_Model.Model.HDens);
                     return;
                 default:
                     m_Model.logInf.WriteLine(
