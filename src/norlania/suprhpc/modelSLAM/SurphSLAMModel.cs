@@ -545,8 +545,7 @@ namespace norlania.suprhpc.modelSLAM
                     }
                 }
                 this.LogInfo(string.Format("Loading rpr for Scanner {0} from {1}", id, SurphSLAMServerHelper.RPRPath));
-                bool result = TryToLoadRprX(SurphSLAMServerHelper.RPRPath);
-                return result;
+                return TryToLoadRprX(SurphSLAMServerHelper.RPRPath);
             }
             catch (Exception _ex)
             {
