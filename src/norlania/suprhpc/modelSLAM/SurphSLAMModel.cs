@@ -257,18 +257,18 @@ namespace norlania.suprhpc.modelSLAM
                 // only to AutoConnectID; with neither set, nothing is tried.
                 if ((SLAMState & SurphSLAMState.SLAM_SERVER_MANAGER_OPENED) != SurphSLAMState.SLAM_SERVER_MANAGER_OPENED)
                 {
-                    bool b = false;
+                    bool connected = false;
 
                     if (this.AutoConnect)
                     {
-                        b = TryToConnectScanner(0);
+                        connected = TryToConnectScanner(0);
                     }
                     else
                     {
                         if (this.AutoConnectID != 0)
-                            b = TryToConnectScanner(this.AutoConnectID);
+                            connected = TryToConnectScanner(this.AutoConnectID);
                     }
-                    if (b == true)
+                    if (connected == true)
                     {
                         lock (StateLock)
                         {
@@ -794,8 +794,8 @@ namespace norlania.suprhpc.modelSLAM
 
                 // Full-volume polygon: the static scan covers the whole sphere.
                 ZPolygon zpoly = ZPolygon.FromFullVolume();
-                double[][] d = zpoly.ToDoubleArray();
-                sd.Areas.Init(d);
+                double[][] areas = zpoly.ToDoubleArray();
+                sd.Areas.Init(areas);
 
                 this.LogInfo("Scan Started");
                 this.LogInfo(String.Format("Configuration {0:F0} ", sd.Configuration));
@@ -906,8 +906,8 @@ namespace norlania.suprhpc.modelSLAM
                 Console.WriteLine("Configurations: {0}", c);
             }
 
-            bool b = ScannerEnv.OpModes.SetConfigurationX(conf);
-            if (b)
+            bool changed = ScannerEnv.OpModes.SetConfigurationX(conf);
+            if (changed)
                 Console.WriteLine("Configuration Changed to {0}", conf);
             else
                 Console.WriteLine("Failed Configuration Change to {0}", conf);
