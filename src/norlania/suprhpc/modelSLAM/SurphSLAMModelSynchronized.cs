@@ -44,29 +44,29 @@ namespace norlania.suprhpc.modelSLAM
 			{
 				// Delegates are immutable. Combine builds a new chain, and the loop publishes it
 				// only if the field still holds the chain that was read.
-				Func<System.Exception, bool> func2, func = this._exceptionHandler;
+				Func<System.Exception, bool> expected, current = this._exceptionHandler;
 				do
 				{
-					func2 = func;
-					Func<System.Exception, bool> value2 =
-						(Func<System.Exception, bool>) Delegate.Combine(func2, value);
+					expected = current;
+					Func<System.Exception, bool> updated =
+						(Func<System.Exception, bool>) Delegate.Combine(expected, value);
 					// If another thread swapped the field since it was read, the exchange returns
 					// that newer chain, and the loop retries against it so no concurrent
 					// subscription is lost.
-					func = System.Threading.Interlocked.CompareExchange<Func<System.Exception, bool>>(ref this._exceptionHandler, value2, func2);
-				} while ((object) func != (object) func2);
+					current = System.Threading.Interlocked.CompareExchange<Func<System.Exception, bool>>(ref this._exceptionHandler, updated, expected);
+				} while ((object) current != (object) expected);
 			}
 			remove
 			{
-				Func<System.Exception, bool> func2, func = this._exceptionHandler;
+				Func<System.Exception, bool> expected, current = this._exceptionHandler;
 				do
 				{
-					func2 = func;
-					Func<System.Exception, bool> value2 =
-						(Func<System.Exception, bool>) Delegate.Remove(func2, value);
-					func = System.Threading.Interlocked.CompareExchange<Func<System.Exception, bool>>(ref this._exceptionHandler, value2,
-						func2);
-				} while ((object) func != (object) func2);
+					expected = current;
+					Func<System.Exception, bool> updated =
+						(Func<System.Exception, bool>) Delegate.Remove(expected, value);
+					current = System.Threading.Interlocked.CompareExchange<Func<System.Exception, bool>>(ref this._exceptionHandler, updated,
+						expected);
+				} while ((object) current != (object) expected);
 			}
 		}
 
