@@ -103,8 +103,7 @@ namespace BsScanApi
                                             string cfg
             )
         {
-            ProcessOnTheFlyStripes o = new ProcessOnTheFlyStripes(cfg,MinIntensity,MinMirrorAngle);
-            return o;
+            return new ProcessOnTheFlyStripes(cfg,MinIntensity,MinMirrorAngle);
         }
 
         /// <summary>
@@ -344,8 +343,7 @@ namespace BsScanApi
             var pan = GetPanAxis();
             // Converts the parking angle in degrees to encoder counts. For example, an EncCircle
             // of 40000 and a parking position of 90 give 40000 * 0.25 = 10000.
-            int ret = (int)(pan.AzimuthOutputEncoder.EncCircle * (pan.GetParkingPosition() / 360));
-            return ret;
+            return (int)(pan.AzimuthOutputEncoder.EncCircle * (pan.GetParkingPosition() / 360));
         }
 
         /// <summary>
