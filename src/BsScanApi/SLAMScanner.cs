@@ -149,10 +149,10 @@ namespace BsScanApi
                 melvania.lib.HWEnv.HWEnv.WriteLine("Requesting Data Connection");
                 // Blocks until a data client connects; scan lines are streamed to that socket
                 // rather than saved to a disk file.
-                var m_serverSocket = SurphSLAMService.SurphSLAMServerHelper.m_dataListener.AcceptSocket();
-                Console.WriteLine("Data Connected: {0}", m_serverSocket.RemoteEndPoint);
-                melvania.lib.HWEnv.HWEnv.WriteLine("Data Connected: {0}", m_serverSocket.RemoteEndPoint);
-                var ns = new System.Net.Sockets.NetworkStream(m_serverSocket);
+                var dataSocket = SurphSLAMService.SurphSLAMServerHelper.m_dataListener.AcceptSocket();
+                Console.WriteLine("Data Connected: {0}", dataSocket.RemoteEndPoint);
+                melvania.lib.HWEnv.HWEnv.WriteLine("Data Connected: {0}", dataSocket.RemoteEndPoint);
+                var ns = new System.Net.Sockets.NetworkStream(dataSocket);
                 var cf = new melvania.sc.SurphBridge.RecFileTCP(ns);
                 // The stream writer gets the same decimation as the scan data.
                 cf.DecimationFactor = (int)DecimationFactor;
@@ -179,7 +179,7 @@ namespace BsScanApi
                 ms.StopMirrorAfterScan = true;
                 // The starter is handed the data socket itself in addition to the stream writer
                 // wrapped around it.
-                ms.m_Socket = m_serverSocket;
+                ms.m_Socket = dataSocket;
             }
             catch (Exception e)
             {
@@ -373,10 +373,10 @@ namespace BsScanApi
                 var qret = (bool)_qret;
                 pan = GetPanAxis();
                 pan.FindAxisIndex(true);
-                var d = Scan.Modules.DeflectionSystem() as melvania.sc.Deflection.IDeflectionSpherical;
-                if (d != null)
+                var deflection = Scan.Modules.DeflectionSystem() as melvania.sc.Deflection.IDeflectionSpherical;
+                if (deflection != null)
                 {
-                    d.UpdatePanZeroIndex();
+                    deflection.UpdatePanZeroIndex();
                 }
                 res = pan.GetZeroPanIndex();
             }
@@ -453,18 +453,18 @@ namespace BsScanApi
             NewScan();
             m_inter = false;
             m_Cancel = false;
-            var v = ob as object[];
-            if (v == null)
+            var args = ob as object[];
+            if (args == null)
             {
                 melvania.lib.HWEnv.HWEnv.ErrorLog.WriteLine("No Spherical Scan data in _LaunchScan");
                 return;
             }
-            var spd = v[0] as norlania.lib.math.scan.SphericalScanData;
+            var spd = args[0] as norlania.lib.math.scan.SphericalScanData;
             if (spd == null)
             {
                 // Reports an object of the wrong type as an interrupted scan, so listeners still
                 // get an end event.
-                var err = string.Format("Invalid argument in _LaunchScan {0}", v[0].GetType());
+                var err = string.Format("Invalid argument in _LaunchScan {0}", args[0].GetType());
                 m_tw.WriteLine(err);
                 ss_ScanSectionCompleted(new melvania.sc.SurphBridge.ScanPhaseEventArgs(melvania.sc.SurphBridge.ScanPhaseEvent.ScanInterrupted, err, "unknown"));
                 return;
