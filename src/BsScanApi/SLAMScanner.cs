@@ -392,8 +392,8 @@ namespace BsScanApi
             finally
             {
 
-                // Runs on every path, including emulation is excluded since that returns before
-                // the try. The notifier always learns the search has ended.
+                // Runs on every path but emulation, which returns before the try, so the notifier
+                // always learns the search has ended.
                 AzimuthIndexSearchInProgress = false;
                 if (SPHNotificator.m_sphNotificator != null)
                 {
