@@ -209,11 +209,10 @@ namespace norlania.lib.math.scan
         /// </summary>
         internal string GetString(bool _frect)
         {
-            bool melvania = FindSph;
-            bool br = FindRect || _frect || !melvania;
+            bool br = FindRect || _frect || !FindSph;
             string res = MaxNMarkers.ToString() + ":";
             if (br) res += "R";
-            if (melvania) res += "S";
+            if (FindSph) res += "S";
             res += ":" + InvDouble.toString(RMin, "F3") + ":" + InvDouble.toString(RMax, "F3");
             res += ":" + InvDouble.toString(RectangularQual, "G") + ":" + InvDouble.toString(SphericalQual, "G");
             return res;
