@@ -106,7 +106,7 @@ namespace norlania.lib.math.scan
                 // "-cloud:a.ply::xyz:mm" it is "cloud".
                 string cmd = arg.Substring(1, pos - 1);
                 string fn = null;
-                string camsn = null;
+                string photoFolder = null;
                 string params_str = arg.Substring(pos + 1);
                 // For commands that carry a file, the file name (and for the camera also the photo
                 // folder) is taken off the front of the parameter text before the rest is split on
@@ -115,7 +115,7 @@ namespace norlania.lib.math.scan
                 {
                     fn = ProcessScanData.SSplit(ref params_str);
                     if (cmd == "camera")
-                        camsn = ProcessScanData.SSplit(ref params_str);
+                        photoFolder = ProcessScanData.SSplit(ref params_str);
                 }
                 // An empty remainder gives an empty array rather than one empty string, so the
                 // sub-parsers' length checks work.
@@ -129,7 +129,7 @@ namespace norlania.lib.math.scan
                     case "base": BaseName = fn; break;
                     case "camera":
                         {
-                            return CameraData.FillFromString(fn, camsn, args);
+                            return CameraData.FillFromString(fn, photoFolder, args);
                         }
                     case "scanname": ScanName = fn; break;
                     case "transform": ExtraTransform = params_str; break;

@@ -323,19 +323,19 @@ namespace norlania.lib.math.scan
                     return Filters.FillFromString(new string[] { });
                 if (arg == "wait") { WaitFlag = true; return true; }
                 if (arg == "deletetempfiles") { DeleteTempFiles = true; return true; }
-                int rv = arg.IndexOf(':');
-                if (rv < 0) return false;
-                String strcmd = arg.Substring(0, rv);
+                int pos = arg.IndexOf(':');
+                if (pos < 0) return false;
+                String strcmd = arg.Substring(0, pos);
                 String sFileName = null;
-                String sCam = null;
-                String srest = arg.Substring(rv + 1);
+                String sPhotoFolder = null;
+                String srest = arg.Substring(pos + 1);
                 // For these commands, the text before the first "::" is the file name, and
                 // "camera" takes a second "::" part as well.
                 if (Array.IndexOf(CmdsWithFile, strcmd) >= 0)
                 {
                     sFileName = SSplit(ref srest);
                     if (strcmd == "camera")
-                        sCam = SSplit(ref srest);
+                        sPhotoFolder = SSplit(ref srest);
                 }
                 // An empty remainder gives no parameters, so commands that read prms[0] throw and
                 // return false.
@@ -352,7 +352,7 @@ namespace norlania.lib.math.scan
                     case "dcorr": DistCorr = InvDouble.Parse(prms[0]); break;
                     case "cdist": CentralDistance = InvDouble.Parse(prms[0]); break;
                     case "base": return BaseMrkData.FillFromStrings(sFileName, prms);
-                    case "camera": return CameraData.FillFromString(sFileName, sCam, prms);
+                    case "camera": return CameraData.FillFromString(sFileName, sPhotoFolder, prms);
                     case "filters": return Filters.FillFromString(prms);
                     case "coords": CoordSystem = ExportCoords.FillFromString(prms); break;
                     case "transform": ExtraTransform = srest; break;
