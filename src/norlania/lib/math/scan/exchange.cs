@@ -298,13 +298,13 @@ namespace norlania.lib.math.scan
             int indx = srest.IndexOf("::");
             if (indx < 0)
             {
-                String ax = srest;
+                String last = srest;
                 srest = "";
-                return ax;
+                return last;
             };
-            String str1 = srest.Substring(0, indx);
+            String first = srest.Substring(0, indx);
             srest = srest.Substring(indx + 2);
-            return str1;
+            return first;
         }
 
 
