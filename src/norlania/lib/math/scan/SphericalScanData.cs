@@ -334,12 +334,8 @@ namespace norlania.lib.math.scan
         /// </summary>
         public static bool CorrectDensityStatic(ref ScanModeParams _ssd)
         {
-            // The names are crossed: vres0 holds HDens and hres0 holds VDens, so newhres starts
-            // from HDens and newvres from VDens.
-            double vres0 = _ssd.HDens;
-            double hres0 = _ssd.VDens;
-            double newhres = vres0;
-            double newvres = hres0;
+            double newhres = _ssd.HDens;
+            double newvres = _ssd.VDens;
             bool qcorrec = false;
             double pmin, pmax;
             GetVDensLimitsStatic(_ssd.ConfigData.PointsRate, out pmin, out pmax);
