@@ -565,8 +565,7 @@ namespace norlania.lib.math.scan
             double r = qmarg ? Math.Min(1, _hs * 360 * m_sep.DPanMargin) : 0;
             SphericalAreas.GetPanRange(_ma.m_PanSegs, out p0, out p1);
             p0 = p0 - r; p1 = p1 + r;
-            int qcomplex = SphericalAreas.GetMirrorRange(_ma.m_Areas, out m0, out m1);
-            return qcomplex;
+            return SphericalAreas.GetMirrorRange(_ma.m_Areas, out m0, out m1);
         }
 
         public long DataLength
