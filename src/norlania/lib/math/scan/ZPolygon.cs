@@ -275,18 +275,18 @@ namespace norlania.lib.math.scan
             }
 
             {
-                var m_regs2 = new List<ScanRegion>();
+                var shifted = new List<ScanRegion>();
                 foreach (var vv in m_regs)
                 {
                     double ssl = vv.Left; double ssr = vv.Right;
                     double ssd = ssr - ssl;
                     ssl -= Math.Floor((ssl - la) / 360) * 360;
-                    m_regs2.Add(new ScanRegion(ssl, ssl + ssd, vv.Bottom, vv.Top));
+                    shifted.Add(new ScanRegion(ssl, ssl + ssd, vv.Bottom, vv.Top));
                 }
-                m_regs2.Sort((a, b) => { return a.Left.CompareTo(b.Left); });
+                shifted.Sort((a, b) => { return a.Left.CompareTo(b.Left); });
 
                 var res = new ZPolygon();
-                foreach (var m in m_regs2)
+                foreach (var m in shifted)
                     res.AddRegion(m);
                 return res;
             }
