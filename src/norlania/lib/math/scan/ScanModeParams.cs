@@ -87,8 +87,7 @@ namespace norlania.lib.math.scan
             ScanModeParams res = (ScanModeParams)MemberwiseClone();
             if (ScanRegions != null)
                 res.ScanRegions = (double[])ScanRegions.Clone();
-            // ConfigData stays shared between the clone and the source, so changes to it show up
-            // in both.
+            // ConfigData is a struct, so the clone holds its own copy.
             res.ConfigData = ConfigData;
             if (ScanCameraParameters != null)
                 res.ScanCameraParameters = ScanCameraParameters.Clone();
