@@ -30,13 +30,13 @@ namespace bs.CorrLib
             return p;
         }
 
-        public bool BackCalc(bool face, double az, double el, double r, out double o1, out double o2, out double o3)
+        public bool BackCalc(bool face, double az, double el, double r, out double ay, out double ax, out double range)
         {
-            o3 = r;
+            range = r;
             if (!face) az -= Math.PI;
             double v = face ? el + Math.PI / 2 : 3 * Math.PI / 2 - el;
-            o1 = (PanInverted ? -az : az) * UPT / (2 * Math.PI);
-            o2 = v * UPT / (2 * Math.PI);
+            ay = (PanInverted ? -az : az) * UPT / (2 * Math.PI);
+            ax = v * UPT / (2 * Math.PI);
             return face ? v < Math.PI : v > Math.PI;
         }
 

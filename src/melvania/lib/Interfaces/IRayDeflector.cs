@@ -10,7 +10,7 @@ namespace melvania.lib.Interfaces
     public interface IRayDeflector : IProjPoint
     {
         VD3 GetPointByFS(int ax, int ay, double dist);
-        bool BackCalc(bool face, double az, double el, double r, out double o1, out double o2, out double o3);
+        bool BackCalc(bool face, double az, double el, double r, out double ay, out double ax, out double range);
         double HAspect();
         double VAspect();
     }
