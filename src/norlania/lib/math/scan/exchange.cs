@@ -374,7 +374,7 @@ namespace norlania.lib.math.scan
         {
             List<String> lst = new List<string>();
             int nchrs = str.Length;
-            bool brem = false;
+            bool quoted = false;
             int strt = -1;
             for (int ich = 0; ich < nchrs; ich++)
             {
@@ -383,13 +383,13 @@ namespace norlania.lib.math.scan
                     if (str[ich] == ' ') continue;
                     // The opening quote is skipped; the quoted item ends only at a quote followed
                     // by a space or the end of the string.
-                    if (str[ich] == '"') { strt = ++ich; brem = true; }
+                    if (str[ich] == '"') { strt = ++ich; quoted = true; }
                     else
                     {
-                        strt = ich; brem = false;
+                        strt = ich; quoted = false;
                     }
                 }
-                if (brem)
+                if (quoted)
                 {
                     if (str[ich] == '"' && (ich == nchrs - 1 || str[ich + 1] == ' '))
                     {
