@@ -269,9 +269,6 @@ namespace melvania.lib.Interfaces
 
     public interface IHWCamera
     {
-        /// <summary>
-        /// Calls must go Connect, then Prepare, then Disconnect, in that order.
-        /// </summary>
         void PrepareCameraForScan(string _folder); // always call Connect, Prepare and finally Disconnect in order
         bool CheckCameraOn();
         bool MakeShot(double _angle);
