@@ -1,5 +1,6 @@
 using System;
 using melvania.lib.Interfaces;
+using norlania.lib.math;
 using norlania.lib.math.geom;
 
 namespace bs.CorrLib
@@ -12,7 +13,7 @@ namespace bs.CorrLib
     /// </summary>
     public class SphericalRayDeflector : IRayDeflector
     {
-        const double UPT = 268435456.0;
+        const double UPT = SphericalAngle.UnitsPerTurn;
         public bool PanInverted;
 
         public VD3 GetPointByFS(int ax, int ay, double dist)

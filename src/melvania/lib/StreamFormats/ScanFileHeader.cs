@@ -1,7 +1,9 @@
+using norlania.lib.math;
+
 namespace melvania.lib.StreamFormats
 {
     public static class ScanFileHeader
     {
-        public const double PanUnitsPerDegree = 268435456.0 / 360;
+        public const double PanUnitsPerDegree = SphericalAngle.UnitsPerTurn / 360;
     }
 }
