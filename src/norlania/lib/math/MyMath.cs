@@ -52,14 +52,14 @@ namespace norlania.lib.math
         }
 
         /// <summary>
-        /// Distance r, azimuth a1 = atan2(-y, x) (as the deflectors' projection turns it) and elevation
-        /// a2 above the x-y plane, in radians.
+        /// Distance r, azimuth az = atan2(-y, x) (as the deflectors' projection turns it) and elevation
+        /// el above the x-y plane, in radians.
         /// </summary>
-        public static void ToSphere(double x, double y, double z, out double r, out double a1, out double a2)
+        public static void ToSphere(double x, double y, double z, out double r, out double az, out double el)
         {
             r = pyth(x, y, z);
-            a1 = Math.Atan2(-y, x);
-            a2 = Math.Atan2(z, pyth(x, y));
+            az = Math.Atan2(-y, x);
+            el = Math.Atan2(z, pyth(x, y));
         }
 
         /// <summary>
