@@ -1,5 +1,6 @@
 using System;
 using melvania.lib.Interfaces;
+using norlania.lib.math;
 using norlania.lib.math.geom;
 
 namespace bs.CorrLib
@@ -12,7 +13,7 @@ namespace bs.CorrLib
     /// </summary>
     public class SphericalRayDeflector : IRayDeflector
     {
-        const double UPT = 268435456.0;
+        const double UPT = SphericalAngle.UnitsPerTurn;
         public bool PanInverted;
 
         public VD3 GetPointByFS(int ax, int ay, double dist)
@@ -30,13 +31,13 @@ namespace bs.CorrLib
             return p;
         }
 
-        public bool BackCalc(bool face, double az, double el, double r, out double o1, out double o2, out double o3)
+        public bool BackCalc(bool face, double az, double el, double r, out double ay, out double ax, out double range)
         {
-            o3 = r;
+            range = r;
             if (!face) az -= Math.PI;
             double v = face ? el + Math.PI / 2 : 3 * Math.PI / 2 - el;
-            o1 = (PanInverted ? -az : az) * UPT / (2 * Math.PI);
-            o2 = v * UPT / (2 * Math.PI);
+            ay = (PanInverted ? -az : az) * UPT / (2 * Math.PI);
+            ax = v * UPT / (2 * Math.PI);
             return face ? v < Math.PI : v > Math.PI;
         }
 

@@ -298,13 +298,13 @@ namespace norlania.lib.math.scan
             int indx = srest.IndexOf("::");
             if (indx < 0)
             {
-                String ax = srest;
+                String last = srest;
                 srest = "";
-                return ax;
+                return last;
             };
-            String str1 = srest.Substring(0, indx);
+            String first = srest.Substring(0, indx);
             srest = srest.Substring(indx + 2);
-            return str1;
+            return first;
         }
 
 
@@ -323,19 +323,19 @@ namespace norlania.lib.math.scan
                     return Filters.FillFromString(new string[] { });
                 if (arg == "wait") { WaitFlag = true; return true; }
                 if (arg == "deletetempfiles") { DeleteTempFiles = true; return true; }
-                int rv = arg.IndexOf(':');
-                if (rv < 0) return false;
-                String strcmd = arg.Substring(0, rv);
+                int pos = arg.IndexOf(':');
+                if (pos < 0) return false;
+                String strcmd = arg.Substring(0, pos);
                 String sFileName = null;
-                String sCam = null;
-                String srest = arg.Substring(rv + 1);
+                String sPhotoFolder = null;
+                String srest = arg.Substring(pos + 1);
                 // For these commands, the text before the first "::" is the file name, and
                 // "camera" takes a second "::" part as well.
                 if (Array.IndexOf(CmdsWithFile, strcmd) >= 0)
                 {
                     sFileName = SSplit(ref srest);
                     if (strcmd == "camera")
-                        sCam = SSplit(ref srest);
+                        sPhotoFolder = SSplit(ref srest);
                 }
                 // An empty remainder gives no parameters, so commands that read prms[0] throw and
                 // return false.
@@ -352,7 +352,7 @@ namespace norlania.lib.math.scan
                     case "dcorr": DistCorr = InvDouble.Parse(prms[0]); break;
                     case "cdist": CentralDistance = InvDouble.Parse(prms[0]); break;
                     case "base": return BaseMrkData.FillFromStrings(sFileName, prms);
-                    case "camera": return CameraData.FillFromString(sFileName, sCam, prms);
+                    case "camera": return CameraData.FillFromString(sFileName, sPhotoFolder, prms);
                     case "filters": return Filters.FillFromString(prms);
                     case "coords": CoordSystem = ExportCoords.FillFromString(prms); break;
                     case "transform": ExtraTransform = srest; break;
@@ -374,7 +374,7 @@ namespace norlania.lib.math.scan
         {
             List<String> lst = new List<string>();
             int nchrs = str.Length;
-            bool brem = false;
+            bool quoted = false;
             int strt = -1;
             for (int ich = 0; ich < nchrs; ich++)
             {
@@ -383,13 +383,13 @@ namespace norlania.lib.math.scan
                     if (str[ich] == ' ') continue;
                     // The opening quote is skipped; the quoted item ends only at a quote followed
                     // by a space or the end of the string.
-                    if (str[ich] == '"') { strt = ++ich; brem = true; }
+                    if (str[ich] == '"') { strt = ++ich; quoted = true; }
                     else
                     {
-                        strt = ich; brem = false;
+                        strt = ich; quoted = false;
                     }
                 }
-                if (brem)
+                if (quoted)
                 {
                     if (str[ich] == '"' && (ich == nchrs - 1 || str[ich + 1] == ' '))
                     {
