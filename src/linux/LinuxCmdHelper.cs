@@ -25,8 +25,8 @@ namespace linux
                 info.UseShellExecute = false;
                 Process p = Process.Start(info);
                 
-                StreamReader OutputFile1 = p.StandardOutput;
-                output = OutputFile1.ReadToEnd();
+                StreamReader stdout = p.StandardOutput;
+                output = stdout.ReadToEnd();
                 p.WaitForExit();
                 int code = p.ExitCode;
                 p.Dispose();
