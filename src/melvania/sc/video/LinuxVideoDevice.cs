@@ -123,18 +123,18 @@ namespace melvania.sc.video {
         /// </summary>
         private void FindByMoniker(string _moniker, int _num) {
             HWEnv.Log.WriteLine("LinuxVideoDevice _moniker={0}, num={1}", _moniker, _num);
-            string arguments2 = "-Al /sys/class/video4linux";
-            string output0 = string.Empty;
-            LinuxCmdHelper.StartCommand("ls", arguments2, ref output0);
-            HWEnv.Log.WriteLine("Buf={0}", output0);
-            string[] strArray2 = output0.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            string arguments = "-Al /sys/class/video4linux";
+            string output = string.Empty;
+            LinuxCmdHelper.StartCommand("ls", arguments, ref output);
+            HWEnv.Log.WriteLine("Buf={0}", output);
+            string[] lines = output.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
             // Starts at 1 to skip the "total" header line printed by ls -l.
-            for (int i = 1; i < strArray2.Length; i++) {
-                var si = strArray2[i];
-                if(si.IndexOf(_moniker)>=0) {
+            for (int i = 1; i < lines.Length; i++) {
+                var line = lines[i];
+                if(line.IndexOf(_moniker)>=0) {
                     m_num = _num;
-                    int sind = si.LastIndexOf("video");
-                    path = "/dev/"+si.Substring(sind);
+                    int videoInd = line.LastIndexOf("video");
+                    path = "/dev/"+line.Substring(videoInd);
                     m_mon = _moniker;
                     HWEnv.Log.WriteLine("LinuxVideoDevice Path={0}", path);
                     break;

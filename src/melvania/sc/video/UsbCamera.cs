@@ -60,23 +60,23 @@ namespace melvania.sc.video {
         {
             var pathes = new List<string>();
 
-            string arguments2 = "-Al /sys/class/video4linux";
-            string output0 = string.Empty;
-            linux.LinuxCmdHelper.StartCommand("ls", arguments2, ref output0);
-            string[] strArray2 = output0.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
-            for (int i = 1; i < strArray2.Length; i++) 
+            string arguments = "-Al /sys/class/video4linux";
+            string output = string.Empty;
+            linux.LinuxCmdHelper.StartCommand("ls", arguments, ref output);
+            string[] lines = output.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            for (int i = 1; i < lines.Length; i++) 
             {
-                var si = strArray2[i];
-                var usbInd = si.IndexOf("usb");
+                var line = lines[i];
+                var usbInd = line.IndexOf("usb");
                 if (usbInd < 0)
                     continue;
-                var ind = si.LastIndexOf("video");
-                var videoPath = si.Substring(ind);
+                var ind = line.LastIndexOf("video");
+                var videoPath = line.Substring(ind);
                 // pid and vid are read but do not affect the result.
                 var pid = LinuxVideoDevice.getPID(videoPath);
                 var vid = LinuxVideoDevice.getVID(videoPath);
-                si = si.Substring(usbInd, ind - usbInd - 1);
-                pathes.Add(si);
+                line = line.Substring(usbInd, ind - usbInd - 1);
+                pathes.Add(line);
             }
             return pathes;
         }
