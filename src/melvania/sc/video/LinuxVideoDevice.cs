@@ -720,24 +720,24 @@ namespace melvania.sc.video {
         /// Takes the first input subdirectory under the device; this throws if there is none.
         /// </summary>
         public static string getPID_VID_DIR(string videoN) {
-            string arguments2 = "/device/input";
-            IEnumerable<string> directories = Directory.EnumerateDirectories("/sys/class/video4linux/" + videoN + arguments2);
+            string inputDir = "/device/input";
+            IEnumerable<string> directories = Directory.EnumerateDirectories("/sys/class/video4linux/" + videoN + inputDir);
             string usbpath = directories.ElementAt(0);
             return usbpath + "/id/";
         } 
         public static string getPID(string videoN) {        //#USB-Class path: /sys/class/video4linux/video0/device/input/input30/id/product
-            string output2 = string.Empty;
-            string Pid = getPID_VID_DIR(videoN);
+            string output = string.Empty;
+            string idDir = getPID_VID_DIR(videoN);
              
-            string pathname = Pid + "product";
-            LinuxCmdHelper.StartCommand("cat", pathname, ref output2);
-            return output2.Replace("\n", "");
+            string pathname = idDir + "product";
+            LinuxCmdHelper.StartCommand("cat", pathname, ref output);
+            return output.Replace("\n", "");
         }
         public static string getVID(string videoN) {        //#USB-Class path: /sys/class/video4linux/video0/device/input/input30/id/vendor
             string output = string.Empty;
-            string Pid = getPID_VID_DIR(videoN);
+            string idDir = getPID_VID_DIR(videoN);
  
-            string pathname = Pid + "vendor";
+            string pathname = idDir + "vendor";
             LinuxCmdHelper.StartCommand("cat", pathname, ref output);
             return output.Replace("\n", "");
         }
