@@ -12,7 +12,6 @@ using melvania.lib.HWEnv;
 using melvania.sc.video;
 using linux;
 #region Usings
-using melvania.sc.video;
 using norlania.lib.system;
 using System.Drawing.Imaging;
 using System.Linq;
@@ -438,9 +437,7 @@ namespace melvania.sc.video {
         /// Values of the V4L2 frame size type: 1 discrete, 2 continuous, 3 stepwise.
         /// </summary>
         private static string frmtype2s(uint type) {
-            uint index = type;
-
-            switch(index) {
+            switch(type) {
                 case 0: return "Unknown";
                 case 1: return "Discrete";
                 case 2: return "Continuous";
@@ -515,8 +512,8 @@ namespace melvania.sc.video {
                 throw new ApplicationException(DeviceMessage("video device does not support read i/o"));
             // http://linuxtv.org/downloads/v4l-dvb-apis/vidioc-g-fmt.html
             v4l2_pix_format fmt = new v4l2_pix_format();
-            fmt.width = (int) width;
-            fmt.height = (int) height;
+            fmt.width = width;
+            fmt.height = height;
             fmt.field = V4L2_FIELD_INTERLACED;
             fmt.pixelformat = V4L2_PIX_FMT_YUV420;
             SetVideoCaptureFormat(ref fmt);
@@ -683,8 +680,7 @@ namespace melvania.sc.video {
             try {
                 Init();
                 byte[] yuv = _GetStillImage(n);
-                Bitmap bm = YuvImage.ToRgbBitmap(yuv, Width, Height, BytesPerLine);
-                return bm;
+                return YuvImage.ToRgbBitmap(yuv, Width, Height, BytesPerLine);
             } finally {
                 Close();
             }
