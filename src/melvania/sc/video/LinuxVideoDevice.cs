@@ -451,12 +451,12 @@ namespace melvania.sc.video {
         private static unsafe void print_frmsize(v4l2_frmsizeenum frmsize, char prefix)
         {
             Console.Write("{0}\tSize: {1} ", prefix, frmtype2s(frmsize.type));
-            if(frmsize.type == 1) {
+            if(frmsize.type == (uint)v4l2_frmsizetypes.V4L2_FRMSIZE_TYPE_DISCRETE) {
                 // For discrete sizes the union holds a width/height pair at the start, read
                 // through a pointer cast.
                 v4l2_frmsize_discrete* disc = (v4l2_frmsize_discrete*)(&frmsize.stepwise);
                 Console.Write("{0}x{1}", disc->width, disc->height);
-            } else if(frmsize.type == 3) {
+            } else if(frmsize.type == (uint)v4l2_frmsizetypes.V4L2_FRMSIZE_TYPE_STEPWISE) {
                 Console.Write("{0}x%{1} - {2}x{3} with step {4}/{5}",
                               frmsize.stepwise.min_width,
                               frmsize.stepwise.min_height,
@@ -654,7 +654,7 @@ namespace melvania.sc.video {
                         frmsize.index = 0;
                         while(IoCtl(VIDIOC_ENUM_FRAMESIZES, (IntPtr)(&frmsize)) >= 0) 
                         {
-                            if(frmsize.type == 1) {
+                            if(frmsize.type == (uint)v4l2_frmsizetypes.V4L2_FRMSIZE_TYPE_DISCRETE) {
                                 v4l2_frmsize_discrete* disc = (v4l2_frmsize_discrete*)(&frmsize.stepwise);
                                 permRes.Add(new Size((int)disc->width, (int)disc->height));
                             }
