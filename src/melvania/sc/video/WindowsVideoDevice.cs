@@ -192,12 +192,12 @@ namespace melvania.sc.video {
 					if (nFrame >= NFRAME)
 						requestedToStop = true;
 					else if (m_SaveFrames) {
-						string path = System.IO.Path.GetDirectoryName (m_fn);
+						string folder = System.IO.Path.GetDirectoryName (m_fn);
 						string fn = System.IO.Path.GetFileNameWithoutExtension (m_fn);
 						// Intermediate frames go next to the target file, e.g. shot.png gives
 						// shot_3.jpg for the third frame.
-						string fn2 = System.IO.Path.Combine(path,fn + "_" + nFrame.ToString() + ".jpg");
-						bitmap.Save (fn2, ImageFormat.Jpeg);
+						string frameFile = System.IO.Path.Combine(folder,fn + "_" + nFrame.ToString() + ".jpg");
+						bitmap.Save (frameFile, ImageFormat.Jpeg);
 					}
 				}
 			}
@@ -246,8 +246,7 @@ namespace melvania.sc.video {
 				string devPath = m_Capture.Source;
 				int sLast = devPath.LastIndexOf ('#');
 				int sSecondLast = devPath.LastIndexOf ('#',sLast-1);
-				string devInstance = devPath.Substring (sSecondLast+1, sLast-sSecondLast-1);
-				return devInstance;
+				return devPath.Substring (sSecondLast+1, sLast-sSecondLast-1);
 			}
 		}
 
@@ -312,8 +311,7 @@ namespace melvania.sc.video {
 		public bool SetExposure (int _val, CameraMode _manual)
 		{
 			CameraControlFlags flags = (CameraControlFlags)_manual;
-			bool success = videoDevice.SetCameraProperty(CameraControlProperty.Exposure, _val, flags);
-			return success;
+			return videoDevice.SetCameraProperty(CameraControlProperty.Exposure, _val, flags);
 		}
 
 		public List<Size> GetResolutions ()
