@@ -223,4 +223,4 @@ namespace melvania.sc.video {
         }
         #endregion
     } // UsbCamera
-} // bs.sc.video
+} // melvania.sc.video

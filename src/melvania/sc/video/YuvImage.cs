@@ -37,4 +37,4 @@ namespace melvania.sc.video {
         }
     } // YuvImage
 
-} // bs.sc.video
+} // melvania.sc.video
