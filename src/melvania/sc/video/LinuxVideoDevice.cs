@@ -619,12 +619,12 @@ namespace melvania.sc.video {
         {
             try
             {
-                String ouput = "";
+                String output = "";
                 int camMode = CameraMode2Val(_mode);
-                RunApplication.StartCommand("v4l2-ctl", "--device=" + this.path + " --set-ctrl=exposure_auto=" + camMode.ToString(), ref ouput);
-                Console.WriteLine(ouput);
-                RunApplication.StartCommand("v4l2-ctl", "--device=" + this.path + " --set-ctrl=exposure_absolute=" + _val.ToString(), ref ouput);
-                Console.WriteLine(ouput);
+                RunApplication.StartCommand("v4l2-ctl", "--device=" + this.path + " --set-ctrl=exposure_auto=" + camMode.ToString(), ref output);
+                Console.WriteLine(output);
+                RunApplication.StartCommand("v4l2-ctl", "--device=" + this.path + " --set-ctrl=exposure_absolute=" + _val.ToString(), ref output);
+                Console.WriteLine(output);
             }
             catch(Exception e)
             {
