@@ -217,9 +217,9 @@ namespace melvania.sc.HWCameras
             return true;
         }
 
-        public override List<string> FinishSeries(out List<string> _filesOout)
+        public override List<string> FinishSeries(out List<string> _files)
         {
-            _filesOout = m_files;
+            _files = m_files;
             return m_shots;
         }
 
