@@ -161,8 +161,8 @@ namespace melvania.sc.HWCameras
                 // Whole seconds since year 1, written as the first field of the shot record.
                 long jt = DateTime.Now.Ticks/10000000;
                 DateTime t = DateTime.Now + TimeSpan.FromSeconds(TSleep);
-                bool c = ic.MakeShot(filename, ImageFormat.Jpeg, t, false);
-                if (c)
+                bool saved = ic.MakeShot(filename, ImageFormat.Jpeg, t, false);
+                if (saved)
                 {
                     // Record format: seconds:angle:file name:camera name:, with the angle to three
                     // decimals.
@@ -205,15 +205,15 @@ namespace melvania.sc.HWCameras
             IDMMCamera ic = m_cams[ind];
             long jt = DateTime.Now.Ticks/10000000;
             DateTime t = m_timesleep;
-            bool c = ic.MakeShot(fn, ImageFormat.Jpeg, t, SaveAllFrames);
-            if (c)
+            bool saved = ic.MakeShot(fn, ImageFormat.Jpeg, t, SaveAllFrames);
+            if (saved)
             {
                 string res = string.Format("{0}:{1:F3}:{2}:{3}:", jt, 0, Path.GetFileName(fn), ic.Name);
                 m_shots.Add(res);
                 m_files.Add(fn);
             }
             // Returns false when this shot failed; m_shots must exist from PrepareCameraForScan.
-            if (!c || m_shots == null || m_shots.Count == 0) return false;
+            if (!saved || m_shots == null || m_shots.Count == 0) return false;
             return true;
         }
 
