@@ -154,8 +154,7 @@ namespace melvania.sc.HWCameras
         {
             files = null;
             double pancurrent = GetCurPan();
-            List<string> ret = MakeSeries(pancurrent, pantarget, areas, out files);
-            return ret;
+            return MakeSeries(pancurrent, pantarget, areas, out files);
         }
 
         public bool IsSeriesRunning
