@@ -212,7 +212,7 @@ namespace melvania.sc.HWCameras
         {
             // Each area is {start, end, a, b}; the midpoint of a and b picks whether the area is
             // seen directly (0) or from the opposite side (180), then DirAngle offsets it.
-            var s1 = new List<double[]>();
+            var segments = new List<double[]>();
             foreach (double[] area in areas)
             {
                 var ang = (area[2] + area[3])/2;
@@ -221,9 +221,9 @@ namespace melvania.sc.HWCameras
                 // Shifts the segment so its start lies in [0, 360), e.g. start 400 with d 0 moves
                 // by -360 to 40; the end moves by the same amount and may exceed 360.
                 d -= Math.Floor((area[0] + d)/360)*360;
-                s1.Add(new[] {area[0] + d, area[1] + d});
+                segments.Add(new[] {area[0] + d, area[1] + d});
             }
-            List<double> angles = FindAngles(s1, HAngle);
+            List<double> angles = FindAngles(segments, HAngle);
 
             var res = ImproveAngles(angles, pancurrent, pantarget);
             // Angles may run past 360 after the reordering; this folds them back to [0, 360), e.g.
@@ -260,15 +260,15 @@ namespace melvania.sc.HWCameras
                     ind = n;
                 }
 
-                var angles1 = new List<double>();
+                var rotated = new List<double>();
                 int i;
                 for (i = 0; i < n; i++)
                 {
                     // Angles before the start index are moved up by 360 so the rotated list stays
                     // increasing.
-                    angles1.Add(angles[(i + ind)%n] + (i < ind ? 360 : 0));
+                    rotated.Add(angles[(i + ind)%n] + (i < ind ? 360 : 0));
                 }
-                angles = angles1;
+                angles = rotated;
             }
 
             double d1 = hdist(angles[0] - StartPan) + hdist(angles[n - 1] - EndPan);
@@ -291,31 +291,31 @@ namespace melvania.sc.HWCameras
             Segments.Sort((a, b) => a[0].CompareTo(b[0]));
             int n = Segments.Count;
             int i, j;
-            double msize = -1, q;
-            double ocur = Segments[0][1];
+            double maxGap = -1, gap;
+            double maxEnd = Segments[0][1];
             int ibeg = 0;
             for (i = 1; i < n; i++)
             {
-                q = Segments[i][0] - ocur;
-                ocur = Math.Max(ocur, Segments[i][1]);
-                if (q > msize)
+                gap = Segments[i][0] - maxEnd;
+                maxEnd = Math.Max(maxEnd, Segments[i][1]);
+                if (gap > maxGap)
                 {
-                    msize = q;
+                    maxGap = gap;
                     ibeg = i;
                 }
             }
             // The wrap-around gap runs from the furthest end back round to the first start.
-            q = Segments[0][0] + 360 - ocur;
-            if (q > msize)
+            gap = Segments[0][0] + 360 - maxEnd;
+            if (gap > maxGap)
             {
-                msize = q;
+                maxGap = gap;
                 ibeg = 0;
             }
             double delta = 0;
             var angles = new List<double>();
             // No positive gap means the segments cover the whole circle, so the shots are spaced
             // evenly all the way round, e.g. an hstep of 50 gives 8 shots 45 degrees apart.
-            if (msize <= 0)
+            if (maxGap <= 0)
             {
                 var nangles = (int)Math.Ceiling(360/hstep);
                 for (j = 0; j < nangles; j++)
@@ -325,7 +325,7 @@ namespace melvania.sc.HWCameras
             }
             else
             {
-                double pts, pgf;
+                double beg, end;
                 double oldbeg = Segments[ibeg][0];
                 double oldend = Segments[ibeg][1];
 
@@ -338,16 +338,16 @@ namespace melvania.sc.HWCameras
                         j -= n;
                         shift = 360;
                     }
-                    pts = Segments[j][0] + shift;
-                    pgf = Segments[j][1] + shift;
+                    beg = Segments[j][0] + shift;
+                    end = Segments[j][1] + shift;
                     // Shots needed to cover the current merged run at hstep; a segment starting
                     // before the last of those shots would reach is merged into the run instead of
                     // getting shots of its own.
                     var nangles = (int)Math.Ceiling((oldend - oldbeg)/hstep);
                     var bg = oldbeg + nangles*hstep;
-                    if (pts < bg)
+                    if (beg < bg)
                     {
-                        oldend = Math.Max(oldend, pgf);
+                        oldend = Math.Max(oldend, end);
                     }
                     else
                     {
@@ -360,8 +360,8 @@ namespace melvania.sc.HWCameras
                             angles.Add(oldbeg + (j + 0.5)*dl + delta);
                         }
 
-                        oldbeg = pts;
-                        oldend = pgf;
+                        oldbeg = beg;
+                        oldend = end;
                     }
                 }
                 var nangl = (int)Math.Ceiling((oldend - oldbeg)/hstep);
@@ -409,7 +409,7 @@ namespace melvania.sc.HWCameras
             }
             Log.LogEx.WriteLine("PanCurrent: {0} PanTarget: {1} DirAngle: {2}", pancurrent, pantarget, DirAngle);
 
-            List<double> Angles2 = GetBestAngles(pancurrent, pantarget, areas);
+            List<double> angles = GetBestAngles(pancurrent, pantarget, areas);
             files = new List<string>();
             bool any = false;
             var iscorr = true;
@@ -419,12 +419,12 @@ namespace melvania.sc.HWCameras
                 CallBack(ACT_STARTED); // start photo series
                 m_camera.CheckCameraOn();
                 m_PhotoSeriesRunning = true;
-                for (int k = 0; k < Angles2.Count; ++k)
+                for (int k = 0; k < angles.Count; ++k)
                 {
                     // Cleared before every shot, so after a break it shows only whether the last
                     // angle was shot.
                     any = false;
-                    double angle0 = Angles2[k];
+                    double angle0 = angles[k];
                     var angle = angle0 - Math.Round(angle0/360)*360;
                     if (TestStopRequest()) break;
                     PanGoto(angle);
@@ -432,7 +432,7 @@ namespace melvania.sc.HWCameras
                     // The angle recorded with the shot is the settled encoder reading, not the one
                     // that was asked for.
                     angle = WaitForStabilization();
-                    Log.LogEx.WriteLine("Taking image {0} of {1} at angle {2:F2}", k + 1, Angles2.Count, angle);
+                    Log.LogEx.WriteLine("Taking image {0} of {1} at angle {2:F2}", k + 1, angles.Count, angle);
                     CallBack(ACT_STARTSHOT); //start shot
                     iscorr = m_camera.MakeShot(angle);
                     if (!iscorr)
@@ -479,17 +479,17 @@ namespace melvania.sc.HWCameras
         /// </summary>
         private double WaitForStabilization()
         {
-            var t = GetCurPan();
-            double t1;
-            double dt;
+            var pos = GetCurPan();
+            double prevPos;
+            double diff;
             do
             {
                 System.Threading.Thread.Sleep(200);
-                t1 = t;
-                t = GetCurPan();
-                dt = t - t1;
-            } while (Math.Abs(dt) >= 0.01);
-            return t;
+                prevPos = pos;
+                pos = GetCurPan();
+                diff = pos - prevPos;
+            } while (Math.Abs(diff) >= 0.01);
+            return pos;
         }
 
         private bool TestStopRequest()
