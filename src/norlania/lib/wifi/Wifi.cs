@@ -48,7 +48,7 @@ namespace norlania.lib.wifi
         public Func<string, string> GetPass = null;
         private bool CP { get { return GetPass != null; } }
 
-        private object m_ConnectionPossible = new object();
+        private object m_lockConnectionPossible = new object();
 
         public LogWrite Writer;
 
@@ -476,7 +476,7 @@ namespace norlania.lib.wifi
         /// </summary>
         public string isConnectionPossible(string iName, SSID[] ssIDs, bool auto = false)
         {
-            lock (m_ConnectionPossible)
+            lock (m_lockConnectionPossible)
             {
                 string ssid = null;
                 WlanClient.WlanInterface I = m_wlanIfaces[iName];
