@@ -46,7 +46,7 @@ namespace norlania.lib.wifi
         /// networks with existing profiles are chosen.
         /// </summary>
         public Func<string, string> GetPass = null;
-        private bool CP { get { return GetPass != null; } }
+        private bool CanGetPass { get { return GetPass != null; } }
 
         private object m_lockConnectionPossible = new object();
 
@@ -494,7 +494,7 @@ namespace norlania.lib.wifi
                             }
                 }
                 Log.WriteLine(ssid == null ? "ssid == null" : ssid);
-                return ssid == null || CP ? ssid : hasProfile(I, ssid) ? ssid : null;
+                return ssid == null || CanGetPass ? ssid : hasProfile(I, ssid) ? ssid : null;
             }
         }
 
@@ -675,7 +675,7 @@ namespace norlania.lib.wifi
                 }
                 // A profile is created only when none exists and GetPass is set; an empty
                 // passphrase cancels the attempt.
-                if (!hasProfile(_iFace, connectToSsid) && CP)
+                if (!hasProfile(_iFace, connectToSsid) && CanGetPass)
                 {
                     string pp = GetPass(connectToSsid);
                     if (string.IsNullOrEmpty(pp))
