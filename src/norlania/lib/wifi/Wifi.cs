@@ -332,7 +332,7 @@ namespace norlania.lib.wifi
         /// Parses netsh text output, so it depends on the English layout with four leading spaces
         /// and aligned colons; returns "not found" on any failure.
         /// </summary>
-        private string netshState(string i)
+        private string netshState(string iName)
         {
             try
             {
@@ -362,7 +362,7 @@ namespace norlania.lib.wifi
                     {
                         profile_name = l.Substring(n);
                     }
-                    if (profile_name != null && i == profile_name)
+                    if (profile_name != null && iName == profile_name)
                     {
                         // After splitting on ':' and spaces, only a line whose value is one word,
                         // such as "State : connected", yields two parts.
@@ -451,10 +451,10 @@ namespace norlania.lib.wifi
         {
             List<string> nets = getVisibleWifiNative(wlan);
 
-            Wlan.WlanProfileInfo[] pimf = wlan.GetProfiles();
-            if (pimf == null)
+            Wlan.WlanProfileInfo[] profileInfos = wlan.GetProfiles();
+            if (profileInfos == null)
                 return false;
-            foreach (Wlan.WlanProfileInfo i in pimf)
+            foreach (Wlan.WlanProfileInfo i in profileInfos)
                 if (i.profileName == ssID)
                     return true;
             return false;
@@ -462,8 +462,8 @@ namespace norlania.lib.wifi
 
         public bool hasProfile(WlanClient.WlanInterface wlan, string ssid)
         { 
-            Wlan.WlanProfileInfo[] pimf = wlan.GetProfiles();
-            foreach (Wlan.WlanProfileInfo i in pimf)
+            Wlan.WlanProfileInfo[] profileInfos = wlan.GetProfiles();
+            foreach (Wlan.WlanProfileInfo i in profileInfos)
                 if (i.profileName == ssid)
                     return true;
             return false;
@@ -479,8 +479,8 @@ namespace norlania.lib.wifi
             lock (m_lockConnectionPossible)
             {
                 string ssid = null;
-                WlanClient.WlanInterface I = m_wlanIfaces[iName];
-                foreach (string vi in getVisibleWifiNative(I))
+                WlanClient.WlanInterface wlan = m_wlanIfaces[iName];
+                foreach (string vi in getVisibleWifiNative(wlan))
                 {
                     Log.WriteLine("vi=" + vi);
                     foreach (SSID ssid_mask in ssIDs)
@@ -494,7 +494,7 @@ namespace norlania.lib.wifi
                             }
                 }
                 Log.WriteLine(ssid == null ? "ssid == null" : ssid);
-                return ssid == null || CanGetPass ? ssid : hasProfile(I, ssid) ? ssid : null;
+                return ssid == null || CanGetPass ? ssid : hasProfile(wlan, ssid) ? ssid : null;
             }
         }
 
@@ -503,9 +503,9 @@ namespace norlania.lib.wifi
             lock (m_lockFun)
             {
                 List<string> profiles = new List<string>();
-                WlanClient.WlanInterface I = m_wlanIfaces[iName];
-                Wlan.WlanProfileInfo[] pimf = I.GetProfiles();
-                foreach (Wlan.WlanProfileInfo i in pimf)
+                WlanClient.WlanInterface wlan = m_wlanIfaces[iName];
+                Wlan.WlanProfileInfo[] profileInfos = wlan.GetProfiles();
+                foreach (Wlan.WlanProfileInfo i in profileInfos)
                     profiles.Add(i.profileName);
                 return profiles;
             }
@@ -524,8 +524,8 @@ namespace norlania.lib.wifi
             }
             if (_profName == null)
             {
-                Wlan.WlanProfileInfo[] pimf = wlan.GetProfiles();
-                foreach (Wlan.WlanProfileInfo i in pimf)
+                Wlan.WlanProfileInfo[] profileInfos = wlan.GetProfiles();
+                foreach (Wlan.WlanProfileInfo i in profileInfos)
                     if (i.profileName == ssID)
                     {
                         _profName = i.profileName;
@@ -554,8 +554,8 @@ namespace norlania.lib.wifi
                 return false;
 
 
-            Wlan.WlanProfileInfo[] pimf = wlan.GetProfiles();
-            foreach (Wlan.WlanProfileInfo i in pimf)
+            Wlan.WlanProfileInfo[] profileInfos = wlan.GetProfiles();
+            foreach (Wlan.WlanProfileInfo i in profileInfos)
                 if (i.profileName == ssid)
                     return wlan.ConnectSynchronously(Wlan.WlanConnectionMode.Profile, Wlan.Dot11BssType.Any, ssid, timeout);
             return false;
