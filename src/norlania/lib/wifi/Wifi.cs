@@ -406,11 +406,10 @@ namespace norlania.lib.wifi
                         
                         foreach (Wlan.WlanAvailableNetwork network in networks)
                         {
-                            Wlan.WlanAvailableNetwork net = network;
                             // The SSID buffer is fixed-size; it is cut to SSIDLength so that
                             // trailing bytes are dropped.
-                            string ssid = new string(net.dot11Ssid.SSID.Select(x => (char)x).ToArray());
-                            ssid = ssid.Substring(0, (int)net.dot11Ssid.SSIDLength);
+                            string ssid = new string(network.dot11Ssid.SSID.Select(x => (char)x).ToArray());
+                            ssid = ssid.Substring(0, (int)network.dot11Ssid.SSIDLength);
                             if (!res[key].Contains(ssid))
                                 res[key].Add(ssid);
                         }
@@ -433,9 +432,8 @@ namespace norlania.lib.wifi
 
                 foreach (Wlan.WlanAvailableNetwork network in networks)
                 {
-                    Wlan.WlanAvailableNetwork net = network;
-                    string ssid = new string(net.dot11Ssid.SSID.Select(x => (char)x).ToArray());
-                    ssid = ssid.Substring(0, (int)net.dot11Ssid.SSIDLength);
+                    string ssid = new string(network.dot11Ssid.SSID.Select(x => (char)x).ToArray());
+                    ssid = ssid.Substring(0, (int)network.dot11Ssid.SSIDLength);
                     if (!res.Contains(ssid))
                         res.Add(ssid);
                 }
