@@ -57,7 +57,7 @@ namespace norlania.lib.wifi
         /// </summary>
         public static System.IO.TextWriter Log = System.IO.TextWriter.Null;
 
-        private bool m_prev_sta = true;
+        private bool m_prevDhcpReady = true;
 
         /// <summary>
         /// Interfaces are read once here, so adapters added later are never seen.
@@ -816,10 +816,10 @@ namespace norlania.lib.wifi
             string output = p.StandardOutput.ReadToEnd();
             p.Dispose();
             bool ret = output.IndexOf("= 0 (") >= 0;
-            if (m_prev_sta != ret)
+            if (m_prevDhcpReady != ret)
             {
                 Writer(output);
-                m_prev_sta = ret;
+                m_prevDhcpReady = ret;
             }
             return ret;
         }
