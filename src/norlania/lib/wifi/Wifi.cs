@@ -678,10 +678,10 @@ namespace norlania.lib.wifi
                     string pp = GetPass(connectToSsid);
                     if (string.IsNullOrEmpty(pp))
                         return false;
-                    string newProdile = CreateProfile(connectToSsid, pp);
+                    string newProfile = CreateProfile(connectToSsid, pp);
                     // The last argument lets SetProfile overwrite an existing profile with the
                     // same name.
-                    _iFace.SetProfile(Wlan.WlanProfileFlags.AllUser, newProdile, true);
+                    _iFace.SetProfile(Wlan.WlanProfileFlags.AllUser, newProfile, true);
                 }
                 _ssid = connectToSsid;
                 return _iFace.ConnectSynchronously(Wlan.WlanConnectionMode.Profile, Wlan.Dot11BssType.Any, connectToSsid, 10000);
