@@ -12,7 +12,6 @@ using melvania.lib.HWEnv;
 using melvania.sc.video;
 using linux;
 #region Usings
-using melvania.sc.video;
 using norlania.lib.system;
 using System.Drawing.Imaging;
 using System.Linq;
@@ -123,18 +122,18 @@ namespace melvania.sc.video {
         /// </summary>
         private void FindByMoniker(string _moniker, int _num) {
             HWEnv.Log.WriteLine("LinuxVideoDevice _moniker={0}, num={1}", _moniker, _num);
-            string arguments2 = "-Al /sys/class/video4linux";
-            string output0 = string.Empty;
-            LinuxCmdHelper.StartCommand("ls", arguments2, ref output0);
-            HWEnv.Log.WriteLine("Buf={0}", output0);
-            string[] strArray2 = output0.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            string arguments = "-Al /sys/class/video4linux";
+            string output = string.Empty;
+            LinuxCmdHelper.StartCommand("ls", arguments, ref output);
+            HWEnv.Log.WriteLine("Buf={0}", output);
+            string[] lines = output.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
             // Starts at 1 to skip the "total" header line printed by ls -l.
-            for (int i = 1; i < strArray2.Length; i++) {
-                var si = strArray2[i];
-                if(si.IndexOf(_moniker)>=0) {
+            for (int i = 1; i < lines.Length; i++) {
+                var line = lines[i];
+                if(line.IndexOf(_moniker)>=0) {
                     m_num = _num;
-                    int sind = si.LastIndexOf("video");
-                    path = "/dev/"+si.Substring(sind);
+                    int videoInd = line.LastIndexOf("video");
+                    path = "/dev/"+line.Substring(videoInd);
                     m_mon = _moniker;
                     HWEnv.Log.WriteLine("LinuxVideoDevice Path={0}", path);
                     break;
@@ -438,9 +437,7 @@ namespace melvania.sc.video {
         /// Values of the V4L2 frame size type: 1 discrete, 2 continuous, 3 stepwise.
         /// </summary>
         private static string frmtype2s(uint type) {
-            uint index = type;
-
-            switch(index) {
+            switch(type) {
                 case 0: return "Unknown";
                 case 1: return "Discrete";
                 case 2: return "Continuous";
@@ -454,12 +451,12 @@ namespace melvania.sc.video {
         private static unsafe void print_frmsize(v4l2_frmsizeenum frmsize, char prefix)
         {
             Console.Write("{0}\tSize: {1} ", prefix, frmtype2s(frmsize.type));
-            if(frmsize.type == 1) {
+            if(frmsize.type == (uint)v4l2_frmsizetypes.V4L2_FRMSIZE_TYPE_DISCRETE) {
                 // For discrete sizes the union holds a width/height pair at the start, read
                 // through a pointer cast.
                 v4l2_frmsize_discrete* disc = (v4l2_frmsize_discrete*)(&frmsize.stepwise);
                 Console.Write("{0}x{1}", disc->width, disc->height);
-            } else if(frmsize.type == 3) {
+            } else if(frmsize.type == (uint)v4l2_frmsizetypes.V4L2_FRMSIZE_TYPE_STEPWISE) {
                 Console.Write("{0}x%{1} - {2}x{3} with step {4}/{5}",
                               frmsize.stepwise.min_width,
                               frmsize.stepwise.min_height,
@@ -515,8 +512,8 @@ namespace melvania.sc.video {
                 throw new ApplicationException(DeviceMessage("video device does not support read i/o"));
             // http://linuxtv.org/downloads/v4l-dvb-apis/vidioc-g-fmt.html
             v4l2_pix_format fmt = new v4l2_pix_format();
-            fmt.width = (int) width;
-            fmt.height = (int) height;
+            fmt.width = width;
+            fmt.height = height;
             fmt.field = V4L2_FIELD_INTERLACED;
             fmt.pixelformat = V4L2_PIX_FMT_YUV420;
             SetVideoCaptureFormat(ref fmt);
@@ -622,12 +619,12 @@ namespace melvania.sc.video {
         {
             try
             {
-                String ouput = "";
+                String output = "";
                 int camMode = CameraMode2Val(_mode);
-                RunApplication.StartCommand("v4l2-ctl", "--device=" + this.path + " --set-ctrl=exposure_auto=" + camMode.ToString(), ref ouput);
-                Console.WriteLine(ouput);
-                RunApplication.StartCommand("v4l2-ctl", "--device=" + this.path + " --set-ctrl=exposure_absolute=" + _val.ToString(), ref ouput);
-                Console.WriteLine(ouput);
+                RunApplication.StartCommand("v4l2-ctl", "--device=" + this.path + " --set-ctrl=exposure_auto=" + camMode.ToString(), ref output);
+                Console.WriteLine(output);
+                RunApplication.StartCommand("v4l2-ctl", "--device=" + this.path + " --set-ctrl=exposure_absolute=" + _val.ToString(), ref output);
+                Console.WriteLine(output);
             }
             catch(Exception e)
             {
@@ -657,7 +654,7 @@ namespace melvania.sc.video {
                         frmsize.index = 0;
                         while(IoCtl(VIDIOC_ENUM_FRAMESIZES, (IntPtr)(&frmsize)) >= 0) 
                         {
-                            if(frmsize.type == 1) {
+                            if(frmsize.type == (uint)v4l2_frmsizetypes.V4L2_FRMSIZE_TYPE_DISCRETE) {
                                 v4l2_frmsize_discrete* disc = (v4l2_frmsize_discrete*)(&frmsize.stepwise);
                                 permRes.Add(new Size((int)disc->width, (int)disc->height));
                             }
@@ -683,8 +680,7 @@ namespace melvania.sc.video {
             try {
                 Init();
                 byte[] yuv = _GetStillImage(n);
-                Bitmap bm = YuvImage.ToRgbBitmap(yuv, Width, Height, BytesPerLine);
-                return bm;
+                return YuvImage.ToRgbBitmap(yuv, Width, Height, BytesPerLine);
             } finally {
                 Close();
             }
@@ -720,24 +716,24 @@ namespace melvania.sc.video {
         /// Takes the first input subdirectory under the device; this throws if there is none.
         /// </summary>
         public static string getPID_VID_DIR(string videoN) {
-            string arguments2 = "/device/input";
-            IEnumerable<string> directories = Directory.EnumerateDirectories("/sys/class/video4linux/" + videoN + arguments2);
+            string inputDir = "/device/input";
+            IEnumerable<string> directories = Directory.EnumerateDirectories("/sys/class/video4linux/" + videoN + inputDir);
             string usbpath = directories.ElementAt(0);
             return usbpath + "/id/";
         } 
         public static string getPID(string videoN) {        //#USB-Class path: /sys/class/video4linux/video0/device/input/input30/id/product
-            string output2 = string.Empty;
-            string Pid = getPID_VID_DIR(videoN);
+            string output = string.Empty;
+            string idDir = getPID_VID_DIR(videoN);
              
-            string pathname = Pid + "product";
-            LinuxCmdHelper.StartCommand("cat", pathname, ref output2);
-            return output2.Replace("\n", "");
+            string pathname = idDir + "product";
+            LinuxCmdHelper.StartCommand("cat", pathname, ref output);
+            return output.Replace("\n", "");
         }
         public static string getVID(string videoN) {        //#USB-Class path: /sys/class/video4linux/video0/device/input/input30/id/vendor
             string output = string.Empty;
-            string Pid = getPID_VID_DIR(videoN);
+            string idDir = getPID_VID_DIR(videoN);
  
-            string pathname = Pid + "vendor";
+            string pathname = idDir + "vendor";
             LinuxCmdHelper.StartCommand("cat", pathname, ref output);
             return output.Replace("\n", "");
         }

@@ -46,9 +46,9 @@ namespace norlania.lib.wifi
         /// networks with existing profiles are chosen.
         /// </summary>
         public Func<string, string> GetPass = null;
-        private bool CP { get { return GetPass != null; } }
+        private bool CanGetPass { get { return GetPass != null; } }
 
-        private object m_ConnectionPossible = new object();
+        private object m_lockConnectionPossible = new object();
 
         public LogWrite Writer;
 
@@ -57,7 +57,7 @@ namespace norlania.lib.wifi
         /// </summary>
         public static System.IO.TextWriter Log = System.IO.TextWriter.Null;
 
-        private bool m_prev_sta = true;
+        private bool m_prevDhcpReady = true;
 
         /// <summary>
         /// Interfaces are read once here, so adapters added later are never seen.
@@ -332,7 +332,7 @@ namespace norlania.lib.wifi
         /// Parses netsh text output, so it depends on the English layout with four leading spaces
         /// and aligned colons; returns "not found" on any failure.
         /// </summary>
-        private string netshState(string i)
+        private string netshState(string iName)
         {
             try
             {
@@ -362,7 +362,7 @@ namespace norlania.lib.wifi
                     {
                         profile_name = l.Substring(n);
                     }
-                    if (profile_name != null && i == profile_name)
+                    if (profile_name != null && iName == profile_name)
                     {
                         // After splitting on ':' and spaces, only a line whose value is one word,
                         // such as "State : connected", yields two parts.
@@ -406,11 +406,10 @@ namespace norlania.lib.wifi
                         
                         foreach (Wlan.WlanAvailableNetwork network in networks)
                         {
-                            Wlan.WlanAvailableNetwork net = network;
                             // The SSID buffer is fixed-size; it is cut to SSIDLength so that
                             // trailing bytes are dropped.
-                            string ssid = new string(net.dot11Ssid.SSID.Select(x => (char)x).ToArray());
-                            ssid = ssid.Substring(0, (int)net.dot11Ssid.SSIDLength);
+                            string ssid = new string(network.dot11Ssid.SSID.Select(x => (char)x).ToArray());
+                            ssid = ssid.Substring(0, (int)network.dot11Ssid.SSIDLength);
                             if (!res[key].Contains(ssid))
                                 res[key].Add(ssid);
                         }
@@ -433,9 +432,8 @@ namespace norlania.lib.wifi
 
                 foreach (Wlan.WlanAvailableNetwork network in networks)
                 {
-                    Wlan.WlanAvailableNetwork net = network;
-                    string ssid = new string(net.dot11Ssid.SSID.Select(x => (char)x).ToArray());
-                    ssid = ssid.Substring(0, (int)net.dot11Ssid.SSIDLength);
+                    string ssid = new string(network.dot11Ssid.SSID.Select(x => (char)x).ToArray());
+                    ssid = ssid.Substring(0, (int)network.dot11Ssid.SSIDLength);
                     if (!res.Contains(ssid))
                         res.Add(ssid);
                 }
@@ -451,10 +449,10 @@ namespace norlania.lib.wifi
         {
             List<string> nets = getVisibleWifiNative(wlan);
 
-            Wlan.WlanProfileInfo[] pimf = wlan.GetProfiles();
-            if (pimf == null)
+            Wlan.WlanProfileInfo[] profileInfos = wlan.GetProfiles();
+            if (profileInfos == null)
                 return false;
-            foreach (Wlan.WlanProfileInfo i in pimf)
+            foreach (Wlan.WlanProfileInfo i in profileInfos)
                 if (i.profileName == ssID)
                     return true;
             return false;
@@ -462,8 +460,8 @@ namespace norlania.lib.wifi
 
         public bool hasProfile(WlanClient.WlanInterface wlan, string ssid)
         { 
-            Wlan.WlanProfileInfo[] pimf = wlan.GetProfiles();
-            foreach (Wlan.WlanProfileInfo i in pimf)
+            Wlan.WlanProfileInfo[] profileInfos = wlan.GetProfiles();
+            foreach (Wlan.WlanProfileInfo i in profileInfos)
                 if (i.profileName == ssid)
                     return true;
             return false;
@@ -476,11 +474,11 @@ namespace norlania.lib.wifi
         /// </summary>
         public string isConnectionPossible(string iName, SSID[] ssIDs, bool auto = false)
         {
-            lock (m_ConnectionPossible)
+            lock (m_lockConnectionPossible)
             {
                 string ssid = null;
-                WlanClient.WlanInterface I = m_wlanIfaces[iName];
-                foreach (string vi in getVisibleWifiNative(I))
+                WlanClient.WlanInterface wlan = m_wlanIfaces[iName];
+                foreach (string vi in getVisibleWifiNative(wlan))
                 {
                     Log.WriteLine("vi=" + vi);
                     foreach (SSID ssid_mask in ssIDs)
@@ -494,7 +492,7 @@ namespace norlania.lib.wifi
                             }
                 }
                 Log.WriteLine(ssid == null ? "ssid == null" : ssid);
-                return ssid == null || CP ? ssid : hasProfile(I, ssid) ? ssid : null;
+                return ssid == null || CanGetPass ? ssid : hasProfile(wlan, ssid) ? ssid : null;
             }
         }
 
@@ -503,9 +501,9 @@ namespace norlania.lib.wifi
             lock (m_lockFun)
             {
                 List<string> profiles = new List<string>();
-                WlanClient.WlanInterface I = m_wlanIfaces[iName];
-                Wlan.WlanProfileInfo[] pimf = I.GetProfiles();
-                foreach (Wlan.WlanProfileInfo i in pimf)
+                WlanClient.WlanInterface wlan = m_wlanIfaces[iName];
+                Wlan.WlanProfileInfo[] profileInfos = wlan.GetProfiles();
+                foreach (Wlan.WlanProfileInfo i in profileInfos)
                     profiles.Add(i.profileName);
                 return profiles;
             }
@@ -524,8 +522,8 @@ namespace norlania.lib.wifi
             }
             if (_profName == null)
             {
-                Wlan.WlanProfileInfo[] pimf = wlan.GetProfiles();
-                foreach (Wlan.WlanProfileInfo i in pimf)
+                Wlan.WlanProfileInfo[] profileInfos = wlan.GetProfiles();
+                foreach (Wlan.WlanProfileInfo i in profileInfos)
                     if (i.profileName == ssID)
                     {
                         _profName = i.profileName;
@@ -554,8 +552,8 @@ namespace norlania.lib.wifi
                 return false;
 
 
-            Wlan.WlanProfileInfo[] pimf = wlan.GetProfiles();
-            foreach (Wlan.WlanProfileInfo i in pimf)
+            Wlan.WlanProfileInfo[] profileInfos = wlan.GetProfiles();
+            foreach (Wlan.WlanProfileInfo i in profileInfos)
                 if (i.profileName == ssid)
                     return wlan.ConnectSynchronously(Wlan.WlanConnectionMode.Profile, Wlan.Dot11BssType.Any, ssid, timeout);
             return false;
@@ -675,15 +673,15 @@ namespace norlania.lib.wifi
                 }
                 // A profile is created only when none exists and GetPass is set; an empty
                 // passphrase cancels the attempt.
-                if (!hasProfile(_iFace, connectToSsid) && CP)
+                if (!hasProfile(_iFace, connectToSsid) && CanGetPass)
                 {
                     string pp = GetPass(connectToSsid);
                     if (string.IsNullOrEmpty(pp))
                         return false;
-                    string newProdile = CreateProfile(connectToSsid, pp);
+                    string newProfile = CreateProfile(connectToSsid, pp);
                     // The last argument lets SetProfile overwrite an existing profile with the
                     // same name.
-                    _iFace.SetProfile(Wlan.WlanProfileFlags.AllUser, newProdile, true);
+                    _iFace.SetProfile(Wlan.WlanProfileFlags.AllUser, newProfile, true);
                 }
                 _ssid = connectToSsid;
                 return _iFace.ConnectSynchronously(Wlan.WlanConnectionMode.Profile, Wlan.Dot11BssType.Any, connectToSsid, 10000);
@@ -818,10 +816,10 @@ namespace norlania.lib.wifi
             string output = p.StandardOutput.ReadToEnd();
             p.Dispose();
             bool ret = output.IndexOf("= 0 (") >= 0;
-            if (m_prev_sta != ret)
+            if (m_prevDhcpReady != ret)
             {
                 Writer(output);
-                m_prev_sta = ret;
+                m_prevDhcpReady = ret;
             }
             return ret;
         }
