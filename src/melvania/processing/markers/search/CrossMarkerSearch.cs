@@ -75,69 +75,69 @@ namespace melvania.processing.markers.search {
                     bool frdet = false;
                     // The scale in quarters grows 3, 4, 6, 9, 13, ...; beyond 6 the search goes on
                     // only once a smaller scale has already found a marker here.
-                    for (int m_scl4 = 3; m_scl4 <= 100; m_scl4 = m_scl4 * 3 / 2) {
-                        if (m_scl4 > 6 && !frdet) break;
-                        int cR = m_scl4 * m_ir / 4;
+                    for (int scl4 = 3; scl4 <= 100; scl4 = scl4 * 3 / 2) {
+                        if (scl4 > 6 && !frdet) break;
+                        int cR = scl4 * m_ir / 4;
                         // Stops at the first scale whose circle would leave the image, because the
                         // loops below read up to cR pixels away.
                         if (ix - cR < 0 || ix + cR >= m_NX ||
                             iy - cR < 0 || iy + cR >= m_NY)
                             break;
-                        int mm4 = 0;
+                        int ringMax = 0;
                         s.Init();
                         for (int i = 0; i < 8 * mr2; i++) {
-                            int rx = RC[i, 0] * m_scl4 / 4, ry = RC[i, 1] * m_scl4 / 4;
+                            int rx = RC[i, 0] * scl4 / 4, ry = RC[i, 1] * scl4 / 4;
                             int a1 = m_Amp[ix + rx, iy + ry], a2 = m_Amp[ix + rx / 2, iy + ry / 2];
-                            mm4 = Math.Max(mm4, Math.Max(a1, a2));
+                            ringMax = Math.Max(ringMax, Math.Max(a1, a2));
                             s.Add(a1, m_Amp[ix - rx, iy - ry], a2);
                         }
                         // Raising the ring maximum by 1/8 gives a little headroom before brighter
                         // pixels are dropped as outliers below.
-                        mm4 += mm4 / 8;
-                        double m_min = s.Get();
-                        min1 = Math.Min(m_min, min1);
+                        ringMax += ringMax / 8;
+                        double ringScore = s.Get();
+                        min1 = Math.Min(ringScore, min1);
                         // First test: point symmetry on the ring must stay under 2.5 before the
                         // more costly disc test runs.
-                        if (m_min > 2.5) continue;
+                        if (ringScore > 2.5) continue;
                         s.Init();
                         for (int dx = -m_ir; dx <= m_ir; dx++) {
                             for (int dy = -m_ir; dy <= m_ir; dy++) {
                                 int r2 = dx * dx + dy * dy;
                                 if (r2 <= R2) {
-                                    double v1 = m_Amp[ix + m_scl4 * dx / 4, iy + m_scl4 * dy / 4];
-                                    double v2 = m_Amp[ix - m_scl4 * dx / 4, iy - m_scl4 * dy / 4];
-                                    double vc = m_Amp[ix + m_scl4 * dx / 8, iy + m_scl4 * dy / 8];
-                                    // Pixels brighter than mm4 are left out; when only the
+                                    double v1 = m_Amp[ix + scl4 * dx / 4, iy + scl4 * dy / 4];
+                                    double v2 = m_Amp[ix - scl4 * dx / 4, iy - scl4 * dy / 4];
+                                    double vc = m_Amp[ix + scl4 * dx / 8, iy + scl4 * dy / 8];
+                                    // Pixels brighter than ringMax are left out; when only the
                                     // half-radius pixel is too bright, its centre term is dropped
                                     // through Add1.
-                                    if (v1 <= mm4 && v2 <= mm4) {
-                                        if (vc <= mm4) s.Add(v1, v2, vc);
+                                    if (v1 <= ringMax && v2 <= ringMax) {
+                                        if (vc <= ringMax) s.Add(v1, v2, vc);
                                         else s.Add1(v1, v2);
                                     }
                                 }
                             }
                         }
-                        double m_min2 = s.Get();
-                        if (m_R != null) m_R[ix, iy] = (float)(m_min < 0.001 ? 1e6 : 1000 / m_min2);
-                        min2 = Math.Min(m_min2, min2);
-                        if (m_min2 > 1.2) continue;
-                        // The mean of the accepted disc pixels is the background level nabh8 that
+                        double discScore = s.Get();
+                        if (m_R != null) m_R[ix, iy] = (float)(ringScore < 0.001 ? 1e6 : 1000 / discScore);
+                        min2 = Math.Min(discScore, min2);
+                        if (discScore > 1.2) continue;
+                        // The mean of the accepted disc pixels is the background level that
                         // the direction histogram is measured against.
-                        double nabh8 = s.GetAvg();
+                        double background = s.GetAvg();
                         s.Init();
                         // The empty-bodied loop clears the 128-bin direction histogram for this
                         // scale.
                         for (int i = 0; i < LMDIR; w[i++] = 0) ;
-                        int m_ir2 = cR * (cR + 1);
+                        int cR2 = cR * (cR + 1);
                         for (int dx = -cR; dx <= cR; dx++) {
                             for (int dy = -cR; dy <= cR; dy++) {
                                 if (dx == 0 && dy == 0) continue;
                                 int r2 = dx * dx + dy * dy;
-                                if (r2 <= m_ir2) {
+                                if (r2 <= cR2) {
                                     double v = m_Amp[ix + dx, iy + dy];
                                     // Each direction bin sums the deviation from background, so
                                     // the arms of the cross drive the cumulative sum up or down.
-                                    if (v < mm4) w[m_atan2[dx + m_dtan, dy + m_dtan]] += v - nabh8;
+                                    if (v < ringMax) w[m_atan2[dx + m_dtan, dy + m_dtan]] += v - background;
                                 }
                             }
                         }
@@ -155,10 +155,10 @@ namespace melvania.processing.markers.search {
                             for (int dy = -cR; dy <= cR; dy++) {
                                 if (dx == 0 && dy == 0) continue;
                                 int r2 = dx * dx + dy * dy;
-                                if (r2 > m_ir2) continue;
+                                if (r2 > cR2) continue;
                                 double v = m_Amp[ix + dx, iy + dy];
-                                if (v > mm4) continue;
-                                double val = v - nabh8;
+                                if (v > ringMax) continue;
+                                double val = v - background;
                                 int ngl = m_atan2[dx + m_dtan, dy + m_dtan];
                                 // The & 127 wraps angles modulo 128; pixels within 3 bins after
                                 // either edge are skipped as unclear.
@@ -182,40 +182,40 @@ namespace melvania.processing.markers.search {
                         p2 = Math.Sqrt(Math.Max(0, p2 / k2 - av2 * av2));
                         av1 /= k1;
                         p4 = Math.Sqrt(Math.Max(0, p4 / k1 - av1 * av1));
-                        // m_mi3v is the ratio of dark-side to bright-side mean brightness; m_mi4v
-                        // is the combined spread over the contrast.
-                        double m_mi3v = (av1 + nabh8) / (av2 + nabh8);
-                        double m_mi4v = (p4 + p2) / (av2 - av1);
-                        double percent = _usecenter ? 0.2 + (double)Math.Max(Math.Abs(2 * ix - m_NX), Math.Abs(2 * iy - m_NY)) / Math.Max(m_NX, m_NY) : 1;
+                        // darkRatio is the ratio of dark-side to bright-side mean brightness;
+                        // spreadRatio is the combined spread over the contrast.
+                        double darkRatio = (av1 + background) / (av2 + background);
+                        double spreadRatio = (p4 + p2) / (av2 - av1);
+                        double centerWeight = _usecenter ? 0.2 + (double)Math.Max(Math.Abs(2 * ix - m_NX), Math.Abs(2 * iy - m_NY)) / Math.Max(m_NX, m_NY) : 1;
                         // Wrong-side pixels are normalised by 4*cR*sqrt(cR), e.g. cR = 7 gives
                         // about 74.
-                        double m_rim = krim / (4 * cR * Math.Sqrt(cR));
-                        min3 = Math.Min(m_mi3v, min3);
-                        min4 = Math.Min(m_mi4v, min4);
-                        min5 = Math.Min(m_rim, min5);
-                        double rs = m_mi4v / 0.6 + m_min2 / 1.2;
+                        double rim = krim / (4 * cR * Math.Sqrt(cR));
+                        min3 = Math.Min(darkRatio, min3);
+                        min4 = Math.Min(spreadRatio, min4);
+                        min5 = Math.Min(rim, min5);
+                        double rs = spreadRatio / 0.6 + discScore / 1.2;
                         
                         // Rejects weak contrast (ratio 0.85 or more), a poor combined score (1.35
                         // or more) or too many rim errors (30% or more).
-                        if (m_mi3v >= 0.85 || rs >= 1.35 || m_rim >= 0.3) continue;
+                        if (darkRatio >= 0.85 || rs >= 1.35 || rim >= 0.3) continue;
                         frdet = true;
                         MarkerInPic mrk = new MarkerInPic() {
                             ix = ix, iy = iy, da = beg, db = end,
-                            val = rs, val1 = m_min, val2 = m_min2, val3 = m_mi3v, val4 = m_mi4v, val5 = m_rim, cval = rs * percent,
-                            rad = cR, alim = (int)nabh8
+                            val = rs, val1 = ringScore, val2 = discScore, val3 = darkRatio, val4 = spreadRatio, val5 = rim, cval = rs * centerWeight,
+                            rad = cR, alim = (int)background
                         };
-                        bool neww = true;
+                        bool isNew = true;
                         // Detections closer than 3*_R = 21 pixels count as one marker; only the
                         // better-scored one (lower cval) is kept.
-                        double m_minx = _R * _R * 3 * 3;
+                        double minDist2 = _R * _R * 3 * 3;
                         for (int km = 0; km < nread; km++) {
                             MarkerInPic mm = r[km];
-                            if (mm.Dist2(ref mrk) < m_minx) {
-                                if (r[km].cval > rs * percent) r[km] = mrk;
-                                neww = false; break;
+                            if (mm.Dist2(ref mrk) < minDist2) {
+                                if (r[km].cval > rs * centerWeight) r[km] = mrk;
+                                isNew = false; break;
                             }
                         }
-                        if (!neww) continue;
+                        if (!isNew) continue;
                         r.Add(mrk);
                         nread++;
 
@@ -239,10 +239,10 @@ namespace melvania.processing.markers.search {
         /// <summary>
         /// Fills a lookup table of angles in 1/128 turns; entries on either axis are left at 0.
         /// </summary>
-        void InitATan2(int m_ir, int MAX_SCALE) {
-            m_dtan = m_ir * MAX_SCALE;
-            int m_wdt = 2 * m_dtan + 1;
-            m_atan2 = new int[m_wdt, m_wdt];
+        void InitATan2(int ir, int maxScale) {
+            m_dtan = ir * maxScale;
+            int wdt = 2 * m_dtan + 1;
+            m_atan2 = new int[wdt, wdt];
             for (int mr = -m_dtan; mr <= m_dtan; mr++) {
                 for (int mc = -m_dtan; mc <= m_dtan; mc++) {
                     if (mr == 0 || mc == 0) continue;
@@ -317,8 +317,8 @@ namespace melvania.processing.markers.search {
         private static void GetBnd(double[] arr, out int a, out int b) {
             int n = arr.Length;
             int nn = 0; double sx = 0;
-            foreach (double r24 in arr) {
-                    double x = (double)r24; if (x != 0.0) { nn++; sx += x; }
+            foreach (double x in arr) {
+                    if (x != 0.0) { nn++; sx += x; }
             }
             if (nn != 0) sx /= nn;
             a = b = 0; double sm = 0, sM = 0, s = 0;
