@@ -9,7 +9,7 @@ using melvania.lib.Gen;
 namespace melvania.processing.markers.search {
     /// <summary>
     /// Finds cross-shaped markers in the amplitude array "A", can draw them into a marker layer and
-    /// picture, and quantises directions into LMDIR = 128 steps over a full turn.
+    /// picture, and quantises directions into LMDIR = 128 steps over half a turn.
     /// </summary>
     public class CrossMarkerSearch {
         internal const int LMDIR = 128;
@@ -144,8 +144,8 @@ namespace melvania.processing.markers.search {
                         int beg, end;
                         GetBnd(w, out beg, out end);
                         int ln = Math.Abs(end - beg);
-                        // The two arm edges must lie 21 to 107 bins apart, which is about 59 to
-                        // 301 degrees with 128 bins per turn.
+                        // The two arm edges must lie 21 to 107 bins apart, which is about 30 to
+                        // 150 degrees with 128 bins per half turn.
                         if (ln < 21 || ln > 107) continue;
                         double av1 = 0, av2 = 0,
                             p2 = 0, p4 = 0;
@@ -237,7 +237,7 @@ namespace melvania.processing.markers.search {
         int m_ir;
         int m_dtan;
         /// <summary>
-        /// Fills a lookup table of angles in 1/128 turns; entries on either axis are left at 0.
+        /// Fills a lookup table of angles in 1/128 half turns; entries on either axis are left at 0.
         /// </summary>
         void InitATan2(int ir, int maxScale) {
             m_dtan = ir * maxScale;
@@ -270,9 +270,9 @@ namespace melvania.processing.markers.search {
             m_R = r.AddBedF("R");
             foreach (MarkerInPic m in _foundmarkers) {
                 int ix = m.ix, iy = m.iy;
-                // da and db are in the same 128-steps-per-turn units, so multiplying by pi/128
-                // gives radians.
-                double d1 = m.da* Math.PI / 128, d2 = m.db * Math.PI / 128;
+                // da and db are in the same 128-steps-per-half-turn units, so multiplying by
+                // pi/LMDIR gives radians.
+                double d1 = m.da* Math.PI / LMDIR, d2 = m.db * Math.PI / LMDIR;
                 int mr = 32;
                 for (double v = 0; v < 2 * Math.PI; v += 0.03) VSet(b, ix, iy, mr, v);
                 for (int rr = -mr; rr <= mr; rr++) {

@@ -3,7 +3,7 @@ using System.Globalization;
 namespace melvania.processing.markers.search
 {
     /// <summary>
-    /// A cross marker found in a picture: pixel position, arm edges da, db in 1/128 turn, the
+    /// A cross marker found in a picture: pixel position, arm edges da, db in 1/128 half turn, the
     /// scores (val = combined score, cval = it with the centre weight; lower is better), the
     /// radius it was found at and the background level.
     /// </summary>
