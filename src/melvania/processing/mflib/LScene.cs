@@ -34,16 +34,16 @@ namespace melvania.processing.mflib
 		{
 			int fx;
 			int fy;
-			ScanRect.GetUVUnit(this.m_cs.ScanRectData, (double)_x, (double)_y, out fx, out fy);
+			ScanRect.GetUVUnit(this.m_cs.ScanRectData, _x, _y, out fx, out fy);
 			int dist = ((MemX<int>)this.m_rsp.RSP.GetBedArray("D"))[_x, _y];
-			return this.m_defl.GetPointByFS(fx, fy, (double)dist);
+			return this.m_defl.GetPointByFS(fx, fy, dist);
 		}
 
 		public bool FindPoint(ref VD3 _pt, out double _x, out double _y)
 		{
 			_x = (_y = 0.0);
 			VD3 uv = default(VD3);
-			((IProjPoint)this.m_defl).ToProj(ref _pt, ref uv);
+			this.m_defl.ToProj(ref _pt, ref uv);
 			double u1;
 			double v1;
 			double d1;
@@ -66,8 +66,8 @@ namespace melvania.processing.mflib
 					// distance to the nearest edge of whichever half contains x.
 					int half = (this.NX - 16) / 2;
 					int right = this.NX - half;
-					double margin1 = Math.Max(Math.Min(x1, (double)half - x1), Math.Min(x1 - (double)right, (double)this.NX - x1));
-					double margin2 = Math.Max(Math.Min(x2, (double)half - x2), Math.Min(x2 - (double)right, (double)this.NX - x2));
+					double margin1 = Math.Max(Math.Min(x1, half - x1), Math.Min(x1 - right, this.NX - x1));
+					double margin2 = Math.Max(Math.Min(x2, half - x2), Math.Min(x2 - right, this.NX - x2));
 					// When both sides land inside, the one farther from the half edges wins. Ties
 					// go to side 2.
 					if (margin1 > margin2)
@@ -81,14 +81,14 @@ namespace melvania.processing.mflib
 				}
 				if (inside1)
 				{
-					_x = (double)((int)x1);
-					_y = (double)((int)y1);
+					_x = (int)x1;
+					_y = (int)y1;
 					return true;
 				}
 				if (inside2)
 				{
-					_x = (double)((int)x2);
-					_y = (double)((int)y2);
+					_x = (int)x2;
+					_y = (int)y2;
 					return true;
 				}
 			}
