@@ -226,14 +226,14 @@ namespace melvania.processing.mflib.project
         MemI D1a = (MemI)(PAns[m_roles[0]].GetBedArray("D"));
         MemI D1b = (MemI)(PAns[m_roles[m_q357 ? 1 : 3]].GetBedArray("D"));
 
-        MemI _D2a = null, _D2b = null;
+        MemI D2a = null, D2b = null;
         if (!m_q357)
         {
           A2a = (MemS)(PAns[m_roles[2]].GetBedArray("A"));
           A2b = (MemS)(PAns[m_roles[1]].GetBedArray("A"));
 
-          _D2a = (MemI)(PAns[m_roles[2]].GetBedArray("D"));
-          _D2b = (MemI)(PAns[m_roles[1]].GetBedArray("D"));
+          D2a = (MemI)(PAns[m_roles[2]].GetBedArray("D"));
+          D2b = (MemI)(PAns[m_roles[1]].GetBedArray("D"));
         }
 
         for (int x = 0; x < NX; x++)
@@ -254,8 +254,7 @@ namespace melvania.processing.mflib.project
             {
               // Log ratio of the two amplitudes scaled by 10000; equal amplitudes give 0.
               dZ[x, y] = ((float)(Math.Log((double)b1 / a1) * 10000));
-              int a3 = D1[x, y] - D0[x, y];
-              DD[x, y] = a3;
+              DD[x, y] = D1[x, y] - D0[x, y];
             }
             if (!m_q357)
             {
@@ -264,15 +263,15 @@ namespace melvania.processing.mflib.project
               Z0[x + NX + maxint, y] = a2;
               Z1[x + NX + maxint, y] = b2;
 
-              D0[x + NX + maxint, y] = _D2a[x, y];
-              D1[x + NX + maxint, y] = _D2b[x, y];
+              D0[x + NX + maxint, y] = D2a[x, y];
+              D1[x + NX + maxint, y] = D2b[x, y];
 
 
               if (a2 != 0 && b2 != 0)
               {
                 dZ[x + NX + maxint, y] = ((float)(Math.Log((double)b2 / a2) * 10000));
 
-                DD[x + NX + maxint, y] = (_D2b[x, y] - _D2a[x, y]);
+                DD[x + NX + maxint, y] = (D2b[x, y] - D2a[x, y]);
               }
 
             }
@@ -313,10 +312,8 @@ namespace melvania.processing.mflib.project
          /*x0 */  MyMath.IRound(X0 * scale), /*xq0*/ MyMath.IRound(X0 * scale), /*y0*/ MyMath.IRound(Y0 * scale), rDefl.PanInverted ? -1 : 1);
 
 
-        var ans = new RSPadCS(Difs, pad,
+        return new RSPadCS(Difs, pad,
           new FGetPoint(rDefl.GetPointByFS));
-
-        return ans;
       }
     }
 
