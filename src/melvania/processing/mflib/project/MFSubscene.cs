@@ -44,8 +44,8 @@ namespace melvania.processing.mflib.project
         {
             Parent = parent;
             Parm = _filt;
-            // The clone is shallow: each area is shared with the parent unless SphericalArea is a
-            // value type, and both back-reference maps start as the identity.
+            // The clone copies the areas (SphericalArea is a struct); both back-reference maps
+            // start as the identity.
             Angles = (SphericalArea[])Parent.Angles.Clone();
             NAreas = Angles.GetLength(0);
             AreasBackRef = new int[NAreas];
@@ -99,7 +99,6 @@ namespace melvania.processing.mflib.project
         public void SetAngles(SphericalAngle[] ang)
         {
             SphericalArea[] areas = SphericalArea.FromAnglesArray(ang);
-            // The ScanAreas object built here is never used afterwards.
             ScanAreas cans_areas = new ScanAreas(areas);
             // AreasBackRef maps each result area to its parent area, and AreasBackRef2 maps it to
             // the requested angle. When nothing intersects, AreasBackRef2 becomes null.
@@ -116,9 +115,7 @@ namespace melvania.processing.mflib.project
             for (int i = 0; i < parent.Length; i++)
                 for (int j = 0; j < ang.Length; j++)
                 {
-                    // This intersects parent[i] in place, so the parent's own area may be changed
-                    // unless SphericalArea is a struct. With several matching j, the same object
-                    // can be added more than once.
+                    // sa is a copy (SphericalArea is a struct), so parent[i] stays as it is.
                     SphericalArea sa = parent[i];
                     if (sa.IntersectWith(ang[j])) // sa != ∅
                     {
@@ -214,11 +211,10 @@ namespace melvania.processing.mflib.project
 
         public RSPadCS BestFit(MFBestFitMode mode, double dx)
         {
-            // This passes Scan.Head.GetHRes().PPD * 180 as a constructor argument.
-            MFBestFit obj1 = new MFBestFit(mode,Scan.Conf,Scan.Head.GetHRes().PPD*180);
-            ComputeFullChain(obj1, "Best Fit: Step1");
+            MFBestFit fit = new MFBestFit(mode,Scan.Conf,Scan.Head.GetHRes().PPD*180);
+            ComputeFullChain(fit, "Best Fit: Step1");
 
-            var res = obj1.GetResult();
+            var res = fit.GetResult();
             // The second pass rebuilds the amplitude picture with distances taken from the fit
             // result, capped at 20000000 points.
             RSPadCS padCS = ComputeAmpPicture(new MFGetPointFunc(res.GetPointDist),dx, 20000000, true, false);
@@ -254,25 +250,25 @@ namespace melvania.processing.mflib.project
             {
                 m_Chains = new MFFiltering[NAreas];
             }
-            MFFiltering obj1 = m_Chains[npart];
-            if (obj1 == null)
+            MFFiltering chain = m_Chains[npart];
+            if (chain == null)
             {
-                obj1 = new MFFiltering();
-                obj1.SetParams(Parm, Scan.Conf);
-                obj1.SetAngles(Angles[npart]);
+                chain = new MFFiltering();
+                chain.SetParams(Parm, Scan.Conf);
+                chain.SetAngles(Angles[npart]);
                 ScanParams  sp = Scan.Head;
                 // Vertical resolution is scaled by the deflector aspect, as in EstimateNPoints.
-                obj1.SetSRes(sp.GetHRes().UnitsPerPoint, (sp.GetVRes().UnitsPerPoint * Scan.Conf.Deflector.VAspect()));
-                Parent.AddChain(AreasBackRef[npart], obj1, heads);
-                m_Chains[npart] = obj1;
+                chain.SetSRes(sp.GetHRes().UnitsPerPoint, (sp.GetVRes().UnitsPerPoint * Scan.Conf.Deflector.VAspect()));
+                Parent.AddChain(AreasBackRef[npart], chain, heads);
+                m_Chains[npart] = chain;
                 if (BldHist == null)
                 {
                     AHist = new AmpHist(20000);
                     BldHist = new BuildAmpHist(AHist);
                 }
-                obj1.AddProcessor(BldHist);
+                chain.AddProcessor(BldHist);
             }
-            obj1.AddProcessor(proc);
+            chain.AddProcessor(proc);
         }
 
         internal void PurgeResults() { }
@@ -355,10 +351,10 @@ namespace melvania.processing.mflib.project
                 {
                     MarkerDrawing obj = MO[i].MInfo;
                         if (obj == null) continue;
-                        string Name1 = mrk[j].Name;
-                        if (res.ContainsKey(Name1))
-                            Name1 += "%" + ccnt++;
-                        res.Add(Name1, obj);
+                        string key = mrk[j].Name;
+                        if (res.ContainsKey(key))
+                            key += "%" + ccnt++;
+                        res.Add(key, obj);
                 }
             }
         }
@@ -371,11 +367,11 @@ namespace melvania.processing.mflib.project
             MarkerAA[] p)
         {
             double minq=Double.MaxValue;
-            MarkerAA mm = new MarkerAA("",0,0,0,MarkerType.Empty);
+            MarkerAA best = new MarkerAA("",0,0,0,MarkerType.Empty);
             if (p != null)
             {
                 VD3 pv1, pv2;
-                VD3 dst = mrk.Point3D; pv1 = dst.Normalize();
+                pv1 = mrk.Point3D.Normalize();
                 foreach (MarkerAA mx in p)
                 {
                      pv2 = mx.Point3D.Normalize();
@@ -383,15 +379,15 @@ namespace melvania.processing.mflib.project
                      if (mx.qual < minq)
                      {
                          minq = mx.qual;
-                         mm = mx;
+                         best = mx;
                      }
                  }
             }
-            if( mm.Name==""|| mm.Name==null)
-                mm.Name = mrk.Name;
-            mm.px=mrk.px;
-            mm.py=mrk.py;
-            return mm;
+            if( best.Name==""|| best.Name==null)
+                best.Name = mrk.Name;
+            best.px=mrk.px;
+            best.py=mrk.py;
+            return best;
         }
         #endregion
         public void ComputeFullChain(MFCollectResolvedPoints proc,string s)
