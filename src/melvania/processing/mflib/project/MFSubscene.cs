@@ -431,7 +431,7 @@ namespace melvania.processing.mflib.project
             if (res < min_res)
             {
                 LogWin.Default.LogEx.WriteLine("*** Mesh Resolutution reduced from {0:F2} PPD to {1:F2} PPD",
-                    268435456.0 / 360 / res, 268435456.0 / 360 / min_res);
+                    SphericalAngle.UnitsPerTurn / 360 / res, SphericalAngle.UnitsPerTurn / 360 / min_res);
                 res = min_res;
             }
             Scan.ClearChain();

@@ -251,12 +251,12 @@ namespace melvania.processing.mflib.work
       double ar0, aphi, atht;
       double ar1, bphi, btht;
       // Both back-calculation branches are tried; the one whose result lies nearest to the last
-      // masked sample's angles is used. ap0 is passed to RFraction with period 0x10000000 so the
-      // angle is compared across the wrap.
+      // masked sample's angles is used. ap0 is passed to RFraction with a full turn as period so
+      // the angle is compared across the wrap.
       bool fa = corr.BackCalc(true, tht, phi, r, out ar0, out aphi, out atht);
       bool fb = corr.BackCalc(false, tht, phi, r, out ar1, out bphi, out btht);
-      if (fa) ar0 = MyMath.RFraction(ar0, ap0, 0x10000000);
-      if (fb) ar1 = MyMath.RFraction(ar1, ap0, 0x10000000);
+      if (fa) ar0 = MyMath.RFraction(ar0, ap0, SphericalAngle.UnitsPerTurn);
+      if (fb) ar1 = MyMath.RFraction(ar1, ap0, SphericalAngle.UnitsPerTurn);
       if (fa || fb)
       {
         double da = fa ? MyMath.sqr(ap0 - MyMath.IRound(ar0)) + MyMath.sqr(am0 - MyMath.IRound(aphi)) : double.MaxValue;

@@ -73,9 +73,9 @@ namespace melvania.processing.mflib.work
             bool good1 = corr.BackCalc(true, phi, theta, rho, out rho1, out phi1, out theta1);
             double rho2, phi2, theta2;
             bool good2 = corr.BackCalc(false, phi, theta, rho, out rho2, out phi2, out theta2);
-            // The raw result is folded by RFraction, with 268435456 as one full turn, near ap0.
-            if (good1) rho1 = MyMath.RFraction(rho1, ap0, 268435456.0);
-            if (good2) rho2 = MyMath.RFraction(rho2, ap0, 268435456.0);
+            // The raw result is folded by RFraction, with one full turn as the period, near ap0.
+            if (good1) rho1 = MyMath.RFraction(rho1, ap0, SphericalAngle.UnitsPerTurn);
+            if (good2) rho2 = MyMath.RFraction(rho2, ap0, SphericalAngle.UnitsPerTurn);
             if (!good1 && !good2)
             {
                 return;
