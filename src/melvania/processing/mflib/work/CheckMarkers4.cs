@@ -412,8 +412,7 @@ namespace melvania.processing.mflib.work
       double[] pt = new double[4];
       pt[0] = 1;
 
-      double[] pp = new double[3];
-      double[] pr = pp;
+      double[] pr = new double[3];
       double asv = 0;
 
       // Linear circle fit x²+y² = c + 2ax + 2by; after the first pass residuals beyond 3 sigma are
@@ -528,8 +527,7 @@ if (Math.Abs(vz) > asv)
         for (int j = 0; j < NY; j++)
           if (arr[i][j].PointSet() && arr[i][j].Amp > alim)
             bm.SetBit(i, j);
-      BitMask[] barr = bm.SplitArea();
-      return barr;
+      return bm.SplitArea();
     }
     //------------------------
     // установка прямогульника области и сбор параметров
@@ -541,7 +539,7 @@ if (Math.Abs(vz) > asv)
       ymin = NY - 1;
       xmax = 0;
       ymax = 0;
-      int ax = 0; double asum = 0;
+      int npt = 0; double asum = 0;
       for (int i = 0; i < NX; i++)
         for (int j = 0; j < NY; j++)
         {
@@ -553,10 +551,10 @@ if (Math.Abs(vz) > asv)
           xmax = Math.Max(xmax, i);
           ymin = Math.Min(ymin, j);
           ymax = Math.Max(ymax, j);
-          ax++;
+          npt++;
         }
       // Areas smaller than 9 samples across either axis or with fewer than 50 points are rejected.
-      if ((xmax - xmin) < 8 || (ymax - ymin) < 8 || ax < 50)
+      if ((xmax - xmin) < 8 || (ymax - ymin) < 8 || npt < 50)
         return false;
       // The window is widened by one sample so FindCircle sees the unmasked points bordering the
       // area.
@@ -564,7 +562,7 @@ if (Math.Abs(vz) > asv)
       if (xmin > 0) xmin--;
       if (ymax < NY - 1) ymax++;
       if (ymin > 0) ymin--;
-      m_avgamp = asum / ax;
+      m_avgamp = asum / npt;
       return true;
     }
   }
