@@ -133,7 +133,7 @@ namespace melvania.processing.mflib.work
       f.Close();
 
 
-      List<BRef> jj = new List<BRef>();
+      List<BRef> runList = new List<BRef>();
 
       int mincount = 16;
       // A run needs at least 17 codes that agree above the low 6 bits, meaning within a 4x4x4
@@ -160,7 +160,7 @@ namespace melvania.processing.mflib.work
           nref.kd = (short)(d >> 2);
           nref.active = 1;
 
-          jj.Add(nref);
+          runList.Add(nref);
 
           i = next;
         }
@@ -168,35 +168,35 @@ namespace melvania.processing.mflib.work
           i++;
       }
 
-      jj.Sort();
+      runList.Sort();
 
-      BRef[] bb = jj.ToArray();
+      BRef[] runs = runList.ToArray();
 
       f = new StreamWriter(OutPts + "_pln.txt");
 
       int nout = 100;
-      int DMASK = 3;
+      int maxDist = 3;
 
 
-      for (int i = 0; i < bb.Length; i++)
+      for (int i = 0; i < runs.Length; i++)
       {
-        int mCount = jj.Count;
+        int mCount = runList.Count;
 
-        if (bb[i].active == 0) continue;
+        if (runs[i].active == 0) continue;
 
         // Only runs at least a quarter as long as the seed are merged into it; since runs are
         // sorted by length, the scan stops at the first shorter one.
-        int minlen = bb[i].len / 4;
+        int minlen = runs[i].len / 4;
         int last = i + 1;
 
         for (; last < mCount; last++)
-          if (bb[last].len < minlen)
+          if (runs[last].len < minlen)
             break;
 
         List<int> cur = new List<int>();
 
         cur.Add(i);
-        bb[i].active = 0;
+        runs[i].active = 0;
 
 
         for (int j = 0; j < cur.Count; j++)
@@ -205,37 +205,34 @@ namespace melvania.processing.mflib.work
 
           for (int u = i + 1; u < last; u++)
           {
-            if (bb[u].active == 0)
+            if (runs[u].active == 0)
               continue;
 
-            // Neighbours are compared with the seed bb[i], not with k, so a cluster reaches only
-            // DMASK from its seed.
-            if (bb[u].Dist(ref bb[i]) > DMASK)
+            // Neighbours are compared with the seed runs[i], not with k, so a cluster reaches only
+            // maxDist from its seed.
+            if (runs[u].Dist(ref runs[i]) > maxDist)
               continue;
 
             cur.Add(u);
-            bb[u].active = 0;
+            runs[u].active = 0;
 
           }
 
         }
 
-        double Sx = 0, Sy = 0, Sd = 0;
+        double dist = 0, azim = 0, polar = 0;
         int cnt = 0;
         foreach (int bi in cur)
         {
-          int j = bb[bi].ind;
-          int cur0 = j;
-          int end = bb[bi].len + cur0;
+          int cur0 = runs[bi].ind;
+          int end = runs[bi].len + cur0;
           for (; cur0 < end; cur0++)
           {
             int x, y, d;
             Unpack13_10_9(arr[cur0], out d, out x, out y);
-            // Unpack gives d, x, y into variables named z, x, y, so Sy sums kx, Sd sums ky and Sx
-            // sums the distance code.
-            Sy += x;
-            Sd += y;
-            Sx += d;
+            azim += x;
+            polar += y;
+            dist += d;
             cnt++;
           }
 
@@ -243,17 +240,17 @@ namespace melvania.processing.mflib.work
 
         // Inverts the encoding: the mean log code becomes a distance, and the mean kx and ky
         // become angles, azimuth over 2*pi and polar angle from -Z over pi.
-        Sx = Math.Exp(Sx / cnt / 1024) * dmin;
-        Sy = Sy / cnt / NS * Math.PI;
-        Sd = Sd / cnt / NS * Math.PI;
+        dist = Math.Exp(dist / cnt / 1024) * dmin;
+        azim = azim / cnt / NS * Math.PI;
+        polar = polar / cnt / NS * Math.PI;
 
-        double Z = -Math.Cos(Sd);
-        double K = Math.Sin(Sd);
-        double X = K * Math.Cos(Sy);
-        double Y = K * Math.Sin(Sy);
-        f.WriteLine("{5} {0} {1} {2} {3:0} {4:0}", X, Y, Z, Sx, cnt, i);
+        double Z = -Math.Cos(polar);
+        double K = Math.Sin(polar);
+        double X = K * Math.Cos(azim);
+        double Y = K * Math.Sin(azim);
+        f.WriteLine("{5} {0} {1} {2} {3:0} {4:0}", X, Y, Z, dist, cnt, i);
 
-        fs.AddPoint(X * Sx, Y * Sx, Z * Sx, 655360000);
+        fs.AddPoint(X * dist, Y * dist, Z * dist, 655360000);
 
         nout--;
         // At most 100 planes are written.
@@ -365,7 +362,7 @@ namespace melvania.processing.mflib.work
     public static void MakeCloud(RSPadM RSP, IRayDeflector _defl, string OutPts)
     {
       PTBFileSave ptb = new PTBFileSave(OutPts, 100);
-      string ss = IO.GetFullNameWithoutExtension(OutPts);
+      string baseName = IO.GetFullNameWithoutExtension(OutPts);
       {
         MemI BD = (MemI)RSP.GetBedArray("D");
         MemS BA = (MemS)RSP.GetBedArray("A");
@@ -377,7 +374,7 @@ namespace melvania.processing.mflib.work
         const double DMin = 100000;
         BlockList blist = new BlockList(DS, DMin);
 
-        int[,] log2 = new int[DS * 2, DS];
+        int[,] dirHist = new int[DS * 2, DS];
 
         Bitmap nmap = new Bitmap(BD.NX, BD.NY, PixelFormat.Format24bppRgb);
 
@@ -468,7 +465,7 @@ namespace melvania.processing.mflib.work
               block_y = DS - 1;
             
 
-            log2[block_x, block_y]++;
+            dirHist[block_x, block_y]++;
 
             // The image row is flipped so that larger y values appear higher up.
             nmap.SetPixel(x, (BD.NY - 1 - y), Norm2Color(n0, n1, n2));
@@ -476,21 +473,21 @@ namespace melvania.processing.mflib.work
 
 
           }
-        nmap.Save(ss + "_nmap.bmp", ImageFormat.Bmp);
+        nmap.Save(baseName + "_nmap.bmp", ImageFormat.Bmp);
         nmap.Dispose();
 
-        using(Bitmap zuff = new Bitmap(DS * 2,DS, PixelFormat.Format24bppRgb))
+        using(Bitmap hbmp = new Bitmap(DS * 2,DS, PixelFormat.Format24bppRgb))
         {
           for (int x = 0; x < DS * 2; x++)
             for (int y = 0; y < DS; y++)
             {
-              double val = log2[x, y];
+              double val = dirHist[x, y];
               // Compresses counts into 0..255; a count of 16 gives about half brightness.
               val = 255.0 * val / (val + 16);
               int valx = Math.Min((int)val, 255);
-              zuff.SetPixel(x, y, Color.FromArgb(valx, valx, valx));
+              hbmp.SetPixel(x, y, Color.FromArgb(valx, valx, valx));
             }
-          zuff.Save(ss + ".bmp", ImageFormat.Bmp);
+          hbmp.Save(baseName + ".bmp", ImageFormat.Bmp);
 
         }
 
