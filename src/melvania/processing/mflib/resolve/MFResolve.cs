@@ -260,8 +260,8 @@ namespace melvania.processing.mflib.resolve
                     mrpts[i].Clear();
                 bool bline = m_tbproc != null && m_tbproc.WantLine();
                 FillTrace(pts_data, npts, cmp); //Оценка вариантов
-                // Assuming m_T0 holds the synthetic phase in turns of LAmb, pp is the central
-                // distance in LAmb units, clamped to at least 0.5. Below, the fractional track
+                // m_T0 holds the synthetic phase in turns of LAmb; pp is the central distance in
+                // LAmb units, clamped to at least 0.5. Below, the fractional track
                 // value is shifted by the whole number of turns nearest pp: with pp=10.2 and
                 // T0=0.3, Round(9.9)=10 and the distance is 10.3 * LAmb.
                 double pp = Math.Max(0.5, m_CentralDistance / m_mfr.LAmb);
@@ -303,9 +303,9 @@ namespace melvania.processing.mflib.resolve
                                 m_mfr.GetSyntPhase(m_phx, ref ps, ref ppa);
                                 m_tbproc.SetFErr(i, ps, ppa);
                             }
-                            AmpDistPT neww = new AmpDistPT(mrpts[i].Amp, DDpp);
-                            neww = (AmpDistPT)m_cvdMain.CorrectAD(neww, CorrectionOperation.FullCorrection);
-                            mrpts[i].Dist = MyMath.Round(neww.Dist);
+                            AmpDistPT adp = new AmpDistPT(mrpts[i].Amp, DDpp);
+                            adp = (AmpDistPT)m_cvdMain.CorrectAD(adp, CorrectionOperation.FullCorrection);
+                            mrpts[i].Dist = MyMath.Round(adp.Dist);
                         }
                     }
                 }
