@@ -165,7 +165,7 @@ namespace melvania.processing.mflib.work
       {
         n -= hist[i];
         if (n < 0)
-          return (int)i;
+          return i;
       }
       return 0;
     }
