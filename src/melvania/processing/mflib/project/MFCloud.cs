@@ -70,9 +70,9 @@ namespace melvania.processing.mflib.project
 
 
       ScanParams Par = Scan.Head;
-      SphericalResolution dXare = (Par.GetHRes() );
+      SphericalResolution hRes = (Par.GetHRes() );
       // Grid step in angle units, widened by the horizontal sparsing factor.
-      double dX = dXare.UnitsPerPoint * rdefl.HAspect() * hsfac;
+      double dX = hRes.UnitsPerPoint * rdefl.HAspect() * hsfac;
       double dY = _parm.VerSparse * _parent.Parent.VRes * rdefl.VAspect();
 
       string OutFile = null;
