@@ -31,9 +31,9 @@ namespace melvania.processing.mflib.common
         public byte[] Realloc(int l)
         {
             if (l <= len) return m_arr;
-            byte[] m_arr1 = new byte[l];
-            for (int i = 0; i < len; i++) m_arr1[i] = m_arr[i];
-            this.m_arr = m_arr1;
+            byte[] grown = new byte[l];
+            for (int i = 0; i < len; i++) grown[i] = m_arr[i];
+            this.m_arr = grown;
             len = l;
             return m_arr;
         }
