@@ -138,7 +138,7 @@ namespace melvania.sc.ScanDeflection
         /// Helper method
         /// </summary>
         /// <returns>the current laser aggregate</returns>
-        protected ILaserAggregate GetLasetAggregate()
+        protected ILaserAggregate GetLaserAggregate()
         {
             // Every laser command in this class goes through this accessor, so the aggregate is
             // fetched again on each call rather than cached.
@@ -185,15 +185,15 @@ namespace melvania.sc.ScanDeflection
         /// </summary>
         protected override void LaserScan()
         {
-            this.GetLasetAggregate().LaserScan();
+            this.GetLaserAggregate().LaserScan();
         }
 
         protected void StopMirrorMotor()
         {
             // Lasers go idle and are checked invisible before the mirror stops, so a beam is never
             // left on a mirror that has stopped turning.
-            GetLasetAggregate().LaserIdle();
-            GetLasetAggregate().LaserCheckInvisible();
+            GetLaserAggregate().LaserIdle();
+            GetLaserAggregate().LaserCheckInvisible();
             IDeflectionScan deflSys = modules.DeflectionSystem();
             
               
@@ -270,7 +270,7 @@ namespace melvania.sc.ScanDeflection
 
                 try
                 {
-                    GetLasetAggregate().LaserReset();
+                    GetLaserAggregate().LaserReset();
                 }
                 catch( System.Exception ex)
                 {
@@ -372,7 +372,7 @@ namespace melvania.sc.ScanDeflection
 
                 try
                 {
-                    GetLasetAggregate().LaserReset();
+                    GetLaserAggregate().LaserReset();
                 }
                 catch( System.Exception ex)
                 {
@@ -438,7 +438,7 @@ namespace melvania.sc.ScanDeflection
         {
             // The shutter is emulated by switching the lasers into calibration mode; cse and st
             // are not used here.
-            this.GetLasetAggregate().LaserCalibrate();
+            this.GetLaserAggregate().LaserCalibrate();
         }
 
     
