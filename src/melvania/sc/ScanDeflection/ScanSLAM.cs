@@ -475,19 +475,19 @@ namespace melvania.sc.ScanDeflection
         /// This call executes the scanning sequence
         /// The mirror motor and the laser(s) are supposed to be turned on at this time
         /// </summary>
-        /// <param name="f">the start flag of the calibration</param>
+        /// <param name="bStart">the start flag of the calibration</param>
         /// <param name="idx">The pass idx, 0-mirror, 1-pan</param>
         /// <param name="FalseOnly">
         /// if true the calibration concerns the VFALSE segment only. This
         /// can happen in H25</param>
-        protected void ScanCalibration( bool f, int idx, bool FalseOnly)
+        protected void ScanCalibration( bool bStart, int idx, bool FalseOnly)
         {
             TextWriter log = LogWin.Default.LogEx;
             TextWriter logLog = LogWin.Default.Log;
-            RecType rt = RecTypes.CalibTypeMFC( idx, f);
+            RecType rt = RecTypes.CalibTypeMFC( idx, bStart);
             if( this._savePrecomputedStream)
             {
-                rt = RecTypes.CalibTypePrecomputed( idx, f);
+                rt = RecTypes.CalibTypePrecomputed( idx, bStart);
             }
             double[][] ar = GetAreasArray(0);
             log.WriteLine("Scanning calibration section for pass {0} .", idx);
