@@ -600,15 +600,13 @@ namespace melvania.sc.ScanDeflection
 
             
 
-            ScanHeaderInfo rez = new ScanHeaderInfo(
+            return new ScanHeaderInfo(
 
                 ScannerEnv.GetVersion(),
                 _spd.HDens, _spd.VDens,
                 minPos,
                 maxPos,
                 _spd.Areas.GetRectangles() );
-
-            return rez;
         }
         #endregion AreaParams
 
@@ -948,8 +946,7 @@ namespace melvania.sc.ScanDeflection
             // One area only: pan runs -2520..2520 degrees, which is seven turns each way, and the
             // mirror runs from _supportAngle to 360-_supportAngle. With 45 this gives 45..315,
             // which masks the support.
-            double[][] areas = 
-                new double[][] 
+            return new double[][] 
                 { 
                     
                     new double[] 
@@ -960,8 +957,6 @@ namespace melvania.sc.ScanDeflection
                     }
                     
                 };
-
-            return areas;
         }
 
 
