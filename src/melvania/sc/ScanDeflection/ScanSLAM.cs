@@ -7,6 +7,7 @@ using melvania.lib.Gen;
 using melvania.lib.HWEnv;
 using melvania.lib.Interfaces;
 using melvania.lib.Streaming;
+using melvania.lib.StreamFormats;
 using melvania.sc.HWCameras;
 
 using norlania.lib.math;
@@ -891,12 +892,12 @@ namespace melvania.sc.ScanDeflection
                     // calculate the starting pan index
                     int idxStart = pars._encData.ZeroPanIndex;
 
-                    // Both values are raw encoder counts; dividing by 745654.0444444445 counts per
-                    // degree converts them to degrees for the log.
+                    // Both values are raw encoder counts; dividing them by PanUnitsPerDegree
+                    // converts them to degrees for the log.
                     HWEnv.WriteLine(
                         "ScanSection: Azimuth Index {0:F5} deg, Parking Pos {1:F5} deg",
-                        idxStart / 745654.0444444445,
-                        pars.ParkingPosition / 745654.0444444445);
+                        idxStart / ScanFileHeader.PanUnitsPerDegree,
+                        pars.ParkingPosition / ScanFileHeader.PanUnitsPerDegree);
 
 
                     
