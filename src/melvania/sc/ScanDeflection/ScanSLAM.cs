@@ -103,8 +103,8 @@ namespace melvania.sc.ScanDeflection
         #region Properties
 
         /// <summary>
-        /// Defaults to true; the shown EndScan stops and powers down the mirror without reading
-        /// this flag.
+        /// Defaults to true; ScanSphericalStarter stops the mirror after the scan only when it is set,
+        /// ScanSLAMStarter always stops and powers down the mirror.
         /// </summary>
         bool _stopMirrorAfterScan = true;
         public bool StopMirrorAfterScan
