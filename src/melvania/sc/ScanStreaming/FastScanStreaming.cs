@@ -153,10 +153,10 @@ namespace melvania.sc.ScanStreaming
             }
             // This overwrites the calibration flag set above: any tag whose last digit is not 4
             // counts as calibration for stop logic.
-            m_status.IsCalibr = (m_tag % CHECK_PAN_COUNT != 4);
+            m_status.IsCalibr = (m_tag % 10 != 4);
             // PassNumber is the tens digit of the tag; e.g. tag 134 becomes 34 after calibration
             // removal, giving pass 3.
-            m_status.PassNumber = (m_tag % 100) / CHECK_PAN_COUNT;
+            m_status.PassNumber = (m_tag % 100) / 10;
             SetEncoderDataAndMask(_sparm._encData);
             HWEnv.WriteLine("Creating FastScanFilter: Azimuth Index {0:F5} deg, Parking Pos {1:F5} deg", m_ZeroPanIndex / ScanFileHeader.PanUnitsPerDegree, _sparm.ParkingPosition / ScanFileHeader.PanUnitsPerDegree);
 
@@ -451,7 +451,7 @@ namespace melvania.sc.ScanStreaming
             _log.WriteLine("Output Buffers: " + m_NOutBuf);
             _log.WriteLine("Output Records: " + m_NOutRec);
             // Tag digit 2 is the raw maintenance dump, which has no decoded record statistics.
-            if ((m_tag % CHECK_PAN_COUNT) != 2)
+            if ((m_tag % 10) != 2)
             {
                 bool ErrFlag;
                 int NErrors;
@@ -612,7 +612,7 @@ namespace melvania.sc.ScanStreaming
             m_outPtr = 0;
             // Tag digit 2 passes raw input through (maintenance) or emits a 3-word placeholder
             // record.
-            if (m_tag % CHECK_PAN_COUNT == 2)
+            if (m_tag % 10 == 2)
             {
                 if (outbuf != IntPtr.Zero)
                 {
@@ -870,7 +870,7 @@ namespace melvania.sc.ScanStreaming
 
         void InitProcBuffer()
         {
-            var tp = (int) m_sparm.rType/CHECK_PAN_COUNT%CHECK_PAN_COUNT;
+            var tp = (int) m_sparm.rType/10%10;
             // Angle and stream information is set only for area 0; later areas keep the earlier
             // setup and only update the tag.
             if (m_sparm.areaNumber == 0)
