@@ -288,9 +288,8 @@ namespace melvania.sc.ScanStreaming
             // side of the nominal end.
             if (CheckPanSpeed() && deltaTime >= CHECK_PAN_START && Math.Abs(CurTime - m_NominalEndTime) >= CHECK_PAN_START)
             {
-                // CHECK_PAN_COUNT cancels out, so the speed is sampled once per second
-                // (TicksPerSecond ticks).
-                if (dt >= CHECK_PAN_COUNT * TimeSpan.TicksPerSecond / CHECK_PAN_COUNT)
+                // The speed is sampled once per second.
+                if (dt >= TimeSpan.TicksPerSecond)
                 {
                     var dpan = (m_lastPan - m_lastFPan) / (double)m_EncPan;
                     // Subtracting the rounded value keeps only the fractional turn, so a wrap
