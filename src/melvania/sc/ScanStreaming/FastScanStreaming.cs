@@ -339,7 +339,7 @@ namespace melvania.sc.ScanStreaming
                 {
                     // RFraction folds the pan difference into one 28-bit turn, so the start and
                     // end limits shift together and keep their distance.
-                    var poff = (int)MyMath.RFraction(mpan - m_StartPan, (double)0x10000000);
+                    var poff = (int)MyMath.RFraction(mpan - m_StartPan, SphericalAngle.UnitsPerTurn);
                     // azimuth shift is not more than 0.5 deg
                     m_StartPan -= poff;
                     m_EndPan -= poff;
