@@ -214,7 +214,7 @@ namespace melvania.sc.ScanStreaming
         protected override bool ProcessSample(PacketSample smp)
         {
             uint size = smp.PayLoadCountQuads;
-            m_Done += (ulong)(size * 4);
+            m_Done += size * 4;
 
             DateTime now = DateTime.UtcNow;
             long CurTime = now.Ticks;
@@ -388,8 +388,8 @@ namespace melvania.sc.ScanStreaming
             t0 = DateTime.UtcNow.Ticks;
             res = m_timfunc.Run(null, "RunProcBuf");
             t0 = (DateTime.UtcNow.Ticks - t0) / TimeSpan.TicksPerMillisecond;
-            m_SumTime += (double)t0;
-            m_maxTime = Math.Max(m_maxTime, (double)t0);
+            m_SumTime += t0;
+            m_maxTime = Math.Max(m_maxTime, t0);
             m_NTimes++;
             // Counts calls that took more than half the timeout, as an early warning before a
             // TimedFunction failure.
@@ -565,7 +565,7 @@ namespace melvania.sc.ScanStreaming
             }
             // RF stays null if the format holds no C5RecordV2Descriptor, and the next line then
             // throws.
-            m_wlen = (int)RF.getTimeMarkerFactor;
+            m_wlen = RF.getTimeMarkerFactor;
             m_mtype = RF.RecordType;
             m_SectHeader = GetC5Header.CreateHeader(RF, m_EncMirr, m_EncPan, m_tag);
         }
