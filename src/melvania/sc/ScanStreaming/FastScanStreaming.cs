@@ -494,8 +494,7 @@ namespace melvania.sc.ScanStreaming
             HWEnv.WriteLine("EndOfStream in {0} at Azimuth Angle {1:F3}",
                 this.GetType(), m_SlowProcess.GetCurPan() / ScanFileHeader.PanUnitsPerDegree);
             m_SlowProcess.EndSegment();
-            var ret = base.ProcessEndOfStream(name);
-            return ret;
+            return base.ProcessEndOfStream(name);
         }
         public override bool OnReceiveEndOfStream(string pinname)
         {
