@@ -598,7 +598,7 @@ namespace melvania.sc.ScanStreaming
 
         private bool m_streamErrorsPrinted;
         private bool m_failPrinted;
-        unsafe void ProcBuf(object xxx)
+        unsafe void ProcBuf(object arg)
         {
             IntPtr inpbuf = m_procBufPars.Inp;
             uint inplen = m_procBufPars.InpLen;
