@@ -719,7 +719,7 @@ namespace melvania.sc.ScanStreaming
                 newBuf[0] = m_tag%100 + 1300; // new record type
                 // Length covers the 12-int header plus 4 ints per point, excluding the type and
                 // length words.
-                newBuf[1] = 16*(int)np + 12*4; //length of data (bytes)
+                newBuf[1] = 16*(int)np + CoilHeaderLength*4; //length of data (bytes)
                 *(long*)(newBuf + 2) = MAGIC_NUMBER;
                 *(long*)(newBuf + 4) = 0; // extref;
                 *(long*)(newBuf + 6) = _tstart + (long)(_tstep*j/m_qrate); // time start (dsp time)
