@@ -777,36 +777,36 @@ namespace melvania.sc.ScanStreaming
                 OutputBuffer[i] = InputBuffer[i];
             // find p: the first index where angle>=MinAngle
             imax = -1;
-            var max = -1;
+            var first = -1;
             for (var j = 0; j < npts; j++)
             {
                 // Offset 13 is header length 12 plus 1, the second int of each point, which is
                 // masked as the angle.
                 var v = InputBuffer[13 + 4*j];
-                var pan = v & ANGLE_MASK;
+                var angle = v & ANGLE_MASK;
                 // Limits are in 28-bit turn units: 45 deg is 0x2000000, 315 deg 0xE000000.
-                if (((uint) pan >= MinAngle) && ((uint) pan <= MaxAngle))
+                if (((uint) angle >= MinAngle) && ((uint) angle <= MaxAngle))
                 {
-                    max = j;
+                    first = j;
                     break;
                 }
             }
             // Returns true with p = -1 when no point is in range; otherwise imax is one past the
             // last point in range.
-            if (max < 0)
+            if (first < 0)
                 return true; // all data is out of given angle range
             // find imax: the last index where angle is less than MaxAngle
             for (var j = npts - 1; j >= 0; j--)
             {
                 var v = InputBuffer[13 + 4*j];
-                var pan = v & ANGLE_MASK;
-                if (((uint) pan >= MinAngle) && ((uint) pan <= MaxAngle))
+                var angle = v & ANGLE_MASK;
+                if (((uint) angle >= MinAngle) && ((uint) angle <= MaxAngle))
                 {
                     imax = j + 1;
                     break;
                 }
             }
-            p = max;
+            p = first;
             return false;
         }
 
