@@ -108,17 +108,17 @@ namespace melvania.sc.SurphBridge
     /// </summary>
     public static bool WakeUpModules()
     {
-      string AppLib="No Scanner";
+      string scannerId="No Scanner";
       if (ScannerEnv.Modules==null) return false;
 
       if (!ScannerNotifier.ScannerReady && !HWDebugging.EmulationMode) return false;
 
       if (HWDebugging.EmulationMode)
-        AppLib = HWDebugging.EmulationScannerID.ToString();
+        scannerId = HWDebugging.EmulationScannerID.ToString();
       else
-        AppLib=ScannerEnv.Modules.GetCommunicationModule().ScannerId;
+        scannerId=ScannerEnv.Modules.GetCommunicationModule().ScannerId;
 
-      Env.WriteLine("Scanner {0} is on", AppLib);
+      Env.WriteLine("Scanner {0} is on", scannerId);
       bool PowerOnOK=ScannerEnv.Modules.InitializeHardware();
       
       // turn tilt on
