@@ -7,6 +7,7 @@ using melvania.lib.Gen;
 using melvania.lib.HWEnv;
 using melvania.lib.Interfaces;
 using melvania.lib.Streaming;
+using melvania.lib.StreamFormats;
 using melvania.sc.HWCameras;
 
 using norlania.lib.math;
@@ -102,8 +103,8 @@ namespace melvania.sc.ScanDeflection
         #region Properties
 
         /// <summary>
-        /// Defaults to true; the shown EndScan stops and powers down the mirror without reading
-        /// this flag.
+        /// Defaults to true; ScanSphericalStarter stops the mirror after the scan only when it is set,
+        /// ScanSLAMStarter always stops and powers down the mirror.
         /// </summary>
         bool _stopMirrorAfterScan = true;
         public bool StopMirrorAfterScan
@@ -138,7 +139,7 @@ namespace melvania.sc.ScanDeflection
         /// Helper method
         /// </summary>
         /// <returns>the current laser aggregate</returns>
-        protected ILaserAggregate GetLasetAggregate()
+        protected ILaserAggregate GetLaserAggregate()
         {
             // Every laser command in this class goes through this accessor, so the aggregate is
             // fetched again on each call rather than cached.
@@ -185,15 +186,15 @@ namespace melvania.sc.ScanDeflection
         /// </summary>
         protected override void LaserScan()
         {
-            this.GetLasetAggregate().LaserScan();
+            this.GetLaserAggregate().LaserScan();
         }
 
         protected void StopMirrorMotor()
         {
             // Lasers go idle and are checked invisible before the mirror stops, so a beam is never
             // left on a mirror that has stopped turning.
-            GetLasetAggregate().LaserIdle();
-            GetLasetAggregate().LaserCheckInvisible();
+            GetLaserAggregate().LaserIdle();
+            GetLaserAggregate().LaserCheckInvisible();
             IDeflectionScan deflSys = modules.DeflectionSystem();
             
               
@@ -270,7 +271,7 @@ namespace melvania.sc.ScanDeflection
 
                 try
                 {
-                    GetLasetAggregate().LaserReset();
+                    GetLaserAggregate().LaserReset();
                 }
                 catch( System.Exception ex)
                 {
@@ -372,7 +373,7 @@ namespace melvania.sc.ScanDeflection
 
                 try
                 {
-                    GetLasetAggregate().LaserReset();
+                    GetLaserAggregate().LaserReset();
                 }
                 catch( System.Exception ex)
                 {
@@ -438,7 +439,7 @@ namespace melvania.sc.ScanDeflection
         {
             // The shutter is emulated by switching the lasers into calibration mode; cse and st
             // are not used here.
-            this.GetLasetAggregate().LaserCalibrate();
+            this.GetLaserAggregate().LaserCalibrate();
         }
 
     
@@ -475,19 +476,19 @@ namespace melvania.sc.ScanDeflection
         /// This call executes the scanning sequence
         /// The mirror motor and the laser(s) are supposed to be turned on at this time
         /// </summary>
-        /// <param name="f">the start flag of the calibration</param>
+        /// <param name="bStart">the start flag of the calibration</param>
         /// <param name="idx">The pass idx, 0-mirror, 1-pan</param>
         /// <param name="FalseOnly">
         /// if true the calibration concerns the VFALSE segment only. This
         /// can happen in H25</param>
-        protected void ScanCalibration( bool f, int idx, bool FalseOnly)
+        protected void ScanCalibration( bool bStart, int idx, bool FalseOnly)
         {
             TextWriter log = LogWin.Default.LogEx;
             TextWriter logLog = LogWin.Default.Log;
-            RecType rt = RecTypes.CalibTypeMFC( idx, f);
+            RecType rt = RecTypes.CalibTypeMFC( idx, bStart);
             if( this._savePrecomputedStream)
             {
-                rt = RecTypes.CalibTypePrecomputed( idx, f);
+                rt = RecTypes.CalibTypePrecomputed( idx, bStart);
             }
             double[][] ar = GetAreasArray(0);
             log.WriteLine("Scanning calibration section for pass {0} .", idx);
@@ -600,15 +601,13 @@ namespace melvania.sc.ScanDeflection
 
             
 
-            ScanHeaderInfo rez = new ScanHeaderInfo(
+            return new ScanHeaderInfo(
 
                 ScannerEnv.GetVersion(),
                 _spd.HDens, _spd.VDens,
                 minPos,
                 maxPos,
                 _spd.Areas.GetRectangles() );
-
-            return rez;
         }
         #endregion AreaParams
 
@@ -893,12 +892,12 @@ namespace melvania.sc.ScanDeflection
                     // calculate the starting pan index
                     int idxStart = pars._encData.ZeroPanIndex;
 
-                    // Both values are raw encoder counts; dividing by 745654.0444444445 counts per
-                    // degree converts them to degrees for the log.
+                    // Both values are raw encoder counts; dividing them by PanUnitsPerDegree
+                    // converts them to degrees for the log.
                     HWEnv.WriteLine(
                         "ScanSection: Azimuth Index {0:F5} deg, Parking Pos {1:F5} deg",
-                        idxStart / 745654.0444444445,
-                        pars.ParkingPosition / 745654.0444444445);
+                        idxStart / ScanFileHeader.PanUnitsPerDegree,
+                        pars.ParkingPosition / ScanFileHeader.PanUnitsPerDegree);
 
 
                     
@@ -948,8 +947,7 @@ namespace melvania.sc.ScanDeflection
             // One area only: pan runs -2520..2520 degrees, which is seven turns each way, and the
             // mirror runs from _supportAngle to 360-_supportAngle. With 45 this gives 45..315,
             // which masks the support.
-            double[][] areas = 
-                new double[][] 
+            return new double[][] 
                 { 
                     
                     new double[] 
@@ -960,8 +958,6 @@ namespace melvania.sc.ScanDeflection
                     }
                     
                 };
-
-            return areas;
         }
 
 

@@ -153,10 +153,10 @@ namespace melvania.sc.ScanStreaming
             }
             // This overwrites the calibration flag set above: any tag whose last digit is not 4
             // counts as calibration for stop logic.
-            m_status.IsCalibr = (m_tag % CHECK_PAN_COUNT != 4);
+            m_status.IsCalibr = (m_tag % 10 != 4);
             // PassNumber is the tens digit of the tag; e.g. tag 134 becomes 34 after calibration
             // removal, giving pass 3.
-            m_status.PassNumber = (m_tag % 100) / CHECK_PAN_COUNT;
+            m_status.PassNumber = (m_tag % 100) / 10;
             SetEncoderDataAndMask(_sparm._encData);
             HWEnv.WriteLine("Creating FastScanFilter: Azimuth Index {0:F5} deg, Parking Pos {1:F5} deg", m_ZeroPanIndex / ScanFileHeader.PanUnitsPerDegree, _sparm.ParkingPosition / ScanFileHeader.PanUnitsPerDegree);
 
@@ -214,7 +214,7 @@ namespace melvania.sc.ScanStreaming
         protected override bool ProcessSample(PacketSample smp)
         {
             uint size = smp.PayLoadCountQuads;
-            m_Done += (ulong)(size * 4);
+            m_Done += size * 4;
 
             DateTime now = DateTime.UtcNow;
             long CurTime = now.Ticks;
@@ -288,9 +288,8 @@ namespace melvania.sc.ScanStreaming
             // side of the nominal end.
             if (CheckPanSpeed() && deltaTime >= CHECK_PAN_START && Math.Abs(CurTime - m_NominalEndTime) >= CHECK_PAN_START)
             {
-                // CHECK_PAN_COUNT cancels out, so the speed is sampled once per second
-                // (TicksPerSecond ticks).
-                if (dt >= CHECK_PAN_COUNT * TimeSpan.TicksPerSecond / CHECK_PAN_COUNT)
+                // The speed is sampled once per second.
+                if (dt >= TimeSpan.TicksPerSecond)
                 {
                     var dpan = (m_lastPan - m_lastFPan) / (double)m_EncPan;
                     // Subtracting the rounded value keeps only the fractional turn, so a wrap
@@ -340,7 +339,7 @@ namespace melvania.sc.ScanStreaming
                 {
                     // RFraction folds the pan difference into one 28-bit turn, so the start and
                     // end limits shift together and keep their distance.
-                    var poff = (int)MyMath.RFraction(mpan - m_StartPan, (double)0x10000000);
+                    var poff = (int)MyMath.RFraction(mpan - m_StartPan, SphericalAngle.UnitsPerTurn);
                     // azimuth shift is not more than 0.5 deg
                     m_StartPan -= poff;
                     m_EndPan -= poff;
@@ -389,8 +388,8 @@ namespace melvania.sc.ScanStreaming
             t0 = DateTime.UtcNow.Ticks;
             res = m_timfunc.Run(null, "RunProcBuf");
             t0 = (DateTime.UtcNow.Ticks - t0) / TimeSpan.TicksPerMillisecond;
-            m_SumTime += (double)t0;
-            m_maxTime = Math.Max(m_maxTime, (double)t0);
+            m_SumTime += t0;
+            m_maxTime = Math.Max(m_maxTime, t0);
             m_NTimes++;
             // Counts calls that took more than half the timeout, as an early warning before a
             // TimedFunction failure.
@@ -451,7 +450,7 @@ namespace melvania.sc.ScanStreaming
             _log.WriteLine("Output Buffers: " + m_NOutBuf);
             _log.WriteLine("Output Records: " + m_NOutRec);
             // Tag digit 2 is the raw maintenance dump, which has no decoded record statistics.
-            if ((m_tag % CHECK_PAN_COUNT) != 2)
+            if ((m_tag % 10) != 2)
             {
                 bool ErrFlag;
                 int NErrors;
@@ -495,8 +494,7 @@ namespace melvania.sc.ScanStreaming
             HWEnv.WriteLine("EndOfStream in {0} at Azimuth Angle {1:F3}",
                 this.GetType(), m_SlowProcess.GetCurPan() / ScanFileHeader.PanUnitsPerDegree);
             m_SlowProcess.EndSegment();
-            var ret = base.ProcessEndOfStream(name);
-            return ret;
+            return base.ProcessEndOfStream(name);
         }
         public override bool OnReceiveEndOfStream(string pinname)
         {
@@ -566,7 +564,7 @@ namespace melvania.sc.ScanStreaming
             }
             // RF stays null if the format holds no C5RecordV2Descriptor, and the next line then
             // throws.
-            m_wlen = (int)RF.getTimeMarkerFactor;
+            m_wlen = RF.getTimeMarkerFactor;
             m_mtype = RF.RecordType;
             m_SectHeader = GetC5Header.CreateHeader(RF, m_EncMirr, m_EncPan, m_tag);
         }
@@ -600,7 +598,7 @@ namespace melvania.sc.ScanStreaming
 
         private bool m_streamErrorsPrinted;
         private bool m_failPrinted;
-        unsafe void ProcBuf(object xxx)
+        unsafe void ProcBuf(object arg)
         {
             IntPtr inpbuf = m_procBufPars.Inp;
             uint inplen = m_procBufPars.InpLen;
@@ -612,7 +610,7 @@ namespace melvania.sc.ScanStreaming
             m_outPtr = 0;
             // Tag digit 2 passes raw input through (maintenance) or emits a 3-word placeholder
             // record.
-            if (m_tag % CHECK_PAN_COUNT == 2)
+            if (m_tag % 10 == 2)
             {
                 if (outbuf != IntPtr.Zero)
                 {
@@ -721,7 +719,7 @@ namespace melvania.sc.ScanStreaming
                 newBuf[0] = m_tag%100 + 1300; // new record type
                 // Length covers the 12-int header plus 4 ints per point, excluding the type and
                 // length words.
-                newBuf[1] = 16*(int)np + 12*4; //length of data (bytes)
+                newBuf[1] = 16*(int)np + CoilHeaderLength*4; //length of data (bytes)
                 *(long*)(newBuf + 2) = MAGIC_NUMBER;
                 *(long*)(newBuf + 4) = 0; // extref;
                 *(long*)(newBuf + 6) = _tstart + (long)(_tstep*j/m_qrate); // time start (dsp time)
@@ -779,36 +777,36 @@ namespace melvania.sc.ScanStreaming
                 OutputBuffer[i] = InputBuffer[i];
             // find p: the first index where angle>=MinAngle
             imax = -1;
-            var max = -1;
+            var first = -1;
             for (var j = 0; j < npts; j++)
             {
                 // Offset 13 is header length 12 plus 1, the second int of each point, which is
                 // masked as the angle.
                 var v = InputBuffer[13 + 4*j];
-                var pan = v & ANGLE_MASK;
+                var angle = v & ANGLE_MASK;
                 // Limits are in 28-bit turn units: 45 deg is 0x2000000, 315 deg 0xE000000.
-                if (((uint) pan >= MinAngle) && ((uint) pan <= MaxAngle))
+                if (((uint) angle >= MinAngle) && ((uint) angle <= MaxAngle))
                 {
-                    max = j;
+                    first = j;
                     break;
                 }
             }
             // Returns true with p = -1 when no point is in range; otherwise imax is one past the
             // last point in range.
-            if (max < 0)
+            if (first < 0)
                 return true; // all data is out of given angle range
             // find imax: the last index where angle is less than MaxAngle
             for (var j = npts - 1; j >= 0; j--)
             {
                 var v = InputBuffer[13 + 4*j];
-                var pan = v & ANGLE_MASK;
-                if (((uint) pan >= MinAngle) && ((uint) pan <= MaxAngle))
+                var angle = v & ANGLE_MASK;
+                if (((uint) angle >= MinAngle) && ((uint) angle <= MaxAngle))
                 {
                     imax = j + 1;
                     break;
                 }
             }
-            p = max;
+            p = first;
             return false;
         }
 
@@ -870,7 +868,7 @@ namespace melvania.sc.ScanStreaming
 
         void InitProcBuffer()
         {
-            var tp = (int) m_sparm.rType/CHECK_PAN_COUNT%CHECK_PAN_COUNT;
+            var tp = (int) m_sparm.rType/10%10;
             // Angle and stream information is set only for area 0; later areas keep the earlier
             // setup and only update the tag.
             if (m_sparm.areaNumber == 0)
