@@ -613,12 +613,12 @@ namespace melvania.sc.Deflection
 		}
 		public long RdPair(int r)
 		{
-			long lo = Rd(r + 1);
-			long hi = Rd(r);
+			long hi = Rd(r + 1);
+			long lo = Rd(r);
 			// The register at r + 1 goes into the upper 32 bits and the register at r into the
 			// lower 32 bits. The mask keeps a negative low word from sign-extending into the high
 			// word.
-			return (lo << 32) + (hi & 0xFFFFFFFF);
+			return (hi << 32) + (lo & 0xFFFFFFFF);
 		}
 
 		// access an axis register
@@ -660,7 +660,7 @@ namespace melvania.sc.Deflection
 					// A command update re-applies RUN only while the stored command is RUN, which
 					// lets new speed or acceleration values take effect.
 					if(Rd(0, DspInfo.RM.CMD) == (int)DspInfo.CMD.RUN)
-						MirrorCommand((DspInfo.CMD)DspInfo.CMD.RUN);
+						MirrorCommand(DspInfo.CMD.RUN);
 					break;
 				case 4 + 20:    // mirror init
 					mirini = true;
