@@ -626,7 +626,7 @@ namespace melvania.sc.Deflection
 		{
 			// Axis 0 registers start at 20 and any other axis starts at 100, so RM offsets must
 			// stay below 80 to keep the two blocks from overlapping in the 256-entry array.
-			return (m==0 ? 20 : 100) + (int)r;
+			return (m==0 ? DspDesc.M0Base : DspDesc.M1Base) + (int)r;
 		}
 
 		public void Wr(int m, DspInfo.RM r, int v)
@@ -653,23 +653,23 @@ namespace melvania.sc.Deflection
 			{
 				// task controller - examines its sense register, and executes command - changes its state
 				// mirror
-				case 0 + 20:    // mirror command
+				case DspDesc.M0Base + (int)DspInfo.RM.CMD:    // mirror command
 					MirrorCommand((DspInfo.CMD) val);
 					break;
-				case 6 + 20:    // mirror command update
+				case DspDesc.M0Base + (int)DspInfo.RM.TVELL:    // mirror command update
 					// A command update re-applies RUN only while the stored command is RUN, which
 					// lets new speed or acceleration values take effect.
 					if(Rd(0, DspInfo.RM.CMD) == (int)DspInfo.CMD.RUN)
 						MirrorCommand(DspInfo.CMD.RUN);
 					break;
-				case 4 + 20:    // mirror init
+				case DspDesc.M0Base + (int)DspInfo.RM.PHASE4:    // mirror init
 					mirini = true;
 					break;
 				// azimuth
-				case 0 + 100:    // azimuth command
+				case DspDesc.M1Base + (int)DspInfo.RM.CMD:    // azimuth command
 					AzimuthCommand((DspInfo.CMD) val);
 					break;
-				case 4 + 100:    // azimuth init
+				case DspDesc.M1Base + (int)DspInfo.RM.PHASE4:    // azimuth init
 					azini = true;
 					break;
 			}
@@ -681,7 +681,7 @@ namespace melvania.sc.Deflection
 			int rc = reg[addr];
 			switch(addr)
 			{
-				case 20 + 0:    // mirror state
+				case DspDesc.M0Base + (int)DspInfo.RM.CMD:    // mirror state
 					mir.Now();
 					// The mirror state register is only refreshed while the model is stopping.
 					// Azimuth does the same only during a Goto.
@@ -694,22 +694,22 @@ namespace melvania.sc.Deflection
 						reg[addr] = rc;
 					}
 					break;
-				case 21 + 0:    // mirror status
+				case DspDesc.M0Base + (int)DspInfo.RM.STATUS:    // mirror status
 				rc = MirrorStatus(); reg[addr] = rc;
 					break;
 
-				case 51 + 0:    // mirror speed
+				case DspDesc.M0Base + (int)DspInfo.RM.VELM:    // mirror speed
 					mir.Now();
 					Wr(0, DspInfo.RM.VELM, mir.Vel * CvSpeed0);
 					rc = reg[addr];
 					break;
-				case 93 + 0:    // current speed
+				case DspDesc.M0Base + (int)DspInfo.RM.VEL:    // current speed
 					mir.Now();
 					Wr(0, DspInfo.RM.VEL, mir.Vel * CvSpeed0);
 					rc = reg[addr];
 					break;
 
-				case 100 + 0:    // azimuth state
+				case DspDesc.M1Base + (int)DspInfo.RM.CMD:    // azimuth state
 					az.Now();
 					if(az.Movement == ModelMovement.Goto)
 					{
@@ -720,20 +720,20 @@ namespace melvania.sc.Deflection
 						reg[addr] = rc;
 					}
 					break;
-				case 101 + 0:    // azimuth status
+				case DspDesc.M1Base + (int)DspInfo.RM.STATUS:    // azimuth status
 				rc = AzimuthStatus(); reg[addr] = rc;
 					break;
-				case 131 + 0:    // azimuth speed
+				case DspDesc.M1Base + (int)DspInfo.RM.VELM:    // azimuth speed
 					az.Now();
 					Wr(1, DspInfo.RM.VELM, az.Vel * CvSpeed1);
 					rc = reg[addr];
 					break;
-				case 173 + 0:    // current speed
+				case DspDesc.M1Base + (int)DspInfo.RM.VEL:    // current speed
 					az.Now();
 					Wr(1, DspInfo.RM.VEL, az.Vel * CvSpeed1);
 					rc = reg[addr];
 					break;
-				case 177 + 0:    // estimated time of the move set in the registers, in 1/500 s
+				case DspDesc.M1Base + (int)DspInfo.RM.ESTTIME:    // estimated time of the move set in the registers, in 1/500 s
 					Wr(1, DspInfo.RM.ESTTIME, 500 * MotorCalc.MovementTime(Rd(1, DspInfo.RM.TRAVL) / CvAngle1, RdPair(1, DspInfo.RM.TVELL) / CvSpeed1 / 4294967296.0, Rd(1, DspInfo.RM.ACC) / CvSpeed1));
 					rc = reg[addr];
 					break;
@@ -779,7 +779,7 @@ namespace melvania.sc.Deflection
 			return rc;
 		}
 		
-		protected double CvSpeed0 { get { return 0.0002 * Rd(22); } }
+		protected double CvSpeed0 { get { return 0.0002 * Rd(0, DspInfo.RM.ANGMAX); } }
 
 		protected void MirrorCommand(DspInfo.CMD cmd)
 		{
