@@ -525,14 +525,12 @@ namespace melvania.sc.Deflection
 		public override int GetSpeed()
 		{
             Station.SendCmd("", CBUS_CMD.RUN, 0, 0);
-			int iWrt = Station.RDAT(0);
-			return iWrt;
+			return Station.RDAT(0);
 		}
 		public int GetBSReading()
 		{
 			Station.SendCmd("", CBUS_CMD.RUN, 0, 0);
-			int iWrt = Station.RDAT(0);
-			return iWrt;
+			return Station.RDAT(0);
 		}
 		protected override void StopMotor()
 		{
@@ -551,19 +549,19 @@ namespace melvania.sc.Deflection
 		public override void LogSpeed() 
 		{
 			Thread.Sleep(2);
-			int val = GetSpeedLimit();
+			int speedLimit = GetSpeedLimit();
 			int tSlice = Station.RPRM(2);
-			int _74RunF = 24500000;
+			int systemFrequency = 24500000;
 			int _60BrkF = 180000;
 			// time slice of 12 bits is in 12/SystemFrequency
-			double x2 =  (0x10000 - tSlice) * 12.0 / _74RunF;
-			double lsy = 0;
+			double sliceTime =  (0x10000 - tSlice) * 12.0 / systemFrequency;
+			double limitFrequency = 0;
  
-			Env.WriteLine("BX62 SpeedLimit PRM3={0}; TimeSlice (prm2)= {1}; Speed {2}" , val, tSlice, GetSpeed());
-			if(_74RunF != 0 && _60BrkF != 0 ) 
-				lsy = (0x10000 - val) * 256.0 / (_60BrkF * x2);
+			Env.WriteLine("BX62 SpeedLimit PRM3={0}; TimeSlice (prm2)= {1}; Speed {2}" , speedLimit, tSlice, GetSpeed());
+			if(systemFrequency != 0 && _60BrkF != 0 ) 
+				limitFrequency = (0x10000 - speedLimit) * 256.0 / (_60BrkF * sliceTime);
 			
-			Env.WriteLine("BX62 SpeedLimit F={0:F2}Hz TimeSlice {1:F6}", lsy, x2);
+			Env.WriteLine("BX62 SpeedLimit F={0:F2}Hz TimeSlice {1:F6}", limitFrequency, sliceTime);
 		}
 		
 	}
