@@ -119,7 +119,6 @@ namespace melvania.sc.Deflection
 		public override void InitModule()
 		{
 			IDeflectionModuleDescription dmd =  (ModuleDescription as IDeflectionModuleDescription);
-			string moduleName = ModuleDescription.Name;
 			// A disabled module registers nothing and leaves fb null.
 			if(dmd.Enabled ==false)
 				return;
@@ -127,8 +126,8 @@ namespace melvania.sc.Deflection
 			// An empty role string means fb is built but not registered under any role.
 			if(dmd.Role != "")
 			{
-				FBRole rl = FunctionalBlock.RoleFromString(dmd.Role);
-				manager.Fblocks.AddFunctionalBlock(rl,fb);
+				FBRole role = FunctionalBlock.RoleFromString(dmd.Role);
+				manager.Fblocks.AddFunctionalBlock(role,fb);
 			}
  
 
@@ -217,12 +216,10 @@ mot.HallSensorPresent = DspPar.HallSensorPresent;
 
 		protected override void CreateFunctionalBlock()
 		{
-			FBDspMotor mot = null;
 			EncPar.Name = "Mirror";
 			EncPar.Channel = MirrorAxisChannel;
 			IEncoder enc = new XilBYEncoderAxis(EncPar);
-			mot = new FBDspMirrorSIGNUM(module, enc);
-			fb = mot;
+			fb = new FBDspMirrorSIGNUM(module, enc);
 		}
 
 	}
@@ -272,12 +269,10 @@ mot.HallSensorPresent = DspPar.HallSensorPresent;
 
 		protected override void CreateFunctionalBlock()
 		{
-			FBDspMotor mot = null;
 			EncPar.Name = "Mirror";
 			EncPar.Channel = MirrorAxisChannel;
 			IEncoder enc = new XilBYEncoderAxis(EncPar);
-			mot = new FBDspMirrorSIGNUM(module, enc);
-			fb = mot;
+			fb = new FBDspMirrorSIGNUM(module, enc);
 
 		}
 
@@ -294,11 +289,11 @@ mot.HallSensorPresent = DspPar.HallSensorPresent;
 		protected override void CreateFunctionalBlock()
 		{
 			FBDspAzimuthBase pan = null;
-			IDspPanParameters DspPan = (IDspPanParameters)DspPar;
+			IDspPanParameters panPar = (IDspPanParameters)DspPar;
 			EncPar.Name = "AzimuthOutput";
 			EncPar.Channel = PanOutputAxisChannel;
-			IMCBspModule dv = EncPar.CommunicationModule;
-			if(DspPan.InputAxisEncoderCountSpecified)
+			IMCBspModule mc = EncPar.CommunicationModule;
+			if(panPar.InputAxisEncoderCountSpecified)
 			{
 				EncPar.EnableIndex = false;
 				EncPar.DataPacketsP = true;
@@ -306,7 +301,7 @@ mot.HallSensorPresent = DspPar.HallSensorPresent;
 
 				// This replaces EncPar with a new object, so the output encoder must be built from
 				// the old EncPar before this call.
-				MakeInputEncPar(DspPan, dv);
+				MakeInputEncPar(panPar, mc);
 				IEncoder inenc = new XilBYEncoderAxis(EncPar);
 				pan = new FBDspAzimuthFull(module, inenc, outenc);
 			}
@@ -386,11 +381,11 @@ mot.HallSensorPresent = DspPar.HallSensorPresent;
 			// here it is safe to create
 
 			melvania.lib.HWEnv.HWEnv.WriteLine("Creating DSP Controller");
-			FBDspController ndr = new FBDspController();
+			FBDspController controller = new FBDspController();
 			if(Descr != null)
-				ndr.GlobalSetup = Descr.GlobalSetup;
-			manager.Fblocks.AddFunctionalBlock(FBRole.DspController, ndr);
-			ndr.FBlockEnabled = true;
+				controller.GlobalSetup = Descr.GlobalSetup;
+			manager.Fblocks.AddFunctionalBlock(FBRole.DspController, controller);
+			controller.FBlockEnabled = true;
 		}
 
 		protected override string ParametersPath {get{throw new NotImplementedException();}}
