@@ -21,8 +21,7 @@ namespace melvania.sc.Deflection
         #endregion appear in IScanModuleManager.cs
         public override FunctionalBlock CreateFBLaserSafety(CBUSStation qs)
         {
-            var rv = new FBLaserSafety(qs);
-            return rv;
+            return new FBLaserSafety(qs);
         }
 
         /// <summary>
