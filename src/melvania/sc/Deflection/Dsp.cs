@@ -400,7 +400,7 @@ namespace melvania.sc.Deflection
             int v = 0;
             try
             {
-                v = Rreg(11);
+                v = Rreg((int)DspInfo.RG.VERSION);
             }
             catch
             {
@@ -448,14 +448,14 @@ namespace melvania.sc.Deflection
             {
                 EncM = Mirror.EncCircle;
                 // Encoder sizes are written on every Reload, in emulation mode as well.
-                Wreg(22, EncM);
+                Wreg(M0(DspInfo.RM.ANGMAX), EncM);
             }
 
             if (Azimuth != null)
             {
                 EncA = Azimuth.EncCircle;
                 EncR = Azimuth.InputEncCircle;
-                Wreg(102, EncR);
+                Wreg(M1(DspInfo.RM.ANGMAX), EncR);
             }
 
             // The soft reset is sent after the encoder registers are written, and errors are
@@ -566,7 +566,7 @@ namespace melvania.sc.Deflection
 
         public void ClrErr()
         {
-            Wreg((int)DspInfo.RG.G_CMD, 80);
+            Wreg((int)DspInfo.RG.G_CMD, (int)DspInfo.CMD.CLRERR);
         }
 
         public void SReset()
@@ -579,9 +579,9 @@ namespace melvania.sc.Deflection
                 try
                 {
                     if (!HWDebugging.EmulationMode)
-                        pr.WriteRegisterNoAnswer(0, 0x0040);
+                        pr.WriteRegisterNoAnswer((int)DspInfo.RG.G_CMD, (int)DspInfo.CMD.SRESET);
                     else
-                        Sim.Wreg(0, 0x0040);
+                        Sim.Wreg((int)DspInfo.RG.G_CMD, (int)DspInfo.CMD.SRESET);
                     break;
                 }
                 catch (Exception)
@@ -599,12 +599,12 @@ namespace melvania.sc.Deflection
 
         public int GStat()
         {
-            return Rreg(1);
+            return Rreg((int)DspInfo.RG.STATUS);
         }
 
         public DspInfo.ERR GError()
         {
-            return (DspInfo.ERR)Rreg(12);
+            return (DspInfo.ERR)Rreg((int)DspInfo.RG.ERROR);
         }
 
         public int M0(DspInfo.RM r)
@@ -612,14 +612,14 @@ namespace melvania.sc.Deflection
             // M0 and M1 accept 0 to 79, mapping to registers 20 to 99 and 100 to 179.
             if ((int)r < 0 || (int)r > 79)
                 throw new ArgumentOutOfRangeException("r", "M0 register number out of range");
-            return 20 + (int)r;
+            return DspDesc.M0Base + (int)r;
         }
 
         public int M1(DspInfo.RM r)
         {
             if ((int)r < 0 || (int)r > 79)
                 throw new ArgumentOutOfRangeException("r", "M1 register number out of range");
-            return 100 + (int)r;
+            return DspDesc.M1Base + (int)r;
         }
 
         public void CheckReg(int r)
@@ -772,17 +772,17 @@ namespace melvania.sc.Deflection
 
         public double Power12V()
         {
-            return Rreg(6) / CvV12;
+            return Rreg((int)DspInfo.RG.V12) / CvV12;
         }
 
         public double Power20V()
         {
-            return Rreg(7) / CvV20;
+            return Rreg((int)DspInfo.RG.V20) / CvV20;
         }
 
         public double Current()
         {
-            return Rreg(5) / CvCurrent;
+            return Rreg((int)DspInfo.RG.CUR) / CvCurrent;
         }
 
         public void DumpRegisters(string msg = null)
@@ -869,7 +869,7 @@ namespace melvania.sc.Deflection
         public static int MaskReg(int i)
         {
             // The send-mask words live in registers 248 to 255, one word per register.
-            return 248 + i;
+            return (int)DspInfo.RG.SENDMASK0 + i;
         }
 
         public SendMask GetSendMask()
