@@ -536,12 +536,11 @@ namespace melvania.sc.Deflection
         // read reg pair
         public long RregPair(int r)
         {
-            var l = (long)Rreg(r + 1) << 32;
+            var h = (long)Rreg(r + 1) << 32;
             // The low word is masked to unsigned so a negative low register does not subtract from
             // the high part; for example high 1 and low -1 give 0x1FFFFFFFF.
-            var h = Rreg(r) & 0xffffffffL;
-            var v = l + h;
-            return v;
+            var l = Rreg(r) & 0xffffffffL;
+            return h + l;
         }
 
         public void WregPair(int r, double v)
