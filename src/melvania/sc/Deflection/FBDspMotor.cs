@@ -177,7 +177,7 @@ public abstract class FBDspMotor : FBMotorAxis
             var af = mot.Rreg(DspInfo.RM.AFLAGS);
             HWEnv.WriteLine("Dsp AFLAGS: {0} (0x{1:X})", FlagsToStr(typeof(DspInfo.AF), (uint)af), af);
             // Sets the same AFLAGS bit 128 that EnableIndex sets, keeping the other flags as read.
-            af |= 128;
+            af |= (int)DspInfo.AF.INDOK;
             mot.Wreg(DspInfo.RM.AFLAGS, af);
         }
         if (ProcessError(GetStatus(), "before Setup")) HWEnv.WriteLine("*****Err Status after Setup");
@@ -189,7 +189,7 @@ public abstract class FBDspMotor : FBMotorAxis
     public void EnableIndex()
     {
         var af = mot.Rreg(DspInfo.RM.AFLAGS);
-        af |= 128;
+        af |= (int)DspInfo.AF.INDOK;
         mot.Wreg(DspInfo.RM.AFLAGS, af);
     }
 
