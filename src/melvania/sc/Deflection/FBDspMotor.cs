@@ -212,7 +212,7 @@ public abstract class FBDspMotor : FBMotorAxis
             if (i != 0)
             {
                 HWEnv.WriteLine("DSP {0}: find index attempt failed, resetting Dsp attempt {1}", RoleName, i + 1);
-                ((FunctionalBlock)Contr).InitializeHardware();
+                Contr.InitializeHardware();
             }
             // The controller TIMEOUT register is set to three times ROTVEL only for the search and
             // is put back after the wait.
@@ -1034,8 +1034,7 @@ public abstract class FBDspMotor : FBMotorAxis
 
     public override bool InMovement()
     {
-        bool fRet = DspInMovement();
-        return fRet;
+        return DspInMovement();
     }
 
     
@@ -1248,8 +1247,7 @@ public abstract class FBDspMotor : FBMotorAxis
     public override bool SpeedUp(double rps)
     {
         if (!m_InAxisIndexSearch) FindAxisIndex(true);
-        bool fRet = SpeedUp(rps, AccelerationRps);
-        return fRet;
+        return SpeedUp(rps, AccelerationRps);
     }
 
     /// <summary>
