@@ -1201,9 +1201,9 @@ public abstract class FBDspMotor : FBMotorAxis
     {
         TraceStatus();
         mot.SetAcceleration(acceleration);
-        double actual_s = mot.GetSpeed();
+        double oldTarget = mot.GetSpeed();
         double aspeed   = mot.GetActualSpeed();
-        HWEnv.WriteLine("DSP {0} ChangeSpeedRps: Actual = {1}, Old target = {2}, New target = {3}", RoleName,SpeedStr(aspeed), SpeedStr(actual_s), SpeedStr(speed));
+        HWEnv.WriteLine("DSP {0} ChangeSpeedRps: Actual = {1}, Old target = {2}, New target = {3}", RoleName,SpeedStr(aspeed), SpeedStr(oldTarget), SpeedStr(speed));
 
         TraceStatus();
         mot.SetAcceleration(acceleration);
