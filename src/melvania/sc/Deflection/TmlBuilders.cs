@@ -117,7 +117,7 @@ namespace melvania.sc.Deflection
         {
             FBTmlMotor fb = null;
             EncPar.Name = "Mirror";
-            EncPar.Channel = 0; // Hall sensor
+            EncPar.Channel = MirrorAxisChannel; // Hall sensor
             if(TmlPar.HallEmulationPresent)
             {
                 var enc = new XilBYEncoderAxisHE(EncPar);
@@ -166,7 +166,7 @@ namespace melvania.sc.Deflection
             if (!TmlPar.HallEmulationPresent) // Full encoder
             {
                 EncPar.Name = "Azimuth";
-                EncPar.Channel = 1; // Full encoder
+                EncPar.Channel = PanOutputAxisChannel; // Full encoder
                 EncPar.EnableIndex = false;    // No index reset!
                 EncPar.DataPacketsP = true; // Enable FIFO
                 var enc = new XilBYEncoderAxis(EncPar);
@@ -176,7 +176,7 @@ namespace melvania.sc.Deflection
             {
                 // Output encoder
                 EncPar.Name = "AzimuthOutput";
-                EncPar.Channel = 1;
+                EncPar.Channel = PanOutputAxisChannel;
                 // Saving communication module selected by external (legacy) code
                 var com = EncPar.CommunicationModule;
                 EncPar.EnableIndex = false;    // No index reset!
@@ -190,7 +190,7 @@ namespace melvania.sc.Deflection
                     throw new ApplicationException("No InputAxisEncoderCount specified for Hall Emulation in PAN");
                 EncPar.EncCircle = (uint)tmlpargs.InputAxisEncoderCount;
 
-                EncPar.Channel = 4;
+                EncPar.Channel = PanInputAxisChannel;
                 EncPar.Name = "AzimuthInput";
                 EncPar.SecondaryEncoderEnabled = false;
                 EncPar.DataPacketsP = true;    // Enable FIFO
@@ -250,7 +250,7 @@ namespace melvania.sc.Deflection
         protected void CreateFunctionalBlock()
         {
             // We use EncoderDIV_1 for Azimuth encoder
-            EncPar.Channel = 1;
+            EncPar.Channel = PanOutputAxisChannel;
             EncPar.EnableIndex = true;
             EncPar.Name = "AzimuthPassive";
             EncPar.XilDivider = 0;
