@@ -229,7 +229,7 @@ namespace melvania.sc.Deflection
         /// </summary>
         public override void InitModuleParameters(IDeflectionParameters prm)
         {
-            IEncoderParameters encprm = (IEncoderParameters)((IDeflectionModuleDescription)ModuleDescription).EncoderParameters;
+            IEncoderParameters encprm = ((IDeflectionModuleDescription)ModuleDescription).EncoderParameters;
             if (encprm == null)
                 throw new ApplicationException("Wrong parameters in EncoderAxis Builder");
 
@@ -256,8 +256,7 @@ namespace melvania.sc.Deflection
             EncPar.XilDivider = 0;
             EncPar.EncoderDivider = 1;
             IEncoder enc = new XilBYEncoderAxis(EncPar);
-            var passivazimuth = new FBPassiveAzimuthAxis(module, enc);
-            fb = passivazimuth;
+            fb = new FBPassiveAzimuthAxis(module, enc);
         }
     }
 
@@ -303,12 +302,12 @@ namespace melvania.sc.Deflection
         /// </summary>
         public override void AbortScan()
         {
-            if (PanAxis != null)    ((IMotorAxis)PanAxis).EmergencyStop();
-            if (MirrorAxis != null) ((IMotorAxis)MirrorAxis).EmergencyStop();
+            if (PanAxis != null)    PanAxis.EmergencyStop();
+            if (MirrorAxis != null) MirrorAxis.EmergencyStop();
             PowerDown();
 
-            if (MirrorAxis != null) ((IMotorAxis)MirrorAxis).StopWait();
-            if (PanAxis != null)    ((IMotorAxis)PanAxis).StopWait();
+            if (MirrorAxis != null) MirrorAxis.StopWait();
+            if (PanAxis != null)    PanAxis.StopWait();
             m_Started = false;
         }
 
@@ -318,9 +317,9 @@ namespace melvania.sc.Deflection
         /// </summary>
         public override void StopScan()
         {
-            if (PanAxis != null)    ((IMotorAxis)PanAxis).Stop();
-            if (MirrorAxis != null) ((IMotorAxis)MirrorAxis).StopWait();
-            if (PanAxis != null)    ((IMotorAxis)PanAxis).StopWait();
+            if (PanAxis != null)    PanAxis.Stop();
+            if (MirrorAxis != null) MirrorAxis.StopWait();
+            if (PanAxis != null)    PanAxis.StopWait();
 
             PowerDown();
             m_Started = false;
@@ -336,8 +335,8 @@ namespace melvania.sc.Deflection
             set
             {
                 fDetailedLog = value;
-                if (m_Mirror != null)   ((IMotorAxis)m_Mirror).DetailedLog = value;
-                if (m_Pan != null)      ((IMotorAxis)m_Pan).DetailedLog = value;
+                if (m_Mirror != null)   m_Mirror.DetailedLog = value;
+                if (m_Pan != null)      m_Pan.DetailedLog = value;
             }
         }
 
@@ -366,8 +365,8 @@ namespace melvania.sc.Deflection
 
         public override void PowerDown()
         {
-            if (m_Pan != null)      ((IMotorAxis)m_Pan).PowerDown();
-            if (m_Mirror != null)   ((IMotorAxis)m_Mirror).PowerDown();
+            if (m_Pan != null)      m_Pan.PowerDown();
+            if (m_Mirror != null)   m_Mirror.PowerDown();
             m_Started = false;
         }
 
@@ -380,11 +379,11 @@ namespace melvania.sc.Deflection
             var modLaser = Scan.Modules.GetlaserAggregate();
             modLaser.LaserIdle();
             modLaser.LaserCheckInvisible();
-            if (PanAxis != null)    ((IMotorAxis)PanAxis).Stop();
-            if (MirrorAxis != null) ((IMotorAxis)MirrorAxis).Stop();
+            if (PanAxis != null)    PanAxis.Stop();
+            if (MirrorAxis != null) MirrorAxis.Stop();
 
-            if (MirrorAxis != null) ((IMotorAxis)MirrorAxis).StopWait();
-            if (PanAxis != null)    ((IMotorAxis)PanAxis).StopWait();
+            if (MirrorAxis != null) MirrorAxis.StopWait();
+            if (PanAxis != null)    PanAxis.StopWait();
         }
 
         /// <summary>
@@ -394,8 +393,8 @@ namespace melvania.sc.Deflection
         {
             if (m_Pan != null)
             {
-                ((IMotorAxis)m_Pan).PowerUp();
-                ((IMotorAxis)m_Pan).ResetCancel();
+                m_Pan.PowerUp();
+                m_Pan.ResetCancel();
             }
             base.PowerUp();
             m_Started = false;
@@ -404,15 +403,15 @@ namespace melvania.sc.Deflection
         public override void AzimuthSpeedUp(ISphericalInfoProvider scaninfo)
         {
             if (m_Pan == null) return;
-            ((IMotorAxis)m_Pan).PowerUp();
-            ((IMotorAxis)m_Pan).SpeedUp(scaninfo.PanSpeed, ((IMotorAxis)m_Pan).AccelerationRps);
+            m_Pan.PowerUp();
+            m_Pan.SpeedUp(scaninfo.PanSpeed, m_Pan.AccelerationRps);
         }
 
         public void AzimuthSpeedUp(double speedtmp)
         {
             if (m_Pan != null)
             {
-                ((IMotorAxis)m_Pan).SpeedUp(speedtmp, ((IMotorAxis)m_Pan).AccelerationRps);
+                m_Pan.SpeedUp(speedtmp, m_Pan.AccelerationRps);
             }
             else
             {
@@ -427,7 +426,7 @@ namespace melvania.sc.Deflection
         {
             if (m_Mirror != null)
               MirrorSpeedUp(scaninfo.MirrorSpeed);
-            m_Pan.StartAzimuthRelative(relAngle, scaninfo.PanSpeed, ((IMotorAxis)m_Pan).AccelerationRps);
+            m_Pan.StartAzimuthRelative(relAngle, scaninfo.PanSpeed, m_Pan.AccelerationRps);
             m_Started = true;
         }
 
