@@ -72,14 +72,14 @@ namespace melvania.sc.Deflection
             manager.Fblocks.AddFunctionalBlock(FBRole.FB_RAW_DEFLECTION, this);
         }
 
-        public void MirrorSpeedUp(double speedtmp)
+        public void MirrorSpeedUp(double speed)
         {
             // Up to four speed-up attempts; each failure is logged and after the fourth an
             // ApplicationException is thrown, so callers never continue with a mirror that did not
             // reach speed.
             for (var i = 1; i <= 4; i++)
             {
-                if (m_Mirror.SpeedUp(speedtmp))
+                if (m_Mirror.SpeedUp(speed))
                     return;
                 Env.WriteLine("Mirror speed-up attempt {0} failed", i);
             }

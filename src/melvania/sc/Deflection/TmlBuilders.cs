@@ -407,11 +407,11 @@ namespace melvania.sc.Deflection
             m_Pan.SpeedUp(scaninfo.PanSpeed, m_Pan.AccelerationRps);
         }
 
-        public void AzimuthSpeedUp(double speedtmp)
+        public void AzimuthSpeedUp(double speed)
         {
             if (m_Pan != null)
             {
-                m_Pan.SpeedUp(speedtmp, m_Pan.AccelerationRps);
+                m_Pan.SpeedUp(speed, m_Pan.AccelerationRps);
             }
             else
             {
