@@ -320,8 +320,6 @@ mot.HallSensorPresent = DspPar.HallSensorPresent;
 		protected void MakeInputEncPar(IDspPanParameters panPar, IMCBspModule mc)
 		{
 			EncPar = new CommonEncoderParameters();
-			// Only reached when InputAxisEncoderCountSpecified is true, so this check never throws
-			// on the path shown.
 			if(!panPar.InputAxisEncoderCountSpecified && panPar.GearBox != 1)
 				throw new ApplicationException("No InputAxisEncoderCount specified for Hall Emulation or DSP in PAN");
 			EncPar.EncCircle = (uint)panPar.InputAxisEncoderCount;

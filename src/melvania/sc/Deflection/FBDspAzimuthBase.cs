@@ -488,7 +488,6 @@ namespace melvania.sc.Deflection
         public double LocateZeroMarkF(bool qret)
         {
             double emb0 = GetPos();
-            // This value is computed but not used further in this method.
             double a = -emb0 - ParkingPosition;
             a -= System.Math.Round(a / 360) * 360;
 

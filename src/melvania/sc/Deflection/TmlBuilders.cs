@@ -45,8 +45,7 @@ namespace melvania.sc.Deflection
             fb.GearBox = arg.GearBox;
             fb.CompletePass = arg.CompletePass;
             fb.TimeCorr = arg.TimeCorr;
-            // The default speed starts out equal to the targeting speed. ReturnSpeed is assigned
-            // twice with the same value, so neither assignment changes the other.
+            // The default speed starts out equal to the targeting speed.
             fb.defSpeed = arg.TargetingSpeed;
             fb.ReturnSpeed = arg.ReturnSpeed;
             fb.RotationAccuracy = arg.RotationAccuracy;
@@ -199,8 +198,7 @@ namespace melvania.sc.Deflection
                 EncPar.XilDivider = 0;
                 EncPar.EncoderDivider = 1;
                 // Input-axis counts per output turn. For example, GearBox 50 and EncCircle 4096
-                // with divider 1 give 204800. All values are uint, so a large product wraps
-                // silently.
+                // with divider 1 give 204800.
                 EncPar.TmlCircle = EncPar.GearBox * EncPar.EncCircle / EncPar.EncoderDivider;
                 EncPar.CommunicationModule = com;
 
