@@ -119,7 +119,6 @@ namespace melvania.sc.Deflection
 		public override void InitModule()
 		{
 			IDeflectionModuleDescription dmd =  (ModuleDescription as IDeflectionModuleDescription);
-			string moduleName = ModuleDescription.Name;
 			// A disabled module registers nothing and leaves fb null.
 			if(dmd.Enabled ==false)
 				return;
@@ -127,8 +126,8 @@ namespace melvania.sc.Deflection
 			// An empty role string means fb is built but not registered under any role.
 			if(dmd.Role != "")
 			{
-				FBRole rl = FunctionalBlock.RoleFromString(dmd.Role);
-				manager.Fblocks.AddFunctionalBlock(rl,fb);
+				FBRole role = FunctionalBlock.RoleFromString(dmd.Role);
+				manager.Fblocks.AddFunctionalBlock(role,fb);
 			}
  
 
@@ -217,12 +216,10 @@ mot.HallSensorPresent = DspPar.HallSensorPresent;
 
 		protected override void CreateFunctionalBlock()
 		{
-			FBDspMotor mot = null;
 			EncPar.Name = "Mirror";
 			EncPar.Channel = MirrorAxisChannel;
 			IEncoder enc = new XilBYEncoderAxis(EncPar);
-			mot = new FBDspMirrorSIGNUM(module, enc);
-			fb = mot;
+			fb = new FBDspMirrorSIGNUM(module, enc);
 		}
 
 	}
@@ -272,12 +269,10 @@ mot.HallSensorPresent = DspPar.HallSensorPresent;
 
 		protected override void CreateFunctionalBlock()
 		{
-			FBDspMotor mot = null;
 			EncPar.Name = "Mirror";
 			EncPar.Channel = MirrorAxisChannel;
 			IEncoder enc = new XilBYEncoderAxis(EncPar);
-			mot = new FBDspMirrorSIGNUM(module, enc);
-			fb = mot;
+			fb = new FBDspMirrorSIGNUM(module, enc);
 
 		}
 
@@ -294,11 +289,11 @@ mot.HallSensorPresent = DspPar.HallSensorPresent;
 		protected override void CreateFunctionalBlock()
 		{
 			FBDspAzimuthBase pan = null;
-			IDspPanParameters DspPan = (IDspPanParameters)DspPar;
+			IDspPanParameters panPar = (IDspPanParameters)DspPar;
 			EncPar.Name = "AzimuthOutput";
 			EncPar.Channel = PanOutputAxisChannel;
-			IMCBspModule dv = EncPar.CommunicationModule;
-			if(DspPan.InputAxisEncoderCountSpecified)
+			IMCBspModule mc = EncPar.CommunicationModule;
+			if(panPar.InputAxisEncoderCountSpecified)
 			{
 				EncPar.EnableIndex = false;
 				EncPar.DataPacketsP = true;
@@ -306,7 +301,7 @@ mot.HallSensorPresent = DspPar.HallSensorPresent;
 
 				// This replaces EncPar with a new object, so the output encoder must be built from
 				// the old EncPar before this call.
-				MakeInputEncPar(DspPan, dv);
+				MakeInputEncPar(panPar, mc);
 				IEncoder inenc = new XilBYEncoderAxis(EncPar);
 				pan = new FBDspAzimuthFull(module, inenc, outenc);
 			}
@@ -325,8 +320,6 @@ mot.HallSensorPresent = DspPar.HallSensorPresent;
 		protected void MakeInputEncPar(IDspPanParameters panPar, IMCBspModule mc)
 		{
 			EncPar = new CommonEncoderParameters();
-			// Only reached when InputAxisEncoderCountSpecified is true, so this check never throws
-			// on the path shown.
 			if(!panPar.InputAxisEncoderCountSpecified && panPar.GearBox != 1)
 				throw new ApplicationException("No InputAxisEncoderCount specified for Hall Emulation or DSP in PAN");
 			EncPar.EncCircle = (uint)panPar.InputAxisEncoderCount;
@@ -386,11 +379,11 @@ mot.HallSensorPresent = DspPar.HallSensorPresent;
 			// here it is safe to create
 
 			melvania.lib.HWEnv.HWEnv.WriteLine("Creating DSP Controller");
-			FBDspController ndr = new FBDspController();
+			FBDspController controller = new FBDspController();
 			if(Descr != null)
-				ndr.GlobalSetup = Descr.GlobalSetup;
-			manager.Fblocks.AddFunctionalBlock(FBRole.DspController, ndr);
-			ndr.FBlockEnabled = true;
+				controller.GlobalSetup = Descr.GlobalSetup;
+			manager.Fblocks.AddFunctionalBlock(FBRole.DspController, controller);
+			controller.FBlockEnabled = true;
 		}
 
 		protected override string ParametersPath {get{throw new NotImplementedException();}}
@@ -525,14 +518,12 @@ namespace melvania.sc.Deflection
 		public override int GetSpeed()
 		{
             Station.SendCmd("", CBUS_CMD.RUN, 0, 0);
-			int iWrt = Station.RDAT(0);
-			return iWrt;
+			return Station.RDAT(0);
 		}
 		public int GetBSReading()
 		{
 			Station.SendCmd("", CBUS_CMD.RUN, 0, 0);
-			int iWrt = Station.RDAT(0);
-			return iWrt;
+			return Station.RDAT(0);
 		}
 		protected override void StopMotor()
 		{
@@ -551,19 +542,19 @@ namespace melvania.sc.Deflection
 		public override void LogSpeed() 
 		{
 			Thread.Sleep(2);
-			int val = GetSpeedLimit();
+			int speedLimit = GetSpeedLimit();
 			int tSlice = Station.RPRM(2);
-			int _74RunF = 24500000;
+			int systemFrequency = 24500000;
 			int _60BrkF = 180000;
 			// time slice of 12 bits is in 12/SystemFrequency
-			double x2 =  (0x10000 - tSlice) * 12.0 / _74RunF;
-			double lsy = 0;
+			double sliceTime =  (0x10000 - tSlice) * 12.0 / systemFrequency;
+			double limitFrequency = 0;
  
-			Env.WriteLine("BX62 SpeedLimit PRM3={0}; TimeSlice (prm2)= {1}; Speed {2}" , val, tSlice, GetSpeed());
-			if(_74RunF != 0 && _60BrkF != 0 ) 
-				lsy = (0x10000 - val) * 256.0 / (_60BrkF * x2);
+			Env.WriteLine("BX62 SpeedLimit PRM3={0}; TimeSlice (prm2)= {1}; Speed {2}" , speedLimit, tSlice, GetSpeed());
+			if(systemFrequency != 0 && _60BrkF != 0 ) 
+				limitFrequency = (0x10000 - speedLimit) * 256.0 / (_60BrkF * sliceTime);
 			
-			Env.WriteLine("BX62 SpeedLimit F={0:F2}Hz TimeSlice {1:F6}", lsy, x2);
+			Env.WriteLine("BX62 SpeedLimit F={0:F2}Hz TimeSlice {1:F6}", limitFrequency, sliceTime);
 		}
 		
 	}
@@ -613,12 +604,12 @@ namespace melvania.sc.Deflection
 		}
 		public long RdPair(int r)
 		{
-			long lo = Rd(r + 1);
-			long hi = Rd(r);
+			long hi = Rd(r + 1);
+			long lo = Rd(r);
 			// The register at r + 1 goes into the upper 32 bits and the register at r into the
 			// lower 32 bits. The mask keeps a negative low word from sign-extending into the high
 			// word.
-			return (lo << 32) + (hi & 0xFFFFFFFF);
+			return (hi << 32) + (lo & 0xFFFFFFFF);
 		}
 
 		// access an axis register
@@ -626,7 +617,7 @@ namespace melvania.sc.Deflection
 		{
 			// Axis 0 registers start at 20 and any other axis starts at 100, so RM offsets must
 			// stay below 80 to keep the two blocks from overlapping in the 256-entry array.
-			return (m==0 ? 20 : 100) + (int)r;
+			return (m==0 ? DspDesc.M0Base : DspDesc.M1Base) + (int)r;
 		}
 
 		public void Wr(int m, DspInfo.RM r, int v)
@@ -653,23 +644,23 @@ namespace melvania.sc.Deflection
 			{
 				// task controller - examines its sense register, and executes command - changes its state
 				// mirror
-				case 0 + 20:    // mirror command
+				case DspDesc.M0Base + (int)DspInfo.RM.CMD:    // mirror command
 					MirrorCommand((DspInfo.CMD) val);
 					break;
-				case 6 + 20:    // mirror command update
+				case DspDesc.M0Base + (int)DspInfo.RM.TVELL:    // mirror command update
 					// A command update re-applies RUN only while the stored command is RUN, which
 					// lets new speed or acceleration values take effect.
 					if(Rd(0, DspInfo.RM.CMD) == (int)DspInfo.CMD.RUN)
-						MirrorCommand((DspInfo.CMD)DspInfo.CMD.RUN);
+						MirrorCommand(DspInfo.CMD.RUN);
 					break;
-				case 4 + 20:    // mirror init
+				case DspDesc.M0Base + (int)DspInfo.RM.PHASE4:    // mirror init
 					mirini = true;
 					break;
 				// azimuth
-				case 0 + 100:    // azimuth command
+				case DspDesc.M1Base + (int)DspInfo.RM.CMD:    // azimuth command
 					AzimuthCommand((DspInfo.CMD) val);
 					break;
-				case 4 + 100:    // azimuth init
+				case DspDesc.M1Base + (int)DspInfo.RM.PHASE4:    // azimuth init
 					azini = true;
 					break;
 			}
@@ -681,7 +672,7 @@ namespace melvania.sc.Deflection
 			int rc = reg[addr];
 			switch(addr)
 			{
-				case 20 + 0:    // mirror state
+				case DspDesc.M0Base + (int)DspInfo.RM.CMD:    // mirror state
 					mir.Now();
 					// The mirror state register is only refreshed while the model is stopping.
 					// Azimuth does the same only during a Goto.
@@ -694,22 +685,22 @@ namespace melvania.sc.Deflection
 						reg[addr] = rc;
 					}
 					break;
-				case 21 + 0:    // mirror status
+				case DspDesc.M0Base + (int)DspInfo.RM.STATUS:    // mirror status
 				rc = MirrorStatus(); reg[addr] = rc;
 					break;
 
-				case 51 + 0:    // mirror speed
+				case DspDesc.M0Base + (int)DspInfo.RM.VELM:    // mirror speed
 					mir.Now();
 					Wr(0, DspInfo.RM.VELM, mir.Vel * CvSpeed0);
 					rc = reg[addr];
 					break;
-				case 93 + 0:    // current speed
+				case DspDesc.M0Base + (int)DspInfo.RM.VEL:    // current speed
 					mir.Now();
 					Wr(0, DspInfo.RM.VEL, mir.Vel * CvSpeed0);
 					rc = reg[addr];
 					break;
 
-				case 100 + 0:    // azimuth state
+				case DspDesc.M1Base + (int)DspInfo.RM.CMD:    // azimuth state
 					az.Now();
 					if(az.Movement == ModelMovement.Goto)
 					{
@@ -720,20 +711,20 @@ namespace melvania.sc.Deflection
 						reg[addr] = rc;
 					}
 					break;
-				case 101 + 0:    // azimuth status
+				case DspDesc.M1Base + (int)DspInfo.RM.STATUS:    // azimuth status
 				rc = AzimuthStatus(); reg[addr] = rc;
 					break;
-				case 131 + 0:    // azimuth speed
+				case DspDesc.M1Base + (int)DspInfo.RM.VELM:    // azimuth speed
 					az.Now();
 					Wr(1, DspInfo.RM.VELM, az.Vel * CvSpeed1);
 					rc = reg[addr];
 					break;
-				case 173 + 0:    // current speed
+				case DspDesc.M1Base + (int)DspInfo.RM.VEL:    // current speed
 					az.Now();
 					Wr(1, DspInfo.RM.VEL, az.Vel * CvSpeed1);
 					rc = reg[addr];
 					break;
-				case 177 + 0:    // estimated time of the move set in the registers, in 1/500 s
+				case DspDesc.M1Base + (int)DspInfo.RM.ESTTIME:    // estimated time of the move set in the registers, in 1/500 s
 					Wr(1, DspInfo.RM.ESTTIME, 500 * MotorCalc.MovementTime(Rd(1, DspInfo.RM.TRAVL) / CvAngle1, RdPair(1, DspInfo.RM.TVELL) / CvSpeed1 / 4294967296.0, Rd(1, DspInfo.RM.ACC) / CvSpeed1));
 					rc = reg[addr];
 					break;
@@ -779,7 +770,7 @@ namespace melvania.sc.Deflection
 			return rc;
 		}
 		
-		protected double CvSpeed0 { get { return 0.0002 * Rd(22); } }
+		protected double CvSpeed0 { get { return 0.0002 * Rd(0, DspInfo.RM.ANGMAX); } }
 
 		protected void MirrorCommand(DspInfo.CMD cmd)
 		{

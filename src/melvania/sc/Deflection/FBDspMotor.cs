@@ -177,7 +177,7 @@ public abstract class FBDspMotor : FBMotorAxis
             var af = mot.Rreg(DspInfo.RM.AFLAGS);
             HWEnv.WriteLine("Dsp AFLAGS: {0} (0x{1:X})", FlagsToStr(typeof(DspInfo.AF), (uint)af), af);
             // Sets the same AFLAGS bit 128 that EnableIndex sets, keeping the other flags as read.
-            af |= 128;
+            af |= (int)DspInfo.AF.INDOK;
             mot.Wreg(DspInfo.RM.AFLAGS, af);
         }
         if (ProcessError(GetStatus(), "before Setup")) HWEnv.WriteLine("*****Err Status after Setup");
@@ -189,7 +189,7 @@ public abstract class FBDspMotor : FBMotorAxis
     public void EnableIndex()
     {
         var af = mot.Rreg(DspInfo.RM.AFLAGS);
-        af |= 128;
+        af |= (int)DspInfo.AF.INDOK;
         mot.Wreg(DspInfo.RM.AFLAGS, af);
     }
 
@@ -212,7 +212,7 @@ public abstract class FBDspMotor : FBMotorAxis
             if (i != 0)
             {
                 HWEnv.WriteLine("DSP {0}: find index attempt failed, resetting Dsp attempt {1}", RoleName, i + 1);
-                ((FunctionalBlock)Contr).InitializeHardware();
+                Contr.InitializeHardware();
             }
             // The controller TIMEOUT register is set to three times ROTVEL only for the search and
             // is put back after the wait.
@@ -1034,8 +1034,7 @@ public abstract class FBDspMotor : FBMotorAxis
 
     public override bool InMovement()
     {
-        bool fRet = DspInMovement();
-        return fRet;
+        return DspInMovement();
     }
 
     
@@ -1202,9 +1201,9 @@ public abstract class FBDspMotor : FBMotorAxis
     {
         TraceStatus();
         mot.SetAcceleration(acceleration);
-        double actual_s = mot.GetSpeed();
+        double oldTarget = mot.GetSpeed();
         double aspeed   = mot.GetActualSpeed();
-        HWEnv.WriteLine("DSP {0} ChangeSpeedRps: Actual = {1}, Old target = {2}, New target = {3}", RoleName,SpeedStr(aspeed), SpeedStr(actual_s), SpeedStr(speed));
+        HWEnv.WriteLine("DSP {0} ChangeSpeedRps: Actual = {1}, Old target = {2}, New target = {3}", RoleName,SpeedStr(aspeed), SpeedStr(oldTarget), SpeedStr(speed));
 
         TraceStatus();
         mot.SetAcceleration(acceleration);
@@ -1248,8 +1247,7 @@ public abstract class FBDspMotor : FBMotorAxis
     public override bool SpeedUp(double rps)
     {
         if (!m_InAxisIndexSearch) FindAxisIndex(true);
-        bool fRet = SpeedUp(rps, AccelerationRps);
-        return fRet;
+        return SpeedUp(rps, AccelerationRps);
     }
 
     /// <summary>

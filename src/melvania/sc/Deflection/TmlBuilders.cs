@@ -45,8 +45,7 @@ namespace melvania.sc.Deflection
             fb.GearBox = arg.GearBox;
             fb.CompletePass = arg.CompletePass;
             fb.TimeCorr = arg.TimeCorr;
-            // The default speed starts out equal to the targeting speed. ReturnSpeed is assigned
-            // twice with the same value, so neither assignment changes the other.
+            // The default speed starts out equal to the targeting speed.
             fb.defSpeed = arg.TargetingSpeed;
             fb.ReturnSpeed = arg.ReturnSpeed;
             fb.RotationAccuracy = arg.RotationAccuracy;
@@ -117,7 +116,7 @@ namespace melvania.sc.Deflection
         {
             FBTmlMotor fb = null;
             EncPar.Name = "Mirror";
-            EncPar.Channel = 0; // Hall sensor
+            EncPar.Channel = MirrorAxisChannel; // Hall sensor
             if(TmlPar.HallEmulationPresent)
             {
                 var enc = new XilBYEncoderAxisHE(EncPar);
@@ -166,7 +165,7 @@ namespace melvania.sc.Deflection
             if (!TmlPar.HallEmulationPresent) // Full encoder
             {
                 EncPar.Name = "Azimuth";
-                EncPar.Channel = 1; // Full encoder
+                EncPar.Channel = PanOutputAxisChannel; // Full encoder
                 EncPar.EnableIndex = false;    // No index reset!
                 EncPar.DataPacketsP = true; // Enable FIFO
                 var enc = new XilBYEncoderAxis(EncPar);
@@ -176,7 +175,7 @@ namespace melvania.sc.Deflection
             {
                 // Output encoder
                 EncPar.Name = "AzimuthOutput";
-                EncPar.Channel = 1;
+                EncPar.Channel = PanOutputAxisChannel;
                 // Saving communication module selected by external (legacy) code
                 var com = EncPar.CommunicationModule;
                 EncPar.EnableIndex = false;    // No index reset!
@@ -190,7 +189,7 @@ namespace melvania.sc.Deflection
                     throw new ApplicationException("No InputAxisEncoderCount specified for Hall Emulation in PAN");
                 EncPar.EncCircle = (uint)tmlpargs.InputAxisEncoderCount;
 
-                EncPar.Channel = 4;
+                EncPar.Channel = PanInputAxisChannel;
                 EncPar.Name = "AzimuthInput";
                 EncPar.SecondaryEncoderEnabled = false;
                 EncPar.DataPacketsP = true;    // Enable FIFO
@@ -199,8 +198,7 @@ namespace melvania.sc.Deflection
                 EncPar.XilDivider = 0;
                 EncPar.EncoderDivider = 1;
                 // Input-axis counts per output turn. For example, GearBox 50 and EncCircle 4096
-                // with divider 1 give 204800. All values are uint, so a large product wraps
-                // silently.
+                // with divider 1 give 204800.
                 EncPar.TmlCircle = EncPar.GearBox * EncPar.EncCircle / EncPar.EncoderDivider;
                 EncPar.CommunicationModule = com;
 
@@ -229,7 +227,7 @@ namespace melvania.sc.Deflection
         /// </summary>
         public override void InitModuleParameters(IDeflectionParameters prm)
         {
-            IEncoderParameters encprm = (IEncoderParameters)((IDeflectionModuleDescription)ModuleDescription).EncoderParameters;
+            IEncoderParameters encprm = ((IDeflectionModuleDescription)ModuleDescription).EncoderParameters;
             if (encprm == null)
                 throw new ApplicationException("Wrong parameters in EncoderAxis Builder");
 
@@ -250,14 +248,13 @@ namespace melvania.sc.Deflection
         protected void CreateFunctionalBlock()
         {
             // We use EncoderDIV_1 for Azimuth encoder
-            EncPar.Channel = 1;
+            EncPar.Channel = PanOutputAxisChannel;
             EncPar.EnableIndex = true;
             EncPar.Name = "AzimuthPassive";
             EncPar.XilDivider = 0;
             EncPar.EncoderDivider = 1;
             IEncoder enc = new XilBYEncoderAxis(EncPar);
-            var passivazimuth = new FBPassiveAzimuthAxis(module, enc);
-            fb = passivazimuth;
+            fb = new FBPassiveAzimuthAxis(module, enc);
         }
     }
 
@@ -303,12 +300,12 @@ namespace melvania.sc.Deflection
         /// </summary>
         public override void AbortScan()
         {
-            if (PanAxis != null)    ((IMotorAxis)PanAxis).EmergencyStop();
-            if (MirrorAxis != null) ((IMotorAxis)MirrorAxis).EmergencyStop();
+            if (PanAxis != null)    PanAxis.EmergencyStop();
+            if (MirrorAxis != null) MirrorAxis.EmergencyStop();
             PowerDown();
 
-            if (MirrorAxis != null) ((IMotorAxis)MirrorAxis).StopWait();
-            if (PanAxis != null)    ((IMotorAxis)PanAxis).StopWait();
+            if (MirrorAxis != null) MirrorAxis.StopWait();
+            if (PanAxis != null)    PanAxis.StopWait();
             m_Started = false;
         }
 
@@ -318,9 +315,9 @@ namespace melvania.sc.Deflection
         /// </summary>
         public override void StopScan()
         {
-            if (PanAxis != null)    ((IMotorAxis)PanAxis).Stop();
-            if (MirrorAxis != null) ((IMotorAxis)MirrorAxis).StopWait();
-            if (PanAxis != null)    ((IMotorAxis)PanAxis).StopWait();
+            if (PanAxis != null)    PanAxis.Stop();
+            if (MirrorAxis != null) MirrorAxis.StopWait();
+            if (PanAxis != null)    PanAxis.StopWait();
 
             PowerDown();
             m_Started = false;
@@ -336,8 +333,8 @@ namespace melvania.sc.Deflection
             set
             {
                 fDetailedLog = value;
-                if (m_Mirror != null)   ((IMotorAxis)m_Mirror).DetailedLog = value;
-                if (m_Pan != null)      ((IMotorAxis)m_Pan).DetailedLog = value;
+                if (m_Mirror != null)   m_Mirror.DetailedLog = value;
+                if (m_Pan != null)      m_Pan.DetailedLog = value;
             }
         }
 
@@ -366,8 +363,8 @@ namespace melvania.sc.Deflection
 
         public override void PowerDown()
         {
-            if (m_Pan != null)      ((IMotorAxis)m_Pan).PowerDown();
-            if (m_Mirror != null)   ((IMotorAxis)m_Mirror).PowerDown();
+            if (m_Pan != null)      m_Pan.PowerDown();
+            if (m_Mirror != null)   m_Mirror.PowerDown();
             m_Started = false;
         }
 
@@ -380,11 +377,11 @@ namespace melvania.sc.Deflection
             var modLaser = Scan.Modules.GetlaserAggregate();
             modLaser.LaserIdle();
             modLaser.LaserCheckInvisible();
-            if (PanAxis != null)    ((IMotorAxis)PanAxis).Stop();
-            if (MirrorAxis != null) ((IMotorAxis)MirrorAxis).Stop();
+            if (PanAxis != null)    PanAxis.Stop();
+            if (MirrorAxis != null) MirrorAxis.Stop();
 
-            if (MirrorAxis != null) ((IMotorAxis)MirrorAxis).StopWait();
-            if (PanAxis != null)    ((IMotorAxis)PanAxis).StopWait();
+            if (MirrorAxis != null) MirrorAxis.StopWait();
+            if (PanAxis != null)    PanAxis.StopWait();
         }
 
         /// <summary>
@@ -394,8 +391,8 @@ namespace melvania.sc.Deflection
         {
             if (m_Pan != null)
             {
-                ((IMotorAxis)m_Pan).PowerUp();
-                ((IMotorAxis)m_Pan).ResetCancel();
+                m_Pan.PowerUp();
+                m_Pan.ResetCancel();
             }
             base.PowerUp();
             m_Started = false;
@@ -404,15 +401,15 @@ namespace melvania.sc.Deflection
         public override void AzimuthSpeedUp(ISphericalInfoProvider scaninfo)
         {
             if (m_Pan == null) return;
-            ((IMotorAxis)m_Pan).PowerUp();
-            ((IMotorAxis)m_Pan).SpeedUp(scaninfo.PanSpeed, ((IMotorAxis)m_Pan).AccelerationRps);
+            m_Pan.PowerUp();
+            m_Pan.SpeedUp(scaninfo.PanSpeed, m_Pan.AccelerationRps);
         }
 
-        public void AzimuthSpeedUp(double speedtmp)
+        public void AzimuthSpeedUp(double speed)
         {
             if (m_Pan != null)
             {
-                ((IMotorAxis)m_Pan).SpeedUp(speedtmp, ((IMotorAxis)m_Pan).AccelerationRps);
+                m_Pan.SpeedUp(speed, m_Pan.AccelerationRps);
             }
             else
             {
@@ -427,7 +424,7 @@ namespace melvania.sc.Deflection
         {
             if (m_Mirror != null)
               MirrorSpeedUp(scaninfo.MirrorSpeed);
-            m_Pan.StartAzimuthRelative(relAngle, scaninfo.PanSpeed, ((IMotorAxis)m_Pan).AccelerationRps);
+            m_Pan.StartAzimuthRelative(relAngle, scaninfo.PanSpeed, m_Pan.AccelerationRps);
             m_Started = true;
         }
 
