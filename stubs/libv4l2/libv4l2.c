@@ -51,7 +51,7 @@ int v4l2_ioctl(int fd, unsigned long request, ...)
         errno = EBADF;
         return -1;
     }
-    switch (request) {
+    switch ((unsigned int)request) {
     case VIDIOC_QUERYCAP: {
         struct v4l2_capability *c = arg;
         memset(c, 0, sizeof *c);
